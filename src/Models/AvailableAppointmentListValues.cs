@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace QuabeRia.Apps.Common.Models
+{
+    public class AvailableAppointmentListValues
+    {
+        public List<DetailsField> AlertValues { get; set; }
+    }
+}

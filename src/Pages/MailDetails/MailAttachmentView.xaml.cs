@@ -1,0 +1,17 @@
+using QuabeRia.Apps.Common.ViewModels.Messages;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace QuabeRia.Apps.Common.Pages.MailDetails
+{
+	[XamlFilePath("Pages/MailDetails/MailAttachmentView.xaml")]
+	public partial class MailAttachmentView : ContentView
+	{
+		public MailAttachmentView()
+		{
+			// Builds this view's content from MailAttachmentView.xaml; before this call it is
+			// empty.
+			InitializeComponent();
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace QuabeRia.Apps.Common.PlatformServices
+{
+    /// <summary>
+    /// Raised when the app returns to the foreground.
+    /// </summary>
+    public delegate void AppBecomeActive();
+}
