@@ -25,10 +25,7 @@ using QuabeRia.Apps.Common.Initializers;
 using QuabeRia.Apps.Common.Models.Enums;
 using QuabeRia.Apps.Common.Pages.Interfaces;
 using QuabeRia.Apps.Common.Cache;
-using QuabeRia.Apps.Common.Pages.Folders.Cells;
 using QuabeRia.Apps.Common.Services.User;
-using QuabeRia.Apps.Common.Utils.Helpers;
-using QuabeRia.Apps.Common.Services.Signalr;
 
 namespace QuabeRia.Apps.Common
 {

@@ -15,13 +15,13 @@ namespace QuabeRia.Apps.Common.DI
     /// Registered by CreateContainer after the platform module, so these registrations win over any
     /// the platform module makes for the same services.
     /// </summary>
-    class NativeSyncModule: Autofac.Module
+    class NativeSyncOverridesModule: Autofac.Module
     {
         protected override void Load(ContainerBuilder builder)
         {
             builder
                 .Register(c => ServiceFactory.CreateNativeSyncService())
-                .As<Http.Services.Soltenor.INativeSyncService>()
+                .As<INativeSyncService>()
                 .SingleInstance();
 
             // CacheApp and CacheService must be resolvable from the container, or resolving
@@ -72,6 +72,7 @@ namespace QuabeRia.Apps.Common.DI
 
             builder.RegisterModule(PlatformModule);
             builder.RegisterModule<NativeSyncModule>();
+            builder.RegisterModule<NativeSyncOverridesModule>();
 
             builder.RegisterType<PersistentUserStorage>().As<IUserStorage>().SingleInstance();
 

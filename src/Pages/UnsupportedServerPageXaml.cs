@@ -1,4 +1,3 @@
-using QuabeRia.Apps.Common.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

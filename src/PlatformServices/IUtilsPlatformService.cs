@@ -39,10 +39,11 @@ namespace QuabeRia.Apps.Common.PlatformServices
         string GetTimeZoneName();
 
 
-        /// <summary>
-        /// A default interface method, which needs .NET Standard 2.1 or later.
-        /// </summary>
-        public bool EmailValidate(string email)
+    }
+
+    public static class UtilsPlatformServiceExtensions
+    {
+        public static bool EmailValidate(this IUtilsPlatformService service, string email)
         {
             // An empty or blank address counts as valid, so the field is optional.
             if (string.IsNullOrWhiteSpace(email))

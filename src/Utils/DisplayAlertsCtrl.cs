@@ -51,7 +51,7 @@ namespace QuabeRia.Apps.Common.Utils
             }
             catch (Exception ex)
             {
-                Log.Error(ex, showReachedLimitError: false);
+                Log.Error(ex, isCrash: false);
             }
         }
     }

@@ -1,4 +1,3 @@
-using QuabeRia.Apps.Common.Extensions;
 using QuabeRia.Apps.Common.Models;
 using QuabeRia.Apps.Common.Services.User;
 

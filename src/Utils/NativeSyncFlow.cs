@@ -358,7 +358,7 @@ namespace QuabeRia.Apps.Common.Utils
                     if (!HasAnyChangesInCurrentSync)
                     {
                         var hasUpdate = await HttpNativeSyncService.HasUpdatedContactFolders(composedCancellationToken);
-                        foldersToProceed.RemoveAll(info => info.LastSyncDate == user.LastSyncDate && hasUpdate == LocalNativeSyncStatus.IsClean);
+                        foldersToProceed.RemoveAll(info => info.LastSynced == user.LastSyncDate && hasUpdate == LocalNativeSyncStatus.IsClean);
                     }
 
                     await EnableNativeSync(composedCancellationToken);
@@ -651,7 +651,7 @@ namespace QuabeRia.Apps.Common.Utils
             {
                 Log.D("NativeSyncFlow", "Cannot fetch foldelrs from DB. User is logged out.");
             }
-            SyncInfos = foldersSyncList.Select(it => it.WithSyncStatus(it.InitialStepState ==  InitialStepState.Preparing ? FolderSyncInfo.FolderSyncInfoStatus.Awaiting :  FolderSyncInfo.FolderSyncInfoStatus.Synced)).ToList();
+            SyncInfos = foldersSyncList.Select(it => it.WithSyncStatus(it.InitialStepState ==  InitialStepState.Preparing ? FolderSyncInfo.FolderSyncInfoStatus.Waiting :  FolderSyncInfo.FolderSyncInfoStatus.Synced)).ToList();
         }
 
         

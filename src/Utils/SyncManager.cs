@@ -6,7 +6,7 @@ using QuabeRia.Apps.Common.Cache;
 using QuabeRia.Apps.Common.Models;
 using QuabeRia.Apps.Common.Http.Services;
 using QuabeRia.Apps.Common.Views;
-using static QuabeRia.Apps.Common.Models.Enums;
+using QuabeRia.Apps.Common.Models.Enums;
 
 namespace QuabeRia.Apps.Common.Utils
 {

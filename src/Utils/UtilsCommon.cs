@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using QuabeRia.Apps.Common.PlatformServices;
 using QuabeRia.Apps.Common.DI;
 using QuabeRia.Apps.Common.Services.User;
-using static QuabeRia.Apps.Common.Models.Enums;
+using QuabeRia.Apps.Common.Models.Enums;
 using QuabeRia.Apps.Common.Models;
 using QuabeRia.Apps.Common.Models.Appointments;
 using QuabeRia.Apps.Common;

@@ -3,7 +3,7 @@ using System.Net;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices.MVVM;
 using QuabeRia.Apps.Common.Cache;
-using QuabeRia.Apps.Common.Const;
+using static QuabeRia.Apps.Common.Const;
 using QuabeRia.Apps.Common.DI;
 using QuabeRia.Apps.Common.Http;
 using QuabeRia.Apps.Common.Http.Services;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QuabeRia.Apps.Common.Cache;
-using QuabeRia.Apps.Common.Const;
+using static QuabeRia.Apps.Common.Const;
 using QuabeRia.Apps.Common.DI;
 using QuabeRia.Apps.Common.Http.Services;
 using QuabeRia.Apps.Common.Models;

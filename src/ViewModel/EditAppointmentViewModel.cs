@@ -174,7 +174,7 @@ namespace QuabeRia.Apps.Common.ViewModel
             }
             catch (Exception ex)
             {
-                ex.Error();
+                Log.Error(ex);
             }
             finally
             {
@@ -255,7 +255,7 @@ namespace QuabeRia.Apps.Common.ViewModel
             }
             catch (Exception ex)
             {
-                ex.Error();
+                Log.Error(ex);
             }
             finally
             {
@@ -294,7 +294,7 @@ namespace QuabeRia.Apps.Common.ViewModel
             }
             catch (Exception ex)
             {
-                ex.Error();
+                Log.Error(ex);
             }
             finally
             {

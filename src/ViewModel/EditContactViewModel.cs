@@ -3,7 +3,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using QuabeRia.Apps.Common.Cache;
-using QuabeRia.Apps.Common.Const;
+using static QuabeRia.Apps.Common.Const;
 using QuabeRia.Apps.Common.Http.Services;
 using QuabeRia.Apps.Common.Models;
 using QuabeRia.Apps.Common.Models.Enums;

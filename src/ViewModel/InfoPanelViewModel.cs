@@ -1,5 +1,5 @@
 using System;
-using QuabeRia.Apps.Common.Const;
+using static QuabeRia.Apps.Common.Const;
 using Xamarin.Forms;
 
 namespace QuabeRia.Apps.Common.ViewModel

@@ -12,7 +12,6 @@ using QuabeRia.Apps.Common.Utils;
 using System.Runtime.InteropServices.ComTypes;
 using QuabeRia.Apps.Common.Models.Cache;
 using QuabeRia.Apps.Common.Models.MailRelated;
-using QuabeRia.Apps.Common.ViewModel.Calendar;
 using QuabeRia.Apps.Common.ViewModel.MailDetails;
 using QuabeRia.Apps.Common.ViewModel.MailList;
 using Device = Xamarin.Forms.Device;

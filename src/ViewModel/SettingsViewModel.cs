@@ -2,17 +2,11 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices;
 using QuabeRia.Apps.Common.DI;
-using QuabeRia.Apps.Common.EWSClient;
-using QuabeRia.Apps.Common.EWSClient.Services;
 using QuabeRia.Apps.Common.Models;
 using QuabeRia.Apps.Common.Models.Enums;
 using QuabeRia.Apps.Common.PlatformServices;
 using QuabeRia.Apps.Common.Services.About;
-using QuabeRia.Apps.Common.Services.Folders;
 using QuabeRia.Apps.Common.Utils;
-using QuabeRia.Apps.Common.Utils.Converters;
-using QuabeRia.Apps.Common.Utils.DateTimeExtensions;
-using QuabeRia.Apps.Common.Utils.NewDay;
 using Xamarin.Forms;
 
 namespace QuabeRia.Apps.Common.ViewModel
@@ -100,7 +94,7 @@ namespace QuabeRia.Apps.Common.ViewModel
             var repo = Common.DI.DIContainer.Shared.Resolve<IAboutRepository>();
             // Because of ConfigureAwait(false), the setters below may run on a background thread,
             // and their change notifications are raised from that thread.
-            var about = await repo.GetAbout().ConfigureAwait(false);
+            var about = await repo.GetAbout(System.Threading.CancellationToken.None).ConfigureAwait(false);
             if (about != null)
             {
                 Address = about.Address;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using QuabeRia.Apps.Common.Pages.Appointments.Calendar;
-using QuabeRia.Apps.Common.Utils.NewDay;
 using QuabeRia.Apps.Common.ViewModel.Appointments.Calendar;
 using Xamarin.Forms;
 using QuabeRia.Apps.Common.Pages;

@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 
 namespace QuabeRia.Apps.Common.Views
 {
-    [XamlFilePath("Views/ActivityIndicatorView.xaml")]
     public partial class ActivityIndicatorView : ContentView
     {
         /// <summary>

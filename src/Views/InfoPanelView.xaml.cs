@@ -1,5 +1,5 @@
 using QuabeRia.Apps.Common.Cache;
-using QuabeRia.Apps.Common.Const;
+using static QuabeRia.Apps.Common.Const;
 using QuabeRia.Apps.Common.Pages;
 using QuabeRia.Apps.Common.Pages.Folders;
 using QuabeRia.Apps.Common.Utils;

@@ -1,7 +1,4 @@
 using QuabeRia.Apps.Common.Models.Data;
-using QuabeRia.Apps.Common.Models.Utils;
-using QuabeRia.Access.Service;
-using QuabeRia.Const;
 using QuabeRia.Apps.Common.Pages;
 using QuabeRia.Apps.Common.Pages.Base;
 using System.Collections.Generic;

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using QuabeRia.Apps.Common.Cache;
-using QuabeRia.Apps.Common.Const;
+using static QuabeRia.Apps.Common.Const;
 using QuabeRia.Apps.Common.Models;
 using QuabeRia.Apps.Common.Models.Data;
 using QuabeRia.Apps.Common.Utils;

@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using QuabeRia.Apps.Common.Const;
+using static QuabeRia.Apps.Common.Const;
 using QuabeRia.Apps.Common.Models;
 using QuabeRia.Apps.Common.Utils;
 using Xamarin.Forms;

@@ -1,5 +1,5 @@
 using QuabeRia.Apps.Common.Cache;
-using QuabeRia.Apps.Common.Const;
+using static QuabeRia.Apps.Common.Const;
 using QuabeRia.Apps.Common.Models;
 using QuabeRia.Apps.Common.Models.Enums;
 using QuabeRia.Apps.Common.Pages.Base;

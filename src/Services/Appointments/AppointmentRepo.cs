@@ -68,7 +68,7 @@ namespace QuabeRia.Apps.Common.Services.Appointments
 
         public CalendarViewMode? FetchCalendarView(Folder folder) => CalendarStorage.GetCalendarView(folder.Base64EntryId);
 
-        class InternalCalendarStorage : RealmRepository
+        internal class InternalCalendarStorage : RealmRepository
         {
             /// <summary>
             /// Tells the base repository that this storage may be wiped.
@@ -77,7 +77,7 @@ namespace QuabeRia.Apps.Common.Services.Appointments
 
 
             [Preserve(AllMembers = true)]
-            class CalendarData : RealmObject
+            internal class CalendarData : RealmObject
             {
                 /// <summary>
                 /// One row per folder, keyed by the folder's Base64EntryId.

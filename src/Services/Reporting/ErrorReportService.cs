@@ -191,6 +191,7 @@ namespace QuabeRia.Apps.Common.Services.Reporting
                     Message = report.Message,
                     IsError = true
                 },
+                System.Threading.CancellationToken.None,
                 isCrash: report.IsCrash);
         }
     }

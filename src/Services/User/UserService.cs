@@ -24,7 +24,7 @@ namespace QuabeRia.Apps.Common.Services.User
         {
             try
             {
-                var user = await HttpMeService.Me().ConfigureAwait(false);
+                var user = await HttpMeService.Me(System.Threading.CancellationToken.None).ConfigureAwait(false);
                 UserStorage.SaveUser(user);
                 return user;
             }

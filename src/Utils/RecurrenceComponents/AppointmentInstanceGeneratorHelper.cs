@@ -1,5 +1,5 @@
 using QuabeRia.Apps.Common.Models.Appointments;
-using QuabeRia.Apps.Common.Models.Appointments.Recurrence;
+using static QuabeRia.Apps.Common.Models.Appointments.Recurrence;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-using QuabeRia.Apps.Common.Models.Appointments.Recurrence;
+using static QuabeRia.Apps.Common.Models.Appointments.Recurrence;
 using System;
 using System.Collections.Generic;
 using Xamarin.Essentials;

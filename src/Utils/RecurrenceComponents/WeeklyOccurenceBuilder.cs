@@ -1,5 +1,5 @@
 using QuabeRia.Apps.Common.Models.Appointments;
-using QuabeRia.Apps.Common.Models.Appointments.Recurrence;
+using static QuabeRia.Apps.Common.Models.Appointments.Recurrence;
 using Newtonsoft.Json;
 using NodaTime.Extensions;
 using System;
@@ -7,8 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Xamarin.Essentials;
 using static QuabeRia.Apps.Common.Utils.UtilsCommon;
-using QuabeRia.Apps.Sync.Service;
-using QuabeRia.Apps.Interfaces;
 
 namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
 {
@@ -159,7 +157,7 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
 
         private DayOfWeek[] GetOriginalRecurrence(WeeklyPattern weeklyRecurrence)
         {
-            var days = weeklyRecurrence.DaysOfTheWeek.Where(d => d != DayOfTheWeek.Weekday && d != DayOfTheWeek.WeekendDay).Select(s => s.GetDayOfWeek()).ToArray();
+            var days = weeklyRecurrence.DaysOfTheWeek.Where(d => d != DayOfTheWeek.Weekday && d != DayOfTheWeek.WeekendDay).Select(s => GetDayOfWeek(s)).ToArray();
             return days;
         }
 
@@ -174,7 +172,7 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
             var originalDayOfWeek = appt.Start.DayOfWeek;
 
             var slots = (int)originalDayOfWeek - (int)dayOfWeek;
-            var days = weeklyRecurrence.DaysOfTheWeek.Where(d => d != DayOfTheWeek.Weekday && d != DayOfTheWeek.WeekendDay).Select(s => s.GetDayOfWeek()).ToArray();
+            var days = weeklyRecurrence.DaysOfTheWeek.Where(d => d != DayOfTheWeek.Weekday && d != DayOfTheWeek.WeekendDay).Select(s => GetDayOfWeek(s)).ToArray();
 
             if (slots == 0)
                 return days;

@@ -1,7 +1,5 @@
 using System;
 using System.ComponentModel;
-using QuabeRia.Apps.Common.EWSClient.Items;
-using QuabeRia.Apps.Common.EWSClient.Services;
 using QuabeRia.Apps.Common.Models.MailRelated;
 
 namespace QuabeRia.Apps.Common.ViewModel.MailDetails

@@ -1,5 +1,4 @@
-using QuabeRia.Apps.Common.Const;
-using QuabeRia.Apps.Common.Helpers;
+using static QuabeRia.Apps.Common.Const;
 using QuabeRia.Apps.Common.Models.Enums;
 using QuabeRia.Apps.Common.Pages.Contacts;
 using QuabeRia.Apps.Common.Pages.Interfaces;

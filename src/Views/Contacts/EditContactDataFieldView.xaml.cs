@@ -1,4 +1,3 @@
-using QuabeRia.Apps.Common.ApplicationObjects;
 using QuabeRia.Apps.Common.Models;
 using QuabeRia.Apps.Common.Pages.Contacts;
 using QuabeRia.Apps.Common.Pages.Interfaces;

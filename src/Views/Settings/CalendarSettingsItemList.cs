@@ -1,5 +1,3 @@
-using QuabeRia.Apps.Common.Const;
-using QuabeRia.Apps.Common.ViewModel.Calendar;
 
 namespace QuabeRia.Apps.Common.Views.Settings
 {

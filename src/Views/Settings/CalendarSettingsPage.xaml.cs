@@ -4,7 +4,7 @@ using System.Linq;
 using Telerik.XamarinForms.DataControls.ListView;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using QuabeRia.Apps.Common.Const;
+using static QuabeRia.Apps.Common.Const;
 using QuabeRia.Apps.Common.Models;
 using QuabeRia.Apps.Common.Pages.Base;
 using QuabeRia.Apps.Common.Pages.Contacts;

@@ -7,7 +7,7 @@ using Xamarin.Forms.Xaml;
 using QuabeRia.Apps.Common.Pages.Base;
 using QuabeRia.Apps.Common.Pages.Contacts;
 using QuabeRia.Apps.Common.Pages.Interfaces;
-using QuabeRia.Apps.Common.Const;
+using static QuabeRia.Apps.Common.Const;
 using QuabeRia.Apps.Common.Models;
 using QuabeRia.Apps.Common.Utils;
 using QuabeRia.Apps.Common.ViewModel;

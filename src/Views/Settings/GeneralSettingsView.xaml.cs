@@ -3,7 +3,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Telerik.XamarinForms.DataControls.ListView;
 using QuabeRia.Apps.Common.Pages.Interfaces;
-using QuabeRia.Apps.Common.Const;
+using static QuabeRia.Apps.Common.Const;
 using QuabeRia.Apps.Common.ViewModel;
 using System;
 using QuabeRia.Apps.Common.Cache;

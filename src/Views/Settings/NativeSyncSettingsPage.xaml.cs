@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using QuabeRia.Apps.Common.Models;
 using QuabeRia.Apps.Common.Pages.Base;
-using QuabeRia.Apps.Common.Const;
+using static QuabeRia.Apps.Common.Const;
 using QuabeRia.Apps.Common.Views.Settings.Headers;
 using QuabeRia.Apps.Common.Views.Settings.NativeSyncTemplatesSelector;
 using Xamarin.Forms;

@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices.MVVM;
 using QuabeRia.Apps.Common.Cache;
-using QuabeRia.Apps.Common.Cache.FolderCache;
+using static QuabeRia.Apps.Common.Cache.FolderCache;
 using QuabeRia.Apps.Common.Models;
 using QuabeRia.Apps.Common.Models.Appointments;
 using QuabeRia.Apps.Common.Pages.Folders;

@@ -1,9 +1,3 @@
-using QuabeRia.Models;
-using QuabeRia.Models.Services.Synchronisation;
-using QuabeRia.Models.Services.Synchronisation.SyncOperationRequest;
-using QuabeRia.RealmInternal;
-using QuabeRia.Sync.Operation;
-using Realms;
 namespace QuabeRia.Apps.Services
 {
     /// <summary>

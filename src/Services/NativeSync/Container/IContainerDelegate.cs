@@ -12,7 +12,7 @@ namespace QuabeRia.Apps.Common.Services.NativeSync.Container
         /// </summary>
         bool IsDelayRequired();
 
-        void DeleteCurrentContainer(User user);
+        void DeleteCurrentContainer(Models.User user);
 
         bool IsContainerAvailable();
     }

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using AsyncAwaitBestPractices.MVVM;
 using QuabeRia.Apps.Common.Cache;
 using QuabeRia.Apps.Common.DI;
-using QuabeRia.Apps.Common.Helpers;
 using QuabeRia.Apps.Common.Models;
 using QuabeRia.Apps.Common.Models.Appointments;
 using QuabeRia.Apps.Common.Models.Enums;
@@ -314,7 +313,7 @@ namespace QuabeRia.Apps.Common.ViewModel.Appointments.Calendar {
             base.SubscribeEvents();
             // Applies the current setting before subscribing, so a change made while the page was
             // hidden is picked up. It is a no-op when the value already matches.
-            AppSettings_IsUse24HourClockChangedEvent(this, SettingsApp.IsUse24HourClock);
+            AppSettings_IsUse24HourClockChangedEvent(this, SettingsApp.Settings.IsUse24HourClock);
 
             // A token cancelled by UnSubscribeEvents cannot be reset, so it is replaced; without
             // this every sync after reappearing would cancel at once.
@@ -326,7 +325,7 @@ namespace QuabeRia.Apps.Common.ViewModel.Appointments.Calendar {
             SyncAppointmenrFolderUseCase.SyncFolderStarted += SyncAppointmenrFolderUseCase_SyncFolderStarted;
             SyncAppointmenrFolderUseCase.SyncFolderPageProcessed += SyncAppointmenrFolderUseCase_SyncFolderPageProcessed;
             SyncAppointmenrFolderUseCase.SyncFolderError += SyncAppointmenrFolderUseCase_SyncFolderError;
-            SettingsApp.IsUse24HourClockChangedEvent += AppSettings_IsUse24HourClockChangedEvent;
+            SettingsApp.Settings.IsUse24HourClockChangedEvent += AppSettings_IsUse24HourClockChangedEvent;
         }
 
         public override void UnSubscribeEvents() {
@@ -334,7 +333,7 @@ namespace QuabeRia.Apps.Common.ViewModel.Appointments.Calendar {
             SyncAppointmenrFolderUseCase.SyncFolderStarted -= SyncAppointmenrFolderUseCase_SyncFolderStarted;
             SyncAppointmenrFolderUseCase.SyncFolderPageProcessed -= SyncAppointmenrFolderUseCase_SyncFolderPageProcessed;
             SyncAppointmenrFolderUseCase.SyncFolderError -= SyncAppointmenrFolderUseCase_SyncFolderError;
-            SettingsApp.IsUse24HourClockChangedEvent -= AppSettings_IsUse24HourClockChangedEvent;
+            SettingsApp.Settings.IsUse24HourClockChangedEvent -= AppSettings_IsUse24HourClockChangedEvent;
             // Cancels only the watermark sync; a running month sync keeps its own token and is
             // cancelled by the next month request.
             SyncCancellationTokenSource.Cancel();

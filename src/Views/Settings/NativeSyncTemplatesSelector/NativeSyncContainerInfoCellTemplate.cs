@@ -1,5 +1,5 @@
 using Xamarin.Forms;
-using QuabeRia.Apps.Common.Const;
+using static QuabeRia.Apps.Common.Const;
 using QuabeRia.Apps.Common.Utils;
 
 namespace QuabeRia.Apps.Common.Views.Settings.NativeSyncTemplatesSelector

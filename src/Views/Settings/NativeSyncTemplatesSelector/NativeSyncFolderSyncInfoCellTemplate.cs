@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
-using QuabeRia.Apps.Common.Const;
-using QuabeRia.Apps.Common.Utils.FolderSyncInfo;
+using static QuabeRia.Apps.Common.Const;
+using static QuabeRia.Apps.Common.Utils.FolderSyncInfo;
 using Xamarin.Forms;
 
 namespace QuabeRia.Apps.Common.Views.Settings.NativeSyncTemplatesSelector

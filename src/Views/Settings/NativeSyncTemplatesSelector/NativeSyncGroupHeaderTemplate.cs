@@ -1,4 +1,4 @@
-using QuabeRia.Apps.Common.Const;
+using static QuabeRia.Apps.Common.Const;
 using Xamarin.Forms;
 
 namespace QuabeRia.Apps.Common.Views.Settings.NativeSyncTemplatesSelector

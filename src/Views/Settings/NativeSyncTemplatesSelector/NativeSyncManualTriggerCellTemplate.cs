@@ -1,4 +1,4 @@
-using QuabeRia.Apps.Common.Const;
+using static QuabeRia.Apps.Common.Const;
 using QuabeRia.Apps.Common.Converters;
 using Xamarin.Forms;
 
