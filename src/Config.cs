@@ -12,6 +12,16 @@ namespace QuabeRia.Apps.Common
 
         public const string ApiRouteFormat = "https://api.service.example/mobile/{0}/{1}";
 
+        public const string MsSignInHost = "https://login.microsoftonline.com/";
+
+        /// <summary>
+        /// Settings from the environment: the QuabeRia API host and the Microsoft sign-in host,
+        /// each ending in "/", defaulting to ApiHost and MsSignInHost.
+        /// </summary>
+        public static string ApiHostSetting => System.Environment.GetEnvironmentVariable("QUABERIA_API_HOST") ?? ApiHost;
+
+        public static string SignInHost => System.Environment.GetEnvironmentVariable("QUABERIA_SIGNIN_HOST") ?? MsSignInHost;
+
         public const string MsClientId = "00000000-0000-0000-0000-000000000000";
 
 

@@ -241,7 +241,7 @@ namespace QuabeRia.Apps.Common.Http
         {
             // The API version is fixed in the path; UriQuery is inserted unescaped, so callers
             // must escape their own query values.
-            return new Uri(string.Format("https://api.sync-service.example/mobile/{0}/{1}", "v1.6", UriQuery));
+            return new Uri(string.Format(Config.ApiHostSetting + "mobile/{0}/{1}", Config.ApiVersion, UriQuery));
         }
 
 
