@@ -91,7 +91,13 @@ namespace QuabeRia.Apps.Common.Services.NativeSync
             foreach (var info in states.SelectMany(_folderSyncInfoStorage.GetFoldersSyncListByInitialStepState))
             {
                 if (string.IsNullOrEmpty(info.FolderInitialCacheGuid)) continue;
-                await _nativeSyncService.CleanInitFolderCache(info.FolderInitialCacheGuid, cancellationToken);
+                try
+                {
+                    await _nativeSyncService.CleanInitFolderCache(info.FolderInitialCacheGuid, cancellationToken);
+                }
+                catch (RequestFailedException e) when (e.code == 404)
+                {
+                }
                 _folderCache.RemoveFolderInitialCache(info.FolderInitialCacheGuid);
                 Save(info.WithInitialStepState(InitialStepState.Pending).WithInitialGuid(null));
             }
