@@ -14,5 +14,10 @@ namespace QuabeRia.Apps.Common.Models
         /// <see cref="QuabeRia.Apps.Common.Services.NativeSync.IContactRemover"/>
         /// </summary>
         RemovingContacts = 3,
+
+        /// <summary>
+        /// Shares no bit with Enabled, so HasFlag tests tell the two apart.
+        /// </summary>
+        UpdateAvaliable = 4,
     }
 }

@@ -27,6 +27,16 @@ namespace QuabeRia.Apps.Common.Utils
             }
         }
 
+        public sealed class InsufficientRights : NativeSyncResult
+        {
+            public readonly Exception Exception;
+
+            public InsufficientRights(Exception exception)
+            {
+                Exception = exception;
+            }
+        }
+
         public sealed class Skip : NativeSyncResult
         {
             public Skip() { }

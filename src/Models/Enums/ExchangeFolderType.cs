@@ -12,8 +12,10 @@ namespace QuabeRia.Apps.Common.Models.Enums
         Appointment = 1,
         Contact = 2,
         Journal = 3,
+        Custom = 4,
         Mail = 5,
         Note = 6,
+        Notes = Note,
         Post = 6,
         Task = 7
     }
