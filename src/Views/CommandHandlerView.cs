@@ -34,9 +34,17 @@ namespace QuabeRia.Apps.Common.Views
         /// </summary>
         public bool IsSubscribed { get; private set; }
 
+        /// <summary>
+        /// Starts a fresh session: requests left from before, e.g. a sign-out, are not resumed.
+        /// </summary>
         public virtual void Init()
         {
             IsInitialized = true;
+            _isSleeping = false;
+            lock (_commandRequests)
+            {
+                _commandRequests.Clear();
+            }
         }
 
         public virtual void SubscribeEvents()
