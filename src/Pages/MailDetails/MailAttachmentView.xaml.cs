@@ -3,7 +3,6 @@ using Xamarin.Forms.Xaml;
 
 namespace QuabeRia.Apps.Common.Pages.MailDetails
 {
-	[XamlFilePath("Pages/MailDetails/MailAttachmentView.xaml")]
 	public partial class MailAttachmentView : ContentView
 	{
 		public MailAttachmentView()
