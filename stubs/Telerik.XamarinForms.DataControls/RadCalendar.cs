@@ -176,7 +176,7 @@ namespace Telerik.XamarinForms.Input
                 var date = first.AddDays(day);
                 var button = new Button { Text = (day + 1).ToString(), Padding = 0, Command = new Command(() => SelectedDate = date) };
                 if (SelectedDate?.Date == date) button.BackgroundColor = Color.LightBlue;
-                else if (date == DateTime.Today) button.FontAttributes = FontAttributes.Bold;
+                else if (date == DateTime.Today) { button.BorderColor = Color.Gray; button.BorderWidth = 1; }
                 _days.Children.Add(button, (offset + day) % 7, 1 + (offset + day) / 7);
             }
         }

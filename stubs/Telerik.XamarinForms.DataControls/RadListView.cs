@@ -126,7 +126,7 @@ namespace Telerik.XamarinForms.DataControls
         {
             if (oldSource != null) oldSource.CollectionChanged -= OnItemsChanged;
             if (newSource != null) newSource.CollectionChanged += OnItemsChanged;
-            OnItemsChanged(this, null);
+            Realise();
         }
 
         private void OnItemsChanged(object sender, NotifyCollectionChangedEventArgs e)
