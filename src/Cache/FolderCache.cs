@@ -7,6 +7,7 @@ using QuabeRia.Apps.Common.Models;
 using QuabeRia.Apps.Common.Models.Cache;
 using QuabeRia.Apps.Common.Utils;
 using Autofac;
+using Humanizer;
 
 namespace QuabeRia.Apps.Common.Cache
 {
