@@ -39,5 +39,14 @@ namespace QuabeRia.Apps.Common.Http.Services
         /// Frees the server-side snapshot once it has been downloaded.
         /// </summary>
         Task CleanInitFolderCache(string folderStateGuid, CancellationToken cancelToken);
+
+        /// <summary>
+        /// Whether any synced contact folder changed on the server since the last native sync.
+        /// </summary>
+        Task<LocalNativeSyncStatus> HasUpdatedContactFolders(CancellationToken cancelToken);
+        /// <summary>
+        /// Tells the server that the client is applying the pending folder updates.
+        /// </summary>
+        Task ProceedNativeSync(CancellationToken cancelToken);
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using QuabeRia.Apps.Common.Http.Services;
 using Newtonsoft.Json;
@@ -9,6 +11,7 @@ namespace QuabeRia.Apps.Common.Services.User
     {
         private readonly IMeService HttpMeService;
         private readonly IUserStorage UserStorage;
+        private readonly INativeSyncService HttpNativeSyncService = ServiceFactory.CreateNativeSyncService();
 
         public UserService(IMeService httpMeService, IUserStorage userStorage)
         {
@@ -32,6 +35,14 @@ namespace QuabeRia.Apps.Common.Services.User
             {
                 return null;
             }
+        }
+
+        /// <summary>
+        /// The folders chosen for native sync (GET nativesync/getfolders); failures propagate.
+        /// </summary>
+        public Task<IReadOnlyList<Models.Folder>> FetchFoldersList()
+        {
+            return HttpNativeSyncService.GetFolders(CancellationToken.None);
         }
     }
 }

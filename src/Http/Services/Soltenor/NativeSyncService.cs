@@ -25,6 +25,8 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
         private const string NativeSyncStartInitFolder = "nativesync/startInitFolder?folderUid={0}";
         private const string NativeSyncGetInitFolderCache = "nativesync/getInitFolderCache?folderStateUid={0}&skip={1}";
         private const string NativeSyncClearInitFolderCache = "nativesync/clearNativeSyncFolderCache?folderStateUid={0}";
+        private const string NativeSyncHasUpdates = "nativesync/hasupdates";
+        private const string NativeSyncProceed = "nativesync/proceed";
 
         /// <summary>
         /// Body shared by the watermark-paged sync calls in this file, ContactsService and
@@ -143,6 +145,35 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
 
             // The response body is discarded; only an exception signals failure.
             var resonse = await client.RequestThrowable(null, cancelToken);
+        }
+
+        /// <summary>
+        /// The reply is a JSON boolean, true when a folder changed. A 403 becomes
+        /// InsufficientRightsException.
+        /// </summary>
+        public async Task<LocalNativeSyncStatus> HasUpdatedContactFolders(CancellationToken cancelToken)
+        {
+            var client = new QuabeRiaApiClient(NativeSyncHasUpdates);
+            var response = await MapForbidden(() => client.RequestGetThrowable(cancelToken));
+            return JsonConvert.DeserializeObject<bool>(response) ? LocalNativeSyncStatus.HasUpdates : LocalNativeSyncStatus.IsClean;
+        }
+
+        public async Task ProceedNativeSync(CancellationToken cancelToken)
+        {
+            var client = new QuabeRiaApiClient(NativeSyncProceed);
+            await MapForbidden(() => client.RequestThrowable(null, cancelToken));
+        }
+
+        private static async Task<string> MapForbidden(Func<Task<string>> request)
+        {
+            try
+            {
+                return await request();
+            }
+            catch (RequestFailedException e) when (e.code == 403)
+            {
+                throw new InsufficientRightsException(e.reason, e);
+            }
         }
     }
 }
