@@ -1,9 +1,10 @@
+using QuabeRia.Apps.Common.Pages.Base;
+using QuabeRia.Apps.Common.ViewModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace QuabeRia.Apps.Common.Pages
 {
-	[XamlFilePath("Pages/UnsupportedServerPage.xaml")]
 	public partial class UnsupportedServerPage : UnsupportedServerPageXaml
 	{
 		public UnsupportedServerPage()
@@ -13,4 +14,6 @@ namespace QuabeRia.Apps.Common.Pages
 			InitializeComponent();
 		}
 	}
+
+	public abstract class UnsupportedServerPageXaml : ModelBoundContentPage<UnsupportedServerViewModel> { }
 }

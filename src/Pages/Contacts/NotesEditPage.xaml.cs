@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 
 namespace QuabeRia.Apps.Common.Pages.Contacts
 {
-    [XamlFilePath("Pages/Contacts/NotesEditPage.xaml")]
     public partial class NotesEditPage : NotesEditPageXaml
     {
         private string _notesValue = "";

@@ -9,7 +9,6 @@ using QuabeRia.Apps.Common.Views;
 
 namespace QuabeRia.Apps.Common.Pages.Contacts
 {
-    [XamlFilePath("Pages/Contacts/SelectItemPage.xaml")]
     public partial class SelectItemPage : SelectItemPageXaml
     {
         private List<DetailsField> _listData = null;

@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 
 namespace QuabeRia.Apps.Common.Pages.Soltenor
 {
-    [XamlFilePath("Pages/Soltenor/HttpErrorDetails.xaml")]
     public partial class HttpErrorDetails : ContentPage
     {
         private string _messageDetails;
