@@ -1,0 +1,95 @@
+// Stand-in for the QuabeRia API server: control routes for tests and tries (no auth, loopback only).
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace QuabeRia.Stubs.Server
+{
+    public static class Admin
+    {
+        static object ParseItem(Folder f, string json) => f.Type switch
+        {
+            FolderKind.Contact => JsonSerializer.Deserialize<ContactDetails>(json, Store.Json),
+            FolderKind.Appointment => JsonSerializer.Deserialize<AppointmentCacheItem>(json, Store.Json),
+            FolderKind.Mail => JsonSerializer.Deserialize<Mail>(json, Store.Json),
+            _ => null
+        };
+
+        public static void Map(WebApplication app, Store s)
+        {
+            var g = app.MapGroup("/admin");
+            g.AddEndpointFilter(async (ctx, next) =>
+                ctx.HttpContext.Connection.RemoteIpAddress is { } ip && System.Net.IPAddress.IsLoopback(ip) ? await next(ctx) : Results.StatusCode(403));
+
+            g.MapPost("signin/refuse", (bool on) => { lock (s.Lock) s.RefuseSignIn = on; return Results.Json(new { RefuseSignIn = on }); });
+            g.MapPost("tokens/revoke", () => { lock (s.Lock) s.AccessTokens.Clear(); return Results.Ok(); });
+            g.MapGet("state", () =>
+            {
+                lock (s.Lock)
+                    return Api.J(new { s.User, s.PushTokens, s.ErrorReports, s.Feedbacks, s.ItemMaps, NativeSyncHasUpdates = s.NativeSyncHasUpdates(), s.RefuseSignIn, s.Seq });
+            });
+            g.MapPost("user", async (HttpRequest r) =>
+            {
+                var patch = JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync()) as JsonObject;
+                lock (s.Lock)
+                {
+                    var user = JsonSerializer.SerializeToNode(s.User, Store.Json).AsObject();
+                    foreach (var p in patch ?? new JsonObject()) user[p.Key] = p.Value?.DeepClone();
+                    s.User = user.Deserialize<User>(Store.Json);
+                    s.User.Licensed = false;
+                    return Api.J(s.User);
+                }
+            });
+            g.MapGet("folders/{folderId}", (string folderId) =>
+            {
+                lock (s.Lock)
+                {
+                    if (s.Find(folderId) is not { } f) return Results.NotFound();
+                    return Api.J(new
+                    {
+                        Folder = s.View(f), f.NativeSync,
+                        Items = f.Items.Values.Select(i => new { i.Id, i.Deleted, HasPhoto = i.Photo != null, PhotoSize = i.Photo?.Length ?? 0, Data = i.Data }).ToList()
+                    });
+                }
+            });
+            g.MapPost("folders/{folderId}/items", async (string folderId, HttpRequest r) =>
+            {
+                var json = await new StreamReader(r.Body).ReadToEndAsync();
+                lock (s.Lock)
+                {
+                    if (s.Find(folderId) is not { } f) return Results.NotFound();
+                    if (ParseItem(f.Folder, json) is not { } data) return Results.BadRequest("This folder type holds no items");
+                    return Api.J(new { s.AddItem(f, data).Id });
+                }
+            });
+            g.MapPut("folders/{folderId}/items/{itemId}", async (string folderId, string itemId, HttpRequest r) =>
+            {
+                var json = await new StreamReader(r.Body).ReadToEndAsync();
+                lock (s.Lock)
+                {
+                    if (s.Find(folderId)?.Items.GetValueOrDefault(itemId) is not { Deleted: false } i) return Results.NotFound();
+                    var f = s.Find(folderId);
+                    var merged = JsonSerializer.SerializeToNode(i.Data, i.Data.GetType(), Store.Json).AsObject();
+                    foreach (var p in JsonNode.Parse(json)?.AsObject() ?? new JsonObject()) merged[p.Key] = p.Value?.DeepClone();
+                    i.Data = ParseItem(f.Folder, merged.ToJsonString());
+                    switch (i.Data)
+                    {
+                        case ContactDetails c: c.UniqueId = itemId; if (c.PhotoChange != null) i.Photo = c.PhotoChange; break;
+                        case AppointmentCacheItem a: a.UniqueId = itemId; break;
+                        case Mail m: m.UniqueId = itemId; break;
+                    }
+                    s.Touch(f, i);
+                    return Api.J(new { i.Id });
+                }
+            });
+            g.MapDelete("folders/{folderId}/items/{itemId}", (string folderId, string itemId) =>
+            {
+                lock (s.Lock)
+                {
+                    if (s.Find(folderId)?.Items.GetValueOrDefault(itemId) is not { Deleted: false } i) return Results.NotFound();
+                    s.Delete(i);
+                    return Results.Ok();
+                }
+            });
+        }
+    }
+}
