@@ -51,6 +51,7 @@ namespace QuabeRia.Stubs.Server
             PropertyNamingPolicy = null,
             PropertyNameCaseInsensitive = true,
             NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowReadingFromString,
+            Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
         };
 
         public readonly object Lock = new();
@@ -200,7 +201,7 @@ namespace QuabeRia.Stubs.Server
                 case Mail m:
                     m.FolderId = f.Folder.Base64EntryId;
                     m.HasAttachments = m.Attachments?.Any(x => !x.IsInline) == true;
-                    m.Preview ??= System.Text.RegularExpressions.Regex.Replace(m.BodyHtml ?? "", "<[^>]+>", " ").Trim();
+                    m.Preview ??= System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(m.BodyHtml ?? "", "<[^>]+>", " "), @"\s+", " ").Trim();
                     if (m.Preview.Length > 120) m.Preview = m.Preview[..120];
                     break;
             }
