@@ -563,7 +563,7 @@ namespace QuabeRia.Stubs.Server
                 }
                 return Text();
             });
-            g.MapGet(Routes.NativeSyncHasUpdates, () => { lock (S.Lock) return J(S.NativeSyncHasUpdates() ? 1 : 0); });
+            g.MapGet(Routes.NativeSyncHasUpdates, () => { lock (S.Lock) return J(S.NativeSyncHasUpdates()); });
             g.MapPost(Routes.NativeSyncProceed, () =>
             {
                 lock (S.Lock)

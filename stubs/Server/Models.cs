@@ -234,6 +234,7 @@ namespace QuabeRia.Stubs.Server
     public class FolderInitialData
     {
         public Guid FolderStateUid { get; set; }
+        public bool IsReady { get; set; } = true;
         public List<ContactDetails> Contacts { get; set; }
         public int Skip { get; set; }
         public int TotalCount { get; set; }

@@ -80,10 +80,10 @@ namespace QuabeRia.Stubs.Server
 
         public Store(string seedPath)
         {
-            // "@today", "@today+N", "@today-N" stand for UTC dates (yyyy-MM-dd) and "@dow" for today's day of the week (0 = Sunday).
+            // "@today", "@today+N", "@today-N" stand for UTC dates (yyyy-MM-dd) and "@dayname" for today's day of the week.
             var today = DateTime.UtcNow.Date;
             var text = System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(seedPath), @"@today([+-]\d+)?",
-                m => today.AddDays(m.Groups[1].Success ? int.Parse(m.Groups[1].Value) : 0).ToString("yyyy-MM-dd")).Replace("@dow", ((int)today.DayOfWeek).ToString());
+                m => today.AddDays(m.Groups[1].Success ? int.Parse(m.Groups[1].Value) : 0).ToString("yyyy-MM-dd")).Replace("@dayname", today.DayOfWeek.ToString());
             var seed = JsonSerializer.Deserialize<Seed>(text, Json);
             User = seed.User;
             User.Licensed = false;
