@@ -475,7 +475,7 @@ namespace QuabeRia.Apps.Common.Cache
                 var token = _sessionCts.Token;
                 var stream = data.IsProfilePhoto
                     ? await ServiceFactory.CreateMeService().PhotoStream(token).ConfigureAwait(false)
-                    : await ServiceFactory.CreateContactService().GetContactPhotoStream(data.FolderId, data.ContactId, token).ConfigureAwait(false);
+                    : await ServiceFactory.CreateContactService().GetContactPhotoStream(data.Folder?.Base64EntryId, data.ContactId, token).ConfigureAwait(false);
                 token.ThrowIfCancellationRequested();
 
                 var fileStorage = FileStorage;

@@ -1,0 +1,94 @@
+// Stand-in for the phone: starts the platform, then the shared app, and reads the user's
+// commands from the console.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json;
+using QuabeRia.Apps.Common;
+using QuabeRia.Apps.Common.DI;
+using QuabeRia.Apps.Services;
+using Xamarin.Forms;
+
+namespace QuabeRia.Phone
+{
+    public static class Program
+    {
+        public static FileStorageService Files { get; private set; }
+
+        public static void Main(string[] args)
+        {
+            string dataFolder = Environment.GetEnvironmentVariable("PHONE_DATA")
+                ?? Path.Combine(Environment.CurrentDirectory, ".phone-data");
+            Directory.CreateDirectory(dataFolder);
+            Files = new FileStorageService(dataFolder);
+
+            Device.PlatformServices = new PhonePlatformServices();
+            Device.Info = new PhoneDeviceInfo();
+            Device.SetIdiom(TargetIdiom.Phone);
+            PlatformModule.RegisterDependencyServices();
+            DIContainer.Init(new PlatformModule(dataFolder));
+            if (Device.RuntimePlatform == Device.iOS)
+                App.CustomNavigationRenderer = new NavigationRenderer();
+            else
+                App.MainActivity = new MainActivity();
+            SubscribeDialogs();
+
+            MainLoop.Post(() =>
+            {
+                var app = new App();
+                app.SendStart();
+                Screen.Refresh(true);
+            });
+            new Thread(ReadCommands) { IsBackground = true, Name = "console" }.Start();
+            new Timer(_ => MainLoop.Post(() => Screen.Refresh()), null, 300, 300);
+            MainLoop.Run();
+        }
+
+        private static void ReadCommands()
+        {
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                string input = line;
+                if (!Screen.TryAnswerQuestion(input))
+                    MainLoop.Post(() => Screen.Execute(input));
+            }
+            MainLoop.Stop();
+        }
+
+        /// <summary>Page.DisplayAlert and DisplayActionSheet reach the platform through MessagingCenter.</summary>
+        private static void SubscribeDialogs()
+        {
+            var owner = new object();
+            MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.AlertArguments>(owner, "Xamarin.SendAlert", (page, alert) =>
+            {
+                var buttons = new List<string> { alert.Accept ?? "OK" };
+                if (alert.Cancel != null)
+                    buttons.Add(alert.Cancel);
+                Screen.ShowDialog(alert.Title + ": " + alert.Message, buttons, choice => alert.SetResult(choice == buttons[0] && alert.Accept != null));
+            });
+            MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.ActionSheetArguments>(owner, "Xamarin.ShowActionSheet", (page, sheet) =>
+            {
+                var buttons = new List<string>();
+                if (sheet.Destruction != null)
+                    buttons.Add(sheet.Destruction);
+                buttons.AddRange(sheet.Buttons ?? Enumerable.Empty<string>());
+                if (sheet.Cancel != null)
+                    buttons.Add(sheet.Cancel);
+                Screen.ShowDialog(sheet.Title ?? "Choose", buttons, sheet.SetResult);
+            });
+        }
+
+        /// <summary>A push notification arriving: "push name {json payload}".</summary>
+        public static void ReceivePush(string text)
+        {
+            string[] parts = text.Split(new[] { ' ' }, 2);
+            var payload = parts.Length > 1
+                ? JsonConvert.DeserializeObject<Dictionary<string, object>>(parts[1])
+                : new Dictionary<string, object>();
+            PushHandler.Shared.DidReceiveNotification(parts[0], payload);
+        }
+    }
+}
