@@ -34,6 +34,7 @@ namespace QuabeRia.Phone
             else
                 App.MainActivity = new MainActivity();
             SubscribeDialogs();
+            QuabeRia.Apps.Common.Identity.MicrosoftIdentityService.CustomWebUiFactory = () => new PhoneWebUi();
 
             MainLoop.Post(() =>
             {

@@ -288,12 +288,17 @@ namespace QuabeRia.Phone
         /// <summary>Returns the callback URI reached, or null when the user cancels.</summary>
         public static async Task<string> FollowToCallback(string uri, string redirectUri, CancellationToken cancellationToken)
         {
-            Screen.Print("Browser opened " + uri);
+            var choice = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            MainLoop.Post(() => Screen.ShowDialog("Browser: " + new Uri(uri).GetLeftPart(UriPartial.Path),
+                new List<string> { "Continue", "Cancel" }, choice.SetResult));
+            if (await choice.Task != "Continue")
+                return null;
             using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
             {
                 for (int hop = 0; hop < 10; hop++)
                 {
-                    if (uri.StartsWith(redirectUri, StringComparison.OrdinalIgnoreCase))
+                    Uri current = new Uri(uri), callback = new Uri(redirectUri);
+                    if (current.Scheme == callback.Scheme && current.Host == callback.Host)
                         return uri;
                     using (var response = await client.GetAsync(uri, cancellationToken))
                     {
@@ -309,6 +314,18 @@ namespace QuabeRia.Phone
                 }
             }
             return null;
+        }
+    }
+
+    /// <summary>The system browser that MSAL opens for an interactive sign-in.</summary>
+    public class PhoneWebUi : Microsoft.Identity.Client.Extensibility.ICustomWebUi
+    {
+        public async Task<Uri> AcquireAuthorizationCodeAsync(Uri authorizationUri, Uri redirectUri, CancellationToken cancellationToken)
+        {
+            string uri = await PhoneBrowser.FollowToCallback(authorizationUri.ToString(), redirectUri.ToString(), cancellationToken);
+            if (uri == null)
+                throw new Microsoft.Identity.Client.MsalClientException("authentication_canceled", "The user closed the browser.");
+            return new Uri(uri);
         }
     }
 

@@ -136,6 +136,16 @@ namespace QuabeRia.Tests
             throw new TimeoutException("The phone never showed \"" + text + "\". Last screen:\n" + Screen + "\nErrors:\n" + string.Join("\n", errors.Split('\n').TakeLast(40)));
         }
 
+        /// <summary>Signs in with Microsoft from the sign-in page, through the phone's browser.</summary>
+        public string SignIn()
+        {
+            WaitFor("Page: Sign In");
+            Send("tap Sign In");
+            WaitFor("Dialog: Browser:");
+            Send("answer Continue");
+            return WaitFor("Page: All Public Folders");
+        }
+
         public void Dispose()
         {
             try
