@@ -50,7 +50,7 @@ namespace Telerik.XamarinForms.Input
     /// <summary>
     /// Shows the month of DisplayDate as day buttons (a tap selects the day) with arrows to the
     /// next and previous month. Outside Month mode it also lists AppointmentsSource, one tappable
-    /// line per appointment.
+    /// line per appointment (formatted with TimeFormat when it is IFormattable).
     /// </summary>
     public class RadCalendar : ContentView
     {
@@ -68,7 +68,8 @@ namespace Telerik.XamarinForms.Input
 
         public static readonly BindableProperty IsCurrentTimeIndicatorVisibleProperty = BindableProperty.Create(nameof(IsCurrentTimeIndicatorVisible), typeof(bool), typeof(RadCalendar), false);
 
-        public static readonly BindableProperty TimeFormatProperty = BindableProperty.Create(nameof(TimeFormat), typeof(string), typeof(RadCalendar), null);
+        public static readonly BindableProperty TimeFormatProperty = BindableProperty.Create(nameof(TimeFormat), typeof(string), typeof(RadCalendar), null,
+            propertyChanged: (b, o, n) => ((RadCalendar)b).BuildAppointments());
 
         private readonly Label _title = new Label { HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.Center };
         private readonly Grid _days = new Grid { ColumnSpacing = 0, RowSpacing = 0 };
@@ -187,7 +188,7 @@ namespace Telerik.XamarinForms.Input
             if (ViewMode == CalendarViewMode.Month) return;
             foreach (var appointment in (AppointmentsSource ?? new object[0]).Cast<object>().ToList())
             {
-                var line = new Label { Text = appointment?.ToString() };
+                var line = new Label { Text = appointment is IFormattable f && TimeFormat != null ? f.ToString(TimeFormat, CultureInfo.CurrentCulture) : appointment?.ToString() };
                 line.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => RaiseAppointmentTapped(appointment)) });
                 _appointments.Children.Add(line);
             }

@@ -7,7 +7,7 @@ namespace QuabeRia.Apps.Common.Models.Appointments
     /// A calendar item shown by RadCalendar; Uid plus OccurenceIndex lead back to the series.
     /// Equal when every field is equal.
     /// </summary>
-    public class Appointment
+    public class Appointment : IFormattable
     {
         public Appointment()
         {
@@ -35,6 +35,17 @@ namespace QuabeRia.Apps.Common.Models.Appointments
         public string Location { get; set; }
         public string Uid { get; set; }
         public long? OccurenceIndex { get; set; }
+
+        /// <summary>
+        /// The day, the times in the given time format (or "all day") and the title.
+        /// </summary>
+        public string ToString(string format, IFormatProvider formatProvider)
+        {
+            var time = IsAllDay ? "all day" : StartDate.ToString(format, formatProvider) + " - " + EndDate.ToString(format, formatProvider);
+            return $"{StartDate.ToString("ddd d MMM", formatProvider)} {time} {Title}";
+        }
+
+        public override string ToString() => ToString("HH:mm", null);
 
         public override bool Equals(object obj)
         {

@@ -392,7 +392,7 @@ namespace QuabeRia.Apps.Common.ViewModel.Appointments.Calendar {
             Use24HourClock = isUse24HourClock;
             // For example, 14:05 shows as "14:05" in 24-hour form and as "02:05 PM" in 12-hour
             // form.
-            TimeFormat = isUse24HourClock ? "HH:mm" : "hh:mm a";
+            TimeFormat = isUse24HourClock ? "HH:mm" : "hh:mm tt";
             if (FolderCache != null) {
                 // Clearing first makes the merge re-add every row, so rows already shown are
                 // redrawn with the new format.
@@ -402,15 +402,10 @@ namespace QuabeRia.Apps.Common.ViewModel.Appointments.Calendar {
         }
 
         /// <summary>
-        /// The lists are built on every call, but only the first call in each 250 ms window binds,
-        /// and it binds the lists it captured then. The latest cache is still stored, so later day
-        /// changes use it.
+        /// Calls within a 250 ms window share one bind, which builds the lists from the latest
+        /// cache stored when the window ends.
         /// </summary>
         private void BindFolderData(FolderCache folderCache) {
-            var calendarViewDate = SelectedDateTime;
-            var listSourceAppointments = AppointmentInstanceGenerator.BuildApptsForMonthView(folderCache);
-            var appointmentsForDay = AppointmentInstanceGenerator.BuildApptsForDayView(folderCache, SelectedDateTime).ToList();
-
             FolderCache = folderCache;
 
             // Drops calls while a bind is pending, because sync can raise an event for every page.
@@ -419,6 +414,9 @@ namespace QuabeRia.Apps.Common.ViewModel.Appointments.Calendar {
             Log.D("Calendar", "data binding...");
 
             Task.Delay(ThrottlingInterval).ContinueWith((_) => {
+                folderCache = FolderCache;
+                var listSourceAppointments = AppointmentInstanceGenerator.BuildApptsForMonthView(folderCache);
+                var appointmentsForDay = AppointmentInstanceGenerator.BuildApptsForDayView(folderCache, SelectedDateTime).ToList();
                 return Device.InvokeOnMainThreadAsync(() => {
                     try {
                         Log.D("Calendar", "binding of appointments..");
