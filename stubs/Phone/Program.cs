@@ -35,6 +35,7 @@ namespace QuabeRia.Phone
                 App.MainActivity = new MainActivity();
             SubscribeDialogs();
             QuabeRia.Apps.Common.Identity.MicrosoftIdentityService.CustomWebUiFactory = () => new PhoneWebUi();
+            Xamarin.Essentials.Clipboard.ClipboardContentChanged += async (_, _) => Screen.Print("Copied to the clipboard: " + await Xamarin.Essentials.Clipboard.GetTextAsync());
 
             MainLoop.Post(() =>
             {

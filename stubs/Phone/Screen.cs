@@ -254,6 +254,9 @@ namespace QuabeRia.Phone
                 case ActivityIndicator indicator:
                     text = indicator.IsRunning ? "(busy)" : null;
                     break;
+                case WebView web when web.Source is UrlWebViewSource:
+                    control = Add(web, "(web) " + WebText(web.Source));
+                    break;
                 case WebView web:
                     text = "(web) " + WebText(web.Source);
                     break;
@@ -492,6 +495,9 @@ namespace QuabeRia.Phone
                     return;
                 case CheckBox check:
                     check.IsChecked = !check.IsChecked;
+                    return;
+                case WebView web:
+                    PhoneBrowser.FollowWebView(web);
                     return;
             }
             if (control.Cell != null)

@@ -315,6 +315,19 @@ namespace QuabeRia.Phone
             }
             return null;
         }
+
+        /// <summary>
+        /// The user goes through the page a WebView shows (tap on it): the browser follows it to the
+        /// redirect_uri its URL names, and the WebView raises Navigating with the URL reached.
+        /// </summary>
+        public static async void FollowWebView(WebView web)
+        {
+            string url = ((UrlWebViewSource)web.Source).Url;
+            var redirect = System.Text.RegularExpressions.Regex.Match(url, "[?&]redirect_uri=([^&]*)");
+            string reached = await FollowToCallback(url, Uri.UnescapeDataString(redirect.Groups[1].Value), CancellationToken.None);
+            if (reached != null)
+                MainLoop.Post(() => web.SendNavigating(new WebNavigatingEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = reached }, reached)));
+        }
     }
 
     /// <summary>The system browser that MSAL opens for an interactive sign-in.</summary>

@@ -21,6 +21,7 @@ namespace QuabeRia.Stubs.Server
                 ctx.HttpContext.Connection.RemoteIpAddress is { } ip && System.Net.IPAddress.IsLoopback(ip) ? await next(ctx) : Results.StatusCode(403));
 
             g.MapPost("signin/refuse", (bool on) => { lock (s.Lock) s.RefuseSignIn = on; return Results.Json(new { RefuseSignIn = on }); });
+            g.MapPost("signin/refuse-exchange", (bool on) => { lock (s.Lock) s.RefuseExchange = on; return Results.Json(new { RefuseExchange = on }); });
             g.MapPost("tokens/revoke", () => { lock (s.Lock) s.AccessTokens.Clear(); return Results.Ok(); });
             g.MapGet("state", () =>
             {

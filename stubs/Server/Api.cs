@@ -52,6 +52,8 @@ namespace QuabeRia.Stubs.Server
                         return Text("Invalid refresh token", 401);
                     if (!string.Equals(req.Smtp, S.User.Smtp, StringComparison.OrdinalIgnoreCase))
                         return Text("Unknown user " + req.Smtp, 401);
+                    if (S.RefuseExchange)
+                        return Text("The tenant of " + req.Smtp + " has no QuabeRia subscription", 403);
                     var pair = new TokenPair { AccessToken = Convert.ToBase64String(Guid.NewGuid().ToByteArray()).TrimEnd('=').Replace('+', '-').Replace('/', '_'), AuthTicket = Guid.NewGuid(), SmtpUser = S.User.Smtp };
                     S.AccessTokens.Add(pair.AccessToken);
                     return J(pair);

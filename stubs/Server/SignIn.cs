@@ -64,7 +64,7 @@ namespace QuabeRia.Stubs.Server
                     if (s.RefuseSignIn)
                         return Results.Redirect(WithQuery(redirect, new Dictionary<string, string>
                         {
-                            ["error"] = "access_denied", ["error_description"] = "AADSTS65004: User declined to consent to access the app.", ["state"] = state
+                            ["error"] = "unauthorized_client", ["error_description"] = $"AADSTS700016: Application with identifier '{q["client_id"]}' was not found in the directory.", ["state"] = state
                         }));
                     var code = Random();
                     s.AuthCodes[code] = new AuthCode { ClientId = q["client_id"], RedirectUri = redirect, Challenge = q["code_challenge"], Scope = q["scope"], Nonce = q["nonce"] };

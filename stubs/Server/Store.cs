@@ -68,6 +68,7 @@ namespace QuabeRia.Stubs.Server
         public readonly HashSet<string> MsRefreshTokens = new();
         public readonly Dictionary<string, AuthCode> AuthCodes = new();
         public bool RefuseSignIn;
+        public bool RefuseExchange;
 
         public readonly List<string> PushTokens = new();
         public readonly List<Feedback> ErrorReports = new();

@@ -26,7 +26,7 @@ namespace QuabeRia.Apps.Common.Pages.Soltenor
         private async void Test_Clicked(object sender, EventArgs e)
         {
             var webPage = new WebPageX();
-            webPage.urlstr = @"https://login.microsoftonline.com/common/oauth2/v2.0/authorize?scope=User.Read+EWS.AccessAsUser.All+offline_access+openid+profile&response_type=code&client_id=YOUR_CLIENT_ID&redirect_uri=quabeRiaPFAppSigninCallback%3A%2F%2Fauth&prompt=select_account&code_challenge=xeEihedt0rZtPg_w-D58pqF7Tf4m1OtuENNe80rM8NY&code_challenge_method=S256&state=4cccbc7a-9659-495f-b54c-104fc3b141929a098c7e-9ded-4413-bb86-8aa361c74511";
+            webPage.urlstr = Config.SignInHost + @"common/oauth2/v2.0/authorize?scope=User.Read+EWS.AccessAsUser.All+offline_access+openid+profile&response_type=code&client_id=" + Config.MsClientId + @"&redirect_uri=quabeRiaPFAppSigninCallback%3A%2F%2Fauth&prompt=select_account&code_challenge=xeEihedt0rZtPg_w-D58pqF7Tf4m1OtuENNe80rM8NY&code_challenge_method=S256&state=4cccbc7a-9659-495f-b54c-104fc3b141929a098c7e-9ded-4413-bb86-8aa361c74511";
             await Navigation.PushAsync(webPage);
         }
 

@@ -178,7 +178,7 @@ namespace QuabeRia.Apps.Common.ViewModel.Soltenor
                     var shareService = DependencyService.Get<IShareService>();
                     // state is a new GUID for each attempt. redirect_uri must match the one sent
                     // with the code exchange.
-                    string sUrl = $"https://login.microsoftonline.com/common/oauth2/v2.0/authorize?scope=User.Read+EWS.AccessAsUser.All+offline_access+openid+profile&response_type=code&client_id=YOUR_CLIENT_ID&redirect_uri=quabeRiaPFAppSigninCallback%3A%2F%2Fauth&prompt=select_account&state={Guid.NewGuid().ToString()}";
+                    string sUrl = string.Format(Config.SignInMS_Uri.Replace(Config.MsSignInHost, Config.SignInHost), Config.MsClientId, Guid.NewGuid().ToString());
 
                     var canc = new CancellationTokenSource();
                     // After ConfigureAwait(false) the rest may run off the UI thread, which is why
@@ -201,7 +201,7 @@ namespace QuabeRia.Apps.Common.ViewModel.Soltenor
                     var webPage = new WebPageX();
 
                     webPage.OnComplete += WebPage_OnComplete;
-                    webPage.urlstr = $"https://login.microsoftonline.com/common/oauth2/v2.0/authorize?scope=User.Read+EWS.AccessAsUser.All+offline_access+openid+profile&response_type=code&client_id=YOUR_CLIENT_ID&redirect_uri=quabeRiaPFAppSigninCallback%3A%2F%2Fauth&prompt=select_account&state={Guid.NewGuid().ToString()}";
+                    webPage.urlstr = string.Format(Config.SignInMS_Uri.Replace(Config.MsSignInHost, Config.SignInHost), Config.MsClientId, Guid.NewGuid().ToString());
                     await App.CurrentPage.Navigation.PushAsync(webPage);
                 }
             }
@@ -219,7 +219,7 @@ namespace QuabeRia.Apps.Common.ViewModel.Soltenor
             var request = new HttpRequestMessage()
             {
                 Method = HttpMethod.Post,
-                RequestUri = new System.Uri("https://login.microsoftonline.com/common/oauth2/v2.0/token"),
+                RequestUri = new System.Uri(Config.SignInHost + "common/oauth2/v2.0/token"),
             };
 
             request.Headers.UserAgent.ParseAdd("QuabeRiaApp");
@@ -227,7 +227,7 @@ namespace QuabeRia.Apps.Common.ViewModel.Soltenor
             // Form-encoded body. The code is inserted as received, and the scopes are the ones
             // asked for in the authorize request.
             string requestBody =
-$"client_id=YOUR_CLIENT_ID&client_info=1&scope=EWS.AccessAsUser.All+offline_access+openid+profile+User.Read&grant_type=authorization_code&code={code}&redirect_uri=quabeRiaPFAppSigninCallback%3A%2F%2Fauth";
+$"client_id={Config.MsClientId}&client_info=1&scope=EWS.AccessAsUser.All+offline_access+openid+profile+User.Read&grant_type=authorization_code&code={code}&redirect_uri=quabeRiaPFAppSigninCallback%3A%2F%2Fauth";
 
             HttpResponseMessage result;
 
