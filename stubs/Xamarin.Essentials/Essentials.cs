@@ -22,11 +22,12 @@ namespace Xamarin.Essentials
             }
         }
 
+        /// <summary>A null key is one shared key, as the app uses before a user is known.</summary>
         public static int Get(string key, int defaultValue)
         {
             lock (Lock)
             {
-                return Values().TryGetValue(key, out string value) && int.TryParse(value, out int number) ? number : defaultValue;
+                return Values().TryGetValue(key ?? "", out string value) && int.TryParse(value, out int number) ? number : defaultValue;
             }
         }
 
@@ -34,7 +35,7 @@ namespace Xamarin.Essentials
         {
             lock (Lock)
             {
-                Values()[key] = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                Values()[key ?? ""] = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 if (FilePath != null)
                 {
                     File.WriteAllLines(FilePath, _values.Select(p => p.Key + "\t" + p.Value));
