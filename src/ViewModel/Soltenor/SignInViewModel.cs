@@ -209,6 +209,10 @@ namespace QuabeRia.Apps.Common.ViewModel.Soltenor
             {
                 SignInError?.Invoke(false, "Couldn't excecute the HTTP request. Try it later. Code: " + ex.Message, ex);
             }
+            finally
+            {
+                IsBusy = false;
+            }
         }
 
         private async Task CodeService_OnCodeReceived(string code)
