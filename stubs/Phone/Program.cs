@@ -91,5 +91,21 @@ namespace QuabeRia.Phone
                 : new Dictionary<string, object>();
             PushHandler.Shared.DidReceiveNotification(parts[0], payload);
         }
+
+        /// <summary>
+        /// The app crashes: the head's unhandled-exception handler reports it as a crash, and the
+        /// user opens the app again.
+        /// </summary>
+        public static void Crash()
+        {
+            QuabeRia.Apps.Common.Utils.Log.Error(new InvalidOperationException("The app crashed"), isCrash: true);
+            var crashed = (App)Application.Current;
+            crashed.SendSleep();
+            crashed.StopAppTimer();
+            Screen.Print("The app crashed; opening it again");
+            var app = new App();
+            app.SendStart();
+            Screen.Refresh(true);
+        }
     }
 }

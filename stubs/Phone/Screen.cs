@@ -451,12 +451,15 @@ namespace QuabeRia.Phone
                 case "push":
                     Program.ReceivePush(rest);
                     return;
+                case "crash":
+                    Program.Crash();
+                    return;
                 case "quit":
                 case "exit":
                     MainLoop.Stop();
                     return;
                 default:
-                    Print("Commands: show, tap N|text, long-press N, type N text, pick N choice, toggle N, date N yyyy-MM-dd, time N HH:mm, back, refresh [N], swipe N, answer text|N, sleep, resume, push name [json], quit");
+                    Print("Commands: show, tap N|text, long-press N, type N text, pick N choice, toggle N, date N yyyy-MM-dd, time N HH:mm, back, refresh [N], swipe N, answer text|N, sleep, resume, push name [json], crash, quit");
                     return;
             }
         }

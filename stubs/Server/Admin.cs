@@ -16,11 +16,30 @@ namespace QuabeRia.Stubs.Server
 
         public static void Map(WebApplication app, Store s)
         {
+            app.Use(async (ctx, next) =>
+            {
+                var path = ctx.Request.Path.Value ?? "";
+                if (!path.StartsWith(Routes.Base + "/", StringComparison.OrdinalIgnoreCase)) { await next(); return; }
+                int status = 0;
+                lock (s.Lock)
+                {
+                    s.Requests.Add(ctx.Request.Method + " " + path[(Routes.Base.Length + 1)..]);
+                    status = s.Faults.FirstOrDefault(f => path.Contains(f.Key, StringComparison.OrdinalIgnoreCase)).Value;
+                }
+                if (status == 0) await next();
+                else await Api.Text("The server failed (" + status + ")", status).ExecuteAsync(ctx);
+            });
             var g = app.MapGroup("/admin");
             g.AddEndpointFilter(async (ctx, next) =>
                 ctx.HttpContext.Connection.RemoteIpAddress is { } ip && System.Net.IPAddress.IsLoopback(ip) ? await next(ctx) : Results.StatusCode(403));
 
             g.MapPost("signin/refuse", (bool on) => { lock (s.Lock) s.RefuseSignIn = on; return Results.Json(new { RefuseSignIn = on }); });
+            // Requests to API paths containing `path` are answered with `status` (0 stops it).
+            g.MapPost("fail", (string path, int status) =>
+            {
+                lock (s.Lock) { if (status == 0) s.Faults.Remove(path); else s.Faults[path] = status; return Api.J(s.Faults); }
+            });
+            g.MapGet("requests", () => { lock (s.Lock) return Api.J(s.Requests); });
             g.MapPost("tokens/revoke", () => { lock (s.Lock) s.AccessTokens.Clear(); return Results.Ok(); });
             g.MapGet("state", () =>
             {

@@ -73,6 +73,9 @@ namespace QuabeRia.Stubs.Server
         public readonly List<Feedback> ErrorReports = new();
         public readonly List<Feedback> Feedbacks = new();
         public readonly List<NativeItemMap> ItemMaps = new();
+        /// <summary>API calls answered so far ("GET me"), and the errors to answer for paths containing a key.</summary>
+        public readonly List<string> Requests = new();
+        public readonly Dictionary<string, int> Faults = new(StringComparer.OrdinalIgnoreCase);
         public readonly Dictionary<Guid, InitCache> InitCaches = new();
         public long NativeSyncPoint;
         public DateTime? SyncStartedAt;

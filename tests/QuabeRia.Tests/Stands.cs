@@ -108,6 +108,12 @@ namespace QuabeRia.Tests
             get { lock (_output) return _output.ToString(); }
         }
 
+        /// <summary>What the phone wrote to its error stream (logs, analytics, native sync results).</summary>
+        public string Errors
+        {
+            get { lock (_errors) return _errors.ToString(); }
+        }
+
         public void Send(string command)
         {
             lock (_output) _mark = _output.Length;
