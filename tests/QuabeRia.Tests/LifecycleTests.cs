@@ -77,7 +77,7 @@ namespace QuabeRia.Tests
             using var server = new ServerProcess();
             using var phone = new PhoneProcess(server);
             phone.SignIn();
-            phone.WaitFor("Projects");
+            SpinWait.SpinUntil(() => phone.Errors.Contains("[native sync]"), 30000);
             string[] Requests() => JsonSerializer.Deserialize<string[]>(server.Http.GetStringAsync("admin/requests").Result);
 
             phone.Send("sleep");
@@ -85,7 +85,9 @@ namespace QuabeRia.Tests
             int before = Requests().Length;
             phone.Send("resume");
 
-            Assert.True(SpinWait.SpinUntil(() => Requests()[before..] is var r && r.Contains("GET me") && r.Contains("GET getsubfolders/"), 30000));
+            // The push token again, the user refresh and the native sync's user read, the page's folders.
+            Assert.True(SpinWait.SpinUntil(() => Requests()[before..] is var r && r.Contains("POST me/pushToken")
+                && r.Count(x => x == "GET me") >= 2 && r.Contains("GET getsubfolders/"), 30000));
             Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(Path.Combine(phone.DataFolder, "preferences.json")).Contains("Resumed Ltd"), 10000));
         }
 
