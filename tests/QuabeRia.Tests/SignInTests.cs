@@ -117,7 +117,7 @@ namespace QuabeRia.Tests
         {
             using var server = new ServerProcess();
             using var phone = new PhoneProcess(server);
-            server.Http.PostAsync("admin/signin/refuse-exchange?on=true", null).Result.EnsureSuccessStatusCode();
+            server.Http.PostAsync("admin/fail?path=signin/o365&status=500", null).Result.EnsureSuccessStatusCode();
 
             phone.WaitFor("Page: Sign In");
             phone.Send("tap Not using Office 365?");
@@ -133,10 +133,10 @@ namespace QuabeRia.Tests
             phone.Send("answer Continue");
             phone.WaitFor("answer with: Details");
             phone.Send("answer Details");
-            Assert.Contains("403", phone.WaitFor("(HttpErrorDetails)"));
+            Assert.Contains("500", phone.WaitFor("(HttpErrorDetails)"));
             phone.Send("tap Copy");
 
-            phone.WaitFor("Copied to the clipboard: RequestFailedException 403");
+            phone.WaitFor("Copied to the clipboard: RequestFailedException 500");
         }
 
         [Fact]
