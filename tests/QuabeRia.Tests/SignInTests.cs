@@ -86,6 +86,7 @@ namespace QuabeRia.Tests
             using var server = new ServerProcess();
             using var phone = new PhoneProcess(server);
             phone.SignIn();
+            phone.WaitFor("Up to date");
 
             phone.Send("tap Up to date");
             phone.WaitFor("Sign out");
