@@ -846,10 +846,10 @@ namespace QuabeRia.Apps.Common
                 if (start != inter)
                 {
                     DateTime inter1 = utc.AddHours(i - 1);
-                    // Events earlier than the hour before the change have the new offset (inter)
-                    // added directly, and later ones go through ConvertTime. When i is 1, inter1
-                    // is midnight UTC, so no event of that date takes the first branch.
-                    return eventUTCDate < inter1 ? eventUTCDate.AddTicks(inter.Ticks) : TimeZoneInfo.ConvertTime(eventUTCDate, TimeZoneInfo.Local);
+                    // Events earlier than the hour before the change keep the offset before it
+                    // (start), and later ones go through ConvertTime. When i is 1, inter1 is
+                    // midnight UTC, so no event of that date takes the first branch.
+                    return eventUTCDate < inter1 ? eventUTCDate.AddTicks(start.Ticks) : TimeZoneInfo.ConvertTime(eventUTCDate, TimeZoneInfo.Local);
                 }
             }
 

@@ -235,12 +235,6 @@ namespace QuabeRia.Apps.Common.Utils
                 {
                     return OccurenceBuilder.Build(appt, _ruleApplayer);
                 }
-                else
-                {
-                    // Only non-recurring appointments have their start converted here; End is left
-                    // unchanged.
-                    appt.Start = App.CurrentApp.ConvertTime(appt.Start);
-                }
 
                 return Enumerable.Repeat(appt, 1);
             }

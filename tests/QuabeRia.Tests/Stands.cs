@@ -72,17 +72,20 @@ namespace QuabeRia.Tests
 
         public string DataFolder { get; }
 
-        public PhoneProcess(ServerProcess server, string platform = "iOS", string dataFolder = null)
+        public PhoneProcess(ServerProcess server, string platform = "iOS", string dataFolder = null, string timeZone = null)
         {
             DataFolder = dataFolder ?? Path.Combine(server.Folder, "phone-" + platform);
-            _process = ServerProcess.Start(Paths.Dll("Phone", "Phone"), "", new Dictionary<string, string>
+            var environment = new Dictionary<string, string>
             {
                 ["QUABERIA_API_HOST"] = server.Url,
                 ["QUABERIA_SIGNIN_HOST"] = server.Url,
                 ["SSL_CERT_FILE"] = server.CaBundle,
                 ["PHONE_DATA"] = DataFolder,
                 ["PHONE_PLATFORM"] = platform
-            });
+            };
+            if (timeZone != null)
+                environment["TZ"] = environment["PHONE_TIMEZONE"] = timeZone;
+            _process = ServerProcess.Start(Paths.Dll("Phone", "Phone"), "", environment);
             _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.ErrorDataReceived += (_, e) => { lock (_errors) _errors.AppendLine(e.Data); };
             _process.BeginOutputReadLine();

@@ -20,6 +20,18 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
                 else
                     return NDayOfMonth(monthDate, dayOfWeek, (int)index);
             }
+            else if (index != DayOfTheWeekIndex.Last)
+            {
+                // The nth day, weekday or weekend day, counted from the 1st.
+                var day = new DateTime(monthDate.Year, monthDate.Month, 1, monthDate.Hour, monthDate.Minute, monthDate.Second);
+                for (int n = -1; day.Month == monthDate.Month; day = day.AddDays(1))
+                {
+                    var isWeekend = day.DayOfWeek == DayOfWeek.Saturday || day.DayOfWeek == DayOfWeek.Sunday;
+                    if ((dayOfTheWeek == DayOfTheWeek.Day || isWeekend == (dayOfTheWeek == DayOfTheWeek.WeekendDay)) && ++n == (int)index)
+                        return day;
+                }
+                return null;
+            }
             else
             {
                 //is day or weekday

@@ -46,7 +46,6 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
         var currentStart = current;
         do
         {
-          var startUTC = App.CurrentApp.ConvertTime(currentStart.ToUniversalTime());
           // The nth weekday is resolved within the month of currentStart, which steps from the
           // series-zone start.
           var xx = currentStart.DateOfMonth(dayOfWeek, index);
@@ -56,6 +55,7 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
           }
 
           currentStart = xx.Value;
+          var startUTC = App.CurrentApp.ConvertTime(currentStart.ToUniversalTime());
 
           if (IsEnd(currentStart, counter))
           {

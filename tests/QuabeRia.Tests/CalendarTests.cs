@@ -1,0 +1,246 @@
+using System;
+using System.Globalization;
+using System.Net.Http;
+using System.Text;
+using Xunit;
+
+namespace QuabeRia.Tests
+{
+    public class CalendarTests
+    {
+        static readonly DateTime Today = DateTime.UtcNow.Date;
+
+        /// <summary>The week-view line of an appointment, as the calendar prints it.</summary>
+        static string Line(DateTime start, string times, string title) =>
+            start.ToString("ddd d MMM", CultureInfo.InvariantCulture) + " " + times + " " + title;
+
+        static void OpenWeekView(PhoneProcess phone)
+        {
+            phone.SignIn();
+            phone.Send("tap Team Calendar");
+            phone.WaitFor("Room 7");
+            phone.Send("tap More");
+            phone.WaitFor("Dialog: Actions");
+            phone.Send("answer Week View");
+            phone.WaitFor("Weekly team meeting (moved)");
+        }
+
+        static void AddAppointment(ServerProcess server, string json) =>
+            server.Http.PostAsync("/admin/folders/PFCalendar/items", new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+
+        static string Calendar(ServerProcess server) => server.Http.GetStringAsync("/admin/folders/PFCalendar").Result;
+
+        [Fact]
+        public void TheCalendarShowsTheSyncedSeriesKeepsTheWeekViewAndAsksThePreviewForAnotherMonth()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            OpenWeekView(phone);
+
+            Assert.Contains(Line(Today, "03:00 PM - 04:00 PM", "Weekly team meeting (moved)"), phone.Screen);
+            Assert.DoesNotContain(Line(Today.AddDays(-7), "12:00 PM - 01:00 PM", "Weekly team meeting"), phone.Screen);
+            var later = new DateTime(Today.Year, Today.Month, 10, 10, 0, 0, DateTimeKind.Utc).AddMonths(2);
+            AddAppointment(server, "{\"Subject\":\"Board dinner\",\"Start\":\"" + later.ToString("s") + "Z\",\"End\":\"" + later.AddHours(1).ToString("s") + "Z\",\"StartTimeZoneValue\":\"Europe/London\",\"EndTimeZoneValue\":\"Europe/London\"}");
+            phone.Send("tap >");
+            phone.Send("tap >");
+            phone.WaitFor(Line(later, "10:00 AM - 11:00 AM", "Board dinner"));
+
+            phone.Send("back");
+            phone.WaitFor("Page: All Public Folders");
+            phone.Send("tap Team Calendar");
+            phone.WaitFor("Weekly team meeting (moved)");
+        }
+
+        [Fact]
+        public void AnOccurrenceShowsItsDetails()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            OpenWeekView(phone);
+
+            phone.Send("tap " + Line(Today.AddDays(-14), "12:00 PM - 01:00 PM", "Weekly team meeting"));
+            string screen = phone.WaitFor("Ben Carter");
+
+            foreach (string text in new[] { "Room 4", Today.AddDays(-14).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture) + " 12:00", "Alert: 15 minutes before", "Show As: Busy", "Anna Becker" })
+                Assert.Contains(text, screen);
+        }
+
+        [Fact]
+        public void ANewRepeatingEventIsCreatedAfterTheEndBeforeStartMessage()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            phone.SignIn();
+            phone.Send("tap Team Calendar");
+            phone.WaitFor("Room 7");
+            phone.Send("tap Add event");
+            phone.WaitFor("Show As");
+            phone.Send("type 2 Yoga");
+            phone.Send("time 6 14:00");
+            phone.Send("time 9 13:00");
+            phone.Send("tap Save");
+            phone.WaitFor("Dialog: Error!: End date is earlier than Start date");
+            phone.Send("answer OK");
+            phone.Send("time 9 15:00");
+            phone.Send("tap Repeat");
+            phone.WaitFor("Page: Repeat");
+            phone.Send("tap Daily");
+            phone.WaitFor("day(s)");
+            phone.Send("back");
+            phone.WaitFor("End Repeat");
+            phone.Send("tap End Repeat");
+            phone.WaitFor("Number of occurrences");
+            phone.Send("tap Number of occurrences");
+            phone.WaitFor("1 occurrence");
+            phone.Send("pick 6 3 occurrences");
+            phone.Send("back");
+            phone.WaitFor("Page: New Event");
+            phone.Send("tap Save");
+            phone.WaitFor("Page: Team Calendar");
+            phone.Send("tap More");
+            phone.WaitFor("Dialog: Actions");
+            phone.Send("answer Week View");
+
+            phone.WaitFor(Line(Today.AddDays(2), "02:00 PM - 03:00 PM", "Yoga"));
+            Assert.DoesNotContain(Line(Today.AddDays(3), "02:00 PM - 03:00 PM", "Yoga"), phone.Screen);
+            Assert.Contains("\\\"NumberOfOccurrences\\\":3", Calendar(server));
+        }
+
+        [Fact]
+        public void EditingTheSeriesRenamesEveryOccurrence()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            OpenWeekView(phone);
+
+            phone.Send("tap " + Line(Today.AddDays(7), "12:00 PM - 01:00 PM", "Weekly team meeting"));
+            phone.WaitFor("Ben Carter");
+            phone.Send("tap Edit");
+            phone.WaitFor("Dialog: Choose");
+            phone.Send("answer Edit All Events");
+            phone.WaitFor("Show As");
+            phone.Send("type 2 Team sync");
+            phone.Send("tap Save");
+
+            phone.WaitFor(Line(Today.AddDays(14), "12:00 PM - 01:00 PM", "Team sync"));
+            Assert.Contains("\"Subject\":\"Team sync\"", Calendar(server));
+        }
+
+        [Fact]
+        public void DeletingOneOccurrenceLeavesTheRest()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            OpenWeekView(phone);
+            string gone = Line(Today.AddDays(-14), "12:00 PM - 01:00 PM", "Weekly team meeting");
+
+            phone.Send("tap " + gone);
+            phone.WaitFor("Delete Event");
+            phone.Send("tap Delete Event");
+            phone.WaitFor("Dialog: This is a repeating event.");
+            phone.Send("answer Delete This Event Only");
+            string screen = phone.WaitFor(Line(Today.AddDays(7), "12:00 PM - 01:00 PM", "Weekly team meeting"));
+
+            Assert.DoesNotContain(gone, screen);
+            Assert.Contains(Today.AddDays(-14).ToString("yyyy-MM-dd") + "T12:00:00Z", Calendar(server));
+        }
+
+        /// <summary>
+        /// US spring-forward, 14 Mar 2027 07:00 UTC: an event at 03:00 UTC is 22:00 EST the day before,
+        /// in the week view and in its details.
+        /// </summary>
+        [Fact]
+        public void AnEventBeforeTheDaylightSavingChangeKeepsTheOldOffset()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server, timeZone: "America/New_York");
+            AddAppointment(server, "{\"Subject\":\"Late call\",\"Start\":\"2027-03-14T03:00:00Z\",\"End\":\"2027-03-14T04:00:00Z\",\"StartTimeZoneValue\":\"America/New_York\",\"EndTimeZoneValue\":\"America/New_York\"}");
+            phone.SignIn();
+            phone.Send("tap Team Calendar");
+            phone.WaitFor("Page: Team Calendar");
+            phone.Send("tap More");
+            phone.WaitFor("Dialog: Actions");
+            phone.Send("answer Week View");
+            string line = Line(new DateTime(2027, 3, 13), "10:00 PM - 11:00 PM", "Late call");
+            phone.WaitFor(line);
+
+            phone.Send("tap " + line);
+            phone.WaitFor("03/13/2027 22:00 - 03/13/2027 23:00");
+        }
+    }
+
+    /// <summary>One signed-in phone in week view; each case adds a series and reads its lines.</summary>
+    public sealed class RecurrencePhone : IDisposable
+    {
+        public ServerProcess Server { get; } = new ServerProcess();
+        public PhoneProcess Phone { get; }
+
+        public RecurrencePhone()
+        {
+            Phone = new PhoneProcess(Server);
+            Phone.SignIn();
+            Phone.Send("tap Team Calendar");
+            Phone.WaitFor("Room 7");
+            Phone.Send("tap More");
+            Phone.WaitFor("Dialog: Actions");
+            Phone.Send("answer Week View");
+            Phone.WaitFor("Weekly team meeting (moved)");
+        }
+
+        public void Dispose()
+        {
+            Phone.Dispose();
+            Server.Dispose();
+        }
+    }
+
+    public class RecurrenceTests : IClassFixture<RecurrencePhone>
+    {
+        private readonly RecurrencePhone _stand;
+
+        public RecurrenceTests(RecurrencePhone stand)
+        {
+            _stand = stand;
+        }
+
+        /// <summary>Each series starts at 10:00 UTC on its first date; shown lines and lines that must not show.</summary>
+        [Theory]
+        [InlineData("Daily", "2027-01-04", "\"Type\":\"DailyPattern\",\"Interval\":2,\"NumberOfOccurrences\":3", "Mon 4 Jan|Wed 6 Jan|Fri 8 Jan", "Sun 10 Jan|Tue 5 Jan")]
+        [InlineData("Weekly", "2027-01-05", "\"Type\":\"WeeklyPattern\",\"Interval\":1,\"DaysOfTheWeek\":[\"Tuesday\",\"Thursday\"],\"EndDate\":\"2027-01-12T23:00:00Z\"", "Tue 5 Jan|Thu 7 Jan|Tue 12 Jan", "Thu 14 Jan")]
+        [InlineData("Monthly", "2027-01-15", "\"Type\":\"MonthlyPattern\",\"Interval\":1,\"DayOfMonth\":15,\"NumberOfOccurrences\":3", "Fri 15 Jan|Mon 15 Feb|Mon 15 Mar", "Thu 15 Apr")]
+        [InlineData("MonthlyFirstWeekday", "2027-01-01", "\"Type\":\"RelativeMonthlyPattern\",\"Interval\":1,\"DayOfTheWeek\":\"Weekday\",\"DayOfTheWeekIndex\":\"First\",\"NumberOfOccurrences\":3", "Fri 1 Jan|Mon 1 Feb|Mon 1 Mar", "Fri 29 Jan|Fri 26 Feb")]
+        [InlineData("Yearly", "2027-01-20", "\"Type\":\"YearlyPattern\",\"Month\":\"January\",\"DayOfMonth\":20,\"NumberOfOccurrences\":2", "Wed 20 Jan|Thu 20 Jan", "Sat 20 Jan")]
+        [InlineData("YearlySecondTuesday", "2027-03-09", "\"Type\":\"RelativeYearlyPattern\",\"DayOfTheWeek\":\"Tuesday\",\"DayOfTheWeekIndex\":\"Second\",\"Month\":\"March\",\"NumberOfOccurrences\":2", "Tue 9 Mar|Tue 14 Mar", "Thu 9 Mar")]
+        public void TheSeriesIsExpandedIntoItsOccurrences(string name, string first, string pattern, string shown, string hidden)
+        {
+            var start = DateTime.Parse(first, CultureInfo.InvariantCulture);
+            string json = "{\"Subject\":\"" + name + "\",\"Start\":\"" + first + "T10:00:00Z\",\"End\":\"" + first + "T11:00:00Z\",\"StartTimeZoneValue\":\"Europe/London\",\"EndTimeZoneValue\":\"Europe/London\","
+                + "\"RecurrenceJson\":\"{" + pattern.Replace("\"", "\\\"") + ",\\\"StartDate\\\":\\\"" + start.ToString("s") + "Z\\\"}\"}";
+            _stand.Server.Http.PostAsync("/admin/folders/PFCalendar/items", new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            _stand.Phone.Send("tap Refresh");
+
+            string[] lines = shown.Split('|');
+            string screen = _stand.Phone.WaitFor(lines[lines.Length - 1] + " 10:00 AM - 11:00 AM " + name);
+            foreach (string day in lines)
+                Assert.Contains(day + " 10:00 AM - 11:00 AM " + name + "\n", screen);
+            foreach (string day in hidden.Split('|'))
+                Assert.DoesNotContain(day + " 10:00 AM - 11:00 AM " + name + "\n", screen);
+        }
+
+        [Fact]
+        public void DeletedAndModifiedOccurrencesReplaceTheirDates()
+        {
+            string json = "{\"Subject\":\"Standup\",\"Start\":\"2027-02-01T10:00:00Z\",\"End\":\"2027-02-01T11:00:00Z\",\"StartTimeZoneValue\":\"Europe/London\",\"EndTimeZoneValue\":\"Europe/London\","
+                + "\"RecurrenceJson\":\"{\\\"Type\\\":\\\"DailyPattern\\\",\\\"Interval\\\":1,\\\"NumberOfOccurrences\\\":3,\\\"StartDate\\\":\\\"2027-02-01T00:00:00Z\\\"}\","
+                + "\"DeletedOccurrences\":[\"2027-02-02T10:00:00Z\"],\"HasModifiedOccurences\":true,\"ModifiedOccurrences\":[{\"UniqueId\":\"m3\",\"Subject\":\"Standup (late)\",\"Start\":\"2027-02-03T16:00:00Z\",\"End\":\"2027-02-03T17:00:00Z\","
+                + "\"StartTimeZoneValue\":\"Europe/London\",\"EndTimeZoneValue\":\"Europe/London\",\"OriginalStart\":\"2027-02-03T10:00:00Z\"}]}";
+            _stand.Server.Http.PostAsync("/admin/folders/PFCalendar/items", new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            _stand.Phone.Send("tap Refresh");
+
+            string screen = _stand.Phone.WaitFor("Wed 3 Feb 04:00 PM - 05:00 PM Standup (late)");
+            Assert.Contains("Mon 1 Feb 10:00 AM - 11:00 AM Standup\n", screen);
+            Assert.DoesNotContain("Tue 2 Feb 10:00 AM - 11:00 AM Standup\n", screen);
+            Assert.DoesNotContain("Wed 3 Feb 10:00 AM - 11:00 AM Standup\n", screen);
+        }
+    }
+}
