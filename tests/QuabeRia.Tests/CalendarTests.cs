@@ -6,23 +6,48 @@ using Xunit;
 
 namespace QuabeRia.Tests
 {
+    [Collection("Calendar")]
     public class CalendarTests
     {
-        static readonly DateTime Today = DateTime.UtcNow.Date;
+        internal static readonly DateTime Today = DateTime.UtcNow.Date;
 
         /// <summary>The week-view line of an appointment, as the calendar prints it.</summary>
-        static string Line(DateTime start, string times, string title) =>
+        internal static string Line(DateTime start, string times, string title) =>
             start.ToString("ddd d MMM", CultureInfo.InvariantCulture) + " " + times + " " + title;
+
+        /// <summary>Signs in and opens the calendar.</summary>
+        internal static void OpenCalendar(PhoneProcess phone)
+        {
+            phone.SignIn();
+            phone.WaitFor("Sync source");
+            TapUntil(phone, "Team Calendar", "Page: Team Calendar");
+        }
+
+        /// <summary>A tap while the page rebuilds its views is lost, so it is repeated.</summary>
+        static void TapUntil(PhoneProcess phone, string control, string shown)
+        {
+            for (int i = 0; ; i++)
+            {
+                phone.Send("tap " + control);
+                try
+                {
+                    phone.WaitFor(shown, 10);
+                    return;
+                }
+                catch (TimeoutException) when (i < 2)
+                {
+                }
+            }
+        }
 
         static void OpenWeekView(PhoneProcess phone)
         {
-            phone.SignIn();
-            phone.Send("tap Team Calendar");
+            OpenCalendar(phone);
             phone.WaitFor("Room 7");
             phone.Send("tap More");
             phone.WaitFor("Dialog: Actions");
             phone.Send("answer Week View");
-            phone.WaitFor("Weekly team meeting (moved)");
+            phone.WaitFor(Line(Today, "03:00 PM - 04:00 PM", "Weekly team meeting (moved)"));
         }
 
         static void AddAppointment(ServerProcess server, string json) =>
@@ -37,7 +62,6 @@ namespace QuabeRia.Tests
             using var phone = new PhoneProcess(server);
             OpenWeekView(phone);
 
-            Assert.Contains(Line(Today, "03:00 PM - 04:00 PM", "Weekly team meeting (moved)"), phone.Screen);
             Assert.DoesNotContain(Line(Today.AddDays(-7), "12:00 PM - 01:00 PM", "Weekly team meeting"), phone.Screen);
             var later = new DateTime(Today.Year, Today.Month, 10, 10, 0, 0, DateTimeKind.Utc).AddMonths(2);
             AddAppointment(server, "{\"Subject\":\"Board dinner\",\"Start\":\"" + later.ToString("s") + "Z\",\"End\":\"" + later.AddHours(1).ToString("s") + "Z\",\"StartTimeZoneValue\":\"Europe/London\",\"EndTimeZoneValue\":\"Europe/London\"}");
@@ -48,7 +72,7 @@ namespace QuabeRia.Tests
             phone.Send("back");
             phone.WaitFor("Page: All Public Folders");
             phone.Send("tap Team Calendar");
-            phone.WaitFor("Weekly team meeting (moved)");
+            phone.WaitFor(Line(Today, "03:00 PM - 04:00 PM", "Weekly team meeting (moved)"));
         }
 
         [Fact]
@@ -70,8 +94,7 @@ namespace QuabeRia.Tests
         {
             using var server = new ServerProcess();
             using var phone = new PhoneProcess(server);
-            phone.SignIn();
-            phone.Send("tap Team Calendar");
+            OpenCalendar(phone);
             phone.WaitFor("Room 7");
             phone.Send("tap Add event");
             phone.WaitFor("Show As");
@@ -118,7 +141,7 @@ namespace QuabeRia.Tests
             phone.Send("tap Edit");
             phone.WaitFor("Dialog: Choose");
             phone.Send("answer Edit All Events");
-            phone.WaitFor("Show As");
+            phone.WaitFor("End Repeat");
             phone.Send("type 2 Team sync");
             phone.Send("tap Save");
 
@@ -135,13 +158,15 @@ namespace QuabeRia.Tests
             string gone = Line(Today.AddDays(-14), "12:00 PM - 01:00 PM", "Weekly team meeting");
 
             phone.Send("tap " + gone);
-            phone.WaitFor("Delete Event");
-            phone.Send("tap Delete Event");
-            phone.WaitFor("Dialog: This is a repeating event.");
+            phone.WaitFor("Ben Carter");
+            TapUntil(phone, "Delete Event", "Dialog: This is a repeating event.");
             phone.Send("answer Delete This Event Only");
-            string screen = phone.WaitFor(Line(Today.AddDays(7), "12:00 PM - 01:00 PM", "Weekly team meeting"));
+            phone.WaitFor("Page: Team Calendar");
+            for (int i = 0; i < 100 && phone.Screen.Contains(gone); i++)
+                System.Threading.Thread.Sleep(200);
 
-            Assert.DoesNotContain(gone, screen);
+            Assert.DoesNotContain(gone, phone.Screen);
+            Assert.Contains(Line(Today.AddDays(7), "12:00 PM - 01:00 PM", "Weekly team meeting"), phone.Screen);
             Assert.Contains(Today.AddDays(-14).ToString("yyyy-MM-dd") + "T12:00:00Z", Calendar(server));
         }
 
@@ -155,8 +180,7 @@ namespace QuabeRia.Tests
             using var server = new ServerProcess();
             using var phone = new PhoneProcess(server, timeZone: "America/New_York");
             AddAppointment(server, "{\"Subject\":\"Late call\",\"Start\":\"2027-03-14T03:00:00Z\",\"End\":\"2027-03-14T04:00:00Z\",\"StartTimeZoneValue\":\"America/New_York\",\"EndTimeZoneValue\":\"America/New_York\"}");
-            phone.SignIn();
-            phone.Send("tap Team Calendar");
+            OpenCalendar(phone);
             phone.WaitFor("Page: Team Calendar");
             phone.Send("tap More");
             phone.WaitFor("Dialog: Actions");
@@ -178,13 +202,12 @@ namespace QuabeRia.Tests
         public RecurrencePhone()
         {
             Phone = new PhoneProcess(Server);
-            Phone.SignIn();
-            Phone.Send("tap Team Calendar");
+            CalendarTests.OpenCalendar(Phone);
             Phone.WaitFor("Room 7");
             Phone.Send("tap More");
             Phone.WaitFor("Dialog: Actions");
             Phone.Send("answer Week View");
-            Phone.WaitFor("Weekly team meeting (moved)");
+            Phone.WaitFor("PM Weekly team meeting (moved)");
         }
 
         public void Dispose()
@@ -194,6 +217,7 @@ namespace QuabeRia.Tests
         }
     }
 
+    [Collection("Calendar")]
     public class RecurrenceTests : IClassFixture<RecurrencePhone>
     {
         private readonly RecurrencePhone _stand;
