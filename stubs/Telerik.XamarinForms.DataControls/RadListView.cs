@@ -147,7 +147,7 @@ namespace Telerik.XamarinForms.DataControls
                 var view = content as View ?? (content as ViewCell)?.View ?? new Label { Text = item?.ToString() };
                 view.BindingContext = item;
                 view.HorizontalOptions = LayoutOptions.FillAndExpand;
-                var row = new StackLayout { Orientation = StackOrientation.Horizontal, Spacing = 0, Children = { view } };
+                var row = new StackLayout { Orientation = StackOrientation.Horizontal, Spacing = 0, Children = { view }, BindingContext = item };
                 row.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => OnRowTapped(item)) });
                 _rows.Children.Add(row);
                 _realised.Add((item, row));
