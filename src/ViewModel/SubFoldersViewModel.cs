@@ -38,8 +38,9 @@ namespace QuabeRia.Apps.Common.ViewModel
         #region Private Methods
         /// <summary>
         /// Runs on the main thread because DataSource is bound to the UI. Items are paired by
-        /// Folder.Base64EntryId, so the collection is edited in place rather than replaced. A
-        /// failure, including a null Folder, is only logged.
+        /// Folder.Base64EntryId, so the collection is edited in place rather than replaced; a
+        /// matched row then takes the new item, which carries the new name and marks. A failure,
+        /// including a null Folder, is only logged.
         /// </summary>
         public void SetNewItems(List<DataItemList> dataItemLists)
         {
@@ -48,6 +49,8 @@ namespace QuabeRia.Apps.Common.ViewModel
                 try
                 {
                     DataSource.MergeInto(dataItemLists, (x, y) => x.Folder.Base64EntryId == y.Folder.Base64EntryId);
+                    for (int i = 0; i < dataItemLists.Count; i++)
+                        if (DataSource[i] != dataItemLists[i]) DataSource[i] = dataItemLists[i];
                 }
                 catch (Exception ex)
                 {
