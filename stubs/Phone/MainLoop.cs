@@ -20,7 +20,11 @@ namespace QuabeRia.Phone
 
         public static bool IsMainThread => Thread.CurrentThread.ManagedThreadId == _threadId;
 
-        public static void Post(Action action) => Queue.Add(action);
+        public static void Post(Action action)
+        {
+            if (!Queue.IsAddingCompleted)
+                Queue.TryAdd(action);
+        }
 
         public static Task<T> Invoke<T>(Func<T> func)
         {

@@ -66,10 +66,8 @@ namespace QuabeRia.Phone
             var owner = new object();
             MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.AlertArguments>(owner, "Xamarin.SendAlert", (page, alert) =>
             {
-                var buttons = new List<string> { alert.Accept ?? "OK" };
-                if (alert.Cancel != null)
-                    buttons.Add(alert.Cancel);
-                Screen.ShowDialog(alert.Title + ": " + alert.Message, buttons, choice => alert.SetResult(choice == buttons[0] && alert.Accept != null));
+                var buttons = new[] { alert.Accept, alert.Cancel }.Where(b => b != null).ToList();
+                Screen.ShowDialog(alert.Title + ": " + alert.Message, buttons, choice => alert.SetResult(choice == alert.Accept));
             });
             MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.ActionSheetArguments>(owner, "Xamarin.ShowActionSheet", (page, sheet) =>
             {
