@@ -254,6 +254,9 @@ namespace QuabeRia.Phone
                 case ActivityIndicator indicator:
                     text = indicator.IsRunning ? "(busy)" : null;
                     break;
+                case WebView web when web.Source is UrlWebViewSource:
+                    control = Add(web, "(web) " + WebText(web.Source));
+                    break;
                 case WebView web:
                     text = "(web) " + WebText(web.Source);
                     break;
@@ -451,12 +454,15 @@ namespace QuabeRia.Phone
                 case "push":
                     Program.ReceivePush(rest);
                     return;
+                case "crash":
+                    Program.Crash();
+                    return;
                 case "quit":
                 case "exit":
                     MainLoop.Stop();
                     return;
                 default:
-                    Print("Commands: show, tap N|text, long-press N, type N text, pick N choice, toggle N, date N yyyy-MM-dd, time N HH:mm, back, refresh [N], swipe N, answer text|N, sleep, resume, push name [json], quit");
+                    Print("Commands: show, tap N|text, long-press N, type N text, pick N choice, toggle N, date N yyyy-MM-dd, time N HH:mm, back, refresh [N], swipe N, answer text|N, sleep, resume, push name [json], crash, quit");
                     return;
             }
         }
@@ -492,6 +498,9 @@ namespace QuabeRia.Phone
                     return;
                 case CheckBox check:
                     check.IsChecked = !check.IsChecked;
+                    return;
+                case WebView web:
+                    PhoneBrowser.FollowWebView(web);
                     return;
             }
             if (control.Cell != null)
