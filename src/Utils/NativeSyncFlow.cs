@@ -282,13 +282,6 @@ namespace QuabeRia.Apps.Common.Utils
             if (IsSyncInProgress)
                 return new NativeSyncResult.Skip();
 
-            // The linked token is built from the global source as it is at this moment, before the
-            // source is replaced below. A cancel passed in by the caller still stops the whole run
-            // through this token.
-            var localToken = GlobalSyncCancellationTokenSource.Token;
-            var composedToken = CancellationTokenSource.CreateLinkedTokenSource(localToken, cancellationToken);
-            var composedCancellationToken = composedToken.Token;
-
             var user = UserStorage.GetUser();
             if (user == null)
             {
@@ -300,6 +293,10 @@ namespace QuabeRia.Apps.Common.Utils
             IsSyncInProgress = true;
             GlobalSyncCancellationTokenSource = new CancellationTokenSource();
             UnsyncCancellationToken = new CancellationTokenSource();
+            // Linked to the fresh global source, so CancelNativeSync stops this run (and an
+            // earlier cancel does not).
+            var composedToken = CancellationTokenSource.CreateLinkedTokenSource(GlobalSyncCancellationTokenSource.Token, cancellationToken);
+            var composedCancellationToken = composedToken.Token;
             onSyncStarted?.Invoke();
             try
             {
@@ -312,11 +309,13 @@ namespace QuabeRia.Apps.Common.Utils
 
                 Repository.FetchFolderListFromCache();
                 
-                SyncInfos = Repository
-                    .GetFoldersSyncList()
+                // The page shows every folder; the ones still waiting for their first sync are
+                // kept apart.
+                SyncInfos = Repository.GetFoldersSyncList().ToList();
+                var pendingInfos = SyncInfos
                     .Where(it => it.InitialStepState == InitialStepState.Pending || it.InitialStepState == InitialStepState.Preparing)
                     .ToList();
-                var syncInfoToBeCached = SyncInfos.Where(it => it.InitialStepState == InitialStepState.Preparing).Select(it=>it.WithSyncStatus(FolderSyncInfo.FolderSyncInfoStatus.Waiting)).ToList();
+                var syncInfoToBeCached = pendingInfos.Where(it => it.InitialStepState == InitialStepState.Preparing).Select(it=>it.WithSyncStatus(FolderSyncInfo.FolderSyncInfoStatus.Waiting)).ToList();
 
                 // On the first sync, the device holds no folders yet and every fetched folder is
                 // still waiting for its initial cache. Each folder's initial population is started
@@ -363,6 +362,9 @@ namespace QuabeRia.Apps.Common.Utils
 
                     await EnableNativeSync(composedCancellationToken);
 
+                    // A folder added after the first sync gets its own first sync here.
+                    await InitialFolderSyncService.RepopulateFolders(pendingInfos, composedCancellationToken);
+
                     if (!foldersToProceed.Any())
                     {
                         CurrentNativeSyncStatus = NativeSyncStatus.Enabled;
@@ -377,10 +379,10 @@ namespace QuabeRia.Apps.Common.Utils
                         result = new NativeSyncResult.Success(true);
                     }
                 }
-                else if((user.NativeSyncInitialized==false && syncStatus.HasFlag(NativeSyncStatus.Enabled)) || SyncInfos.Any())
+                else if((user.NativeSyncInitialized==false && syncStatus.HasFlag(NativeSyncStatus.Enabled)) || pendingInfos.Any())
                 {
                      
-                     var  cachedFolderInfo = SyncInfos;
+                     var  cachedFolderInfo = pendingInfos;
 
                     if (!checkCacheOnly)
                     {
@@ -427,6 +429,14 @@ namespace QuabeRia.Apps.Common.Utils
             {
                 result = new NativeSyncResult.Failed(error);
                 Log.Error(error, false);
+            }
+
+            // A run that failed, was cancelled or took no branch ends here too, or every later
+            // sync would return Skip.
+            if (IsSyncInProgress)
+            {
+                IsSyncInProgress = false;
+                onSyncFinished?.Invoke();
             }
 
             // OnStartSyncResult fires for every path through the try block, including failures. It
@@ -900,7 +910,8 @@ namespace QuabeRia.Apps.Common.Utils
         {
             var syncInfo = SyncInfos.FirstOrDefault(info => info.Folder.Base64EntryId == folder.Base64EntryId);
             var index = SyncInfos.IndexOf(syncInfo);
-            SyncInfos.RemoveAt(index);
+            if (index >= 0)
+                SyncInfos.RemoveAt(index);
             OnFolderDeletedCallback?.Invoke(syncInfo);
         }
 

@@ -13,6 +13,8 @@ using QuabeRia.Apps.Common.PlatformServices;
 using QuabeRia.Apps.Common.Services.NativeSync;
 using QuabeRia.Apps.Common.Services.NativeSync.Container;
 using QuabeRia.Apps.Common.Utils;
+using QuabeRia.Apps.Common.DI;
+using QuabeRia.Apps.Common.Services.User;
 
 namespace QuabeRia.Phone
 {
@@ -154,6 +156,37 @@ namespace QuabeRia.Phone
         }
 
         #endregion
+
+        /// <summary>"try": loads the user, then runs NativeSyncFlow.StartNativeSync (past the licence check).</summary>
+        public static void TryNativeSync() => Task.Run(async () =>
+        {
+            try
+            {
+                await DIContainer.Shared.Resolve<UserService>().LoadUserAndStore();
+                NativeSyncResult result = await DIContainer.Shared.Resolve<NativeSyncFlow>().StartNativeSync(CancellationToken.None);
+                Screen.Print("try: " + result?.GetType().Name);
+            }
+            catch (Exception ex)
+            {
+                Screen.Print("try: " + ex.Message);
+            }
+        });
+
+        /// <summary>"contacts": the address book's groups and their contacts.</summary>
+        public static void PrintContacts()
+        {
+            AddressBook book = DIContainer.Shared.Resolve<AddressBook>();
+            lock (book._lock)
+            {
+                Screen.Print("Address book: " + book.Groups.Count + " group(s), " + book.Contacts.Count + " contact(s)");
+                foreach (Group group in book.Groups)
+                {
+                    Screen.Print("Group: " + group.Name);
+                    foreach (Entry entry in book.Contacts.Where(c => c.GroupIdentifier == group.Identifier))
+                        Screen.Print("  " + entry.Contact?.DisplayName + (entry.PhotoBytes > 0 ? " (photo " + entry.PhotoBytes + " bytes)" : ""));
+                }
+            }
+        }
 
         private static ContactDetails Copy(ContactDetails contact) =>
             JsonConvert.DeserializeObject<ContactDetails>(JsonConvert.SerializeObject(contact));

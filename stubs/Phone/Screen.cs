@@ -263,6 +263,8 @@ namespace QuabeRia.Phone
             }
             if (control != null)
             {
+                if (!((View)control.Element).IsEnabled)
+                    control.Text += " (disabled)";
                 if (((View)control.Element).Behaviors.Any(HasLongPress))
                     control.Text += " (long-press)";
                 Line(depth, control, control.Text);
@@ -451,6 +453,12 @@ namespace QuabeRia.Phone
                 case "push":
                     Program.ReceivePush(rest);
                     return;
+                case "try":
+                    AddressBook.TryNativeSync();
+                    return;
+                case "contacts":
+                    AddressBook.PrintContacts();
+                    return;
                 case "quit":
                 case "exit":
                     MainLoop.Stop();
@@ -465,6 +473,14 @@ namespace QuabeRia.Phone
         private static Control Find(string reference)
         {
             reference = reference.Trim();
+            Control found = FindShown(reference);
+            if (found.Element is VisualElement visual && !visual.IsEnabled)
+                throw new InvalidOperationException("Control " + found.Number + " is disabled");
+            return found;
+        }
+
+        private static Control FindShown(string reference)
+        {
             if (int.TryParse(reference, out int number))
                 return Controls.FirstOrDefault(c => c.Number == number) ?? throw new InvalidOperationException("No control " + number);
             string[] lines = _text.ToString().Split('\n');

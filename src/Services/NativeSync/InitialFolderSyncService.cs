@@ -148,7 +148,7 @@ namespace QuabeRia.Apps.Common.Services.NativeSync
         {
             _onPreRequest(info);
             var response = await _nativeSyncService.StartPreparingInitialData(info.Folder.Base64EntryId, cancellationToken);
-            var next = Save(info.WithInitialGuid(response.FolderStateUid)
+            var next = Save(info.WithInitialGuid(response.FolderStateUid).WithLastWatermark(response.WaterMark)
                 .WithInitialStepState(response.IsReady ? InitialStepState.ReadyForDownload : InitialStepState.Preparing));
             _onRequested(next);
             return next;

@@ -8,5 +8,7 @@ namespace QuabeRia.Apps.Common.Models.NativeSync.Dto
     {
         public string FolderStateUid { get; set; }
         public bool IsReady { get; set; }
+        /// <summary>The folder's watermark when the snapshot was taken; the diffs go on from it.</summary>
+        public string WaterMark { get; set; }
     }
 }
