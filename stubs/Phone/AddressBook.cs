@@ -157,12 +157,18 @@ namespace QuabeRia.Phone
 
         #endregion
 
-        /// <summary>"try": loads the user, then runs NativeSyncFlow.StartNativeSync (past the licence check).</summary>
+        /// <summary>
+        /// "try": loads the user, picks the only account as the switch does when none is chosen yet,
+        /// then runs NativeSyncFlow.StartNativeSync (past the licence check).
+        /// </summary>
         public static void TryNativeSync() => Task.Run(async () =>
         {
             try
             {
-                await DIContainer.Shared.Resolve<UserService>().LoadUserAndStore();
+                User user = await DIContainer.Shared.Resolve<UserService>().LoadUserAndStore();
+                AddressBook book = DIContainer.Shared.Resolve<AddressBook>();
+                if (!book.IsContainerAvailable() && book.Containers.Count == 1)
+                    NativeSyncInfoRepository.Shared.SetCurrentContainer(user, book.Containers[0]);
                 NativeSyncResult result = await DIContainer.Shared.Resolve<NativeSyncFlow>().StartNativeSync(CancellationToken.None);
                 Screen.Print("try: " + result?.GetType().Name);
             }

@@ -59,10 +59,13 @@ namespace QuabeRia.Phone
             MainLoop.Stop();
         }
 
+        // MessagingCenter holds its subscribers weakly: the owner must outlive a garbage collection.
+        private static readonly object DialogOwner = new object();
+
         /// <summary>Page.DisplayAlert and DisplayActionSheet reach the platform through MessagingCenter.</summary>
         private static void SubscribeDialogs()
         {
-            var owner = new object();
+            var owner = DialogOwner;
             MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.AlertArguments>(owner, "Xamarin.SendAlert", (page, alert) =>
             {
                 var buttons = new List<string> { alert.Accept ?? "OK" };

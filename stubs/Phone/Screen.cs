@@ -454,7 +454,11 @@ namespace QuabeRia.Phone
                     Program.ReceivePush(rest);
                     return;
                 case "try":
-                    AddressBook.TryNativeSync();
+                    // "try toggle N" flips a switch the licence check keeps disabled.
+                    if (rest.StartsWith("toggle ") && FindShown(rest.Substring(7)).Element is Switch locked)
+                        locked.IsToggled = !locked.IsToggled;
+                    else
+                        AddressBook.TryNativeSync();
                     return;
                 case "contacts":
                     AddressBook.PrintContacts();
