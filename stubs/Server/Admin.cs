@@ -51,6 +51,15 @@ namespace QuabeRia.Stubs.Server
                     });
                 }
             });
+            g.MapPost("folders/{folderId}/nativesync", (string folderId, bool on) =>
+            {
+                lock (s.Lock)
+                {
+                    if (s.Find(folderId) is not { } f) return Results.NotFound();
+                    f.NativeSync = on;
+                    return Results.Json(new { f.NativeSync });
+                }
+            });
             g.MapPost("folders/{folderId}/items", async (string folderId, HttpRequest r) =>
             {
                 var json = await new StreamReader(r.Body).ReadToEndAsync();

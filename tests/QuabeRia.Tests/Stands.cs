@@ -73,9 +73,15 @@ namespace QuabeRia.Tests
         public string DataFolder { get; }
 
         public PhoneProcess(ServerProcess server, string platform = "iOS", string dataFolder = null)
+            : this(server, new Dictionary<string, string>(), platform, dataFolder)
+        {
+        }
+
+        /// <summary>A phone with extra settings, e.g. PHONE_CONTACTS_PERMISSION=denied.</summary>
+        public PhoneProcess(ServerProcess server, IDictionary<string, string> settings, string platform = "iOS", string dataFolder = null)
         {
             DataFolder = dataFolder ?? Path.Combine(server.Folder, "phone-" + platform);
-            _process = ServerProcess.Start(Paths.Dll("Phone", "Phone"), "", new Dictionary<string, string>
+            _process = ServerProcess.Start(Paths.Dll("Phone", "Phone"), "", new Dictionary<string, string>(settings)
             {
                 ["QUABERIA_API_HOST"] = server.Url,
                 ["QUABERIA_SIGNIN_HOST"] = server.Url,
