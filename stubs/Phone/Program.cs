@@ -35,6 +35,7 @@ namespace QuabeRia.Phone
                 App.MainActivity = new MainActivity();
             SubscribeDialogs();
             QuabeRia.Apps.Common.Identity.MicrosoftIdentityService.CustomWebUiFactory = () => new PhoneWebUi();
+            Xamarin.Essentials.Clipboard.ClipboardContentChanged += async (_, _) => Screen.Print("Copied to the clipboard: " + await Xamarin.Essentials.Clipboard.GetTextAsync());
 
             MainLoop.Post(() =>
             {
@@ -68,10 +69,8 @@ namespace QuabeRia.Phone
             var owner = DialogOwner;
             MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.AlertArguments>(owner, "Xamarin.SendAlert", (page, alert) =>
             {
-                var buttons = new List<string> { alert.Accept ?? "OK" };
-                if (alert.Cancel != null)
-                    buttons.Add(alert.Cancel);
-                Screen.ShowDialog(alert.Title + ": " + alert.Message, buttons, choice => alert.SetResult(choice == buttons[0] && alert.Accept != null));
+                var buttons = new[] { alert.Accept, alert.Cancel }.Where(b => b != null).ToList();
+                Screen.ShowDialog(alert.Title + ": " + alert.Message, buttons, choice => alert.SetResult(choice == alert.Accept));
             });
             MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.ActionSheetArguments>(owner, "Xamarin.ShowActionSheet", (page, sheet) =>
             {
@@ -93,6 +92,22 @@ namespace QuabeRia.Phone
                 ? JsonConvert.DeserializeObject<Dictionary<string, object>>(parts[1])
                 : new Dictionary<string, object>();
             PushHandler.Shared.DidReceiveNotification(parts[0], payload);
+        }
+
+        /// <summary>
+        /// The app crashes: the head's unhandled-exception handler reports it as a crash, and the
+        /// user opens the app again.
+        /// </summary>
+        public static void Crash()
+        {
+            QuabeRia.Apps.Common.Utils.Log.Error(new InvalidOperationException("The app crashed"), isCrash: true);
+            var crashed = (App)Application.Current;
+            crashed.SendSleep();
+            crashed.StopAppTimer();
+            Screen.Print("The app crashed; opening it again");
+            var app = new App();
+            app.SendStart();
+            Screen.Refresh(true);
         }
     }
 }
