@@ -56,6 +56,9 @@ namespace QuabeRia.Tests
             string root = phone.WaitFor("Projects");
             foreach (string name in new[] { "Company Contacts", "Team Calendar", "Support Inbox" })
                 Assert.Contains(name, root);
+            TapRow(phone, "Company Contacts");
+            phone.WaitFor("Anna Becker");
+            phone.Send("back");
             TapRow(phone, "Team Calendar");
             phone.WaitFor("(CalendarPage)");
             phone.Send("back");
