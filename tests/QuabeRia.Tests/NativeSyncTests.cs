@@ -13,7 +13,7 @@ namespace QuabeRia.Tests
         private static void OpenNativeSyncPage(PhoneProcess phone)
         {
             phone.WaitFor("4 folders");
-            phone.Send("tap 5");
+            phone.Send("tap (tap)");
             phone.WaitFor("Dialog: Actions");
             phone.Send("answer Settings");
             phone.WaitFor("Page: Settings");
