@@ -62,7 +62,10 @@ namespace QuabeRia.Phone
         private static readonly JsonSerializerSettings SerializerSettings = new JsonSerializerSettings
         {
             TypeNameHandling = TypeNameHandling.All,
-            ReferenceLoopHandling = ReferenceLoopHandling.Ignore
+            ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
+            // As the binary formatter: a [Serializable] type keeps its fields, [NonSerialized] ones
+            // left out, and no property setter runs on reading.
+            ContractResolver = new Newtonsoft.Json.Serialization.DefaultContractResolver { IgnoreSerializableAttribute = false }
         };
 
         private readonly string _root;
