@@ -163,6 +163,7 @@ namespace QuabeRia.Phone
                     Console.Error.WriteLine("[layout] " + ex.Message);
                 }
             }
+            CalendarRenderer.Apply(page);
             ((IPageController)page).SendAppearing();
         }
 

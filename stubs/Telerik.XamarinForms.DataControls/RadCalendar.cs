@@ -132,6 +132,19 @@ namespace Telerik.XamarinForms.Input
             set => SetValue(TimeFormatProperty, value);
         }
 
+        private DayOfWeek _firstDayOfWeek;
+
+        /// <summary>The native calendar's first weekday, which the platform's renderer sets.</summary>
+        public DayOfWeek FirstDayOfWeek
+        {
+            get => _firstDayOfWeek;
+            set
+            {
+                _firstDayOfWeek = value;
+                BuildDays();
+            }
+        }
+
         public void RaiseAppointmentTapped(object appointment)
         {
             AppointmentTapped?.Invoke(this, new AppointmentTappedEventArgs(appointment));
@@ -169,8 +182,8 @@ namespace Telerik.XamarinForms.Input
             _title.Text = first.ToString("MMMM yyyy", format);
             _days.Children.Clear();
             for (var i = 0; i < 7; i++)
-                _days.Children.Add(new Label { Text = format.ShortestDayNames[i], HorizontalTextAlignment = TextAlignment.Center }, i, 0);
-            var offset = (int)first.DayOfWeek;
+                _days.Children.Add(new Label { Text = format.ShortestDayNames[((int)FirstDayOfWeek + i) % 7], HorizontalTextAlignment = TextAlignment.Center }, i, 0);
+            var offset = ((int)first.DayOfWeek - (int)FirstDayOfWeek + 7) % 7;
             for (var day = 0; day < DateTime.DaysInMonth(first.Year, first.Month); day++)
             {
                 var date = first.AddDays(day);
