@@ -60,7 +60,7 @@ namespace QuabeRia.Phone
             MainLoop.Stop();
         }
 
-        // MessagingCenter holds its subscribers weakly, so the owner must outlive the method.
+        // MessagingCenter holds its subscribers weakly: the owner must outlive a garbage collection.
         private static readonly object DialogOwner = new object();
 
         /// <summary>Page.DisplayAlert and DisplayActionSheet reach the platform through MessagingCenter.</summary>
@@ -69,10 +69,8 @@ namespace QuabeRia.Phone
             var owner = DialogOwner;
             MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.AlertArguments>(owner, "Xamarin.SendAlert", (page, alert) =>
             {
-                var buttons = new List<string> { alert.Accept ?? "OK" };
-                if (alert.Cancel != null)
-                    buttons.Add(alert.Cancel);
-                Screen.ShowDialog(alert.Title + ": " + alert.Message, buttons, choice => alert.SetResult(choice == buttons[0] && alert.Accept != null));
+                var buttons = new[] { alert.Accept, alert.Cancel }.Where(b => b != null).ToList();
+                Screen.ShowDialog(alert.Title + ": " + alert.Message, buttons, choice => alert.SetResult(choice == alert.Accept));
             });
             MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.ActionSheetArguments>(owner, "Xamarin.ShowActionSheet", (page, sheet) =>
             {

@@ -163,6 +163,7 @@ namespace QuabeRia.Phone
                     Console.Error.WriteLine("[layout] " + ex.Message);
                 }
             }
+            CalendarRenderer.Apply(page);
             ((IPageController)page).SendAppearing();
         }
 
@@ -266,6 +267,8 @@ namespace QuabeRia.Phone
             }
             if (control != null)
             {
+                if (!((View)control.Element).IsEnabled)
+                    control.Text += " (disabled)";
                 if (((View)control.Element).Behaviors.Any(HasLongPress))
                     control.Text += " (long-press)";
                 Line(depth, control, control.Text);
@@ -454,6 +457,16 @@ namespace QuabeRia.Phone
                 case "push":
                     Program.ReceivePush(rest);
                     return;
+                case "try":
+                    // "try toggle N" flips a switch the licence check keeps disabled.
+                    if (rest.StartsWith("toggle ") && FindShown(rest.Substring(7)).Element is Switch locked)
+                        locked.IsToggled = !locked.IsToggled;
+                    else
+                        AddressBook.TryNativeSync();
+                    return;
+                case "contacts":
+                    AddressBook.PrintContacts();
+                    return;
                 case "crash":
                     Program.Crash();
                     return;
@@ -471,6 +484,14 @@ namespace QuabeRia.Phone
         private static Control Find(string reference)
         {
             reference = reference.Trim();
+            Control found = FindShown(reference);
+            if (found.Element is VisualElement visual && !visual.IsEnabled)
+                throw new InvalidOperationException("Control " + found.Number + " is disabled");
+            return found;
+        }
+
+        private static Control FindShown(string reference)
+        {
             if (int.TryParse(reference, out int number))
                 return Controls.FirstOrDefault(c => c.Number == number) ?? throw new InvalidOperationException("No control " + number);
             string[] lines = _text.ToString().Split('\n');

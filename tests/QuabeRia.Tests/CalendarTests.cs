@@ -178,7 +178,7 @@ namespace QuabeRia.Tests
         public void AnEventBeforeTheDaylightSavingChangeKeepsTheOldOffset()
         {
             using var server = new ServerProcess();
-            using var phone = new PhoneProcess(server, timeZone: "America/New_York");
+            using var phone = new PhoneProcess(server, new System.Collections.Generic.Dictionary<string, string> { ["TZ"] = "America/New_York", ["PHONE_TIMEZONE"] = "America/New_York" });
             AddAppointment(server, "{\"Subject\":\"Late call\",\"Start\":\"2027-03-14T03:00:00Z\",\"End\":\"2027-03-14T04:00:00Z\",\"StartTimeZoneValue\":\"America/New_York\",\"EndTimeZoneValue\":\"America/New_York\"}");
             OpenCalendar(phone);
             phone.WaitFor("Page: Team Calendar");

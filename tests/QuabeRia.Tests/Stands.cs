@@ -72,20 +72,23 @@ namespace QuabeRia.Tests
 
         public string DataFolder { get; }
 
-        public PhoneProcess(ServerProcess server, string platform = "iOS", string dataFolder = null, string timeZone = null)
+        public PhoneProcess(ServerProcess server, string platform = "iOS", string dataFolder = null)
+            : this(server, new Dictionary<string, string>(), platform, dataFolder)
+        {
+        }
+
+        /// <summary>A phone with extra settings, e.g. PHONE_CONTACTS_PERMISSION=denied.</summary>
+        public PhoneProcess(ServerProcess server, IDictionary<string, string> settings, string platform = "iOS", string dataFolder = null)
         {
             DataFolder = dataFolder ?? Path.Combine(server.Folder, "phone-" + platform);
-            var environment = new Dictionary<string, string>
+            _process = ServerProcess.Start(Paths.Dll("Phone", "Phone"), "", new Dictionary<string, string>(settings)
             {
                 ["QUABERIA_API_HOST"] = server.Url,
                 ["QUABERIA_SIGNIN_HOST"] = server.Url,
                 ["SSL_CERT_FILE"] = server.CaBundle,
                 ["PHONE_DATA"] = DataFolder,
                 ["PHONE_PLATFORM"] = platform
-            };
-            if (timeZone != null)
-                environment["TZ"] = environment["PHONE_TIMEZONE"] = timeZone;
-            _process = ServerProcess.Start(Paths.Dll("Phone", "Phone"), "", environment);
+            });
             _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.ErrorDataReceived += (_, e) => { lock (_errors) _errors.AppendLine(e.Data); };
             _process.BeginOutputReadLine();
