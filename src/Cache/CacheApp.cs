@@ -489,6 +489,11 @@ namespace QuabeRia.Apps.Common.Cache
                 }
 
                 var args = new DataEventArgs() { ItemId = data.ContactId, Response = fileStorage.IsFileExists(data.FileName) ? data.FileName : null };
+                var cached = args.Response != null && !data.IsProfilePhoto ? GetFolderCache(data.Folder)?.GetContacts().FirstOrDefault(c => c.UniqueId == data.ContactId) : null;
+                if (cached != null)
+                {
+                    cached.ContactPhoto = args.Response;
+                }
                 var finished = data.IsProfilePhoto ? LoadPhotoUserProfileCommandFinishedEvent : LoadPhotoContactCommandFinishedEvent;
                 finished?.Invoke(this, args);
             }

@@ -1,8 +1,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using QuabeRia.Apps.Common.Cache;
 using QuabeRia.Apps.Common.Http.Services;
 using QuabeRia.Apps.Common.Models;
+using QuabeRia.Apps.Common.Models.Data;
 using QuabeRia.Apps.Common.Utils;
 using Plugin.Messaging;
 using Xamarin.Forms;
@@ -11,7 +13,7 @@ namespace QuabeRia.Apps.Common.ViewModel
 {
     /// <summary>
     /// View model of the contact details page. It loads the contact from the server when the page
-    /// first appears and on pull-to-refresh, and dials phone numbers.
+    /// first appears and on pull-to-refresh, then its photo, and dials phone numbers.
     /// </summary>
     public class ContactDetailsViewModel : Contact.BaseContactViewModel
     {
@@ -45,6 +47,30 @@ namespace QuabeRia.Apps.Common.ViewModel
             {
                 _contactDetailsList = value;
                 OnPropertyChanged();
+            }
+        }
+
+        public override void SubscribeEvents()
+        {
+            base.SubscribeEvents();
+            CacheApp.Cache.LoadPhotoContactCommandFinishedEvent += Cache_LoadPhotoContactCommandFinishedEvent;
+        }
+
+        public override void UnSubscribeEvents()
+        {
+            base.UnSubscribeEvents();
+            CacheApp.Cache.LoadPhotoContactCommandFinishedEvent -= Cache_LoadPhotoContactCommandFinishedEvent;
+        }
+
+        private void Cache_LoadPhotoContactCommandFinishedEvent(object sender, EventArgs e)
+        {
+            if (e is DataEventArgs args && args.Response != null && args.ItemId == ContactDetails?.UniqueId)
+            {
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    ContactDetails.ContactPhoto = args.Response;
+                    ContactDetailsList = new List<ContactDetailsItem> { new ContactDetailsItem(this) };
+                });
             }
         }
 
@@ -84,6 +110,10 @@ namespace QuabeRia.Apps.Common.ViewModel
                 {
                     ContactDetails = details;
                     ContactDetailsList = new List<ContactDetailsItem> { new ContactDetailsItem(this) };
+                    if (details.HasPicture)
+                    {
+                        CacheApp.Cache.LoadPhotoCommand.Execute(new PhotoContactData { Folder = Folder, ContactId = details.UniqueId, FileName = CacheApp.Cache.GetUserDirectoryPath() + details.UniqueId.Replace('/', '_') + ".png" });
+                    }
                 }
 
                 RemoveCommandRequest(LoadDetailsCommandKey);

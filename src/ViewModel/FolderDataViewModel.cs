@@ -241,8 +241,7 @@ namespace QuabeRia.Apps.Common.ViewModel
             foreach (var toolbarItem in _toolbarItemsList)
             {
                 toolbarItem.Command = _commandToolbarAction;
-                // The parameter is Name, not Text, and Name is never set on these items.
-                toolbarItem.CommandParameter = toolbarItem.Name;
+                toolbarItem.CommandParameter = toolbarItem.Text;
             }
 
             OnPropertyChanged(FolderDataViewModel.ToolbarItemsProperty);

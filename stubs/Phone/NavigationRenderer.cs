@@ -11,6 +11,18 @@ namespace QuabeRia.Phone
 {
     public class NavigationRenderer : ICustomNavigationRenderer
     {
+        /// <summary>The navigation bar's search bar, shown on SearchPage while it is the current page.</summary>
+        public SearchBar SearchBar { get; } = new SearchBar { Placeholder = "Search" };
+        public Button SearchCancel { get; } = new Button { Text = "Cancel" };
+        public Page SearchPage { get; private set; }
+
+        public NavigationRenderer()
+        {
+            SearchBar.TextChanged += (sender, e) => (SearchPage as ISearchPage)?.SearchTextChanged(e.NewTextValue);
+            SearchCancel.Clicked += (sender, e) => CancelSearchBar();
+            MessagingCenter.Subscribe<QuabeRia.Apps.Common.Pages.Folders.FolderDataPage>(this, QuabeRia.Apps.Common.Pages.Folders.FolderDataPage.ForcedExitSearchMode, page => CancelSearchBar());
+        }
+
         public void OnAppearing()
         {
         }
@@ -19,8 +31,21 @@ namespace QuabeRia.Phone
         {
         }
 
+        /// <summary>The search toolbar item of an ISearchPage opens the search bar.</summary>
         public void UpdateToolbar()
         {
+            IEnumerable<Page> pages = Application.Current?.MainPage?.Navigation.NavigationStack ?? Enumerable.Empty<Page>();
+            foreach (ToolbarItem item in pages.SelectMany(p => p.ToolbarItems).Where(i => i.Text == "searchItem"))
+            {
+                item.Clicked -= SearchItem_Clicked;
+                item.Clicked += SearchItem_Clicked;
+            }
+        }
+
+        private void SearchItem_Clicked(object sender, EventArgs e)
+        {
+            if (((ToolbarItem)sender).Parent is ISearchPage)
+                SearchPage = (Page)((ToolbarItem)sender).Parent;
         }
 
         public void UpdateBackButtonTitle(string title)
@@ -37,6 +62,8 @@ namespace QuabeRia.Phone
 
         public void CancelSearchBar()
         {
+            SearchBar.Text = "";
+            SearchPage = null;
         }
 
         /// <summary>The renderer's action sheet: one button per enabled action, and Cancel.</summary>

@@ -35,6 +35,7 @@ namespace QuabeRia.Phone
                 App.MainActivity = new MainActivity();
             SubscribeDialogs();
             QuabeRia.Apps.Common.Identity.MicrosoftIdentityService.CustomWebUiFactory = () => new PhoneWebUi();
+            Plugin.Messaging.CrossMessaging.DialHook = number => Screen.Print("Dialing " + number);
 
             MainLoop.Post(() =>
             {

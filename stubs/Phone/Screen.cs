@@ -129,6 +129,11 @@ namespace QuabeRia.Phone
                     control.ToolbarItem = item;
                     Line(0, control, control.Text);
                 }
+                if (QuabeRia.Apps.Common.App.CustomNavigationRenderer is NavigationRenderer renderer && renderer.SearchPage == page)
+                {
+                    WalkInner(renderer.SearchBar, 0, null);
+                    WalkInner(renderer.SearchCancel, 0, null);
+                }
                 if (page is ContentPage content && content.Content != null)
                     Walk(content.Content, 0, null);
             }
@@ -253,6 +258,9 @@ namespace QuabeRia.Phone
                     break;
                 case ActivityIndicator indicator:
                     text = indicator.IsRunning ? "(busy)" : null;
+                    break;
+                case Image image when image.Source is FileImageSource file && System.IO.File.Exists(file.File):
+                    text = "(image) " + System.IO.Path.GetFileName(file.File);
                     break;
                 case WebView web:
                     text = "(web) " + WebText(web.Source);

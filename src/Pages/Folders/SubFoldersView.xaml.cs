@@ -254,10 +254,12 @@ namespace QuabeRia.Apps.Common.Pages.Folders
 		private bool IsFolderVisible(Folder folder)
 		{
 			if (folder == null) return false;
-			// Only Custom, Notes and Mail folders are listed; every other type and null are
-			// hidden.
+			// Contact, Appointment, Custom, Notes and Mail folders are listed; every other type
+			// and null are hidden.
 			switch (folder.Type)
 			{
+				case ExchangeFolderType.Contact:
+				case ExchangeFolderType.Appointment:
 				case ExchangeFolderType.Custom:
 				case ExchangeFolderType.Notes:
 				case ExchangeFolderType.Mail:
