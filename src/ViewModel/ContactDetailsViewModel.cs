@@ -109,10 +109,16 @@ namespace QuabeRia.Apps.Common.ViewModel
                 if (details != null)
                 {
                     ContactDetails = details;
+                    // A photo fetched before shows until the fresh one arrives.
+                    var photo = new PhotoContactData { Folder = Folder, ContactId = details.UniqueId, FileName = CacheApp.Cache.GetUserDirectoryPath() + details.UniqueId.Replace('/', '_') + ".png" };
+                    if (details.HasPicture && CurrentApp.FileStorageService.IsFileExists(photo.FileName))
+                    {
+                        details.ContactPhoto = photo.FileName;
+                    }
                     ContactDetailsList = new List<ContactDetailsItem> { new ContactDetailsItem(this) };
                     if (details.HasPicture)
                     {
-                        CacheApp.Cache.LoadPhotoCommand.Execute(new PhotoContactData { Folder = Folder, ContactId = details.UniqueId, FileName = CacheApp.Cache.GetUserDirectoryPath() + details.UniqueId.Replace('/', '_') + ".png" });
+                        CacheApp.Cache.LoadPhotoCommand.Execute(photo);
                     }
                 }
 

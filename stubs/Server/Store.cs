@@ -181,6 +181,11 @@ namespace QuabeRia.Stubs.Server
                 case ContactDetails c:
                     c.PhotoChange = null;
                     c.Sections ??= new();
+                    // The server names each field by its type, whatever title the client sent.
+                    var titles = new[] { ListFields?.PhoneFields, ListFields?.EmailFields, ListFields?.AddressFields, ListFields?.AdditionalFields }
+                        .Where(l => l != null).SelectMany(l => l).GroupBy(x => x.Name).ToDictionary(x => x.Key, x => x.First().Title);
+                    foreach (var field in c.Sections.SelectMany(s => s.Fields ?? new()))
+                        if (field.Name != null && titles.TryGetValue(field.Name, out var title)) field.Title = title;
                     c.RemovedFields = new();
                     var full = string.Join(" ", new[] { c.FirstName, c.LastName }.Where(s => !string.IsNullOrWhiteSpace(s)));
                     c.DisplayName = full.Length > 0 ? full : c.Company ?? "";

@@ -757,7 +757,6 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
                         // An unchanged existing contact isn't sent. The user gets a notice
                         // instead.
                         bool isEqual = _contactDetails.IsEqual(updatedContactDetails);
-                        System.Console.Error.WriteLine("DBG " + Newtonsoft.Json.JsonConvert.SerializeObject(_contactDetails) + "\nDBG2 " + Newtonsoft.Json.JsonConvert.SerializeObject(updatedContactDetails) + " busy=" + ViewModel.IsCommandProcessing + " eq=" + isEqual);
                         if (!isEqual)
                         {
                             ViewModel.EditContactCommand.Execute(updatedContactDetails);
