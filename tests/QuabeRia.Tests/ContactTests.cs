@@ -11,10 +11,13 @@ namespace QuabeRia.Tests
 {
     public class ContactTests
     {
-        /// <summary>Signs in and opens the seeded contact folder.</summary>
+        /// <summary>Signs in (the Android sign-in page has no title) and opens the seeded contact folder.</summary>
         private static void OpenContacts(PhoneProcess phone)
         {
-            phone.SignIn();
+            phone.WaitFor("(SignInPage)");
+            phone.Send("tap Sign In");
+            phone.WaitFor("Dialog: Browser:");
+            phone.Send("answer Continue");
             phone.WaitFor("Company Contacts");
             Thread.Sleep(1000);
             phone.Send("tap Company Contacts");
@@ -68,6 +71,19 @@ namespace QuabeRia.Tests
             phone.WaitFor("Nothing Found");
             phone.Send("tap Cancel");
             phone.WaitFor("David Evans");
+        }
+
+        [Fact]
+        public void OnAndroidTheSearchItemOpensTheInPageSearchBar()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server, "Android");
+            OpenContacts(phone);
+
+            phone.Send("tap searchItem");
+            phone.WaitFor("(search)");
+            phone.Send("type 2 northwind");
+            Assert.Contains("Ben Carter", phone.WaitFor("Search results: 1 contact"));
         }
 
         [Fact]
