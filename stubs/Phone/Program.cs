@@ -61,7 +61,7 @@ namespace QuabeRia.Phone
             MainLoop.Stop();
         }
 
-        // MessagingCenter holds its subscribers weakly, so the owner must outlive the method.
+        // MessagingCenter holds its subscribers weakly: the owner must outlive a garbage collection.
         private static readonly object DialogOwner = new object();
 
         /// <summary>Page.DisplayAlert and DisplayActionSheet reach the platform through MessagingCenter.</summary>
