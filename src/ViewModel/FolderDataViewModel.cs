@@ -241,6 +241,7 @@ namespace QuabeRia.Apps.Common.ViewModel
             foreach (var toolbarItem in _toolbarItemsList)
             {
                 toolbarItem.Command = _commandToolbarAction;
+                // The parameter is the item's Text, which holds the action name.
                 toolbarItem.CommandParameter = toolbarItem.Text;
             }
 
