@@ -168,6 +168,7 @@ namespace QuabeRia.Phone
                     Console.Error.WriteLine("[layout] " + ex.Message);
                 }
             }
+            CalendarRenderer.Apply(page);
             ((IPageController)page).SendAppearing();
         }
 
