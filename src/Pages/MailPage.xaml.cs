@@ -41,6 +41,13 @@ namespace QuabeRia.Apps.Common.Pages
             }
         }
 
+        protected override void OnDisappearing()
+        {
+            // Under the details page the list stays subscribed, so the read mark made there reaches it.
+            if (!Navigation.NavigationStack.Contains(this))
+                base.OnDisappearing();
+        }
+
         protected override bool OnBackButtonPressed()
         {
             if (_openContext != PageOpenContext.FromSubfolders)

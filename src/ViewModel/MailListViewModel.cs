@@ -333,8 +333,7 @@ namespace QuabeRia.Apps.Common.ViewModel
             }
             catch (Exception)
             {
-                // At this point mail.IsRead holds the flipped value, so writing it back reverses
-                // the change only if the repository updated this same object.
+                // The repository leaves mail unchanged, so mail.IsRead is the old state to restore.
                 repository.MarkMailAsRead(mail, folder, mail.IsRead);
             }
         }
@@ -371,9 +370,7 @@ namespace QuabeRia.Apps.Common.ViewModel
             {
                 var exisitingModel = DataSource.FirstOrDefault(x => x.mail.Id == model.Id);
 
-                // This return leaves the whole loop, so mails later in the list are not updated
-                // once one is found missing.
-                if (exisitingModel == null) return;
+                if (exisitingModel == null) continue;
 
                 var index = DataSource.IndexOf(exisitingModel);
                 DataSource[index] = new MailPresentationModel(model);

@@ -255,7 +255,7 @@ namespace QuabeRia.Phone
                     text = indicator.IsRunning ? "(busy)" : null;
                     break;
                 case WebView web:
-                    text = "(web) " + WebText(web.Source);
+                    text = "(web) " + (WebPages.Text(web) ?? WebText(web.Source));
                     break;
                 case ListView list:
                     WalkList(list, depth, pending);
@@ -345,7 +345,7 @@ namespace QuabeRia.Phone
 
         private static string Placeholder(string placeholder) => string.IsNullOrEmpty(placeholder) ? "" : " '" + placeholder + "'";
 
-        private static string WebText(WebViewSource source)
+        internal static string WebText(WebViewSource source)
         {
             switch (source)
             {
@@ -597,7 +597,6 @@ namespace QuabeRia.Phone
             switch (control?.Element)
             {
                 case ListView list:
-                    list.IsRefreshing = true;
                     list.SendRefreshing();
                     break;
                 case Element element when IsRefreshable(element):
@@ -612,6 +611,14 @@ namespace QuabeRia.Phone
         {
             for (Element element = control.Element; element != null; element = element.Parent)
             {
+                if ((element as ViewCell)?.View is SwipeView cellSwipe)
+                    element = cellSwipe;
+                if (element is SwipeView swipeView)
+                {
+                    // A Forms SwipeView: swiping reveals its items; the first visible one is invoked.
+                    swipeView.RightItems.Concat(swipeView.LeftItems).OfType<SwipeItem>().First(i => i.IsVisible).OnInvoked();
+                    return;
+                }
                 MethodInfo swipe = element.GetType().GetMethod("RaiseItemSwipe");
                 if (swipe != null)
                 {

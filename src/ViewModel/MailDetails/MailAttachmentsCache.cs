@@ -19,8 +19,8 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
         public string PathFor(MailAttachment attachment)
         {
             // Backslashes become slashes first, so directory parts in either form are removed and
-            // only the last segment remains.
-            var attachmentName = Path.GetFileName(attachment.Name.Replace('\\', '/'));
+            // only the last segment remains. A missing name counts as empty.
+            var attachmentName = Path.GetFileName((attachment.Name ?? "").Replace('\\', '/'));
             var index = attachmentName.LastIndexOf(".", StringComparison.Ordinal);
             var fileName = attachmentName.First(MaxPathLength);
             if (index != -1)

@@ -400,7 +400,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
 
         private string ReplaceToken(string source, string token, string filePath)
         {
-            var recognizedText = $"cid:{Regex.Escape(token)}?(?=\")";
+            var recognizedText = $"cid:{Regex.Escape(token)}(?=\")";
             // Links become relative to the user directory where the page is written. With user
             // directory "/u" and a cached file "/u/att/a.png", the result is "./att/a.png".
             return Regex.Replace(source, recognizedText, "." + filePath.Replace(UtilsCommon.GetUserDirectoryPath(), ""));
@@ -514,7 +514,9 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
             {
                 isDeletedItemProcessing = true;
                 repository.DeleteMails(new List<MailModel> { mail });
+                System.Console.Error.WriteLine("DBG alert " + (CurrentApp?.MainPage?.GetType().Name) + " " + CurrentApp?.MainPage?.IsPlatformEnabled);
                 CurrentApp.MainPage.DisplayAlert("Sorry", "Item does not exist anymore", "OK");
+                System.Console.Error.WriteLine("DBG alert done");
                 App.CurrentApp.PopAsync(true);
             }
         }

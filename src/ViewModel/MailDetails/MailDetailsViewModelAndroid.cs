@@ -165,7 +165,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails {
         private Command _loadDetails;
 
         private CancellationTokenSource mailDetailsCancellationToken;
-        private CancellationTokenSource inlineAttachmentCancellationToken;
+        private CancellationTokenSource inlineAttachmentCancellationToken = new CancellationTokenSource();
         private CancellationTokenSource markAsReadCancellationToken;
         private CancellationTokenSource attachmentLoadingCancellationToken;
 
