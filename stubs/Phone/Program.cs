@@ -60,10 +60,13 @@ namespace QuabeRia.Phone
             MainLoop.Stop();
         }
 
+        /// <summary>MessagingCenter holds its subscribers weakly, so the owner must stay alive.</summary>
+        private static readonly object DialogsOwner = new object();
+
         /// <summary>Page.DisplayAlert and DisplayActionSheet reach the platform through MessagingCenter.</summary>
         private static void SubscribeDialogs()
         {
-            var owner = new object();
+            var owner = DialogsOwner;
             MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.AlertArguments>(owner, "Xamarin.SendAlert", (page, alert) =>
             {
                 var buttons = new[] { alert.Accept, alert.Cancel }.Where(b => b != null).ToList();

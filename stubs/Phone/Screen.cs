@@ -255,10 +255,10 @@ namespace QuabeRia.Phone
                     text = indicator.IsRunning ? "(busy)" : null;
                     break;
                 case WebView web when web.Source is UrlWebViewSource:
-                    control = Add(web, "(web) " + WebText(web.Source));
+                    control = Add(web, "(web) " + (WebPages.Text(web) ?? WebText(web.Source)));
                     break;
                 case WebView web:
-                    text = "(web) " + (WebPages.Text(web) ?? WebText(web.Source));
+                    text = "(web) " + WebText(web.Source);
                     break;
                 case ListView list:
                     WalkList(list, depth, pending);

@@ -514,9 +514,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
             {
                 isDeletedItemProcessing = true;
                 repository.DeleteMails(new List<MailModel> { mail });
-                System.Console.Error.WriteLine("DBG alert " + (CurrentApp?.MainPage?.GetType().Name) + " " + CurrentApp?.MainPage?.IsPlatformEnabled);
                 CurrentApp.MainPage.DisplayAlert("Sorry", "Item does not exist anymore", "OK");
-                System.Console.Error.WriteLine("DBG alert done");
                 App.CurrentApp.PopAsync(true);
             }
         }
