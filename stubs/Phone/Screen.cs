@@ -264,7 +264,7 @@ namespace QuabeRia.Phone
                     text = "(image) " + System.IO.Path.GetFileName(file.File);
                     break;
                 case WebView web when web.Source is UrlWebViewSource:
-                    control = Add(web, "(web) " + WebText(web.Source));
+                    control = Add(web, "(web) " + (WebPages.Text(web) ?? WebText(web.Source)));
                     break;
                 case WebView web:
                     text = "(web) " + WebText(web.Source);
@@ -359,7 +359,7 @@ namespace QuabeRia.Phone
 
         private static string Placeholder(string placeholder) => string.IsNullOrEmpty(placeholder) ? "" : " '" + placeholder + "'";
 
-        private static string WebText(WebViewSource source)
+        internal static string WebText(WebViewSource source)
         {
             switch (source)
             {
@@ -635,7 +635,6 @@ namespace QuabeRia.Phone
             switch (control?.Element)
             {
                 case ListView list:
-                    list.IsRefreshing = true;
                     list.SendRefreshing();
                     break;
                 case Element element when IsRefreshable(element):
@@ -650,6 +649,14 @@ namespace QuabeRia.Phone
         {
             for (Element element = control.Element; element != null; element = element.Parent)
             {
+                if ((element as ViewCell)?.View is SwipeView cellSwipe)
+                    element = cellSwipe;
+                if (element is SwipeView swipeView)
+                {
+                    // A Forms SwipeView: swiping reveals its items; the first visible one is invoked.
+                    swipeView.RightItems.Concat(swipeView.LeftItems).OfType<SwipeItem>().First(i => i.IsVisible).OnInvoked();
+                    return;
+                }
                 MethodInfo swipe = element.GetType().GetMethod("RaiseItemSwipe");
                 if (swipe != null)
                 {
