@@ -483,7 +483,7 @@ namespace QuabeRia.Phone
                     MainLoop.Stop();
                     return;
                 default:
-                    Print("Commands: show, tap N|text, long-press N, type N text, pick N choice, toggle N, date N yyyy-MM-dd, time N HH:mm, back, refresh [N], swipe N, answer text|N, sleep, resume, push name [json], crash, quit");
+                    Print("Commands: show, tap N|text, long-press N, type N text, pick N choice, toggle N, date N yyyy-MM-dd, time N HH:mm, back, refresh [N], swipe N, answer text|N, sleep, resume, push name [json], crash, contacts, try [toggle N], quit");
                     return;
             }
         }
