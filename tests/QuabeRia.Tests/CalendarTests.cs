@@ -20,7 +20,7 @@ namespace QuabeRia.Tests
         {
             phone.SignIn();
             phone.WaitFor("Sync source");
-            TapUntil(phone, "Team Calendar", "Page: Team Calendar");
+            phone.OpenFolder("Team Calendar");
         }
 
         /// <summary>A tap while the page rebuilds its views is lost, so it is repeated.</summary>

@@ -11,17 +11,11 @@ namespace QuabeRia.Tests
 {
     public class ContactTests
     {
-        /// <summary>Signs in (the Android sign-in page has no title) and opens the seeded contact folder.</summary>
+        /// <summary>Signs in and opens the seeded contact folder.</summary>
         private static void OpenContacts(PhoneProcess phone)
         {
-            phone.WaitFor("(SignInPage)");
-            phone.Send("tap Sign In");
-            phone.WaitFor("Dialog: Browser:");
-            phone.Send("answer Continue");
-            phone.WaitFor("Company Contacts");
-            Thread.Sleep(1000);
-            phone.Send("tap Company Contacts");
-            phone.WaitFor("David Evans");
+            phone.SignIn();
+            phone.OpenFolder("Company Contacts", "David Evans");
             Thread.Sleep(1000);
         }
 

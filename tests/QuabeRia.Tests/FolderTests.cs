@@ -10,20 +10,6 @@ namespace QuabeRia.Tests
     /// <summary>Public folders, sync source and server sync (issue 5).</summary>
     public class FolderTests
     {
-        /// <summary>Reads an admin route until it shows what is awaited.</summary>
-        private static string Poll(ServerProcess server, string route, Func<string, bool> done, int seconds = 30)
-        {
-            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
-            string text;
-            while (!done(text = server.Http.GetStringAsync("admin/" + route).Result))
-            {
-                if (DateTime.UtcNow > until)
-                    throw new TimeoutException("admin/" + route + " never showed it:\n" + text);
-                Thread.Sleep(200);
-            }
-            return text;
-        }
-
         /// <summary>A folder row takes a tap only 500 ms after the list's last tap or creation.</summary>
         private static void TapRow(PhoneProcess phone, string name)
         {
@@ -70,7 +56,7 @@ namespace QuabeRia.Tests
             TapRow(phone, "Projects");
 
             Assert.Contains("Suppliers", phone.WaitFor("Alpha Calendar"));
-            Poll(server, "requests", r => r.Contains("GET publicFolders/PFProjects/getfolderpermissions") && r.Contains("GET getsubfolders/PFProjects"));
+            server.Poll("requests", r => r.Contains("GET publicFolders/PFProjects/getfolderpermissions") && r.Contains("GET getsubfolders/PFProjects"));
         }
 
         [Fact]
@@ -110,7 +96,7 @@ namespace QuabeRia.Tests
             phone.WaitFor("] Sync");
             phone.Send("tap Sync");
 
-            Poll(server, "state", s => s.Contains("\"SourceBase64EntryId\":\"PFCalendar\""));
+            server.Poll("state", s => s.Contains("\"SourceBase64EntryId\":\"PFCalendar\""));
             WaitUntil(() => Regex.IsMatch(phone.Screen, @"Team Calendar\s*\n\s*Sync source"));
             Assert.Matches(@"Team Calendar\s*\n\s*Sync source", phone.Screen);
             Assert.DoesNotMatch(@"Company Contacts\s*\n\s*Sync source", phone.Screen);
@@ -130,7 +116,7 @@ namespace QuabeRia.Tests
             phone.WaitFor("exceeded the limit of free QuabeRia Users");
             phone.Send("answer OK");
 
-            Poll(server, "state", s => s.Contains("\"SyncRunning\":false") && s.Contains("folder(s) synced"), 70);
+            server.Poll("state", s => s.Contains("\"SyncRunning\":false") && s.Contains("folder(s) synced"), 70);
             Assert.Contains("GET me/sync", server.Http.GetStringAsync("admin/requests").Result);
             Assert.Matches("Sync started|Syncing", phone.Screen);
         }

@@ -18,20 +18,6 @@ namespace QuabeRia.Tests
     /// <summary>Error reports, push, sleep and resume (issue 11).</summary>
     public class LifecycleTests
     {
-        /// <summary>Reads an admin route until it shows what is awaited.</summary>
-        private static string Poll(ServerProcess server, string route, Func<string, bool> done, int seconds = 30)
-        {
-            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
-            string text;
-            while (!done(text = server.Http.GetStringAsync("admin/" + route).Result))
-            {
-                if (DateTime.UtcNow > until)
-                    throw new TimeoutException("admin/" + route + " never showed it:\n" + text);
-                Thread.Sleep(200);
-            }
-            return text;
-        }
-
         private static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
 
         private static void Fail(ServerProcess server, string path, int status) =>
@@ -47,11 +33,11 @@ namespace QuabeRia.Tests
             Fail(server, "SendError", 500);
             phone.Send("crash");
             phone.WaitFor("The app crashed");
-            Poll(server, "requests", r => r.Contains("POST me/SendError"));
+            server.Poll("requests", r => r.Contains("POST me/SendError"));
             Fail(server, "SendError", 0);
             phone.Send("crash");
 
-            string state = Poll(server, "state", s => Count(s, "MobileApp: Crash error") == 2);
+            string state = server.Poll("state", s => Count(s, "MobileApp: Crash error") == 2);
             Assert.Contains("InvalidOperationException: The app crashed", state);
         }
 
@@ -62,7 +48,7 @@ namespace QuabeRia.Tests
             using var phone = new PhoneProcess(server);
             phone.SignIn();
 
-            Poll(server, "state", s => s.Contains("\"PushTokens\":[\"phone-push-"));
+            server.Poll("state", s => s.Contains("\"PushTokens\":[\"phone-push-"));
             SpinWait.SpinUntil(() => phone.Errors.Contains("[native sync]"), 30000);
             int syncs = Count(phone.Errors, "[native sync]");
             phone.Send("push ShowNativeSync");

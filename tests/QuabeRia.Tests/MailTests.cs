@@ -15,17 +15,8 @@ namespace QuabeRia.Tests
         private static PhoneProcess OpenInbox(ServerProcess server, string platform = "iOS")
         {
             var phone = new PhoneProcess(server, platform);
-            phone.WaitFor("(SignInPage)");
-            phone.Send("tap Sign In");
-            phone.WaitFor("Dialog: Browser:");
-            phone.Send("answer Continue");
-            phone.WaitFor("Up to date");
-            // The folder list ignores taps while it is still busy loading.
-            for (int i = 0; !phone.Screen.Contains("(MailPage)") && i < 20; i++)
-            {
-                phone.Send("tap Support Inbox");
-                Thread.Sleep(1000);
-            }
+            phone.SignIn();
+            phone.OpenFolder("Support Inbox", "(MailPage)");
             phone.WaitFor("3 messages");
             phone.WaitFor("Anna Becker");
             return phone;

@@ -21,17 +21,6 @@ namespace QuabeRia.Tests
             return phone.WaitFor("Page: Settings");
         }
 
-        /// <summary>Taps a folder row until its page opens (the list takes taps only once it is idle).</summary>
-        private static void OpenFolder(PhoneProcess phone, string name)
-        {
-            for (int i = 0; i < 15 && !phone.Screen.Contains("Page: " + name); i++)
-            {
-                phone.Send("tap " + name);
-                Thread.Sleep(2000);
-            }
-            phone.WaitFor("Page: " + name);
-        }
-
         private static string WaitUntil(PhoneProcess phone, Func<string, bool> shown)
         {
             for (int i = 0; i < 300 && !shown(phone.Screen); i++)
@@ -97,7 +86,7 @@ namespace QuabeRia.Tests
             }
 
             using var again = new PhoneProcess(server, dataFolder: dataFolder);
-            OpenFolder(again, "Company Contacts");
+            again.OpenFolder("Company Contacts");
             WaitUntil(again, s => s.Contains("Adams Zoe") && s.IndexOf("Adams Zoe") < s.IndexOf("Becker Anna"));
         }
 
@@ -107,7 +96,7 @@ namespace QuabeRia.Tests
             using var server = new ServerProcess();
             using var phone = new PhoneProcess(server);
             phone.SignIn();
-            OpenFolder(phone, "Team Calendar");
+            phone.OpenFolder("Team Calendar");
             phone.Send("tap More");
             phone.WaitFor("Dialog: Actions");
             phone.Send("answer Week View");

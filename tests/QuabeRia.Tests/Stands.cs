@@ -40,6 +40,20 @@ namespace QuabeRia.Tests
             };
         }
 
+        /// <summary>Reads an admin route until it shows what is awaited.</summary>
+        public string Poll(string route, Func<string, bool> done, int seconds = 30)
+        {
+            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
+            string text;
+            while (!done(text = Http.GetStringAsync("admin/" + route).Result))
+            {
+                if (DateTime.UtcNow > until)
+                    throw new TimeoutException("admin/" + route + " never showed it:\n" + text);
+                Thread.Sleep(200);
+            }
+            return text;
+        }
+
         public static Process Start(string dll, string arguments, IDictionary<string, string> environment)
         {
             var info = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + arguments)
@@ -151,11 +165,29 @@ namespace QuabeRia.Tests
         /// <summary>Signs in with Microsoft from the sign-in page, through the phone's browser.</summary>
         public string SignIn()
         {
-            WaitFor("Page: Sign In");
+            WaitFor("(SignInPage)");
             Send("tap Sign In");
             WaitFor("Dialog: Browser:");
             Send("answer Continue");
             return WaitFor("Page: All Public Folders");
+        }
+
+        /// <summary>Taps a folder row until its page opens: the list takes taps only once it is idle.</summary>
+        public string OpenFolder(string name, string page = null)
+        {
+            page = page ?? "Page: " + name;
+            for (int i = 0; i < 15 && !Screen.Contains(page); i++)
+            {
+                Send("tap " + name);
+                try
+                {
+                    return WaitFor(page, 2);
+                }
+                catch (TimeoutException)
+                {
+                }
+            }
+            return WaitFor(page);
         }
 
         public void Dispose()
