@@ -15,9 +15,6 @@ namespace QuabeRia.Apps.Common.Models
         /// </summary>
         RemovingContacts = 3,
 
-        /// <summary>
-        /// Shares no bit with Enabled, so HasFlag tests tell the two apart.
-        /// </summary>
         UpdateAvaliable = 4,
     }
 }

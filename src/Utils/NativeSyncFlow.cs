@@ -232,6 +232,7 @@ namespace QuabeRia.Apps.Common.Utils
 
                     if((!hasPermission || !HasCurrentContainer()) && statusChangedToEnabled) {
                         await SaveNativeSyncState(NativeSyncStatus.Disabled, cancellationToken);
+                        return;
                     }
                 }
                 CurrentNativeSyncStatus = user.NativeSyncStatus;
@@ -342,8 +343,8 @@ namespace QuabeRia.Apps.Common.Utils
                     NativeSyncStatus syncStatus = user.NativeSyncStatus;
 
                 // This branch handles incremental sync. It only runs once the initial population
-                // is recorded on the user and the status has the Enabled or UpdateAvaliable flag.
-                if (user.NativeSyncInitialized && (syncStatus.HasFlag(NativeSyncStatus.Enabled) || syncStatus.HasFlag(NativeSyncStatus.UpdateAvaliable) ))
+                // is recorded on the user and the status is Enabled or UpdateAvaliable.
+                if (user.NativeSyncInitialized && (syncStatus == NativeSyncStatus.Enabled || syncStatus == NativeSyncStatus.UpdateAvaliable))
                 {
                     var foldersToProceed = Repository
                         .GetFoldersSyncList()
@@ -379,7 +380,7 @@ namespace QuabeRia.Apps.Common.Utils
                         result = new NativeSyncResult.Success(true);
                     }
                 }
-                else if((user.NativeSyncInitialized==false && syncStatus.HasFlag(NativeSyncStatus.Enabled)) || pendingInfos.Any())
+                else if((user.NativeSyncInitialized==false && syncStatus == NativeSyncStatus.Enabled) || pendingInfos.Any())
                 {
                      
                      var  cachedFolderInfo = pendingInfos;
@@ -469,8 +470,8 @@ namespace QuabeRia.Apps.Common.Utils
                     var existingItems = folderItemMaps.ToImmutableDictionary(MapToItemKey);
                     var pendingCachedItems = ItemMapManager.ReadPendingItemMaps();
                     // SetItems lets pending, unsaved maps replace synced maps with the same
-                    // ExchangeItemId. Lookups therefore see the newest action for each item.
-                    var existingItemsWithCached = existingItems.SetItems(pendingCachedItems.ToDictionary(MapToItemKey));
+                    // ExchangeItemId; of several pending maps for one item the last (newest) wins.
+                    var existingItemsWithCached = existingItems.SetItems(pendingCachedItems.GroupBy(MapToItemKey).ToDictionary(g => g.Key, g => g.Last()));
                     var folder = folderInfo.Folder;
                     var result = await NativeSyncContacts(cancellationToken,folder, entryId => existingItemsWithCached.GetValueOrDefault(entryId) , nextWatermark);
                     nextWatermark = result.NextWaterMark;

@@ -592,6 +592,7 @@ namespace QuabeRia.Apps.Common.ViewModel
             }
             catch (Exception)
             {
+                Device.BeginInvokeOnMainThread(NotifyFoldersLoaded);
             }
         }
 
@@ -615,9 +616,11 @@ namespace QuabeRia.Apps.Common.ViewModel
             var hasAccess = await ContactsService.RequestContactsPermissionIfNeeded();
 
             // Sync needs contacts access, a license and at least one writable container; otherwise
-            // nothing changes.
+            // the switch is drawn back as it was.
             if (!(hasAccess && HasLicense) || !HasContainers)
             {
+                FallbackToDefaultStateWithEnabled(IsNativeSyncEnabled);
+                ReloadDataSource();
                 return;
             }
 
@@ -635,6 +638,7 @@ namespace QuabeRia.Apps.Common.ViewModel
 
             if (!hasAccess)
             {
+                ReloadDataSource();
                 return;
             }
 

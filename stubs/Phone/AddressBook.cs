@@ -194,6 +194,14 @@ namespace QuabeRia.Phone
             }
         }
 
+        /// <summary>"contacts delete NAME": the user deletes a contact from the address book.</summary>
+        public static void DeleteContactNamed(string name)
+        {
+            AddressBook book = DIContainer.Shared.Resolve<AddressBook>();
+            lock (book._lock)
+                book.Contacts.RemoveAll(c => c.Contact?.DisplayName == name);
+        }
+
         private static ContactDetails Copy(ContactDetails contact) =>
             JsonConvert.DeserializeObject<ContactDetails>(JsonConvert.SerializeObject(contact));
 

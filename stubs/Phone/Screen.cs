@@ -473,6 +473,8 @@ namespace QuabeRia.Phone
                         AddressBook.TryNativeSync();
                     return;
                 case "contacts":
+                    if (rest.StartsWith("delete "))
+                        AddressBook.DeleteContactNamed(rest.Substring(7));
                     AddressBook.PrintContacts();
                     return;
                 case "crash":
@@ -483,7 +485,7 @@ namespace QuabeRia.Phone
                     MainLoop.Stop();
                     return;
                 default:
-                    Print("Commands: show, tap N|text, long-press N, type N text, pick N choice, toggle N, date N yyyy-MM-dd, time N HH:mm, back, refresh [N], swipe N, answer text|N, sleep, resume, push name [json], crash, contacts, try [toggle N], quit");
+                    Print("Commands: show, tap N|text, long-press N, type N text, pick N choice, toggle N, date N yyyy-MM-dd, time N HH:mm, back, refresh [N], swipe N, answer text|N, sleep, resume, push name [json], crash, contacts [delete name], try [toggle N], quit");
                     return;
             }
         }

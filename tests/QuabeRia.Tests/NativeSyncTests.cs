@@ -153,5 +153,88 @@ namespace QuabeRia.Tests
             AddressBookShows(phone, "0 contact(s)");
             Assert.Contains("\"NativeSyncStatus\":2", server.Http.GetStringAsync(Admin + "state").Result);
         }
+
+        [Fact]
+        public void ASyncStartedWhileTheServerAsksForRemovalNeitherSyncsNorTurnsItBackOn()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            phone.SignIn();
+            Try(phone);
+            AddressBookShows(phone, "5 contact(s)");
+
+            Post(server, "folders/PFContacts/items", "{\"FirstName\":\"Zoe\",\"LastName\":\"New\"}");
+            Post(server, "user", "{\"NativeSyncStatus\":3}");
+            Try(phone);
+
+            Assert.DoesNotContain("Zoe New", AddressBookShows(phone, "contact(s)"));
+            Assert.DoesNotContain("\"NativeSyncStatus\":1", server.Http.GetStringAsync(Admin + "state").Result);
+        }
+
+        [Fact]
+        public void EnabledOnTheServerWithoutContactsAccessIsTurnedOffAndShownOff()
+        {
+            using var server = new ServerProcess();
+            Post(server, "user", "{\"NativeSyncStatus\":1}");
+            using var phone = new PhoneProcess(server, new Dictionary<string, string> { ["PHONE_CONTACTS_PERMISSION"] = "denied" });
+            phone.SignIn();
+            server.Poll("state", s => s.Contains("\"NativeSyncStatus\":2"));
+
+            OpenNativeSyncPage(phone);
+
+            Assert.Contains("(switch) off", phone.WaitFor("no access to your contacts"));
+        }
+
+        [Fact]
+        public void TurningItOnWithoutALicenceLeavesTheSwitchOffAndIdle()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            phone.SignIn();
+            OpenNativeSyncPage(phone);
+            phone.WaitFor("(switch) off");
+
+            phone.Send("try toggle (switch)");
+            Thread.Sleep(2000);
+
+            Assert.Contains("(switch) off", phone.Screen);
+            Assert.DoesNotContain("(busy)", phone.Screen);
+        }
+
+        [Fact]
+        public void AFailedFolderReloadStopsTheLoadingIndicator()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            phone.SignIn();
+            OpenNativeSyncPage(phone);
+            phone.WaitFor("QuabeRia - Alpha Contacts");
+            Post(server, "fail?path=nativesync/getfolders&status=500");
+
+            phone.Send("refresh");
+            Thread.Sleep(3000);
+
+            Assert.DoesNotContain("(busy)", phone.Screen);
+        }
+
+        [Fact]
+        public void AContactDeletedOnThePhoneAndChangedOnTheServerIsReaddedAfterAFailedSave()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            phone.SignIn();
+            Try(phone);
+            AddressBookShows(phone, "5 contact(s)");
+
+            phone.Send("contacts delete Ben Carter");
+            server.Http.PutAsync(Admin + "folders/PFContacts/items/CTben02", new StringContent("{\"LastName\":\"Carterson\"}")).Wait();
+            Post(server, "fail?path=nativesync/saveitemmap&status=500");
+            phone.Send("try");
+            phone.WaitFor(">> try: ", 60);
+            Post(server, "fail?path=nativesync/saveitemmap&status=0");
+            Try(phone);
+
+            Assert.Contains("Ben Carterson", AddressBookShows(phone, "5 contact(s)"));
+        }
     }
 }
