@@ -232,7 +232,6 @@ namespace QuabeRia.Apps.Common.Utils
 
                     if((!hasPermission || !HasCurrentContainer()) && statusChangedToEnabled) {
                         await SaveNativeSyncState(NativeSyncStatus.Disabled, cancellationToken);
-                        return;
                     }
                 }
                 CurrentNativeSyncStatus = user.NativeSyncStatus;

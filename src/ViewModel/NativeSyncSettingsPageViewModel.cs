@@ -638,7 +638,6 @@ namespace QuabeRia.Apps.Common.ViewModel
 
             if (!hasAccess)
             {
-                ReloadDataSource();
                 return;
             }
 

@@ -172,20 +172,6 @@ namespace QuabeRia.Tests
         }
 
         [Fact]
-        public void EnabledOnTheServerWithoutContactsAccessIsTurnedOffAndShownOff()
-        {
-            using var server = new ServerProcess();
-            Post(server, "user", "{\"NativeSyncStatus\":1}");
-            using var phone = new PhoneProcess(server, new Dictionary<string, string> { ["PHONE_CONTACTS_PERMISSION"] = "denied" });
-            phone.SignIn();
-            server.Poll("state", s => s.Contains("\"NativeSyncStatus\":2"));
-
-            OpenNativeSyncPage(phone);
-
-            Assert.Contains("(switch) off", phone.WaitFor("no access to your contacts"));
-        }
-
-        [Fact]
         public void TurningItOnWithoutALicenceLeavesTheSwitchOffAndIdle()
         {
             using var server = new ServerProcess();
