@@ -130,6 +130,22 @@ namespace QuabeRia.Tests
         }
 
         [Fact]
+        public void MovingTheEndDateMovesTheStartDate()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            OpenWeekView(phone);
+            phone.Send("tap Add event");
+            phone.WaitFor("Show As");
+            phone.Send("type 2 Yoga");
+            System.Threading.Thread.Sleep(600); // the editor ignores end date changes in its first 500 ms
+            phone.Send("date 8 " + Today.AddDays(3).ToString("yyyy-MM-dd"));
+            phone.Send("tap Save");
+
+            phone.WaitFor(Line(Today.AddDays(3), "09:00 AM - 09:30 AM", "Yoga"));
+        }
+
+        [Fact]
         public void EditingTheSeriesRenamesEveryOccurrence()
         {
             using var server = new ServerProcess();

@@ -291,6 +291,7 @@ namespace QuabeRia.Apps.Common.Pages.Appointments
 				_startDateTimeZonePickerView.TimeZoneChanged += StartTimeZoneChanged;
 				_startDateTimeZonePickerView.DateChanged += StartDateChanged;
 				_startDateTimeZonePickerView.TimeChanged += StartTimeChanged;
+				_endDateTimeZonePickerView.DateChanged += EndDateChanged;
 
 				// Called directly with null arguments so the pickers match the stored all-day
 				// value; the handler reads only the switch state and ignores its arguments.
