@@ -218,14 +218,24 @@ namespace QuabeRia.Apps.Common.Cache
             }
         }
 
+        /// <summary>
+        /// The watermark and preview syncs of one calendar run side by side, so their changes
+        /// wait for a save of the cache in progress.
+        /// </summary>
         public void UpdateAppointmentDetails(FolderCache folderCache, AppointmentCacheItem appointment)
         {
-            folderCache.UpdateOrAddAppt(appointment);
+            lock (_saveLock)
+            {
+                folderCache.UpdateOrAddAppt(appointment);
+            }
         }
 
         public void DeleteAppointmentDetails(FolderCache folderCache, AppointmentCacheItem appointment)
         {
-            folderCache.RemoveAppt(appointment);
+            lock (_saveLock)
+            {
+                folderCache.RemoveAppt(appointment);
+            }
         }
 
         /// <summary>

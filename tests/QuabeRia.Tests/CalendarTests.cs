@@ -73,6 +73,9 @@ namespace QuabeRia.Tests
             phone.WaitFor("Page: All Public Folders");
             phone.Send("tap Team Calendar");
             phone.WaitFor(Line(Today, "03:00 PM - 04:00 PM", "Weekly team meeting (moved)"));
+            // The watermark and preview syncs ran side by side without an error (a cache save
+            // racing a change is reported through me/SendError).
+            Assert.DoesNotContain("me/SendError", server.Http.GetStringAsync("/admin/requests").Result);
         }
 
         [Fact]
