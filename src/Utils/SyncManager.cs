@@ -267,8 +267,8 @@ namespace QuabeRia.Apps.Common.Utils
 		}
 
 		/// <summary>
-		/// Ignored while a sync is processing. On an exception processing is reset, so the user can
-		/// start again.
+		/// Ignored while a sync is processing. On a failed start or an exception processing is reset,
+		/// so the user can start again.
 		/// </summary>
 		async void SyncStartCommandAction()
 		{
@@ -300,6 +300,8 @@ namespace QuabeRia.Apps.Common.Utils
 					}
 
 				}
+				else
+					IsSyncProcessing = false;
 
 				RemoveCommandRequest(SyncStartCommandKey);
 			}

@@ -247,13 +247,11 @@ namespace QuabeRia.Apps.Common.ViewModel {
         /// </summary>
         private async Task ProcessReceivedUser (User user) {
             if (user == null) return;
+            // Read before User is replaced; with no previous user, stateChanged is false.
+            var currentState = User != null ? User.NativeSyncStatus : user.NativeSyncStatus;
             User = user;
 
             await Device.InvokeOnMainThreadAsync (async () => {
-                // With no current app user, the new status is used for both sides, so stateChanged
-                // is false and only an Enabled status can raise the alert.
-                var currentState = App.CurrentApp.User != null ?
-                         App.CurrentApp.User.NativeSyncStatus : user.NativeSyncStatus;
                 var updatedState = user.NativeSyncStatus;
                 bool stateChanged = currentState != updatedState;
 

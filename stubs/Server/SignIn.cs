@@ -77,6 +77,9 @@ namespace QuabeRia.Stubs.Server
                 string clientId = form.GetValueOrDefault("client_id"), scope = form.GetValueOrDefault("scope"), nonce = null;
                 lock (s.Lock)
                 {
+                    // admin/fail?path=oauth2/v2.0/token makes the token endpoint fail too.
+                    if (s.Faults.GetValueOrDefault("oauth2/v2.0/token") is > 0 and var fault)
+                        return Error("temporarily_unavailable", "AADSTS50196: The server failed (" + fault + ").", fault);
                     switch (form.GetValueOrDefault("grant_type"))
                     {
                         case "authorization_code":

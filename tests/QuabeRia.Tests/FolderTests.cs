@@ -155,5 +155,24 @@ namespace QuabeRia.Tests
 
             Assert.Matches(@"Up to date\s*\n\s*1 folder, 1 contact", phone.WaitFor("1 folder, 1 contact"));
         }
+
+        [Fact]
+        public void AFailedSyncNowCanBeTappedAgain()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            phone.SignIn();
+            phone.WaitFor("4 folders");
+            phone.Send("tap Up to date");
+            phone.WaitFor("Sync now");
+            server.Http.PostAsync("admin/fail?path=me/sync&status=500", null).Result.EnsureSuccessStatusCode();
+
+            phone.Send("tap Sync now");
+            server.Poll("requests", r => r.Contains("POST me/sync"));
+            server.Http.PostAsync("admin/fail?path=me/sync&status=0", null).Result.EnsureSuccessStatusCode();
+            phone.Send("tap Sync now");
+
+            phone.WaitFor("exceeded the limit of free QuabeRia Users");
+        }
     }
 }

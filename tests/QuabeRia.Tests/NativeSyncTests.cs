@@ -153,5 +153,20 @@ namespace QuabeRia.Tests
             AddressBookShows(phone, "0 contact(s)");
             Assert.Contains("\"NativeSyncStatus\":2", server.Http.GetStringAsync(Admin + "state").Result);
         }
+
+        [Fact]
+        public void AChangedNativeSyncStatusWarnsOfTheDeniedContactsPermission()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server, new Dictionary<string, string> { ["PHONE_CONTACTS_PERMISSION"] = "denied" });
+            phone.SignIn();
+            phone.WaitFor("4 folders");
+            Assert.DoesNotContain("grant access to your Contacts", phone.Output);
+
+            Post(server, "user", "{\"NativeSyncStatus\":0}");
+            phone.Send("resume");
+
+            phone.WaitFor("grant access to your Contacts");
+        }
     }
 }

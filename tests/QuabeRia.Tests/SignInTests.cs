@@ -158,5 +158,21 @@ namespace QuabeRia.Tests
 
             Assert.Equal("a.b@example.com", QuabeRia.Apps.Common.Pages.Soltenor.Decoder.DecodeToken("e30." + payload + "."));
         }
+
+        [Fact]
+        public void AFailedTokenExchangeShowsASignInError()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server, "Android");
+            server.Http.PostAsync("admin/fail?path=oauth2/v2.0/token&status=503", null).Result.EnsureSuccessStatusCode();
+
+            phone.WaitFor("(SignInPage)");
+            phone.Send("long-press Sign In");
+            phone.WaitFor("Dialog: Browser:");
+            phone.Send("answer Continue");
+
+            Assert.Contains("(SignInPage)", phone.WaitFor("Oops! The error occurred"));
+            Assert.DoesNotContain("Your session is expired", phone.Output);
+        }
     }
 }

@@ -247,12 +247,16 @@ $"client_id={Config.MsClientId}&client_info=1&scope=EWS.AccessAsUser.All+offline
             }
 
             // The outcome is read from InternalMSALData, not from the HTTP result. When it is
-            // null, nothing is passed on and no error is raised.
+            // null, no token was saved and the sign-in fails.
             if (_identityTokenHandler.InternalMSALData != null)
             {
 
                 await SendAunificationResult(_identityTokenHandler.InternalMSALData);
 
+            }
+            else
+            {
+                throw new InvalidOperationException("The sign-in did not return any token (" + (int)result.StatusCode + ").");
             }
 
         }
