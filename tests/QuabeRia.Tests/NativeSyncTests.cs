@@ -168,5 +168,74 @@ namespace QuabeRia.Tests
 
             phone.WaitFor("grant access to your Contacts");
         }
+
+        [Fact]
+        public void ASyncStartedWhileTheServerAsksForRemovalNeitherSyncsNorTurnsItBackOn()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            phone.SignIn();
+            Try(phone);
+            AddressBookShows(phone, "5 contact(s)");
+
+            Post(server, "folders/PFContacts/items", "{\"FirstName\":\"Zoe\",\"LastName\":\"New\"}");
+            Post(server, "user", "{\"NativeSyncStatus\":3}");
+            Try(phone);
+
+            Assert.DoesNotContain("Zoe New", AddressBookShows(phone, "contact(s)"));
+            Assert.DoesNotContain("\"NativeSyncStatus\":1", server.Http.GetStringAsync(Admin + "state").Result);
+        }
+
+        [Fact]
+        public void TurningItOnWithoutALicenceLeavesTheSwitchOffAndIdle()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            phone.SignIn();
+            OpenNativeSyncPage(phone);
+            phone.WaitFor("(switch) off");
+
+            phone.Send("try toggle (switch)");
+            Thread.Sleep(2000);
+
+            Assert.Contains("(switch) off", phone.Screen);
+            Assert.DoesNotContain("(busy)", phone.Screen);
+        }
+
+        [Fact]
+        public void AFailedFolderReloadStopsTheLoadingIndicator()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            phone.SignIn();
+            OpenNativeSyncPage(phone);
+            phone.WaitFor("QuabeRia - Alpha Contacts");
+            Post(server, "fail?path=nativesync/getfolders&status=500");
+
+            phone.Send("refresh");
+            Thread.Sleep(3000);
+
+            Assert.DoesNotContain("(busy)", phone.Screen);
+        }
+
+        [Fact]
+        public void AContactDeletedOnThePhoneAndChangedOnTheServerIsReaddedAfterAFailedSave()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            phone.SignIn();
+            Try(phone);
+            AddressBookShows(phone, "5 contact(s)");
+
+            phone.Send("contacts delete Ben Carter");
+            server.Http.PutAsync(Admin + "folders/PFContacts/items/CTben02", new StringContent("{\"LastName\":\"Carterson\"}")).Wait();
+            Post(server, "fail?path=nativesync/saveitemmap&status=500");
+            phone.Send("try");
+            phone.WaitFor(">> try: ", 60);
+            Post(server, "fail?path=nativesync/saveitemmap&status=0");
+            Try(phone);
+
+            Assert.Contains("Ben Carterson", AddressBookShows(phone, "5 contact(s)"));
+        }
     }
 }
