@@ -155,6 +155,21 @@ namespace QuabeRia.Tests
         }
 
         [Fact]
+        public void AChangedNativeSyncStatusWarnsOfTheDeniedContactsPermission()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server, new Dictionary<string, string> { ["PHONE_CONTACTS_PERMISSION"] = "denied" });
+            phone.SignIn();
+            phone.WaitFor("4 folders");
+            Assert.DoesNotContain("grant access to your Contacts", phone.Output);
+
+            Post(server, "user", "{\"NativeSyncStatus\":0}");
+            phone.Send("resume");
+
+            phone.WaitFor("grant access to your Contacts");
+        }
+
+        [Fact]
         public void ASyncStartedWhileTheServerAsksForRemovalNeitherSyncsNorTurnsItBackOn()
         {
             using var server = new ServerProcess();
