@@ -36,10 +36,25 @@ namespace QuabeRia.Tests
             throw new TimeoutException("The address book never showed \"" + text + "\":\n" + phone.Output.Substring(phone.Output.LastIndexOf(">> Address book:", StringComparison.Ordinal)));
         }
 
+        /// <summary>
+        /// A profile reload still in flight (the page reloads the user) cancels a running sync at
+        /// the licence check, as on a phone; such a try is repeated.
+        /// </summary>
         private static void Try(PhoneProcess phone)
         {
-            phone.Send("try");
-            phone.WaitFor(">> try: Success", 60);
+            for (int attempt = 0; ; attempt++)
+            {
+                int from = phone.Output.Length;
+                phone.Send("try");
+                DateTime until = DateTime.UtcNow.AddSeconds(60);
+                string said;
+                while (!(said = phone.Output.Substring(from)).Contains(">> try: ") && DateTime.UtcNow < until)
+                    Thread.Sleep(100);
+                if (said.Contains(">> try: Success"))
+                    return;
+                if (attempt == 2)
+                    throw new TimeoutException("The native sync try did not succeed:\n" + said);
+            }
         }
 
         private static string Post(ServerProcess server, string path, string json = "{}") =>
