@@ -19,6 +19,9 @@ namespace QuabeRia.Phone
 
         public static void Main(string[] args)
         {
+            // PHONE_TIMEZONE is the phone's zone: the app's TimeZoneInfo.Local reads TZ.
+            if (Environment.GetEnvironmentVariable("PHONE_TIMEZONE") is { Length: > 0 } zone)
+                Environment.SetEnvironmentVariable("TZ", zone);
             string dataFolder = Environment.GetEnvironmentVariable("PHONE_DATA")
                 ?? Path.Combine(Environment.CurrentDirectory, ".phone-data");
             Directory.CreateDirectory(dataFolder);

@@ -306,6 +306,24 @@ namespace QuabeRia.Stubs.Server
         static DateTime Utc(string s, DateTime fallback) =>
             DateTime.TryParse(s, null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var d) ? DateTime.SpecifyKind(d, DateTimeKind.Utc) : fallback;
 
+        /// <summary>An all-day item is kept on the dates its start and end fall on in its zone, at 00:00 (as the seeded ones).</summary>
+        static AppointmentCacheItem AllDayDates(AppointmentCacheItem a)
+        {
+            if (a.IsAllDay)
+            {
+                a.Start = DateOf(a.Start, a.StartTimeZoneValue);
+                a.End = DateOf(a.End, a.EndTimeZoneValue);
+            }
+            return a;
+        }
+
+        static DateTime DateOf(DateTime utc, string zone) => DateTime.SpecifyKind(
+            TimeZoneInfo.ConvertTimeFromUtc(utc.ToUniversalTime(), TimeZoneInfo.TryFindSystemTimeZoneById(zone ?? "", out var z) ? z : TimeZoneInfo.Utc).Date, DateTimeKind.Utc);
+
+        /// <summary>Whether a posted repeat gives the dates of the stored one: only a changed pattern drops the series' exceptions.</summary>
+        static bool SamePattern(AppointmentCacheItem stored, AppointmentCacheItem posted) =>
+            RecurrenceDates.Occurrences(stored).Select(o => o.Start.Date).SequenceEqual(RecurrenceDates.Occurrences(posted).Select(o => o.Start.Date));
+
         static void MapAppointments(RouteGroupBuilder g)
         {
             g.MapGet("appts/{folderId}/daysdescription", (string folderId, string startDateTime, string endDateTime) =>
@@ -354,7 +372,7 @@ namespace QuabeRia.Stubs.Server
                     if (posted.OccurrenceIndex is > 0 && !string.IsNullOrEmpty(a.RecurrenceJson) && posted.RecurrenceJson == null)
                     {
                         if (RecurrenceDates.OccurrenceStart(a, posted.OccurrenceIndex.Value) is not { } original) return NotFound("Occurrence");
-                        var occ = Store.Clone<AppointmentCacheItem>(posted);
+                        var occ = AllDayDates(Store.Clone<AppointmentCacheItem>(posted));
                         occ.UniqueId = a.UniqueId + "_" + posted.OccurrenceIndex;
                         occ.OriginalStart = original;
                         occ.RecurrenceJson = null;
@@ -366,7 +384,8 @@ namespace QuabeRia.Stubs.Server
                     else
                     {
                         var recurrence = posted.RecurrenceJson ?? a.RecurrenceJson;
-                        if (posted.RecurrenceJson != null || string.IsNullOrEmpty(recurrence))
+                        AllDayDates(posted);
+                        if (string.IsNullOrEmpty(recurrence) || (posted.RecurrenceJson != null && !SamePattern(a, posted)))
                         {
                             posted.ModifiedOccurrences = null;
                             posted.DeletedOccurrences = new();
@@ -394,6 +413,7 @@ namespace QuabeRia.Stubs.Server
                     if (!Perm(f).CanCreateItems) return Forbidden("create items in this folder");
                     if (posted == null) return Text("No appointment data", 400);
                     if (posted.End < posted.Start) return Text("The end must not be before the start", 400);
+                    AllDayDates(posted);
                     posted.UniqueId = posted.iCalUid = null;
                     posted.ModifiedOccurrences = null;
                     posted.DeletedOccurrences = new();

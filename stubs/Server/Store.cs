@@ -198,6 +198,7 @@ namespace QuabeRia.Stubs.Server
                     break;
                 case AppointmentCacheItem a:
                     a.ItemEffectiveRights = rights;
+                    foreach (var moved in a.ModifiedOccurrences ?? []) moved.ItemEffectiveRights = rights;
                     a.RequiredAttendees ??= [];
                     a.OptionalAttendees ??= [];
                     a.DeletedOccurrences ??= new();

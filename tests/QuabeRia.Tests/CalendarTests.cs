@@ -166,6 +166,9 @@ namespace QuabeRia.Tests
 
             phone.WaitFor(Line(Today.AddDays(14), "12:00 PM - 01:00 PM", "Team sync"));
             Assert.Contains("\"Subject\":\"Team sync\"", Calendar(server));
+            // The same repeat keeps the series' deleted and moved occurrences.
+            Assert.DoesNotContain(Line(Today.AddDays(-7), "12:00 PM - 01:00 PM", "Team sync"), phone.Screen);
+            Assert.Contains(Line(Today, "03:00 PM - 04:00 PM", "Weekly team meeting (moved)"), phone.Screen);
         }
 
         [Fact]
@@ -189,6 +192,32 @@ namespace QuabeRia.Tests
             Assert.Contains(Today.AddDays(-14).ToString("yyyy-MM-dd") + "T12:00:00Z", Calendar(server));
         }
 
+        /// <summary>An all-day event made on a phone east of UTC is kept and shown on its own day.</summary>
+        [Fact]
+        public void AnAllDayEventOnABerlinPhoneLandsOnItsDay()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server, new System.Collections.Generic.Dictionary<string, string> { ["PHONE_TIMEZONE"] = "Europe/Berlin" });
+            OpenCalendar(phone);
+            phone.WaitFor("Room 7");
+            phone.Send("tap Add event");
+            phone.WaitFor("Show As");
+            phone.Send("type 2 Holiday");
+            phone.Send("toggle 4");
+            phone.WaitFor("(switch) on");
+            string day = Today.AddDays(2).ToString("yyyy-MM-dd");
+            phone.Send("date 5 " + day);
+            phone.Send("date 6 " + day);
+            phone.Send("tap Save");
+            phone.WaitFor("Page: Team Calendar");
+            phone.Send("tap More");
+            phone.WaitFor("Dialog: Actions");
+            phone.Send("answer Week View");
+
+            phone.WaitFor(Line(Today.AddDays(2), "all day", "Holiday"));
+            Assert.Contains("\"Start\":\"" + day + "T00:00:00Z\"", Calendar(server));
+        }
+
         /// <summary>
         /// US spring-forward, 14 Mar 2027 07:00 UTC: an event at 03:00 UTC is 22:00 EST the day before,
         /// in the week view and in its details.
@@ -197,7 +226,7 @@ namespace QuabeRia.Tests
         public void AnEventBeforeTheDaylightSavingChangeKeepsTheOldOffset()
         {
             using var server = new ServerProcess();
-            using var phone = new PhoneProcess(server, new System.Collections.Generic.Dictionary<string, string> { ["TZ"] = "America/New_York", ["PHONE_TIMEZONE"] = "America/New_York" });
+            using var phone = new PhoneProcess(server, new System.Collections.Generic.Dictionary<string, string> { ["PHONE_TIMEZONE"] = "America/New_York" });
             AddAppointment(server, "{\"Subject\":\"Late call\",\"Start\":\"2027-03-14T03:00:00Z\",\"End\":\"2027-03-14T04:00:00Z\",\"StartTimeZoneValue\":\"America/New_York\",\"EndTimeZoneValue\":\"America/New_York\"}");
             OpenCalendar(phone);
             phone.WaitFor("Page: Team Calendar");
