@@ -239,6 +239,18 @@ namespace QuabeRia.Apps.Common.Cache
         }
 
         /// <summary>
+        /// Sorts a cached folder's contacts in the current sort order, between saves of its cache.
+        /// </summary>
+        public void SortContacts(Folder folder)
+        {
+            var folderCache = GetFolderCache(folder);
+            lock (_saveLock)
+            {
+                folderCache?.SortContacts();
+            }
+        }
+
+        /// <summary>
         /// Returns false when the contact is not cached.
         /// </summary>
         public async Task<bool> RemoveContactFromCacheAsync(Folder folder, string contactId, CancellationToken cancellationToken)
@@ -405,11 +417,15 @@ namespace QuabeRia.Apps.Common.Cache
                         break;
                     }
 
-                    foreach (var item in diff.ContactItems ?? new List<DiffFolderContactItem>())
+                    // A subfolder sync of the same folder may be saving this cache meanwhile.
+                    lock (_saveLock)
                     {
-                        ApplyContactItem(folderCache, item);
+                        foreach (var item in diff.ContactItems ?? new List<DiffFolderContactItem>())
+                        {
+                            ApplyContactItem(folderCache, item);
+                        }
+                        folderCache.SortContacts();
                     }
-                    folderCache.SortContacts();
                     folderCache.WaterMark = diff.NextWatermark;
                     folderCache.MoreAvaliable = diff.MoreAvaliable;
                     SaveToFile(folderCache);

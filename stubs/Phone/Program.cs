@@ -8,6 +8,7 @@ using System.Threading;
 using Newtonsoft.Json;
 using QuabeRia.Apps.Common;
 using QuabeRia.Apps.Common.DI;
+using QuabeRia.Apps.Common.PlatformServices;
 using QuabeRia.Apps.Services;
 using Xamarin.Forms;
 
@@ -100,14 +101,16 @@ namespace QuabeRia.Phone
 
         /// <summary>
         /// The app crashes: the head's unhandled-exception handler reports it as a crash, and the
-        /// user opens the app again.
+        /// user opens the app again. As in a new process, the crashed app gets no OnSleep and
+        /// keeps none of its handlers.
         /// </summary>
         public static void Crash()
         {
             QuabeRia.Apps.Common.Utils.Log.Error(new InvalidOperationException("The app crashed"), isCrash: true);
             var crashed = (App)Application.Current;
-            crashed.SendSleep();
             crashed.StopAppTimer();
+            crashed.ViewModel.UnSubscribeEvents();
+            ((PushRegistrator)DependencyService.Get<IPushRegistrator>()).DropHandlers();
             Screen.Print("The app crashed; opening it again");
             var app = new App();
             app.SendStart();

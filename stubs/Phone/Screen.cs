@@ -619,12 +619,18 @@ namespace QuabeRia.Phone
             if (page.SendBackButtonPressed())
                 return;
             INavigation navigation = Application.Current.MainPage.Navigation;
-            if (navigation.ModalStack.Count > 0)
-                navigation.PopModalAsync();
-            else if (page.Navigation.NavigationStack.Count > 1)
-                page.Navigation.PopAsync();
-            else
+            bool modal = navigation.ModalStack.Count > 0;
+            if (!modal && page.Navigation.NavigationStack.Count < 2)
+            {
                 Print("Back at the first page: the app goes to the background");
+                return;
+            }
+            // As on a phone, the page disappears before its navigation page raises Popped.
+            ((IPageController)page).SendDisappearing();
+            if (modal)
+                navigation.PopModalAsync();
+            else
+                page.Navigation.PopAsync();
         }
 
         private static void PullToRefresh(string rest)

@@ -226,6 +226,9 @@ namespace QuabeRia.Phone
         }
 
         public void UnregisterFromRemoteNotifications() => Token = null;
+
+        /// <summary>The app's process ends: its handlers go; the token stays with the phone.</summary>
+        public void DropHandlers() => OnTokenReceived = null;
     }
 
     public class BackgroundExecutor : IBackgroundExecutor

@@ -73,6 +73,12 @@ namespace QuabeRia.Tests
             phone.Send("type 1 order");
 
             string screen = phone.WaitFor("Search Results: 1 messages");
+            // The count may be printed a moment before the rows are replaced.
+            for (int i = 0; i < 50 && screen.Contains("Anna Becker"); i++)
+            {
+                Thread.Sleep(100);
+                screen = phone.Screen;
+            }
             Assert.Contains("Ben Carter", screen);
             Assert.DoesNotContain("Anna Becker", screen);
         }

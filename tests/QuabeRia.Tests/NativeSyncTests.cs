@@ -135,9 +135,13 @@ namespace QuabeRia.Tests
             using var server = new ServerProcess();
             using var phone = new PhoneProcess(server);
             phone.SignIn();
-            OpenNativeSyncPage(phone);
+            phone.Send("push ShowNativeSync {\"folder\":\"PFContacts\"}");
+            phone.WaitFor("Page: Native Sync");
             Try(phone);
             phone.WaitFor("(switch) on");
+            // The page's list is rebuilt (as after the push's reload): the old cell's switch is unbound.
+            phone.Send("refresh");
+            Thread.Sleep(3000);
 
             phone.Send("try toggle (switch)");
             phone.WaitFor("Dialog: Please confirm");

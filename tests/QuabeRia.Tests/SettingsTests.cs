@@ -71,6 +71,8 @@ namespace QuabeRia.Tests
             {
                 dataFolder = phone.DataFolder;
                 phone.SignIn();
+                phone.OpenFolder("Company Contacts");
+                phone.WaitFor("Zoe Adams");
                 OpenSettings(phone);
                 phone.Send("tap Contacts");
                 foreach (string row in new[] { "Sort order", "Display as" })
@@ -83,6 +85,8 @@ namespace QuabeRia.Tests
                 phone.WaitFor("Page: Contact settings");
                 phone.Send("back");
                 phone.WaitFor("Page: Settings");
+                phone.Send("back");
+                WaitUntil(phone, s => s.Contains("Adams Zoe") && s.IndexOf("Adams Zoe") < s.IndexOf("Becker Anna"));
             }
 
             using var again = new PhoneProcess(server, dataFolder: dataFolder);

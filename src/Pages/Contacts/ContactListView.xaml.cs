@@ -98,7 +98,8 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
             CacheApp.Cache.FolderCacheLoadedEvent += Cache_FolderCacheLoadedEvent;
 
             // Reloads on each appearance because cache updates may have arrived while the handlers
-            // were detached.
+            // were detached, or the sort order changed in the settings.
+            CacheApp.Cache.SortContacts(_folder);
             UpdateContactList();
         }
         public override void OnDisappearing()

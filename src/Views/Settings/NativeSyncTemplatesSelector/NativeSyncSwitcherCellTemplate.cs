@@ -89,17 +89,17 @@ namespace QuabeRia.Apps.Common.Views.Settings.NativeSyncTemplatesSelector
 
         /// <summary>
         /// Forwards a toggle to the model only when the value differs from the last one forwarded,
-        /// or none has been forwarded yet.
+        /// or none has been forwarded yet. An unbound switch (a discarded cell) is ignored and its
+        /// value is not recorded.
         /// </summary>
         private static void SyncSwitch_Toggled(object sender, ToggledEventArgs e)
         {
-            if (result != e.Value || !result.HasValue)
+            // The cast assumes the bound item is a SwitchModel.
+            if (sender is Switch switcher && switcher.BindingContext != null)
             {
-                result = e.Value;
-                // The cast assumes the bound item is a SwitchModel, and nothing happens when no
-                // item is bound.
-                if (sender is Switch switcher && switcher.BindingContext != null)
+                if (result != e.Value || !result.HasValue)
                 {
+                    result = e.Value;
                     ((Models.NativeSync.SwitchModel)switcher.BindingContext).OnToggleCallback(e.Value);
                 }
             }
