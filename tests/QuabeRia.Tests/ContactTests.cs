@@ -109,7 +109,7 @@ namespace QuabeRia.Tests
             phone.Send("tap (tap)");
             phone.WaitFor("Add New Contact");
             phone.Send("answer Add New Contact");
-            phone.WaitFor("add phone");
+            phone.WaitFor("(toolbar) Save"); // shown once the fields are laid out
             phone.Send("type 3 Greta");
             phone.Send("type 4 Hansen");
             Thread.Sleep(1000);
@@ -131,7 +131,8 @@ namespace QuabeRia.Tests
             phone.WaitFor("[2] (image)");
             phone.Send("tap Save");
 
-            Assert.Contains("Greta Hansen", phone.WaitFor("5 contacts"));
+            phone.WaitFor("5 contacts");
+            phone.WaitFor("Greta Hansen");
             string stored = Contacts(server);
             Assert.Matches("\"HasPhoto\":true,\"PhotoSize\":70,\"Data\":\\{[^}]*\"DisplayName\":\"Greta Hansen\"", stored);
             Assert.Contains("{\"Name\":\"MobilePhone\",\"Title\":\"Mobile\",\"Value\":\"+1 555 0123\"", stored);
@@ -159,8 +160,7 @@ namespace QuabeRia.Tests
             phone.Send("answer No");
             phone.Send("tap Save");
 
-            Assert.Contains("Anna Berger", phone.WaitFor("(ContactDetailsPage)"));
-            phone.WaitFor("Anna Berger");
+            Assert.Contains("(ContactDetailsPage)", phone.WaitFor("Anna Berger"));
             phone.Send("back");
             phone.WaitFor("(FolderDataPage)");
             Assert.Contains("(FolderDataPage)", phone.WaitFor("Anna Berger"));
