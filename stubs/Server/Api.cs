@@ -378,7 +378,6 @@ namespace QuabeRia.Stubs.Server
                         occ.RecurrenceJson = null;
                         occ.OccurrenceIndex = null;
                         occ.ModifiedOccurrences = null;
-                        occ.ItemEffectiveRights = a.ItemEffectiveRights;
                         a.ModifiedOccurrences = (a.ModifiedOccurrences ?? []).Where(m => m.OriginalStart.Date != original.Date).Append(occ).ToArray();
                     }
                     else
