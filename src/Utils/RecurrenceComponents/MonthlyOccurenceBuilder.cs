@@ -61,12 +61,12 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
                     {
                         dayOfMonth = getDaysInMonth;
                     }
-                    else if (localStart.Day < recurrencePattern.DayOfMonth)
+                    if (localStart.Day < dayOfMonth)
                     {
-                        // Moves forward to the pattern day within the same month, e.g. a start on
-                        // the 3rd with DayOfMonth 15 moves 12 days. All three starts move together
-                        // so they stay in step.
-                        var days = recurrencePattern.DayOfMonth - localStart.Day;
+                        // Moves forward to the pattern day (or the month's last day) within the
+                        // same month, e.g. a start on the 3rd with DayOfMonth 15 moves 12 days.
+                        // All three starts move together so they stay in step.
+                        var days = dayOfMonth - localStart.Day;
 
                         if (days > 0)
                         {

@@ -58,6 +58,10 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
           var xx2 = currentLocalStart.DateOfMonth(dayOfWeek, index);
           if (xx == null || xx2 == null)
           {
+            // A month without that day is skipped; the step still moves on.
+            current = _appt.Start.AddMonths(interval * counter);
+            currentLocalStart = localStart.AddMonths(interval * counter);
+            counter++;
             continue;
           }
 

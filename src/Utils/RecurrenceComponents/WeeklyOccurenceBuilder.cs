@@ -81,6 +81,8 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
                 {
                     localStart = TimeZoneInfo.ConvertTime(_appt.Start, _appt.StartTimeZone);
                     currentStartUtc = App.CurrentApp.UtilsPlatformService.ConvertTimeToUtc(localStart, _appt.StartTimeZone);
+                    // The walk goes by the series-zone day, so the week starts from it.
+                    weekStartIndex = week.ToList().IndexOf(localStart.DayOfWeek);
                 }
 
                 do

@@ -59,9 +59,9 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
                 var startDate = new DateTime(_appt.Start.Year, (int)recurrencePattern.Month, recurrencePattern.DayOfMonth, _appt.Start.Hour, _appt.Start.Minute, _appt.Start.Second, DateTimeKind.Local);
 
                 // If the start is past this year's pattern date, the series begins on next year's
-                // pattern date; otherwise on the series start. E.g. an October start with a March
-                // pattern begins the following March.
-                var dtStart = aux > outlookDate ? startDate.AddYears(1) : _appt.Start;
+                // pattern date; before it, on this year's; otherwise on the series start. E.g. an
+                // October start with a March pattern begins the following March.
+                var dtStart = aux > outlookDate ? startDate.AddYears(1) : aux < outlookDate ? startDate : _appt.Start;
 
                 var current = dtStart;
 

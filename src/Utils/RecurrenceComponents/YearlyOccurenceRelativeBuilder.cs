@@ -51,6 +51,9 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
           var xx = currentStart.DateOfMonth(dayOfWeek, index);
           if (xx == null)
           {
+            // A year without that day is skipped; the step still moves on.
+            currentStart = current.AddYears(interval * counter);
+            counter++;
             continue;
           }
 
