@@ -848,8 +848,9 @@ namespace QuabeRia.Apps.Common
                     DateTime inter1 = utc.AddHours(i - 1);
                     // Events earlier than the hour before the change keep the offset before it
                     // (start), and later ones go through ConvertTime. When i is 1, inter1 is
-                    // midnight UTC, so no event of that date takes the first branch.
-                    return eventUTCDate < inter1 ? eventUTCDate.AddTicks(start.Ticks) : TimeZoneInfo.ConvertTime(eventUTCDate, TimeZoneInfo.Local);
+                    // midnight UTC, so no event of that date takes the first branch. Both give
+                    // local time.
+                    return eventUTCDate < inter1 ? DateTime.SpecifyKind(eventUTCDate.AddTicks(start.Ticks), DateTimeKind.Local) : TimeZoneInfo.ConvertTime(eventUTCDate, TimeZoneInfo.Local);
                 }
             }
 

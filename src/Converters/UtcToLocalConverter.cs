@@ -32,7 +32,7 @@ namespace QuabeRia.Apps.Common.Converters
                 }
             }
 
-            var localDateTime = inDateTime;
+            var localDateTime = inDateTime.ToLocalTime();
 
             if (parameter is string)
             {

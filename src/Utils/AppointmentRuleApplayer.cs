@@ -199,7 +199,7 @@ namespace QuabeRia.Apps.Common.Utils
             var apptDate = date.ToUniversalTime();
             apptDate = apptDate.AddHours(timeZoneInfo.BaseUtcOffset.Hours);
             apptDate = apptDate.AddMinutes(timeZoneInfo.BaseUtcOffset.Minutes);
-            result = timeZoneInfo.IsDaylightSavingTime(apptDate);
+            result = timeZoneInfo.IsDaylightSavingTime(DateTime.SpecifyKind(apptDate, DateTimeKind.Unspecified));
             return result;
         }
 
