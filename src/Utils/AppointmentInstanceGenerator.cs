@@ -78,7 +78,7 @@ namespace QuabeRia.Apps.Common.Utils
         {
             // For example, an appointment from 22:00 to 00:00 the next day becomes 22:00 to
             // 23:59:59, which keeps it on its start day.
-            return appt.Start.Date != appt.End.Date ? appt.End.AddSeconds(-1) : appt.End;
+            return appt.Start.Date != appt.End.Date ? appt.Start.Date.AddDays(1).AddSeconds(-1) : appt.End;
         }
 
         public IEnumerable<Appointment> BuildApptsForDayView(FolderCache folderCache, DateTime date)
