@@ -94,13 +94,12 @@ namespace QuabeRia.Apps.Common.Services.Appointments
             /// <summary>
             /// Upsert: updates the stored mode or inserts a new row, inside one write transaction.
             /// </summary>
-            public Task UpdateCalendarView(string folderId, CalendarViewMode calendarViewMode)
+            public async Task UpdateCalendarView(string folderId, CalendarViewMode calendarViewMode)
             {
-                // The realm is disposed when the method returns, while WriteAsync may still be
-                // running.
+                // The realm is disposed only once WriteAsync has finished.
                 using (var realm = RealmInstance())
                 {
-                    return realm.WriteAsync(db =>
+                    await realm.WriteAsync(db =>
                     {
                         var instance = db.All<CalendarData>().FirstOrDefault(it => it.FolderId == folderId);
 

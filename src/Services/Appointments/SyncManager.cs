@@ -57,6 +57,7 @@ namespace QuabeRia.Apps.Common.Services.Appointments
 				string waterMark = folderCache?.WaterMark ?? "";
 
 				var itemsDiff = await ReadFolderAppointments(folderCache.Base64EntryId, waterMark, pageSize, TimeZone.Id, cancellationToken).ConfigureAwait(false);
+				isMoreAvaliable = false;
 
 				// A null response ends the loop, since isMoreAvaliable stays false.
 				if (itemsDiff != null)
