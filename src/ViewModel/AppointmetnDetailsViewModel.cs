@@ -229,13 +229,14 @@ namespace QuabeRia.Apps.Common.ViewModel
             }
             catch (DeleteAppointmentException ex)
             {
-                // The delete exception's message is passed to listeners; other errors are only
-                // logged and report an empty message.
+                // The delete exception's message is passed to listeners; other errors are
+                // logged and report their own message, so a failure never looks like success.
                 errorMessage = ex.Message;
             }
             catch (Exception ex)
             {
                 Log.Error(ex, false);
+                errorMessage = ex.Message;
             }
             finally
             {

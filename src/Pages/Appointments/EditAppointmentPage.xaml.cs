@@ -219,7 +219,7 @@ namespace QuabeRia.Apps.Common.Pages.Appointments
 			{
 				// A new event with no entered data closes without a prompt. Confirmed discards pop
 				// without animation.
-				if (!updatedApptDetails.IsEmpty())
+				if (updatedApptDetails?.IsEmpty() != true)
 				{
 					var answer = await CurrentApp.MainPage.DisplayAlert("New Event", "Are you sure you want to cancel changes?", "Yes", "No");
 					if (answer)
@@ -237,7 +237,7 @@ namespace QuabeRia.Apps.Common.Pages.Appointments
 				var comparer = new AppointmentExtendedEqualsComparer();
 				// Unsaved changes are detected by comparing the original with a snapshot built
 				// from the current controls.
-				var isEqual = comparer.Equals(_apDetails, updatedApptDetails);
+				var isEqual = updatedApptDetails != null && comparer.Equals(_apDetails, updatedApptDetails);
 				if (!isEqual)
 				{
 					var answer = await CurrentApp.MainPage.DisplayAlert("Edit Event", "Are you sure you want to cancel changes?", "Yes", "No");
@@ -572,10 +572,11 @@ namespace QuabeRia.Apps.Common.Pages.Appointments
 			catch (Exception ex)
 			{
 				Log.Error(ex);
+				updatedApptDetails = null;
 			}
 
-			// Any exception is logged and the partly filled object is still returned, so
-			// validation and comparison run on whatever fields were set.
+			// Any exception is logged and null is returned, so no partly filled object is
+			// validated or sent.
 			return updatedApptDetails;
 		}
 
