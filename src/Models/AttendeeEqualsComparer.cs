@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace QuabeRia.Apps.Common.Models
 {
     /// <summary>
-    /// Equality is by hash code, so attendees with the same address, or both without one, count as
+    /// Equality is by address, so attendees with the same address, or both without one, count as
     /// equal.
     /// </summary>
     public class AttendeeEqualsComparer : IEqualityComparer<Attendee>
@@ -12,7 +12,7 @@ namespace QuabeRia.Apps.Common.Models
         {
             if (x == null && y == null) return true;
             if (x == null || y == null) return false;
-            return x.GetHashCode() == y.GetHashCode();
+            return string.IsNullOrEmpty(x.Address) ? string.IsNullOrEmpty(y.Address) : x.Address == y.Address;
         }
 
         public int GetHashCode(Attendee obj)

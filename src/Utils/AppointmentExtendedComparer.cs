@@ -10,7 +10,7 @@ namespace QuabeRia.Apps.Common.Utils
     {
         public int Compare(AppointmentExtended x, AppointmentExtended y)
         {
-            if (x == null) return 1;
+            if (x == null) return y == null ? 0 : 1;
             if (y == null) return -1;
 
             return x.Start.TimeOfDay.CompareTo(y.Start.TimeOfDay);

@@ -60,6 +60,7 @@ namespace QuabeRia.Apps.Common.Views
                 if (showAsField != null)
                 {
                     this.labShowAs.Text = "Show As: " + showAsField.Title;
+                    this.labShowAs.IsVisible = true;
                 }
                 else
                     this.labShowAs.IsVisible = false;
