@@ -24,9 +24,17 @@ namespace QuabeRia.Stubs.Server
                 lock (s.Lock)
                 {
                     s.Requests.Add(ctx.Request.Method + " " + path[(Routes.Base.Length + 1)..]);
-                    status = s.Faults.FirstOrDefault(f => path.Contains(f.Key, StringComparison.OrdinalIgnoreCase)).Value;
+                    var fault = s.Faults.FirstOrDefault(f => path.Contains(f.Key, StringComparison.OrdinalIgnoreCase));
+                    status = fault.Value;
+                    if (status != 0 && s.FaultsAfter.GetValueOrDefault(fault.Key) is > 0 and var after)
+                    {
+                        s.FaultsAfter[fault.Key] = after - 1;
+                        status = 0;
+                    }
                 }
                 if (status == 0) await next();
+                else if (status < 0) ctx.Abort();
+                else if (status == 204) ctx.Response.StatusCode = 204;
                 else await Api.Text("The server failed (" + status + ")", status).ExecuteAsync(ctx);
             });
             var g = app.MapGroup("/admin");
@@ -34,10 +42,11 @@ namespace QuabeRia.Stubs.Server
                 ctx.HttpContext.Connection.RemoteIpAddress is { } ip && System.Net.IPAddress.IsLoopback(ip) ? await next(ctx) : Results.StatusCode(403));
 
             g.MapPost("signin/refuse", (bool on) => { lock (s.Lock) s.RefuseSignIn = on; return Results.Json(new { RefuseSignIn = on }); });
-            // Requests to API paths containing `path` are answered with `status` (0 stops it).
-            g.MapPost("fail", (string path, int status) =>
+            // Requests to API paths containing `path` are answered with `status` (0 stops it) once
+            // `after` more have passed: 204 with no body, a negative status drops the connection.
+            g.MapPost("fail", (string path, int status, int? after) =>
             {
-                lock (s.Lock) { if (status == 0) s.Faults.Remove(path); else s.Faults[path] = status; return Api.J(s.Faults); }
+                lock (s.Lock) { s.FaultsAfter[path] = after ?? 0; if (status == 0) s.Faults.Remove(path); else s.Faults[path] = status; return Api.J(s.Faults); }
             });
             g.MapGet("requests", () => { lock (s.Lock) return Api.J(s.Requests); });
             g.MapPost("tokens/revoke", () => { lock (s.Lock) s.AccessTokens.Clear(); return Results.Ok(); });

@@ -76,6 +76,8 @@ namespace QuabeRia.Stubs.Server
         /// <summary>API calls answered so far ("GET me"), and the errors to answer for paths containing a key.</summary>
         public readonly List<string> Requests = new();
         public readonly Dictionary<string, int> Faults = new(StringComparer.OrdinalIgnoreCase);
+        /// <summary>How many more requests a fault lets through before it answers.</summary>
+        public readonly Dictionary<string, int> FaultsAfter = new(StringComparer.OrdinalIgnoreCase);
         public readonly Dictionary<Guid, InitCache> InitCaches = new();
         public long NativeSyncPoint;
         public DateTime? SyncStartedAt;

@@ -228,17 +228,65 @@ namespace QuabeRia.Tests
             using var server = new ServerProcess();
             using var phone = new PhoneProcess(server, new System.Collections.Generic.Dictionary<string, string> { ["PHONE_TIMEZONE"] = "America/New_York" });
             AddAppointment(server, "{\"Subject\":\"Late call\",\"Start\":\"2027-03-14T03:00:00Z\",\"End\":\"2027-03-14T04:00:00Z\",\"StartTimeZoneValue\":\"America/New_York\",\"EndTimeZoneValue\":\"America/New_York\"}");
+            AddAppointment(server, "{\"Subject\":\"Evening class\",\"Start\":\"2027-03-14T03:00:00Z\",\"End\":\"2027-03-14T04:00:00Z\",\"StartTimeZoneValue\":\"America/New_York\",\"EndTimeZoneValue\":\"America/New_York\","
+                + "\"RecurrenceJson\":\"{\\\"Type\\\":\\\"DailyPattern\\\",\\\"Interval\\\":1,\\\"NumberOfOccurrences\\\":2,\\\"StartDate\\\":\\\"2027-03-13T00:00:00Z\\\"}\"}");
             OpenCalendar(phone);
             phone.WaitFor("Page: Team Calendar");
             phone.Send("tap More");
             phone.WaitFor("Dialog: Actions");
             phone.Send("answer Week View");
             string line = Line(new DateTime(2027, 3, 13), "10:00 PM - 11:00 PM", "Late call");
-            phone.WaitFor(line);
+            string screen = phone.WaitFor(line);
+
+            // A series starting then keeps its evening time on both days.
+            Assert.Contains(Line(new DateTime(2027, 3, 13), "10:00 PM - 11:00 PM", "Evening class") + "\n", screen);
+            Assert.Contains(Line(new DateTime(2027, 3, 14), "10:00 PM - 11:00 PM", "Evening class") + "\n", screen);
 
             phone.Send("tap " + line);
             phone.WaitFor("03/13/2027 22:00 - 03/13/2027 23:00");
         }
+
+        /// <summary>A delete that fails on the network shows an error and leaves the event.</summary>
+        [Fact]
+        public void ADeleteLostOnTheNetworkShowsAnError()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            OpenWeekView(phone);
+            string review = Line(Today.AddDays(1), "09:00 AM - 10:30 AM", "Quarterly review");
+
+            phone.Send("tap " + review);
+            phone.WaitFor("Board room");
+            server.Http.PostAsync("admin/fail?path=appts/instances/delete&status=-1", null).Result.EnsureSuccessStatusCode();
+            TapUntil(phone, "Delete Event", "Dialog: Are you sure you want to delete this event?");
+            phone.Send("answer Delete Event");
+
+            phone.WaitFor("Dialog: Error!");
+            Assert.Contains("\"Subject\":\"Quarterly review\"", Calendar(server));
+        }
+
+        /// <summary>A sync page answered with nothing after a page that had more ends the sync.</summary>
+        [Fact]
+        public void AnEmptySyncPageEndsTheSync()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            OpenWeekView(phone);
+            var day = new DateTime(2027, 5, 3, 10, 0, 0, DateTimeKind.Utc);
+            for (int i = 0; i < 101; i++)
+                AddAppointment(server, "{\"Subject\":\"Slot " + i + "\",\"Start\":\"" + day.ToString("s") + "Z\",\"End\":\"" + day.AddHours(1).ToString("s") + "Z\",\"StartTimeZoneValue\":\"Europe/London\",\"EndTimeZoneValue\":\"Europe/London\"}");
+            server.Http.PostAsync("admin/fail?path=appts/readAppts1dot3&status=204&after=1", null).Result.EnsureSuccessStatusCode();
+            int before = SyncPages(server);
+
+            phone.Send("tap Refresh");
+            phone.WaitFor("Slot 0");
+            System.Threading.Thread.Sleep(3000);
+
+            Assert.Equal(before + 2, SyncPages(server));
+        }
+
+        static int SyncPages(ServerProcess server) =>
+            System.Text.RegularExpressions.Regex.Matches(server.Http.GetStringAsync("/admin/requests").Result, "POST appts/readAppts1dot3").Count;
     }
 
     /// <summary>One signed-in phone in week view; each case adds a series and reads its lines.</summary>
@@ -283,10 +331,14 @@ namespace QuabeRia.Tests
         [InlineData("MonthlyFirstWeekday", "2027-01-01", "\"Type\":\"RelativeMonthlyPattern\",\"Interval\":1,\"DayOfTheWeek\":\"Weekday\",\"DayOfTheWeekIndex\":\"First\",\"NumberOfOccurrences\":3", "Fri 1 Jan|Mon 1 Feb|Mon 1 Mar", "Fri 29 Jan|Fri 26 Feb")]
         [InlineData("Yearly", "2027-01-20", "\"Type\":\"YearlyPattern\",\"Month\":\"January\",\"DayOfMonth\":20,\"NumberOfOccurrences\":2", "Wed 20 Jan|Thu 20 Jan", "Sat 20 Jan")]
         [InlineData("YearlySecondTuesday", "2027-03-09", "\"Type\":\"RelativeYearlyPattern\",\"DayOfTheWeek\":\"Tuesday\",\"DayOfTheWeekIndex\":\"Second\",\"Month\":\"March\",\"NumberOfOccurrences\":2", "Tue 9 Mar|Tue 14 Mar", "Thu 9 Mar")]
-        public void TheSeriesIsExpandedIntoItsOccurrences(string name, string first, string pattern, string shown, string hidden)
+        [InlineData("YearlyLaterInTheYear", "2027-01-05", "\"Type\":\"YearlyPattern\",\"Month\":\"March\",\"DayOfMonth\":20,\"NumberOfOccurrences\":2", "Sat 20 Mar|Mon 20 Mar", "Tue 5 Jan|Wed 5 Jan")]
+        [InlineData("MonthlyOn31st", "2027-04-05", "\"Type\":\"MonthlyPattern\",\"Interval\":1,\"DayOfMonth\":31,\"NumberOfOccurrences\":2", "Fri 30 Apr|Mon 31 May", "Mon 5 Apr")]
+        // Monday 23:00 in Samoa is Tuesday 10:00 UTC; every other Samoan week, Sunday first.
+        [InlineData("FortnightlySamoa", "2027-01-05", "\"Type\":\"WeeklyPattern\",\"Interval\":2,\"DaysOfTheWeek\":[\"Monday\",\"Saturday\"],\"FirstDayOfWeek\":\"Sunday\",\"NumberOfOccurrences\":4", "Tue 5 Jan|Sun 10 Jan|Tue 19 Jan|Sun 24 Jan", "Sun 17 Jan|Sun 31 Jan", "Pacific/Pago_Pago")]
+        public void TheSeriesIsExpandedIntoItsOccurrences(string name, string first, string pattern, string shown, string hidden, string zone = "Europe/London")
         {
             var start = DateTime.Parse(first, CultureInfo.InvariantCulture);
-            string json = "{\"Subject\":\"" + name + "\",\"Start\":\"" + first + "T10:00:00Z\",\"End\":\"" + first + "T11:00:00Z\",\"StartTimeZoneValue\":\"Europe/London\",\"EndTimeZoneValue\":\"Europe/London\","
+            string json = "{\"Subject\":\"" + name + "\",\"Start\":\"" + first + "T10:00:00Z\",\"End\":\"" + first + "T11:00:00Z\",\"StartTimeZoneValue\":\"" + zone + "\",\"EndTimeZoneValue\":\"" + zone + "\","
                 + "\"RecurrenceJson\":\"{" + pattern.Replace("\"", "\\\"") + ",\\\"StartDate\\\":\\\"" + start.ToString("s") + "Z\\\"}\"}";
             _stand.Server.Http.PostAsync("/admin/folders/PFCalendar/items", new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
             _stand.Phone.Send("tap Refresh");
@@ -297,6 +349,17 @@ namespace QuabeRia.Tests
                 Assert.Contains(day + " 10:00 AM - 11:00 AM " + name + "\n", screen);
             foreach (string day in hidden.Split('|'))
                 Assert.DoesNotContain(day + " 10:00 AM - 11:00 AM " + name + "\n", screen);
+        }
+
+        /// <summary>An event through the night keeps its start day's line, up to that day's end.</summary>
+        [Fact]
+        public void AnOvernightEventEndsOnItsStartDay()
+        {
+            string json = "{\"Subject\":\"Night shift\",\"Start\":\"2027-01-11T20:00:00Z\",\"End\":\"2027-01-12T08:00:00Z\",\"StartTimeZoneValue\":\"Europe/London\",\"EndTimeZoneValue\":\"Europe/London\"}";
+            _stand.Server.Http.PostAsync("/admin/folders/PFCalendar/items", new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            _stand.Phone.Send("tap Refresh");
+
+            _stand.Phone.WaitFor("Mon 11 Jan 08:00 PM - 11:59 PM Night shift");
         }
 
         [Fact]
