@@ -332,6 +332,7 @@ namespace QuabeRia.Tests
         [InlineData("Yearly", "2027-01-20", "\"Type\":\"YearlyPattern\",\"Month\":\"January\",\"DayOfMonth\":20,\"NumberOfOccurrences\":2", "Wed 20 Jan|Thu 20 Jan", "Sat 20 Jan")]
         [InlineData("YearlySecondTuesday", "2027-03-09", "\"Type\":\"RelativeYearlyPattern\",\"DayOfTheWeek\":\"Tuesday\",\"DayOfTheWeekIndex\":\"Second\",\"Month\":\"March\",\"NumberOfOccurrences\":2", "Tue 9 Mar|Tue 14 Mar", "Thu 9 Mar")]
         [InlineData("YearlyLaterInTheYear", "2027-01-05", "\"Type\":\"YearlyPattern\",\"Month\":\"March\",\"DayOfMonth\":20,\"NumberOfOccurrences\":2", "Sat 20 Mar|Mon 20 Mar", "Tue 5 Jan|Wed 5 Jan")]
+        [InlineData("MarchTuesdayFromJanuary", "2027-01-05", "\"Type\":\"RelativeYearlyPattern\",\"DayOfTheWeek\":\"Tuesday\",\"DayOfTheWeekIndex\":\"Second\",\"Month\":\"March\",\"NumberOfOccurrences\":2", "Tue 9 Mar|Tue 14 Mar", "Tue 12 Jan|Tue 11 Jan")]
         [InlineData("MonthlyOn31st", "2027-04-05", "\"Type\":\"MonthlyPattern\",\"Interval\":1,\"DayOfMonth\":31,\"NumberOfOccurrences\":2", "Fri 30 Apr|Mon 31 May", "Mon 5 Apr")]
         // Monday 23:00 in Samoa is Tuesday 10:00 UTC; every other Samoan week, Sunday first.
         [InlineData("FortnightlySamoa", "2027-01-05", "\"Type\":\"WeeklyPattern\",\"Interval\":2,\"DaysOfTheWeek\":[\"Monday\",\"Saturday\"],\"FirstDayOfWeek\":\"Sunday\",\"NumberOfOccurrences\":4", "Tue 5 Jan|Sun 10 Jan|Tue 19 Jan|Sun 24 Jan", "Sun 17 Jan|Sun 31 Jan", "Pacific/Pago_Pago")]

@@ -46,9 +46,9 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
         var currentStart = current;
         do
         {
-          // The nth weekday is resolved within the month of currentStart, which steps from the
-          // series-zone start.
-          var xx = currentStart.DateOfMonth(dayOfWeek, index);
+          // The nth weekday is resolved within the pattern month of currentStart's year, which
+          // steps from the series-zone start.
+          var xx = new DateTime(currentStart.Year, (int)month, 1, currentStart.Hour, currentStart.Minute, currentStart.Second).DateOfMonth(dayOfWeek, index);
           if (xx == null)
           {
             // A year without that day is skipped; the step still moves on.
