@@ -219,6 +219,13 @@ namespace QuabeRia.Tests
 
             Assert.Contains("(switch) off", phone.Screen);
             Assert.DoesNotContain("(busy)", phone.Screen);
+
+            // The page's rebuilt switch takes a second try as it took the first.
+            phone.Send("try toggle (switch)");
+            Thread.Sleep(2000);
+
+            Assert.Contains("(switch) off", phone.Screen);
+            Assert.DoesNotContain("(busy)", phone.Screen);
         }
 
         [Fact]

@@ -11,7 +11,7 @@ namespace QuabeRia.Apps.Common.Views.Settings.NativeSyncTemplatesSelector
     {
         /// <summary>
         /// Shared by every switch cell, it keeps the last value passed to the callback so repeated
-        /// toggles with the same value are ignored.
+        /// toggles with the same value are ignored. A new cell starts with none passed.
         /// </summary>
         private static bool? result;
 
@@ -55,6 +55,8 @@ namespace QuabeRia.Apps.Common.Views.Settings.NativeSyncTemplatesSelector
                 // switch.
                 switcher.Toggled -= SyncSwitch_Toggled;
                 switcher.Toggled += SyncSwitch_Toggled;
+                // The value an earlier cell's switch passed says nothing of this one, which starts off.
+                result = null;
                 switcher.SetBinding(VisualElement.IsVisibleProperty, "IsBusy", converter: new InverseBooleanConverter());
                 // Setting IsToggled through the binding also raises Toggled, so a value from the
                 // model can reach the callback too.
