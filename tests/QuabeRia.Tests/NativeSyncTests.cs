@@ -36,6 +36,17 @@ namespace QuabeRia.Tests
             throw new TimeoutException("The address book never showed \"" + text + "\":\n" + phone.Output.Substring(phone.Output.LastIndexOf(">> Address book:", StringComparison.Ordinal)));
         }
 
+        /// <summary>Sends one "try" and returns what it printed.</summary>
+        private static string TryOnce(PhoneProcess phone)
+        {
+            int from = phone.Output.Length;
+            phone.Send("try");
+            DateTime until = DateTime.UtcNow.AddSeconds(60);
+            while (!phone.Output.Substring(from).Contains(">> try: ") && DateTime.UtcNow < until)
+                Thread.Sleep(100);
+            return phone.Output.Substring(from);
+        }
+
         /// <summary>
         /// A profile reload still in flight (the page reloads the user) cancels a running sync at
         /// the licence check, as on a phone; such a try is repeated.
@@ -44,12 +55,7 @@ namespace QuabeRia.Tests
         {
             for (int attempt = 0; ; attempt++)
             {
-                int from = phone.Output.Length;
-                phone.Send("try");
-                DateTime until = DateTime.UtcNow.AddSeconds(60);
-                string said;
-                while (!(said = phone.Output.Substring(from)).Contains(">> try: ") && DateTime.UtcNow < until)
-                    Thread.Sleep(100);
+                string said = TryOnce(phone);
                 if (said.Contains(">> try: Success"))
                     return;
                 if (attempt == 2)
@@ -110,6 +116,24 @@ namespace QuabeRia.Tests
             book = AddressBookShows(phone, "Zoe New");
             Assert.Contains("Ben Carterson", book);
             Assert.DoesNotContain("Clara Diaz", book);
+        }
+
+        [Fact]
+        public void ASyncRunsAfterACancelWhileNoneRanAndAfterAFailedSync()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            phone.SignIn();
+            // The profile reload on resume cancels native sync (no licence) while none runs.
+            phone.Send("resume");
+            Thread.Sleep(3000);
+            Assert.Contains(">> try: Success", TryOnce(phone));
+
+            Post(server, "fail?path=nativesync/getfolders&status=500");
+            Assert.Contains(">> try: Failed", TryOnce(phone));
+            Post(server, "fail?path=nativesync/getfolders&status=0");
+
+            Assert.Contains(">> try: Success", TryOnce(phone));
         }
 
         [Fact]
