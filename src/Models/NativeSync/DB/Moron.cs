@@ -70,10 +70,10 @@ namespace QuabeRia.Apps.Common.Models.NativeSync.DB
 		public int Type { get; set; }
 
 		/// <summary>
-		/// Realm creates and owns this list, so it has no setter; it is filled by adding items to
-		/// it.
+		/// Realm owns this list once the object is stored, so it has no setter; it is filled by
+		/// adding items to it.
 		/// </summary>
-		public IList<DetailsFieldDatabaseModel> Fields { get; }
+		public IList<DetailsFieldDatabaseModel> Fields { get; } = new List<DetailsFieldDatabaseModel>();
 
 		public static DetailsSectionDatabaseModel FromDomain(DetailsSection detailsSection)
 		{
@@ -81,6 +81,14 @@ namespace QuabeRia.Apps.Common.Models.NativeSync.DB
 			{
 				Type = (int) detailsSection.Type
 			};
+
+			if (detailsSection.Fields != null)
+			{
+				foreach (var field in detailsSection.Fields)
+				{
+					entity.Fields.Add(DetailsFieldDatabaseModel.FromDomain(field));
+				}
+			}
 
 			return entity;
 		}
