@@ -261,7 +261,8 @@ namespace QuabeRia.Apps.Common.ViewModel
                 if (folders.Any())
                 {
                     cachedFolders = folders;
-                    NotifyFoldersLoaded();
+                    // Handlers may touch the UI, so they are called on the main thread.
+                    Device.BeginInvokeOnMainThread(NotifyFoldersLoaded);
                 }
 
                 ReloadDataSource();
@@ -396,8 +397,8 @@ namespace QuabeRia.Apps.Common.ViewModel
         void NativeSyncFlow_OnFolderDeletingCallback(FolderSyncInfo info)
         {
             // Rows are matched by entry id, not by reference, because each rebuild creates new row
-            // models.
-            var item = foldersSection.FirstOrDefault(x => ((NativeSync.FolderSyncInfoListModel)x).Info.Folder.Base64EntryId == info.Folder.Base64EntryId);
+            // models. The rows may not exist before the first rebuild.
+            var item = foldersSection?.FirstOrDefault(x => ((NativeSync.FolderSyncInfoListModel)x).Info.Folder.Base64EntryId == info.Folder.Base64EntryId);
             if (item is null) return;
 
             ((NativeSync.FolderSyncInfoListModel)item).Info = info;
@@ -405,7 +406,7 @@ namespace QuabeRia.Apps.Common.ViewModel
 
         void NativeSyncFlow_OnFolderDeletedCallback(FolderSyncInfo info)
         {
-            var item = foldersSection.FirstOrDefault(x => ((NativeSync.FolderSyncInfoListModel)x).Info.Folder.Base64EntryId == info.Folder.Base64EntryId);
+            var item = foldersSection?.FirstOrDefault(x => ((NativeSync.FolderSyncInfoListModel)x).Info.Folder.Base64EntryId == info.Folder.Base64EntryId);
             if (item is null) return;
 
             // Deleted rows are queued and removed together. For example, deletions at 0.1, 0.3 and
