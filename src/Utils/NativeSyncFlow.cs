@@ -1017,6 +1017,7 @@ namespace QuabeRia.Apps.Common.Utils
                     var contactToAdd = item.ContactDetails;
                     var photo = await LoadPhotoIfNeededOrNull(folder, contactToAdd, cancellationToken);
                     var result = DeviceContactsService.AddContact(contactToAdd,folder.DisplayName,photo);
+                    photo?.Dispose();
 
                     var addedItemMap = new NativeItemMap
                     {

@@ -115,9 +115,10 @@ namespace QuabeRia.Apps.Common.Services.NativeSync
                     if (IsNotAdded(contact))
                     {
                         // The provider may return null when there is no photo; the stream goes to
-                        // AddContact as is.
+                        // AddContact as is and is closed once the contact is added.
                         Stream photoStream = await ContactPhotoProvider.Invoke(folder, contact, cancellationToken);
                         var result = DeviceContactsService.AddContact(contact, folder.DisplayName, photoStream);
+                        photoStream?.Dispose();
                         contactAddedCallback(contact);
                         var map = CreateAddedItemMaps(contact, folder, result);
                         await ItemMapManager.AddPending(map, cancellationToken);
