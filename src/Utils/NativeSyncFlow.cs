@@ -911,8 +911,10 @@ namespace QuabeRia.Apps.Common.Utils
             var syncInfo = SyncInfos.FirstOrDefault(info => info.Folder.Base64EntryId == folder.Base64EntryId);
             var index = SyncInfos.IndexOf(syncInfo);
             if (index >= 0)
+            {
                 SyncInfos.RemoveAt(index);
-            OnFolderDeletedCallback?.Invoke(syncInfo);
+                OnFolderDeletedCallback?.Invoke(syncInfo);
+            }
         }
 
         private void OnFolderProcessFinished(FolderSyncInfo folderSyncInfo)
