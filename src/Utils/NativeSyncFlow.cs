@@ -506,10 +506,10 @@ namespace QuabeRia.Apps.Common.Utils
 
             if(dublicatedItemMaps.Any()) {
                 List<NativeItemMapDublicated> preparedToDeleteItemMap = new List<NativeItemMapDublicated>();
-                // Every map with the duplicated id is collected, the first one seen included. The
-                // kept map is then picked from the full set, not by list order.
-                foreach(NativeItemMap dublicateItemMap in dublicatedItemMaps) {
-                    foreach (NativeItemMap itemMap in folderItemMaps.Where(w => w.ExchangeItemId == dublicateItemMap.ExchangeItemId))
+                // Every map with the duplicated id is collected once, the first one seen included.
+                // The kept map is then picked from the full set, not by list order.
+                foreach(string dublicateExchangeItemId in dublicatedItemMaps.Select(m => m.ExchangeItemId).Distinct()) {
+                    foreach (NativeItemMap itemMap in folderItemMaps.Where(w => w.ExchangeItemId == dublicateExchangeItemId))
                     {
                         bool created = DeviceContactsService.IsContactExists(itemMap.DeviceItemId);
                         NativeItemMapDublicated dublicateToDelete = new NativeItemMapDublicated()
