@@ -231,7 +231,9 @@ namespace QuabeRia.Apps.Common.Utils
                     }
 
                     if((!hasPermission || !HasCurrentContainer()) && statusChangedToEnabled) {
+                        // The saved Disabled is the status now; the user's Enabled must not replace it.
                         await SaveNativeSyncState(NativeSyncStatus.Disabled, cancellationToken);
+                        return;
                     }
                 }
                 CurrentNativeSyncStatus = user.NativeSyncStatus;
