@@ -33,7 +33,7 @@ namespace QuabeRia.Apps.Common.Views.Settings.NativeSyncTemplatesSelector
                     HorizontalOptions = LayoutOptions.Start,
                     VerticalOptions = LayoutOptions.Center,
                     // This imageis'nt translated by Xamarin. so for AR culture we need to invert.
-                    FlowDirection = FlowDirection.RightToLeft,
+                    FlowDirection = CultureInfo.CurrentUICulture.TextInfo.IsRightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
                     WidthRequest = 21
                 };
                 // Folder Info
