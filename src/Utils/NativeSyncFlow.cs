@@ -231,7 +231,9 @@ namespace QuabeRia.Apps.Common.Utils
                     }
 
                     if((!hasPermission || !HasCurrentContainer()) && statusChangedToEnabled) {
+                        // The saved Disabled is the status now; the user's Enabled must not replace it.
                         await SaveNativeSyncState(NativeSyncStatus.Disabled, cancellationToken);
+                        return;
                     }
                 }
                 CurrentNativeSyncStatus = user.NativeSyncStatus;
@@ -506,10 +508,10 @@ namespace QuabeRia.Apps.Common.Utils
 
             if(dublicatedItemMaps.Any()) {
                 List<NativeItemMapDublicated> preparedToDeleteItemMap = new List<NativeItemMapDublicated>();
-                // Every map with the duplicated id is collected, the first one seen included. The
-                // kept map is then picked from the full set, not by list order.
-                foreach(NativeItemMap dublicateItemMap in dublicatedItemMaps) {
-                    foreach (NativeItemMap itemMap in folderItemMaps.Where(w => w.ExchangeItemId == dublicateItemMap.ExchangeItemId))
+                // Every map with the duplicated id is collected once, the first one seen included.
+                // The kept map is then picked from the full set, not by list order.
+                foreach(string dublicateExchangeItemId in dublicatedItemMaps.Select(m => m.ExchangeItemId).Distinct()) {
+                    foreach (NativeItemMap itemMap in folderItemMaps.Where(w => w.ExchangeItemId == dublicateExchangeItemId))
                     {
                         bool created = DeviceContactsService.IsContactExists(itemMap.DeviceItemId);
                         NativeItemMapDublicated dublicateToDelete = new NativeItemMapDublicated()
@@ -911,8 +913,10 @@ namespace QuabeRia.Apps.Common.Utils
             var syncInfo = SyncInfos.FirstOrDefault(info => info.Folder.Base64EntryId == folder.Base64EntryId);
             var index = SyncInfos.IndexOf(syncInfo);
             if (index >= 0)
+            {
                 SyncInfos.RemoveAt(index);
-            OnFolderDeletedCallback?.Invoke(syncInfo);
+                OnFolderDeletedCallback?.Invoke(syncInfo);
+            }
         }
 
         private void OnFolderProcessFinished(FolderSyncInfo folderSyncInfo)
@@ -1017,6 +1021,7 @@ namespace QuabeRia.Apps.Common.Utils
                     var contactToAdd = item.ContactDetails;
                     var photo = await LoadPhotoIfNeededOrNull(folder, contactToAdd, cancellationToken);
                     var result = DeviceContactsService.AddContact(contactToAdd,folder.DisplayName,photo);
+                    photo?.Dispose();
 
                     var addedItemMap = new NativeItemMap
                     {
