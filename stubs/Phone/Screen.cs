@@ -451,7 +451,10 @@ namespace QuabeRia.Phone
                     PullToRefresh(rest);
                     return;
                 case "swipe":
-                    Swipe(Find(rest));
+                    if (rest.StartsWith("up ") || rest.StartsWith("down "))
+                        Pan(Find(rest.Substring(rest.IndexOf(' ') + 1)), rest.StartsWith("up ") ? -200 : 200);
+                    else
+                        Swipe(Find(rest));
                     return;
                 case "answer":
                     Answer(rest);
@@ -673,6 +676,25 @@ namespace QuabeRia.Phone
                 }
             }
             throw new InvalidOperationException("Control " + control.Number + " cannot be swiped");
+        }
+
+        /// <summary>
+        /// A finger drag on the nearest view with a pan gesture: Started, one Running update with
+        /// the drag's totals, then Completed, whose totals are zero as on a device.
+        /// </summary>
+        private static void Pan(Control control, double totalY)
+        {
+            for (Element element = control.Element; element != null; element = element.Parent)
+            {
+                if (element is View view && view.GestureRecognizers.OfType<PanGestureRecognizer>().FirstOrDefault() is IPanGestureController pan)
+                {
+                    pan.SendPanStarted(view, 1);
+                    pan.SendPan(view, 0, totalY, 1);
+                    pan.SendPanCompleted(view, 1);
+                    return;
+                }
+            }
+            throw new InvalidOperationException("Control " + control.Number + " cannot be dragged");
         }
 
         private static void Answer(string rest)

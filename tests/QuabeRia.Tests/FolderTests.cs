@@ -122,6 +122,21 @@ namespace QuabeRia.Tests
         }
 
         [Fact]
+        public void SwipingTheInfoPanelUpOpensTheProfileAndDownClosesIt()
+        {
+            using var server = new ServerProcess();
+            using var phone = new PhoneProcess(server);
+            phone.SignIn();
+            phone.WaitFor("4 folders");
+
+            phone.Send("swipe up Up to date");
+            phone.WaitFor("Sync now");
+            phone.Send("swipe down Sync now");
+
+            Assert.DoesNotContain("Sync now", phone.WaitFor("4 folders"));
+        }
+
+        [Fact]
         public void ALockedOutUserSeesTheEnterpriseSubscriptionAndVisitOpensTheDashboard()
         {
             using var server = new ServerProcess();

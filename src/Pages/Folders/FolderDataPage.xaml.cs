@@ -504,9 +504,9 @@ namespace QuabeRia.Apps.Common.Pages.Folders
         private bool _isSearchCtrlUpdating = false;
 
         /// <summary>
-        /// The offsets are taken when the gesture starts and compared when it completes. A mostly
-        /// vertical swipe down collapses the panel and one up expands it; horizontal swipes are
-        /// ignored.
+        /// The offsets are reset when the gesture starts, follow it while it runs and are compared
+        /// when it completes. A mostly vertical swipe down collapses the panel and one up expands
+        /// it; horizontal swipes are ignored.
         /// </summary>
         private async void PanGesture_PanUpdated(object sender, PanUpdatedEventArgs e)
         {
@@ -515,6 +515,7 @@ namespace QuabeRia.Apps.Common.Pages.Folders
                 switch (e.StatusType)
                 {
                     case GestureStatus.Started:
+                    case GestureStatus.Running:
                         {
                             _gestureX = e.TotalX;
                             _gestureY = e.TotalY;
