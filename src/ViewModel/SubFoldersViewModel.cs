@@ -197,8 +197,8 @@ namespace QuabeRia.Apps.Common.ViewModel
         #region Command Realisation
         async void ExecuteViewContentCommand(DataItemList folderItem)
         {
-            // Taps are ignored while busy or when no item is given.
-            if (IsBusy || folderItem == null)
+            // Taps are ignored while busy or when no item or folder is given.
+            if (IsBusy || folderItem == null || folderItem.Folder == null)
                 return;
 
             Device.BeginInvokeOnMainThread(() =>
