@@ -62,7 +62,7 @@ namespace QuabeRia.Apps.Common.Services.Reporting
             foreach (var report in reports)
             {
                 await ReportSender.Send(report);
-                ReportStorage.Remove(report);
+                await ReportStorage.Remove(report);
             }
         }
 
@@ -113,7 +113,7 @@ namespace QuabeRia.Apps.Common.Services.Reporting
         {
             try
             {
-                ReportStorage.Store(report);
+                ReportStorage.Store(report).Wait();
             }
             catch (Exception)
             {
