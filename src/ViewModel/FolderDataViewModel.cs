@@ -83,8 +83,6 @@ namespace QuabeRia.Apps.Common.ViewModel
             SubscribeEvents();
             RefreshData();
             UpdateControls();
-            // Added on every Init and never removed, so each Init adds another handler.
-            App.CurrentApp.LoadProfileFinishedEvent += CurrentApp_LoadProfileFinishedEvent;
         }
 
         private void CurrentApp_LoadProfileFinishedEvent(object sender, EventArgs e)
@@ -93,7 +91,7 @@ namespace QuabeRia.Apps.Common.ViewModel
         }
 
         /// <summary>
-        /// Only the cache subscription is dropped here; the profile handler stays attached.
+        /// Drops the cache and profile subscriptions; the page's resume subscribes them again.
         /// </summary>
         public override void Sleep()
         {
@@ -107,12 +105,14 @@ namespace QuabeRia.Apps.Common.ViewModel
         {
             base.SubscribeEvents();
             CacheApp.Cache.UpdatedCurrentFolder += Cache_UpdatedCurrentFolder;
+            App.CurrentApp.LoadProfileFinishedEvent += CurrentApp_LoadProfileFinishedEvent;
         }
 
         public override void UnSubscribeEvents()
         {
             base.UnSubscribeEvents();
             CacheApp.Cache.UpdatedCurrentFolder -= Cache_UpdatedCurrentFolder;
+            App.CurrentApp.LoadProfileFinishedEvent -= CurrentApp_LoadProfileFinishedEvent;
         }
 
         private void Cache_UpdatedCurrentFolder(object obj, EventArgs e)

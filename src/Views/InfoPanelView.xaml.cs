@@ -52,9 +52,6 @@ BindableProperty.Create(nameof(IsPageInfoPanel), typeof(bool), typeof(InfoPanelV
                 LayoutTapped?.Invoke(sender, e);
                 
             };
-            // This is a subscription on a static event that nothing here removes, so each panel
-            // instance stays reachable from CurrentApp.
-            CurrentApp.LoadProfileFinishedEvent += CurrentApp_LoadProfileFinishedEvent;
             layoutProfile.GestureRecognizers.Add(profileTapGesture);
             var panGesture = new PanGestureRecognizer();
             panGesture.PanUpdated += (sender, e) =>
@@ -140,9 +137,12 @@ BindableProperty.Create(nameof(IsPageInfoPanel), typeof(bool), typeof(InfoPanelV
             ViewModel.UpdateSyncProcessing();
 
             // These subscriptions are removed in OnDisappearing; each appearance has to be paired
-            // with one disappearance, or the handler runs twice per event.
+            // with one disappearance, or the handler runs twice per event. A profile loaded while
+            // the panel was hidden is shown now.
             CacheApp.Cache.SyncSubFoldersUpdatedEvent += UpdateFolderSyncStatus;
             CacheApp.Cache.SyncContactsUpdatedEvent += UpdateFolderSyncStatus;
+            CurrentApp.LoadProfileFinishedEvent += CurrentApp_LoadProfileFinishedEvent;
+            UpdateDescriptionUser();
 
 
             moreMenuCtnr.IsVisible = CurrentApp.FolderCurrent != null && IsPageInfoPanel;
@@ -162,6 +162,7 @@ BindableProperty.Create(nameof(IsPageInfoPanel), typeof(bool), typeof(InfoPanelV
 
             CacheApp.Cache.SyncSubFoldersUpdatedEvent -= UpdateFolderSyncStatus;
             CacheApp.Cache.SyncContactsUpdatedEvent -= UpdateFolderSyncStatus;
+            CurrentApp.LoadProfileFinishedEvent -= CurrentApp_LoadProfileFinishedEvent;
 
 
         }
