@@ -92,9 +92,9 @@ namespace QuabeRia.Apps.Common.ViewModel
         private async Task LoadAboutInfo()
         {
             var repo = Common.DI.DIContainer.Shared.Resolve<IAboutRepository>();
-            // Because of ConfigureAwait(false), the setters below may run on a background thread,
-            // and their change notifications are raised from that thread.
-            var about = await repo.GetAbout(System.Threading.CancellationToken.None).ConfigureAwait(false);
+            // The await resumes on the calling page's (main) thread, so the setters below raise
+            // their change notifications there.
+            var about = await repo.GetAbout(System.Threading.CancellationToken.None);
             if (about != null)
             {
                 Address = about.Address;
