@@ -674,7 +674,7 @@ namespace QuabeRia.Apps.Common
         {
             if (taskTimerToken != null && !taskTimerToken.IsCancellationRequested) return;
 
-            taskTimerToken = new CancellationTokenSource();
+            var timerToken = taskTimerToken = new CancellationTokenSource();
 
             // Because the token is passed to Task.Run, the loop never starts if the source is
             // cancelled before the task is scheduled.
@@ -682,9 +682,9 @@ namespace QuabeRia.Apps.Common
             {
                 while (true)
                 {
-                    // The loop reads the field on every pass, not a captured token, so either
-                    // nulling or cancelling it ends the loop.
-                    if (taskTimerToken == null || taskTimerToken.IsCancellationRequested)
+                    // The loop checks its own source, not the field, so a source made by a later
+                    // StartAppTimer cannot keep a stopped loop running.
+                    if (timerToken.IsCancellationRequested)
                     {
                         break;
                     }
@@ -701,7 +701,7 @@ namespace QuabeRia.Apps.Common
 
                     await Task.Delay(100);
                 }
-            }, taskTimerToken.Token);
+            }, timerToken.Token);
         }
 
         public Task ReloadUserInfo()

@@ -24,6 +24,7 @@ namespace QuabeRia.Apps.Common.Utils
 			{
 				if (i > 0)
 				{
+					response.Dispose();
 					await Task.Delay(TimeSpan.FromSeconds(Math.Exp(i)));
 				}
 

@@ -96,7 +96,7 @@ namespace QuabeRia.Apps.Common.Utils
 		{
 			if (IsUserSyncCan && IsSyncProcessing && IsSyncStarted)
 			{
-				if ((DateTime.Now - _lastSyncProgressDT).Seconds > _syncProgressIntervalSeconds)
+				if ((DateTime.Now - _lastSyncProgressDT).TotalSeconds > _syncProgressIntervalSeconds)
 				{
 					_lastSyncProgressDT = DateTime.Now;
 
@@ -422,6 +422,7 @@ namespace QuabeRia.Apps.Common.Utils
 			}
 			catch (Exception ex)
 			{
+				OnExecuteMakeSyncSourceFinished();
 				Log.Error(ex);
 			}
 			finally

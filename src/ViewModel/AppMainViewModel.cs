@@ -91,7 +91,7 @@ namespace QuabeRia.Apps.Common.ViewModel {
             base.Resume ();
             if (!String.IsNullOrEmpty (App.CurrentApp.AccessToken) && !IsLoadProfileProcessing) {
                 await TokenRegistrator.RegisterForRemoteNotifications ();
-                RefreshUserInfo ();
+                _ = RefreshUserInfo ().ContinueWith (t => Utils.Log.D ("AppViewModel", t.Exception.ToString ()), TaskContinuationOptions.OnlyOnFaulted);
                 TriggerNativeSync ();
             }
         }

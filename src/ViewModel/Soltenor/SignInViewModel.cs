@@ -243,6 +243,7 @@ $"client_id={Config.MsClientId}&client_info=1&scope=EWS.AccessAsUser.All+offline
                 request.Content = new StreamContent(ms);
 
                 result = await _identityTokenHandler.CustomSendAsync(request, default(CancellationToken));
+                result.Dispose();
 
             }
 
