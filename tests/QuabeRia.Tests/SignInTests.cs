@@ -160,7 +160,7 @@ namespace QuabeRia.Tests
         }
 
         [Fact]
-        public void AFailedTokenExchangeShowsASignInError()
+        public void AFailedTokenExchangeShowsASignInErrorAndASecondTrySignsIn()
         {
             using var server = new ServerProcess();
             using var phone = new PhoneProcess(server, "Android");
@@ -173,6 +173,13 @@ namespace QuabeRia.Tests
 
             Assert.Contains("(SignInPage)", phone.WaitFor("Oops! The error occurred"));
             Assert.DoesNotContain("Your session is expired", phone.Output);
+            phone.Send("answer Ok");
+            server.Http.PostAsync("admin/fail?path=oauth2/v2.0/token&status=0", null).Result.EnsureSuccessStatusCode();
+            phone.Send("long-press Sign In");
+            phone.WaitFor("Dialog: Browser:");
+            phone.Send("answer Continue");
+
+            Assert.Contains("Page: All Public Folders", phone.WaitFor("Projects"));
         }
     }
 }
