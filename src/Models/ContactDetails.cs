@@ -104,7 +104,9 @@ namespace QuabeRia.Apps.Common.Models
                             if (compareSection == null)
                                 return false;
 
-                            var compareFields = compareSection.Fields;
+                            // The other side's fields are filtered the same way, so an empty field
+                            // counts on neither side.
+                            var compareFields = compareSection.Fields?.Where(k => !String.IsNullOrEmpty(k.Value) || k.ValueAddress != null).ToList();
                             // Fields are matched by position, so both lists must list the same
                             // names in the same order.
                             if (sectionFields != null && compareFields != null && sectionFields.Count == compareFields.Count)

@@ -151,8 +151,15 @@ namespace QuabeRia.Tests
             phone.WaitFor("Save");
             Thread.Sleep(1000);
 
+            // A field added and left empty is no change.
+            phone.Send("tap add phone");
+            phone.WaitFor("Page: Add Phone");
+            phone.Send("tap Home");
+            for (int i = 0; i < 300 && !(phone.Screen.Contains("(EditContactPage)") && Regex.IsMatch(phone.Screen, @"^\s+Home\s*$", RegexOptions.Multiline)); i++)
+                Thread.Sleep(100);
             phone.Send("tap Save");
             phone.WaitFor("There is no changes");
+            Assert.DoesNotContain("/update/", server.Http.GetStringAsync("admin/requests").Result);
             phone.Send("answer OK");
             phone.Send("type 4 Berger");
             phone.Send("back");
