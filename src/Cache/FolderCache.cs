@@ -594,8 +594,8 @@ namespace QuabeRia.Apps.Common.Cache
         }
 
         /// <summary>
-        /// Substring match on lowercased keys. It reads the maps and stores the last search without
-        /// taking the lock. A blank phrase returns all contacts and an empty value dictionary. A
+        /// Substring match on lowercased keys. It reads the maps under the lock and stores the last
+        /// search without it. A blank phrase returns all contacts and an empty value dictionary. A
         /// null phrase throws on Trim.
         /// </summary>
         public IEnumerable<ContactDetails> GetContacts(string searchPhrase, out Dictionary<string, List<string>> dictSearchContactValues)
@@ -616,35 +616,39 @@ namespace QuabeRia.Apps.Common.Cache
             //it can end up being either one of those phone types
             //so look for something like mobile_001
             //When parsing the value, just take the one part to give correct result
-            var listSerachKeys = _dictSearchKeyContacts.Keys.ToList();
-
-            //Search for contacts matchin the search key
-            foreach (string searchKeyValue in listSerachKeys)
+            lock (_lock)
             {
-                if (searchKeyValue.Contains(searchPhrase))
+                var listSerachKeys = _dictSearchKeyContacts.Keys.ToList();
+
+                //Search for contacts matchin the search key
+                foreach (string searchKeyValue in listSerachKeys)
                 {
-                    // For a key such as "0123_::_mobile", only the part before "_::_" counts, so a
-                    // search for "mobile" does not match every contact that has a mobile number.
-                    int indexOf_ = searchKeyValue.IndexOf("_::_");
-                    string leftPart = searchKeyValue;
-                    if (indexOf_ >= 0) leftPart = searchKeyValue.Substring(0, indexOf_);
-                    if (!leftPart.Contains(searchPhrase))
+                    if (searchKeyValue.Contains(searchPhrase))
                     {
-                        continue;
-                    }
-
-                    foreach (ContactDetails contact in _dictSearchKeyContacts[searchKeyValue])
-                    {
-                        if (contact == null || contact.UniqueId == null) continue;
-
-                        //For duplicates, this would be overwritten
-                        dictContacts[contact.UniqueId] = contact;
-                        if (!dictSearchContactValues.ContainsKey(contact.UniqueId))
+                        // For a key such as "0123_::_mobile", only the part before "_::_" counts, so
+                        // a search for "mobile" does not match every contact that has a mobile
+                        // number.
+                        int indexOf_ = searchKeyValue.IndexOf("_::_");
+                        string leftPart = searchKeyValue;
+                        if (indexOf_ >= 0) leftPart = searchKeyValue.Substring(0, indexOf_);
+                        if (!leftPart.Contains(searchPhrase))
                         {
-                            dictSearchContactValues[contact.UniqueId] = new List<string>();
+                            continue;
                         }
 
-                        if (_dictSearchKeyActual.ContainsKey(searchKeyValue)) dictSearchContactValues[contact.UniqueId].Add(_dictSearchKeyActual[searchKeyValue]);
+                        foreach (ContactDetails contact in _dictSearchKeyContacts[searchKeyValue])
+                        {
+                            if (contact == null || contact.UniqueId == null) continue;
+
+                            //For duplicates, this would be overwritten
+                            dictContacts[contact.UniqueId] = contact;
+                            if (!dictSearchContactValues.ContainsKey(contact.UniqueId))
+                            {
+                                dictSearchContactValues[contact.UniqueId] = new List<string>();
+                            }
+
+                            if (_dictSearchKeyActual.ContainsKey(searchKeyValue)) dictSearchContactValues[contact.UniqueId].Add(_dictSearchKeyActual[searchKeyValue]);
+                        }
                     }
                 }
             }
