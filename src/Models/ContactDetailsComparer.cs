@@ -11,7 +11,7 @@ namespace QuabeRia.Apps.Common.Models
         public int Compare(ContactDetails x, ContactDetails y)
         {
             if (x == null)
-                return 1;
+                return y == null ? 0 : 1;
             if (y == null)
                 return -1;
 
@@ -37,10 +37,9 @@ namespace QuabeRia.Apps.Common.Models
                 if (!string.IsNullOrEmpty(y.FirstName) || !string.IsNullOrEmpty(y.LastName))
                     displayyName = y.LastName + y.FirstName;
             }
-            // When both names are empty this returns 1 for either order, so such contacts have no
-            // stable relative order.
+            // Two contacts that both have no name compare as equal.
             if (string.IsNullOrEmpty(displayxName))
-                return 1;
+                return string.IsNullOrEmpty(displayyName) ? 0 : 1;
             if (string.IsNullOrEmpty(displayyName))
                 return -1;
 

@@ -117,9 +117,9 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
                 {
                     _listData.Remove(noneField);
                 }
-                // When either name is null the comparison returns -1 both ways, so the order of
-                // those items is not consistent.
-                _listData.Sort((a, b) => ((a.Name != null && b.Name != null) ? (a.Name).CompareTo(b.Name) : -1));
+                // string.Compare puts a null name before any other and treats two null names as
+                // equal, so the order stays consistent.
+                _listData.Sort((a, b) => string.Compare(a.Name, b.Name));
                 if (noneField != null)
                 {
                     _listData.Insert(0, noneField);
