@@ -192,6 +192,8 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
 
             if (e is FolderCache.LoadCacheEventArgs eventArgs && eventArgs.FolderCache != null && eventArgs.FolderCache.Base64EntryId == _folder.Base64EntryId)
             {
+                // Clears the indicator that UpdateContactList showed while the cache was loading.
+                IsLoadingIndicatorVisible = false;
                 UpdateContactList();
             }
         }
@@ -221,8 +223,15 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
         private void UpdateContactList()
         {
             bool isLoadingFolderCache = CacheApp.Cache.IsLoadingFolderCache(_folder);
+            bool isUpdateContactList;
+            lock (_lock)
+            {
+                // Read and set in one step, so cache events on two threads cannot both rebuild.
+                isUpdateContactList = _isUpdateContactList;
+                if (!isLoadingFolderCache) _isUpdateContactList = true;
+            }
 
-            if (!isLoadingFolderCache && !_isUpdateContactList)
+            if (!isLoadingFolderCache && !isUpdateContactList)
             {
                 try
                 {
@@ -252,8 +261,8 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
                             dataItem.FormattedPhrase = searchPhrase;
                             listDataItem.Add(dataItem);
                             // A later duplicate UniqueId overwrites the earlier entry, so only the
-                            // last row gets photo updates.
-                            dictDataItem[contactItem.UniqueId] = dataItem;
+                            // last row gets photo updates; a row without an id gets none.
+                            if (contactItem.UniqueId != null) dictDataItem[contactItem.UniqueId] = dataItem;
                         }
                     }
                     ContactList = listDataItem;
