@@ -17,8 +17,8 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
     {
         private readonly string Token;
         /// <summary>
-        /// Arguments are inserted by string.Format without URL encoding, so a search key containing
-        /// '&amp;', '#' or spaces changes the query string.
+        /// Arguments are inserted by string.Format; GetContacts URL-encodes the search key, so one
+        /// containing '&amp;', '#' or spaces stays one value.
         /// </summary>
         private readonly string contactsGetQuery = "publicfolders/{0}/contacts?searchKey={1}&skip={2}&pageSize={3}";
         private readonly string contactDetailsGetQuery = "publicfolders/{0}/contact/{1}";
@@ -42,7 +42,7 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
         /// </summary>
         public async Task<ItemsPaging<ContactInfo>> GetContacts(CancellationToken cancelToken, string folderId, string searchKey = "", int skip = 0, int pageSize = 20)
         {
-            var queryRequest = string.Format(contactsGetQuery, folderId, searchKey, skip, pageSize);
+            var queryRequest = string.Format(contactsGetQuery, folderId, System.Net.WebUtility.UrlEncode(searchKey), skip, pageSize);
             var client = new QuabeRiaApiClient(queryRequest, Token);
             return await client.RequestGet<ItemsPaging<ContactInfo>>(cancelToken);
         }
