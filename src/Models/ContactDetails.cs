@@ -225,7 +225,7 @@ namespace QuabeRia.Apps.Common.Models
 
                     foreach (var section in emailPhoneSections)
                     {
-                        if (section == null) continue;
+                        if (section == null || section.Fields == null) continue;
 
                         foreach (var item in section.Fields)
                         {
@@ -235,10 +235,8 @@ namespace QuabeRia.Apps.Common.Models
                             if (fieldName == "email1" && !String.IsNullOrEmpty(Email1))
                                 continue;
 
-                            // The Contains check compares the raw value against stored keys that
-                            // include the separator and title, so it matches only a stored key
-                            // that equals the raw value exactly.
-                            if (!string.IsNullOrEmpty(item.Value) && !_searchKeyValues.Contains(item.Value))
+                            // A value already stored, under any title, is not added again.
+                            if (!string.IsNullOrEmpty(item.Value) && !_searchKeyValues.Any(k => k.StartsWith(item.Value + SEARCH_KEY_SEPARATOR, StringComparison.Ordinal)))
                             {
                                 _searchKeyValues.Add(item.Value + SEARCH_KEY_SEPARATOR + fieldName);
                             }
@@ -267,14 +265,14 @@ namespace QuabeRia.Apps.Common.Models
                     var restSections = Sections.Where(x => x.Type != SectionType.Emails && x.Type != SectionType.Phones).ToList();
                     foreach (var section in restSections)
                     {
-                        if (section == null) continue;
+                        if (section == null || section.Fields == null) continue;
 
                         foreach (var item in section.Fields)
                         {
                             if (item == null) continue;
 
                             var fieldName = (!string.IsNullOrEmpty(item.Title)) ? item.Title : item.Name;
-                            if (!string.IsNullOrEmpty(item.Value) && !_searchKeyValues.Contains(item.Value))
+                            if (!string.IsNullOrEmpty(item.Value) && !_searchKeyValues.Any(k => k.StartsWith(item.Value + SEARCH_KEY_SEPARATOR, StringComparison.Ordinal)))
                             {
                                 _searchKeyValues.Add(item.Value + SEARCH_KEY_SEPARATOR + fieldName);
                             }
