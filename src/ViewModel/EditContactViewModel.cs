@@ -223,6 +223,9 @@ namespace QuabeRia.Apps.Common.ViewModel
             catch (Exception ex)
             {
                 Log.Error(ex);
+                // A failed call is reported like an error text from the server.
+                OnUpdateFinished(ex.Message, "edit");
+                RemoveCommandRequest("EditContactCommand");
             }
             finally
             {
@@ -269,7 +272,7 @@ namespace QuabeRia.Apps.Common.ViewModel
                                 contactsService.UpdateContactPhoto(Folder.Base64EntryId, responseData.ItemId, dataPhoto, _cancelToken.Token));
 
                             // Assumes UpdateContactPhoto returns a non-null string; null here
-                            // throws and is only logged, so OnUpdateFinished is not called.
+                            // throws, and the catch reports the error.
                             errorMessage = errorMessage.Trim('"');
                             if (!string.IsNullOrEmpty(errorMessage))
                             {
@@ -291,6 +294,9 @@ namespace QuabeRia.Apps.Common.ViewModel
             catch (Exception ex)
             {
                 Log.Error(ex);
+                // A failed call is reported like an error text from the server.
+                OnUpdateFinished(ex.Message, "create");
+                RemoveCommandRequest("CreateContactCommand");
             }
             finally
             {
