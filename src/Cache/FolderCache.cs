@@ -433,7 +433,9 @@ namespace QuabeRia.Apps.Common.Cache
             if (contactDetails == null) return;
 
             //Get Search Key Values for all contacts
-            var listSearchKeyValues = contactDetails.GetSearchKeyValues(true);
+            // The keys the contact was indexed under, since its name key changes with the
+            // display setting.
+            var listSearchKeyValues = contactDetails.GetSearchKeyValues(false);
 
             lock (_lock)
             {

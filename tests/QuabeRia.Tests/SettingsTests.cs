@@ -87,6 +87,15 @@ namespace QuabeRia.Tests
                 phone.WaitFor("Page: Settings");
                 phone.Send("back");
                 WaitUntil(phone, s => s.Contains("Adams Zoe") && s.IndexOf("Adams Zoe") < s.IndexOf("Becker Anna"));
+
+                // A contact deleted after the names changed is gone from the search as well.
+                server.Http.DeleteAsync("admin/folders/PFContacts/items/CTben02").Result.EnsureSuccessStatusCode();
+                phone.Send("refresh Adams");
+                WaitUntil(phone, s => s.Contains("4 contacts") && !s.Contains("Carter Ben"));
+                phone.Send("tap 2");
+                phone.WaitFor("(search 'Search')");
+                phone.Send("type 3 ben");
+                phone.WaitFor("Nothing Found");
             }
 
             using var again = new PhoneProcess(server, dataFolder: dataFolder);
