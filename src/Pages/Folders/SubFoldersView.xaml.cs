@@ -221,13 +221,12 @@ namespace QuabeRia.Apps.Common.Pages.Folders
 		}
 
 		/// <summary>
-		/// Like UpdateCtrlVisibilityAsync, this does nothing while GetFolderCache has no cache for
-		/// the folder.
+		/// Unlike UpdateCtrlVisibilityAsync, this assumes GetFolderCache returns a cache for the
+		/// folder.
 		/// </summary>
 		private Task UpdateSubFoldersAsync() => Task.Run(() => 
 		{
 			var folderCache = CacheApp.Cache.GetFolderCache(_folder);
-			if (folderCache == null) return;
 			UpdateSubFolders(folderCache.ListSubFolder);
 			UpdateCtrlVisibility(folderCache);
 		});
