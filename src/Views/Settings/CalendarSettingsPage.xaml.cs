@@ -60,7 +60,7 @@ namespace QuabeRia.Apps.Common.Views.Settings
             listView.PressedItemStyle.BackgroundColor = _Const.LISTVIEW_BORDER_COLOR;
             listView.PressedItemStyle.BorderColor = Color.Transparent;
             listView.ItemTapped += ListView_ItemTapped;
-            listView.HeightRequest = _Const.LISTVIEW_ROW_HEIGHT;
+            listView.HeightRequest = _Const.LISTVIEW_ROW_HEIGHT * Items.Count;
 
         }
 
