@@ -20,12 +20,14 @@ namespace QuabeRia.Stubs.Server
             {
                 var path = ctx.Request.Path.Value ?? "";
                 if (!path.StartsWith(Routes.Base + "/", StringComparison.OrdinalIgnoreCase)) { await next(); return; }
-                int status = 0;
+                int status = 0, delay = 0;
                 lock (s.Lock)
                 {
                     s.Requests.Add(ctx.Request.Method + " " + path[(Routes.Base.Length + 1)..]);
                     status = s.Faults.FirstOrDefault(f => path.Contains(f.Key, StringComparison.OrdinalIgnoreCase)).Value;
+                    delay = s.Delays.FirstOrDefault(d => path.Contains(d.Key, StringComparison.OrdinalIgnoreCase)).Value;
                 }
+                if (delay > 0) await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(delay), ctx.RequestAborted));
                 if (status == 0) await next();
                 else await Api.Text("The server failed (" + status + ")", status).ExecuteAsync(ctx);
             });
@@ -38,6 +40,11 @@ namespace QuabeRia.Stubs.Server
             g.MapPost("fail", (string path, int status) =>
             {
                 lock (s.Lock) { if (status == 0) s.Faults.Remove(path); else s.Faults[path] = status; return Api.J(s.Faults); }
+            });
+            // Requests to API paths containing `path` are held `seconds` before they are answered (0 stops it).
+            g.MapPost("delay", (string path, int seconds) =>
+            {
+                lock (s.Lock) { if (seconds == 0) s.Delays.Remove(path); else s.Delays[path] = seconds; return Api.J(s.Delays); }
             });
             g.MapGet("requests", () => { lock (s.Lock) return Api.J(s.Requests); });
             g.MapPost("tokens/revoke", () => { lock (s.Lock) s.AccessTokens.Clear(); return Results.Ok(); });

@@ -76,6 +76,8 @@ namespace QuabeRia.Stubs.Server
         /// <summary>API calls answered so far ("GET me"), and the errors to answer for paths containing a key.</summary>
         public readonly List<string> Requests = new();
         public readonly Dictionary<string, int> Faults = new(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Seconds to hold API calls to paths containing a key before answering them.</summary>
+        public readonly Dictionary<string, int> Delays = new(StringComparer.OrdinalIgnoreCase);
         public readonly Dictionary<Guid, InitCache> InitCaches = new();
         public long NativeSyncPoint;
         public DateTime? SyncStartedAt;
