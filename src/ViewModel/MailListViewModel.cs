@@ -445,17 +445,22 @@ namespace QuabeRia.Apps.Common.ViewModel
 
         public async Task ReloadData()
         {
-            // Guards against overlapping reloads. IsReloading is not reset if UpdateFolderInfo
-            // throws, which would block later reloads.
+            // Guards against overlapping reloads. IsReloading is reset even if UpdateFolderInfo
+            // throws, so later reloads still run.
             if (IsReloading) return;
             IsReloading = true;
 
-            await UpdateFolderInfo();
-            // Cached mails are shown first, and then the server sync brings in the changes.
-            ReloadDataSource();
-            await LoadMailsRecursively();
-
-            IsReloading = false;
+            try
+            {
+                await UpdateFolderInfo();
+                // Cached mails are shown first, and then the server sync brings in the changes.
+                ReloadDataSource();
+                await LoadMailsRecursively();
+            }
+            finally
+            {
+                IsReloading = false;
+            }
         }
 
         public void ShowMailDetails(MailPresentationModel model)

@@ -160,6 +160,27 @@ namespace QuabeRia.Tests
         }
 
         [Fact]
+        public void AFolderInfoRequestThatTimesOutLetsTheNextPullToRefreshSync()
+        {
+            using var server = new ServerProcess();
+            using var phone = OpenInbox(server);
+            for (int i = 0; i < 300 && (!phone.Screen.Contains("2 Unread") || phone.Screen.Contains("(list) refreshing")); i++)
+                Thread.Sleep(100);
+            Admin(server, HttpMethod.Post, "delay?path=getfolder&seconds=160");
+            phone.Send("refresh");
+            phone.WaitFor("(list) refreshing");
+
+            // The app gives the request 150 seconds.
+            for (int i = 0; i < 200 && phone.Screen.Contains("(list) refreshing"); i++)
+                Thread.Sleep(1000);
+            Admin(server, HttpMethod.Post, "delay?path=getfolder&seconds=0");
+            Admin(server, HttpMethod.Post, "folders/PFMail/items", "{\"Subject\":\"New shipment\",\"From\":{\"Name\":\"Dan Evans\",\"Email\":\"dan@example.com\"},\"Sent\":\"2099-01-01T10:00:00Z\",\"BodyHtml\":\"<p>Today</p>\",\"IsRead\":false}");
+            phone.Send("refresh");
+
+            phone.WaitFor("New shipment");
+        }
+
+        [Fact]
         public void AnUpdateOfAMailOffTheSearchResultsDoesNotHideTheUpdatesAfterIt()
         {
             using var server = new ServerProcess();
