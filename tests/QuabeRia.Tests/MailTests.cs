@@ -159,6 +159,29 @@ namespace QuabeRia.Tests
             phone.WaitFor("[image ./ATa/a.png] [image ./ATb/b.png]");
         }
 
+        [Theory]
+        [InlineData("iOS")]
+        [InlineData("Android")]
+        public void AMailWithNoSenderShowsAnImageWhoseAltComesFirstAndTakesATapOnTheSender(string platform)
+        {
+            using var server = new ServerProcess();
+            using var phone = OpenInbox(server, platform);
+            Admin(server, HttpMethod.Post, "folders/PFMail/items",
+                "{\"Subject\":\"No sender\",\"To\":[{\"Name\":\"Support\",\"Email\":\"support@example.com\"}],\"Sent\":\"2099-01-01T10:00:00Z\","
+                + "\"BodyHtml\":\"<p><img alt=\\\"Chart\\\" src=\\\"cid:chart1\\\"></p>\",\"IsRead\":false,\"Attachments\":["
+                + "{\"Id\":\"ATchart\",\"Name\":\"chart.png\",\"Size\":1,\"Type\":\"image/png\",\"IsInline\":true,\"ContentId\":\"chart1\",\"Content\":\"AA==\"}]}");
+            phone.Send("refresh");
+            phone.WaitFor("No sender");
+
+            // With no sender the row shows the date first; the list takes the tap once its sync is done.
+            phone.OpenFolder("/2099", "(MailDetailsPage");
+            phone.WaitFor("[image ./ATchart/chart.png]");
+            phone.Send("tap (tap)");
+            phone.Send("tap Details");
+            phone.WaitFor("Cc:");
+            Assert.DoesNotContain("Object reference", phone.Output);
+        }
+
         [Fact]
         public void AFolderInfoRequestThatTimesOutLetsTheNextPullToRefreshSync()
         {

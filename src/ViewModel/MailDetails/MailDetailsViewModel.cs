@@ -111,7 +111,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
         public Command<string> ShowSenderDetails
         {
             get => _showSenderDetails ?? (_showSenderDetails = new Command<string>(
-                obj => SenderName = mail.From.Email
+                obj => SenderName = mail.From?.Email
             ));
         }
 
@@ -285,9 +285,9 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
                 // Captures each content id between "cid:" and the next double quote. For
                 // src="cid:img1" that is "img1".
                 var matches = Regex.Matches(RawMailContent, @"(?<=cid:).*?(?="")");
-                // Removes everything from alt= up to the quote that closes a cid: reference, so
-                // alt text cannot hold a cid the later patterns would match.
-                RawMailContent = Regex.Replace(RawMailContent, @"alt=.*?cid:.*?""", ""); 
+                // Removes an alt attribute whose own quoted text holds a cid: reference, so alt
+                // text cannot hold a cid the later patterns would match.
+                RawMailContent = Regex.Replace(RawMailContent, @"alt=""[^""]*?cid:[^""]*?""", ""); 
 
                 _allAttachLoaded = false;
                 await Task.Run(async () =>

@@ -124,7 +124,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails {
 
 
         public Command<string> ShowSenderDetails => _showSenderDetails ?? (_showSenderDetails = new Command<string>((obj) => {
-            SenderName = mail.From.Email;
+            SenderName = mail.From?.Email;
         }));
 
         public Command LoadDetails => _loadDetails ?? (_loadDetails = new Command(async (obj) =>
