@@ -76,9 +76,10 @@ namespace QuabeRia.Apps.Common.Views
 
             // Title "To:" with ["a@x", "b@y"] gives "To: a@x, b@y". Only the address spans are
             // tappable, and each passes its own address.
+            var index = 0;
             foreach (var mail in Emails)
             {
-                var isLastMail = Emails.IndexOf(mail) == Emails.Count - 1;
+                var isLastMail = index++ == Emails.Count - 1;
                 var span = new Span
                 {
                     Text = $"{mail}{(isLastMail ? "" : ", ")}",

@@ -395,7 +395,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
             string result = $"<img src='{pathOfGif}' \\>";
             // Only tags that still hold a cid: reference are swapped. Tags already pointing to a
             // cached file keep their image.
-            return Regex.Replace(source, @"<img.*?cid:.*?\>", result);
+            return Regex.Replace(source, @"<img[^>]*?cid:[^>]*?\>", result);
         }
 
         private string ReplaceToken(string source, string token, string filePath)
