@@ -20,7 +20,7 @@ namespace QuabeRia.Stubs.Server
             {
                 var path = ctx.Request.Path.Value ?? "";
                 if (!path.StartsWith(Routes.Base + "/", StringComparison.OrdinalIgnoreCase)) { await next(); return; }
-                int status = 0;
+                int status = 0, delay = 0;
                 lock (s.Lock)
                 {
                     s.Requests.Add(ctx.Request.Method + " " + path[(Routes.Base.Length + 1)..]);
@@ -31,7 +31,9 @@ namespace QuabeRia.Stubs.Server
                         s.FaultsAfter[fault.Key] = after - 1;
                         status = 0;
                     }
+                    delay = s.Delays.FirstOrDefault(d => path.Contains(d.Key, StringComparison.OrdinalIgnoreCase)).Value;
                 }
+                if (delay > 0) await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(delay), ctx.RequestAborted));
                 if (status == 0) await next();
                 else if (status < 0) ctx.Abort();
                 else if (status == 204) ctx.Response.StatusCode = 204;
@@ -47,6 +49,11 @@ namespace QuabeRia.Stubs.Server
             g.MapPost("fail", (string path, int status, int? after) =>
             {
                 lock (s.Lock) { s.FaultsAfter[path] = after ?? 0; if (status == 0) s.Faults.Remove(path); else s.Faults[path] = status; return Api.J(s.Faults); }
+            });
+            // Requests to API paths containing `path` are held `seconds` before they are answered (0 stops it).
+            g.MapPost("delay", (string path, int seconds) =>
+            {
+                lock (s.Lock) { if (seconds == 0) s.Delays.Remove(path); else s.Delays[path] = seconds; return Api.J(s.Delays); }
             });
             g.MapGet("requests", () => { lock (s.Lock) return Api.J(s.Requests); });
             g.MapPost("tokens/revoke", () => { lock (s.Lock) s.AccessTokens.Clear(); return Results.Ok(); });

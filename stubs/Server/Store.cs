@@ -78,6 +78,8 @@ namespace QuabeRia.Stubs.Server
         public readonly Dictionary<string, int> Faults = new(StringComparer.OrdinalIgnoreCase);
         /// <summary>How many more requests a fault lets through before it answers.</summary>
         public readonly Dictionary<string, int> FaultsAfter = new(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Seconds to hold API calls to paths containing a key before answering them.</summary>
+        public readonly Dictionary<string, int> Delays = new(StringComparer.OrdinalIgnoreCase);
         public readonly Dictionary<Guid, InitCache> InitCaches = new();
         public long NativeSyncPoint;
         public DateTime? SyncStartedAt;
