@@ -44,7 +44,8 @@ namespace QuabeRia.Apps.Common.Pages
         protected override void OnDisappearing()
         {
             // Under the details page the list stays subscribed, so the read mark made there reaches it.
-            if (!Navigation.NavigationStack.Contains(this))
+            // Popped, it is still the top page while it disappears, and unsubscribes.
+            if (Navigation.NavigationStack.LastOrDefault() == this || !Navigation.NavigationStack.Contains(this))
                 base.OnDisappearing();
         }
 

@@ -88,10 +88,17 @@ namespace QuabeRia.Tests
         {
             using var server = new ServerProcess();
             using var phone = OpenInbox(server);
+            // A list left with back no longer counts the changes of the one opened after it.
+            phone.Send("back");
+            phone.WaitFor("Page: All Public Folders");
+            phone.OpenFolder("Support Inbox", "(MailPage)");
+            phone.WaitFor("Anna Becker");
 
             phone.Send("swipe Fabrikam Billing");
             phone.WaitFor("1 Unread");
             Assert.True(ServerIsRead(server, "MLinvoice03", true));
+            Thread.Sleep(500);
+            Assert.Contains("1 Unread", phone.Screen);
 
             phone.Send("swipe Fabrikam Billing");
             phone.WaitFor("2 Unread");
