@@ -235,8 +235,6 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
             {
                 try
                 {
-                    _isUpdateContactList = true;
-
                     FolderCache folderCache = CacheApp.Cache.GetFolderCache(_folder);
                     if (folderCache == null)
                     {
