@@ -93,6 +93,16 @@ namespace QuabeRia.Tests
             phone.WaitFor("Page: All Public Folders");
             phone.OpenFolder("Support Inbox", "(MailPage)");
             phone.WaitFor("Anna Becker");
+            // The cached rows show before the list's own sync is answered; that answer sets the
+            // unread count, so the swipe waits for it: the second sync sent, then the list idle.
+            server.Poll("requests", requests => Regex.Matches(requests, "POST mails/sync").Count == 2);
+            for (int i = 0; i < 100; i++, Thread.Sleep(100))
+            {
+                phone.Send("show");
+                phone.WaitFor("=== END ===");
+                if (!phone.Screen.Contains("(list) refreshing"))
+                    break;
+            }
 
             phone.Send("swipe Fabrikam Billing");
             phone.WaitFor("1 Unread");
