@@ -395,7 +395,7 @@ namespace QuabeRia.Apps.Common
         /// </summary>
         public TzMapper GetTimeZoneByIana(string zoneId)
         {
-            TzMapper tzMapper = MappedTimezones.FirstOrDefault(s => s.MappedIamaIds.Contains(zoneId));
+            TzMapper tzMapper = MappedTimezones.FirstOrDefault(s => s.MappedIanaIds.Contains(zoneId));
 
             return tzMapper;
         }
@@ -580,14 +580,14 @@ namespace QuabeRia.Apps.Common
                         {
                             TzMapper temp = new TzMapper();
                             temp.WindowId = timeZone.WindowsId;
-                            temp.MappedIamaIds = new HashSet<string>(timeZone.TzdbIds).ToList();
+                            temp.MappedIanaIds = new HashSet<string>(timeZone.TzdbIds).ToList();
                             temp.DisplayName = tmzId.Value;
                             mapperTimezones.Add(temp);
                         }
                         else
                         {
-                            mapperTimezone.MappedIamaIds.AddRange(timeZone.TzdbIds.ToList());
-                            mapperTimezone.MappedIamaIds = mapperTimezone.MappedIamaIds.Distinct().ToList();
+                            mapperTimezone.MappedIanaIds.AddRange(timeZone.TzdbIds.ToList());
+                            mapperTimezone.MappedIanaIds = mapperTimezone.MappedIanaIds.Distinct().ToList();
                         }
 
                     }
@@ -617,14 +617,14 @@ namespace QuabeRia.Apps.Common
                             {
                                 TzMapper temp = new TzMapper();
                                 temp.WindowId = timeZone.WindowsId;
-                                temp.MappedIamaIds = timeZone.TzdbIds.ToList();
+                                temp.MappedIanaIds = timeZone.TzdbIds.ToList();
                                 temp.DisplayName = displayName;
                                 mapperTimezones.Add(temp);
                             }
                             else
                             {
-                                mapperTimezone.MappedIamaIds.AddRange(timeZone.TzdbIds.ToList());
-                                mapperTimezone.MappedIamaIds = mapperTimezone.MappedIamaIds.Distinct().ToList();
+                                mapperTimezone.MappedIanaIds.AddRange(timeZone.TzdbIds.ToList());
+                                mapperTimezone.MappedIanaIds = mapperTimezone.MappedIanaIds.Distinct().ToList();
                             }
                         }
                     }
@@ -633,13 +633,13 @@ namespace QuabeRia.Apps.Common
                 // id it maps to is appended when absent, so lookups by that name also match.
                 foreach (TzMapper current in mapperTimezones)
                 {
-                    string firstIamaId = current.MappedIamaIds.FirstOrDefault();
-                    if (TzdbDateTimeZoneSource.Default.CanonicalIdMap.ContainsKey(firstIamaId))
+                    string firstIanaId = current.MappedIanaIds.FirstOrDefault();
+                    if (TzdbDateTimeZoneSource.Default.CanonicalIdMap.ContainsKey(firstIanaId))
                     {
-                        string validIana = TzdbDateTimeZoneSource.Default.CanonicalIdMap[firstIamaId];
-                        if (!current.MappedIamaIds.Contains(validIana))
+                        string validIana = TzdbDateTimeZoneSource.Default.CanonicalIdMap[firstIanaId];
+                        if (!current.MappedIanaIds.Contains(validIana))
                         {
-                            current.MappedIamaIds.Add(validIana);
+                            current.MappedIanaIds.Add(validIana);
                         }
                     }
                 }

@@ -6,12 +6,12 @@ namespace QuabeRia.Apps.Common {
     /// </summary>
     public class TzMapper {
         public string WindowId { get; set; }
-        public List<string> MappedIamaIds { get; set; }
+        public List<string> MappedIanaIds { get; set; }
         public string DisplayName { get; set; }
 
         public TzMapper() {
             // Starts empty rather than null, so callers can add or enumerate without a null check.
-            MappedIamaIds = new List<string> { };
+            MappedIanaIds = new List<string> { };
         }
     }
 }

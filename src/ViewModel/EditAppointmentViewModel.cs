@@ -324,7 +324,7 @@ namespace QuabeRia.Apps.Common.ViewModel
                     // Falls back to the device zone id when no mapping lists it, so both zone
                     // values are never left null for an all-day event.
                     updatedApptDetails.StartTimeZoneValue = updatedApptDetails.EndTimeZoneValue =
-                        timeZone?.MappedIamaIds?.FirstOrDefault() ?? App.CurrentApp.LocalTimeZone.ToString();
+                        timeZone?.MappedIanaIds?.FirstOrDefault() ?? App.CurrentApp.LocalTimeZone.ToString();
                 }
 
 
@@ -411,7 +411,7 @@ namespace QuabeRia.Apps.Common.ViewModel
         private TzMapper GetTimeZoneLocal()
         {
             var zone = App.CurrentApp.LocalTimeZone;
-            var timeZone = App.MappedTimezones.FirstOrDefault(f => f.MappedIamaIds.Contains(zone.Id));
+            var timeZone = App.MappedTimezones.FirstOrDefault(f => f.MappedIanaIds.Contains(zone.Id));
 
             return timeZone;
         }

@@ -226,7 +226,7 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
 
             if (!appt.IsAllDay)
             {
-                var appointmentTimezone = App.MappedTimezones.FirstOrDefault(f => f.MappedIamaIds.Contains(appt.StartTimeZoneValue));
+                var appointmentTimezone = App.MappedTimezones.FirstOrDefault(f => f.MappedIanaIds.Contains(appt.StartTimeZoneValue));
 
                 try
                 {
@@ -241,9 +241,9 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
                     if (currentAppointmentTimezone.GetUtcOffset(instant) == currentLocalTimezone.GetUtcOffset(instant))
                         sameTimezone = true;
 
-                    if (appointmentTimezone != null && (!appointmentTimezone.MappedIamaIds.Contains(App.CurrentApp.LocalTimeZone.Id) && !sameTimezone))
+                    if (appointmentTimezone != null && (!appointmentTimezone.MappedIanaIds.Contains(App.CurrentApp.LocalTimeZone.Id) && !sameTimezone))
                     {
-                        var timeZone = NodaTime.DateTimeZoneProviders.Tzdb.GetZoneOrNull(appointmentTimezone.MappedIamaIds.FirstOrDefault());
+                        var timeZone = NodaTime.DateTimeZoneProviders.Tzdb.GetZoneOrNull(appointmentTimezone.MappedIanaIds.FirstOrDefault());
                         var instant2 = NodaTime.Instant.FromUnixTimeTicks(start.Ticks);
                         dayOfWeek = start.Add(TimeSpan.FromTicks(timeZone.GetUtcOffset(instant2).Ticks)).DayOfWeek;
                     }

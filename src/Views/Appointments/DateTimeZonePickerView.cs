@@ -78,7 +78,7 @@ namespace QuabeRia.Apps.Common.Views.Appointments
         {
             _timeZoneId = timeZoneId;
             _isSettingTimeZone = true;
-            _timeZonePicker.SelectedIndex = _timeZones.FindIndex(t => t.MappedIamaIds.Contains(timeZoneId));
+            _timeZonePicker.SelectedIndex = _timeZones.FindIndex(t => t.MappedIanaIds.Contains(timeZoneId));
             _isSettingTimeZone = false;
         }
 
@@ -107,14 +107,14 @@ namespace QuabeRia.Apps.Common.Views.Appointments
             var index = _timeZonePicker.SelectedIndex;
             if (index < 0)
                 return _timeZoneId ?? fallback;
-            var ids = _timeZones[index].MappedIamaIds;
+            var ids = _timeZones[index].MappedIanaIds;
             return fallback != null && ids.Contains(fallback) ? fallback : _timeZoneId;
         }
 
         void TimeZonePicker_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (!_isSettingTimeZone && _timeZonePicker.SelectedIndex >= 0)
-                _timeZoneId = _timeZones[_timeZonePicker.SelectedIndex].MappedIamaIds.FirstOrDefault();
+                _timeZoneId = _timeZones[_timeZonePicker.SelectedIndex].MappedIanaIds.FirstOrDefault();
             TimeZoneChanged?.Invoke(this, EventArgs.Empty);
         }
     }
