@@ -575,11 +575,11 @@ namespace QuabeRia.Apps.Common
                     var timeZone = TzdbDateTimeZoneSource.Default.WindowsMapping.MapZones.FirstOrDefault(w => w.WindowsId == tmzId.Key);
                     if (timeZone != null)
                     {
-                        TzMapper mapperTimezone = mapperTimezones.FirstOrDefault(f => f.WindowId == timeZone.WindowsId);
+                        TzMapper mapperTimezone = mapperTimezones.FirstOrDefault(f => f.WindowsId == timeZone.WindowsId);
                         if (mapperTimezone == null)
                         {
                             TzMapper temp = new TzMapper();
-                            temp.WindowId = timeZone.WindowsId;
+                            temp.WindowsId = timeZone.WindowsId;
                             temp.MappedIanaIds = new HashSet<string>(timeZone.TzdbIds).ToList();
                             temp.DisplayName = tmzId.Value;
                             mapperTimezones.Add(temp);
@@ -612,11 +612,11 @@ namespace QuabeRia.Apps.Common
                             }
                             // For a listed Windows id, displayName equals the table text, so the
                             // mapper found is the one from the first pass.
-                            TzMapper mapperTimezone = mapperTimezones.FirstOrDefault(f => f.WindowId == timeZone.WindowsId && f.DisplayName == displayName);
+                            TzMapper mapperTimezone = mapperTimezones.FirstOrDefault(f => f.WindowsId == timeZone.WindowsId && f.DisplayName == displayName);
                             if (mapperTimezone == null)
                             {
                                 TzMapper temp = new TzMapper();
-                                temp.WindowId = timeZone.WindowsId;
+                                temp.WindowsId = timeZone.WindowsId;
                                 temp.MappedIanaIds = timeZone.TzdbIds.ToList();
                                 temp.DisplayName = displayName;
                                 mapperTimezones.Add(temp);

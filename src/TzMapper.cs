@@ -5,7 +5,7 @@ namespace QuabeRia.Apps.Common {
     /// Maps one Windows time zone id to the IANA ids it corresponds to, with a name for display.
     /// </summary>
     public class TzMapper {
-        public string WindowId { get; set; }
+        public string WindowsId { get; set; }
         public List<string> MappedIanaIds { get; set; }
         public string DisplayName { get; set; }
 

@@ -27,7 +27,7 @@ namespace QuabeRia.Apps.Common.Views.Appointments
             _timeZones = App.MappedTimezones?.ToList() ?? new List<TzMapper>();
             _datePicker = new DatePicker { Date = value.Date };
             _timePicker = new TimePicker { Time = value.TimeOfDay };
-            _timeZonePicker = new Picker { Title = "Time Zone", ItemsSource = _timeZones.Select(t => string.IsNullOrEmpty(t.DisplayName) ? t.WindowId : t.DisplayName).ToList() };
+            _timeZonePicker = new Picker { Title = "Time Zone", ItemsSource = _timeZones.Select(t => string.IsNullOrEmpty(t.DisplayName) ? t.WindowsId : t.DisplayName).ToList() };
             SetTimeZone(timeZoneId);
 
             _datePicker.DateSelected += (s, e) => DateChanged?.Invoke(this, EventArgs.Empty);
