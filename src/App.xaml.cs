@@ -578,11 +578,11 @@ namespace QuabeRia.Apps.Common
                         TzMapper mapperTimezone = mapperTimezones.FirstOrDefault(f => f.WindowsId == timeZone.WindowsId);
                         if (mapperTimezone == null)
                         {
-                            TzMapper temp = new TzMapper();
-                            temp.WindowsId = timeZone.WindowsId;
-                            temp.MappedIanaIds = new HashSet<string>(timeZone.TzdbIds).ToList();
-                            temp.DisplayName = tmzId.Value;
-                            mapperTimezones.Add(temp);
+                            TzMapper newMapper = new TzMapper();
+                            newMapper.WindowsId = timeZone.WindowsId;
+                            newMapper.MappedIanaIds = new HashSet<string>(timeZone.TzdbIds).ToList();
+                            newMapper.DisplayName = tmzId.Value;
+                            mapperTimezones.Add(newMapper);
                         }
                         else
                         {
@@ -615,11 +615,11 @@ namespace QuabeRia.Apps.Common
                             TzMapper mapperTimezone = mapperTimezones.FirstOrDefault(f => f.WindowsId == timeZone.WindowsId && f.DisplayName == displayName);
                             if (mapperTimezone == null)
                             {
-                                TzMapper temp = new TzMapper();
-                                temp.WindowsId = timeZone.WindowsId;
-                                temp.MappedIanaIds = timeZone.TzdbIds.ToList();
-                                temp.DisplayName = displayName;
-                                mapperTimezones.Add(temp);
+                                TzMapper newMapper = new TzMapper();
+                                newMapper.WindowsId = timeZone.WindowsId;
+                                newMapper.MappedIanaIds = timeZone.TzdbIds.ToList();
+                                newMapper.DisplayName = displayName;
+                                mapperTimezones.Add(newMapper);
                             }
                             else
                             {
@@ -811,15 +811,15 @@ namespace QuabeRia.Apps.Common
         /// </summary>
         public bool IsDailyTimeChangeDay(DateTime date)
         {
-            DateTime henry1 = new DateTime(date.Year, date.Month, date.Day, 13, 0, 0, DateTimeKind.Utc);
-            DateTime henry2 = TimeZoneInfo.ConvertTime(henry1, TimeZoneInfo.Local);
+            DateTime afternoonUtc = new DateTime(date.Year, date.Month, date.Day, 13, 0, 0, DateTimeKind.Utc);
+            DateTime afternoonLocal = TimeZoneInfo.ConvertTime(afternoonUtc, TimeZoneInfo.Local);
 
             DateTime utc = new DateTime(date.Year, date.Month, date.Day, 0, 0, 0, DateTimeKind.Utc);
             DateTime utc2 = TimeZoneInfo.ConvertTime(utc, TimeZoneInfo.Local);
 
             // Each side is UTC minus local wall time, which is the negated offset. For example, at
             // +02:00 both sides are -2 h.
-            return (henry1 - henry2) == (utc - utc2);
+            return (afternoonUtc - afternoonLocal) == (utc - utc2);
         }
 
         /// <summary>
