@@ -395,20 +395,16 @@ namespace QuabeRia.Apps.Common
         /// </summary>
         public TzMapper GetTimeZoneByIana(string zoneId)
         {
-            TzMapper tzMapper = MappedTimezones.FirstOrDefault(s => s.MappedIanaIds.Contains(zoneId));
-
-            return tzMapper;
+            return MappedTimezones.FirstOrDefault(s => s.MappedIanaIds.Contains(zoneId));
         }
 
         /// <summary>
         /// Matches the exact display text from the table. Mappers for unlisted Windows zones all
         /// have an empty DisplayName, so an empty argument returns the first of those.
         /// </summary>
-        public TzMapper GetTimeZoneByDisplayName(string zoneId)
+        public TzMapper GetTimeZoneByDisplayName(string displayName)
         {
-            TzMapper tzMapper = MappedTimezones.FirstOrDefault(s => s.DisplayName == zoneId);
-
-            return tzMapper;
+            return MappedTimezones.FirstOrDefault(s => s.DisplayName == displayName);
         }
 
         /// <summary>
