@@ -286,19 +286,19 @@ namespace QuabeRia.Apps.Common
         }
 
         /// <summary>
-        /// When the stored version differs from 3.7, the cache is cleared and 3.7 is stored, so
-        /// changing the literal forces one reset per install. Both occurrences of the literal must
-        /// change together. Nothing happens without a loaded user.
+        /// When the stored version differs from Config.CACHE_VERSION_ACTUAL, the cache is cleared
+        /// and that version is stored, so changing the constant forces one reset per install.
+        /// Nothing happens without a loaded user.
         /// </summary>
         private void CheckCacheVersion(bool isNeedChangeEvent = true)
         {
             User user = CurrentApp.User;
             if (user == null) return;
 
-            if (3.7 != SettingsApp.Settings.CacheVersion)
+            if (Config.CACHE_VERSION_ACTUAL != SettingsApp.Settings.CacheVersion)
             {
                 CacheApp.Cache.ClearCache(false);
-                SettingsApp.Settings.CacheVersion = 3.7;
+                SettingsApp.Settings.CacheVersion = Config.CACHE_VERSION_ACTUAL;
 
                 if (isNeedChangeEvent) CacheVersionChangedEvent?.Invoke(this, null);
             }
