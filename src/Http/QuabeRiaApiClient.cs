@@ -96,8 +96,7 @@ namespace QuabeRia.Apps.Common.Http
 
                 var resultJson = await CreateClient().GetThrowable(uri, cancelToken);
 
-                var result = FromJson<T>(resultJson);
-                return result;
+                return FromJson<T>(resultJson);
             }
             catch (TaskCanceledException)
             {
@@ -115,8 +114,7 @@ namespace QuabeRia.Apps.Common.Http
         public async Task<string> RequestGetThrowable(CancellationToken cancelToken)
         {
             var uri = BuildUri();
-            var result = await CreateClient().GetThrowable(uri, cancelToken);
-            return result;
+            return await CreateClient().GetThrowable(uri, cancelToken);
         }
 
         public async Task<T> RequestGetThrowable<T>(CancellationToken cancelToken) where T : class
@@ -125,15 +123,13 @@ namespace QuabeRia.Apps.Common.Http
          
             var resultJson = await CreateClient().GetThrowable(uri, cancelToken);
 
-            var result = FromJson<T>(resultJson);
-            return result;
+            return FromJson<T>(resultJson);
         }
 
         public async Task<string> RequestPut(CancellationToken cancelToken)
         {
             var uri = BuildUri();
-            var result = await CreateClient().Put(uri, cancelToken);
-            return result;
+            return await CreateClient().Put(uri, cancelToken);
         }
 
         /// <summary>
@@ -143,22 +139,19 @@ namespace QuabeRia.Apps.Common.Http
         public async Task<string> RequestOnePost(CancellationToken cancelToken)
         {
             var uri = BuildUri();
-            var result = await CreateClient().Post(uri, cancelToken);
-            return result;
+            return await CreateClient().Post(uri, cancelToken);
         }
 
         public async Task<string> Delete(CancellationToken cancelToken)
         {
             var uri = BuildUri();
-            var result = await CreateClient().Delete(uri, cancelToken);
-            return result;
+            return await CreateClient().Delete(uri, cancelToken);
         }
 
         public async Task<string> RequestOnePost<T>(T data, CancellationToken cancelToken) where T : class
         {
             var uri = BuildUri();
-            var result = await CreateClient().Post(uri, ToJson(data), cancelToken);
-            return result;
+            return await CreateClient().Post(uri, ToJson(data), cancelToken);
         }
 
         /// <summary>
@@ -208,8 +201,7 @@ namespace QuabeRia.Apps.Common.Http
         public async Task<string> RequestPostBytes(byte[] data, CancellationToken cancelToken)
         {
             var uri = BuildUri();
-            var result = await CreateClient().PostBytes(uri, data, cancelToken);
-            return result;
+            return await CreateClient().PostBytes(uri, data, cancelToken);
         }
 
         /// <summary>
@@ -220,16 +212,14 @@ namespace QuabeRia.Apps.Common.Http
             if (json == null)
                 return default;
 
-            var result = JsonConvert.DeserializeObject<T>(json);
-            return result;
+            return JsonConvert.DeserializeObject<T>(json);
         }
 
         private string ToJson<T>(T data)
         {
             if (data != null)
             {
-                var result = JsonConvert.SerializeObject(data);
-                return result;
+                return JsonConvert.SerializeObject(data);
             }
             else
             {
