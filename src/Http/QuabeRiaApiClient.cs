@@ -448,7 +448,7 @@ namespace QuabeRia.Apps.Common.Http
                 client.DefaultRequestHeaders.Add("x-app-version", AppPropertiesExtensions.ObtainAppVersionHeaderValue(DeviceHardwareService));
                 client.DefaultRequestHeaders.Add("x-device-name", DeviceHardwareService.GetDeviceName());
                 client.DefaultRequestHeaders.Add("x-device-id", DeviceHardwareService.GetDeviceId());
-                client.DefaultRequestHeaders.Add("User-Agent", "QuabeRiaApp");
+                client.DefaultRequestHeaders.Add("User-Agent", Config.AgentName);
 
 
                 var token = TokenProvider.GetAccessToken();
