@@ -144,7 +144,7 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
             var client = new QuabeRiaApiClient(path);
 
             // The response body is discarded; only an exception signals failure.
-            var resonse = await client.RequestThrowable(null, cancelToken);
+            await client.RequestThrowable(null, cancelToken);
         }
 
         /// <summary>
