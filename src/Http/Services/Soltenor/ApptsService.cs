@@ -60,16 +60,14 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
         {
             var apiPath = string.Format(updateAppointmentGetQuery, folderId);
             var apiClient = new QuabeRiaApiClient(apiPath);
-            var response = await apiClient.RequestOnePost(apptDetails, cancelToken);
-            return response;
+            return await apiClient.RequestOnePost(apptDetails, cancelToken);
         }
 
         public async Task<string> CreateAppointment(string folderId, AppointmentExtended apptDetails, CancellationToken cancelToken)
         {
             var apiPath = string.Format(createAppointmentGetQuery, folderId);
             var apiClient = new QuabeRiaApiClient(apiPath);
-            var response = await apiClient.RequestOnePost(apptDetails, cancelToken);
-            return response;
+            return await apiClient.RequestOnePost(apptDetails, cancelToken);
         }
 
         public async Task<string> DeleteAppointment(string apptId, int occurrenceIndex, CancellationToken cancelToken)
@@ -90,9 +88,7 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
             // throw.
             var apiPath = string.Format(appointmentAvailableListValuesQuery);
             var apiClient = new QuabeRiaApiClient(apiPath);
-            var result = await apiClient.RequestGet<AvailableAppointmentListValues>(cancelToken);
-
-            return result;
+            return await apiClient.RequestGet<AvailableAppointmentListValues>(cancelToken);
         }
 
         public async Task<DiffFolderAppointmentResult> GetFolderAppointments(string folderId, string waterMark, int pageSize, string timeZoneId, CancellationToken cancelToken)
@@ -125,9 +121,7 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
         {
             var apiPath = string.Format(getOnlyModifiedOccurencessQuery, folderId, apptId, timeZoneId);
             var apiClient = new QuabeRiaApiClient(apiPath);
-            var result = await apiClient.RequestGetThrowable<AppointmentCacheItem[]>(cancelToken);
-
-            return result;
+            return await apiClient.RequestGetThrowable<AppointmentCacheItem[]>(cancelToken);
         }
 
         /// <summary>
