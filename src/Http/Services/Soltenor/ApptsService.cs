@@ -35,7 +35,7 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
             // sent unchanged but marked as UTC. For example, 09:00 local goes out as
             // "...T09:00:00Z".
             var apiPath = string.Format(daysDescriptionGetQuery, folderId,
-                start.ToString("yyyy-MM-ddTHH:mm:ssZ"), end.ToString("yyyy-MM-ddTHH:mm:ssZ"), timeZoneId);
+                start.ToString(Const.APPT_DAY_TIME_FORMAT), end.ToString(Const.APPT_DAY_TIME_FORMAT), timeZoneId);
             var apiClient = new QuabeRiaApiClient(apiPath);
             return await apiClient.RequestGet<IEnumerable<AppointmentDayInfo>>(cancelToken);
         }
@@ -44,7 +44,7 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
         {
             // Null is returned on any failure, so a failed load looks the same as a day with no
             // data.
-            var apiPath = string.Format(byDateGetQuery, folderId, date.ToString("yyyy-MM-ddTHH:mm:ssZ"), timeZoneId);
+            var apiPath = string.Format(byDateGetQuery, folderId, date.ToString(Const.APPT_DAY_TIME_FORMAT), timeZoneId);
             var apiClient = new QuabeRiaApiClient(apiPath);
             return await apiClient.RequestGet<IEnumerable<AppointmentExtended>>(cancelToken);
         }
@@ -129,7 +129,7 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
         /// </summary>
         public async Task<DiffFolderAppointmentResult> GetPreviewCache(string folderId, string timeZoneId, DateTime date, CancellationToken cancelToken)
         {
-            var apiPath = string.Format(previewCacheGetQuery, folderId, date.ToString("yyyy-MM-ddTHH:mm:ssZ"), timeZoneId);
+            var apiPath = string.Format(previewCacheGetQuery, folderId, date.ToString(Const.APPT_DAY_TIME_FORMAT), timeZoneId);
             var apiClient = new QuabeRiaApiClient(apiPath);
             return await apiClient.RequestGet<DiffFolderAppointmentResult>(cancelToken);
         }
