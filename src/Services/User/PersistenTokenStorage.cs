@@ -26,14 +26,14 @@ namespace QuabeRia.Apps.Common.Services.User
         /// </summary>
         public void Clean()
         {
-            LocalStorageService.SetValue("accessToken", null);
-            LocalStorageService.SetValue("authTicket", null);
-            LocalStorageService.SetValue("smtp", null);
+            LocalStorageService.SetValue(Config.AccessTokenParam, null);
+            LocalStorageService.SetValue(Config.AuthTicketParam, null);
+            LocalStorageService.SetValue(Config.SmtpParam, null);
         }
 
         public string GetAccessToken()
         {
-            var value = LocalStorageService.GetValue("accessToken");
+            var value = LocalStorageService.GetValue(Config.AccessTokenParam);
             CachedAccessToken = value;
             return value;
         }
@@ -44,8 +44,8 @@ namespace QuabeRia.Apps.Common.Services.User
 
             // A non-empty stored ticket that is not a valid Guid string makes the Guid constructor
             // throw.
-            var ticketStr = LocalStorageService.GetValue("authTicket");
-            var smtpUser = LocalStorageService.GetValue("smtp");
+            var ticketStr = LocalStorageService.GetValue(Config.AuthTicketParam);
+            var smtpUser = LocalStorageService.GetValue(Config.SmtpParam);
 
             Guid? authTicket = null;
             if (!string.IsNullOrEmpty(ticketStr))
@@ -63,7 +63,7 @@ namespace QuabeRia.Apps.Common.Services.User
 
         public void SaveAccessToken(string accessToken)
         {
-            LocalStorageService.SetValue("accessToken", accessToken);
+            LocalStorageService.SetValue(Config.AccessTokenParam, accessToken);
         }
 
         /// <summary>
@@ -75,9 +75,9 @@ namespace QuabeRia.Apps.Common.Services.User
             if (tokenPair == null) return;
             SaveAccessToken(tokenPair.AccessToken);
             if (tokenPair.AuthTicket.HasValue && tokenPair.AuthTicket.HasValue)
-                LocalStorageService.SetValue("authTicket", tokenPair.AuthTicket.Value.ToString("N"));
+                LocalStorageService.SetValue(Config.AuthTicketParam, tokenPair.AuthTicket.Value.ToString("N"));
             if (!string.IsNullOrEmpty(tokenPair.SmtpUser))
-                LocalStorageService.SetValue("smtp", tokenPair.SmtpUser);
+                LocalStorageService.SetValue(Config.SmtpParam, tokenPair.SmtpUser);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace QuabeRia.Apps.Common.Services.User
         public void Clean()
         {
             CachedUser = null;
-            LocalStorageService.SetValue("CachedUser", null);
+            LocalStorageService.SetValue(Const.CachedUserKey, null);
         }
 
         public Models.User GetUser()
@@ -31,7 +31,7 @@ namespace QuabeRia.Apps.Common.Services.User
             // again on every call until a user is saved.
             if (CachedUser == null)
             {
-                var userStr = LocalStorageService.GetValue("CachedUser");
+                var userStr = LocalStorageService.GetValue(Const.CachedUserKey);
                 var user = string.IsNullOrEmpty(userStr) ? null : JsonConvert.DeserializeObject<Models.User>(userStr);
                 CachedUser = user;
                 return user;
@@ -43,7 +43,7 @@ namespace QuabeRia.Apps.Common.Services.User
         {
             CachedUser = user;
             var json = JsonConvert.SerializeObject(user);
-            LocalStorageService.SetValue("CachedUser", json);
+            LocalStorageService.SetValue(Const.CachedUserKey, json);
         }
 
         /// <summary>
