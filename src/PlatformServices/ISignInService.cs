@@ -4,12 +4,12 @@ namespace QuabeRia.Apps.Common.PlatformServices
 {
     public delegate Task OnBackReceivedDelegate();
 
-    public delegate void OnErrorCodeReceivedDelegate(string s);
+    public delegate void OnErrorCodeReceivedDelegate(string errorCode);
 
     /// <summary>
     /// Receives the code from the sign-in redirect, which is then exchanged for tokens.
     /// </summary>
-    public delegate Task OnCodeReceivedDelegate(string token);
+    public delegate Task OnCodeReceivedDelegate(string code);
 
     /// <summary>
     /// Callbacks from the platform sign-in screen. A code arrives on success.
