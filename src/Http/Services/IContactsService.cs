@@ -14,7 +14,7 @@ namespace QuabeRia.Apps.Common.Http.Services
         /// <summary>
         /// Paged search. An empty searchKey lists all contacts, and skip counts items, not pages.
         /// </summary>
-        Task<ItemsPaging<ContactInfo>> GetContacts(CancellationToken cancelToken, string folderId, string searchKey = "", int skip = 0, int pageSize = 20);
+        Task<ItemsPaging<ContactInfo>> GetContacts(CancellationToken cancelToken, string folderId, string searchKey = "", int skip = 0, int pageSize = Config.PageSizeRequest);
         Task<ContactDetails> GetContactDetails(string folderId, string contactId, CancellationToken cancelToken);
         Task<Stream> GetContactPhotoStream(string folderId, string contactId, CancellationToken cancelToken);
         Task<string> UpdateContact(string folderId, string contactId, ContactDetails contactDetails, CancellationToken cancelToken);

@@ -40,7 +40,7 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
         /// skip and pageSize page the result; with the defaults, skip 40 and pageSize 20 asks for
         /// the third page.
         /// </summary>
-        public async Task<ItemsPaging<ContactInfo>> GetContacts(CancellationToken cancelToken, string folderId, string searchKey = "", int skip = 0, int pageSize = 20)
+        public async Task<ItemsPaging<ContactInfo>> GetContacts(CancellationToken cancelToken, string folderId, string searchKey = "", int skip = 0, int pageSize = Config.PageSizeRequest)
         {
             var queryRequest = string.Format(contactsGetQuery, folderId, System.Net.WebUtility.UrlEncode(searchKey), skip, pageSize);
             var client = new QuabeRiaApiClient(queryRequest, Token);
