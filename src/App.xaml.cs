@@ -286,19 +286,19 @@ namespace QuabeRia.Apps.Common
         }
 
         /// <summary>
-        /// When the stored version differs from 3.7, the cache is cleared and 3.7 is stored, so
-        /// changing the literal forces one reset per install. Both occurrences of the literal must
-        /// change together. Nothing happens without a loaded user.
+        /// When the stored version differs from Config.CACHE_VERSION_ACTUAL, the cache is cleared
+        /// and that version is stored, so changing the constant forces one reset per install.
+        /// Nothing happens without a loaded user.
         /// </summary>
         private void CheckCacheVersion(bool isNeedChangeEvent = true)
         {
             User user = CurrentApp.User;
             if (user == null) return;
 
-            if (3.7 != SettingsApp.Settings.CacheVersion)
+            if (Config.CACHE_VERSION_ACTUAL != SettingsApp.Settings.CacheVersion)
             {
                 CacheApp.Cache.ClearCache(false);
-                SettingsApp.Settings.CacheVersion = 3.7;
+                SettingsApp.Settings.CacheVersion = Config.CACHE_VERSION_ACTUAL;
 
                 if (isNeedChangeEvent) CacheVersionChangedEvent?.Invoke(this, null);
             }
@@ -395,20 +395,16 @@ namespace QuabeRia.Apps.Common
         /// </summary>
         public TzMapper GetTimeZoneByIana(string zoneId)
         {
-            TzMapper tzMapper = MappedTimezones.FirstOrDefault(s => s.MappedIamaIds.Contains(zoneId));
-
-            return tzMapper;
+            return MappedTimezones.FirstOrDefault(s => s.MappedIanaIds.Contains(zoneId));
         }
 
         /// <summary>
         /// Matches the exact display text from the table. Mappers for unlisted Windows zones all
         /// have an empty DisplayName, so an empty argument returns the first of those.
         /// </summary>
-        public TzMapper GetTimeZoneByDisplayName(string zoneId)
+        public TzMapper GetTimeZoneByDisplayName(string displayName)
         {
-            TzMapper tzMapper = MappedTimezones.FirstOrDefault(s => s.DisplayName == zoneId);
-
-            return tzMapper;
+            return MappedTimezones.FirstOrDefault(s => s.DisplayName == displayName);
         }
 
         /// <summary>
@@ -575,19 +571,19 @@ namespace QuabeRia.Apps.Common
                     var timeZone = TzdbDateTimeZoneSource.Default.WindowsMapping.MapZones.FirstOrDefault(w => w.WindowsId == tmzId.Key);
                     if (timeZone != null)
                     {
-                        TzMapper mapperTimezone = mapperTimezones.FirstOrDefault(f => f.WindowId == timeZone.WindowsId);
+                        TzMapper mapperTimezone = mapperTimezones.FirstOrDefault(f => f.WindowsId == timeZone.WindowsId);
                         if (mapperTimezone == null)
                         {
-                            TzMapper temp = new TzMapper();
-                            temp.WindowId = timeZone.WindowsId;
-                            temp.MappedIamaIds = new HashSet<string>(timeZone.TzdbIds).ToList();
-                            temp.DisplayName = tmzId.Value;
-                            mapperTimezones.Add(temp);
+                            TzMapper newMapper = new TzMapper();
+                            newMapper.WindowsId = timeZone.WindowsId;
+                            newMapper.MappedIanaIds = new HashSet<string>(timeZone.TzdbIds).ToList();
+                            newMapper.DisplayName = tmzId.Value;
+                            mapperTimezones.Add(newMapper);
                         }
                         else
                         {
-                            mapperTimezone.MappedIamaIds.AddRange(timeZone.TzdbIds.ToList());
-                            mapperTimezone.MappedIamaIds = mapperTimezone.MappedIamaIds.Distinct().ToList();
+                            mapperTimezone.MappedIanaIds.AddRange(timeZone.TzdbIds.ToList());
+                            mapperTimezone.MappedIanaIds = mapperTimezone.MappedIanaIds.Distinct().ToList();
                         }
 
                     }
@@ -612,19 +608,19 @@ namespace QuabeRia.Apps.Common
                             }
                             // For a listed Windows id, displayName equals the table text, so the
                             // mapper found is the one from the first pass.
-                            TzMapper mapperTimezone = mapperTimezones.FirstOrDefault(f => f.WindowId == timeZone.WindowsId && f.DisplayName == displayName);
+                            TzMapper mapperTimezone = mapperTimezones.FirstOrDefault(f => f.WindowsId == timeZone.WindowsId && f.DisplayName == displayName);
                             if (mapperTimezone == null)
                             {
-                                TzMapper temp = new TzMapper();
-                                temp.WindowId = timeZone.WindowsId;
-                                temp.MappedIamaIds = timeZone.TzdbIds.ToList();
-                                temp.DisplayName = displayName;
-                                mapperTimezones.Add(temp);
+                                TzMapper newMapper = new TzMapper();
+                                newMapper.WindowsId = timeZone.WindowsId;
+                                newMapper.MappedIanaIds = timeZone.TzdbIds.ToList();
+                                newMapper.DisplayName = displayName;
+                                mapperTimezones.Add(newMapper);
                             }
                             else
                             {
-                                mapperTimezone.MappedIamaIds.AddRange(timeZone.TzdbIds.ToList());
-                                mapperTimezone.MappedIamaIds = mapperTimezone.MappedIamaIds.Distinct().ToList();
+                                mapperTimezone.MappedIanaIds.AddRange(timeZone.TzdbIds.ToList());
+                                mapperTimezone.MappedIanaIds = mapperTimezone.MappedIanaIds.Distinct().ToList();
                             }
                         }
                     }
@@ -633,13 +629,13 @@ namespace QuabeRia.Apps.Common
                 // id it maps to is appended when absent, so lookups by that name also match.
                 foreach (TzMapper current in mapperTimezones)
                 {
-                    string firstIamaId = current.MappedIamaIds.FirstOrDefault();
-                    if (TzdbDateTimeZoneSource.Default.CanonicalIdMap.ContainsKey(firstIamaId))
+                    string firstIanaId = current.MappedIanaIds.FirstOrDefault();
+                    if (TzdbDateTimeZoneSource.Default.CanonicalIdMap.ContainsKey(firstIanaId))
                     {
-                        string validIana = TzdbDateTimeZoneSource.Default.CanonicalIdMap[firstIamaId];
-                        if (!current.MappedIamaIds.Contains(validIana))
+                        string validIana = TzdbDateTimeZoneSource.Default.CanonicalIdMap[firstIanaId];
+                        if (!current.MappedIanaIds.Contains(validIana))
                         {
-                            current.MappedIamaIds.Add(validIana);
+                            current.MappedIanaIds.Add(validIana);
                         }
                     }
                 }
@@ -811,15 +807,15 @@ namespace QuabeRia.Apps.Common
         /// </summary>
         public bool IsDailyTimeChangeDay(DateTime date)
         {
-            DateTime henry1 = new DateTime(date.Year, date.Month, date.Day, 13, 0, 0, DateTimeKind.Utc);
-            DateTime henry2 = TimeZoneInfo.ConvertTime(henry1, TimeZoneInfo.Local);
+            DateTime afternoonUtc = new DateTime(date.Year, date.Month, date.Day, 13, 0, 0, DateTimeKind.Utc);
+            DateTime afternoonLocal = TimeZoneInfo.ConvertTime(afternoonUtc, TimeZoneInfo.Local);
 
             DateTime utc = new DateTime(date.Year, date.Month, date.Day, 0, 0, 0, DateTimeKind.Utc);
             DateTime utc2 = TimeZoneInfo.ConvertTime(utc, TimeZoneInfo.Local);
 
             // Each side is UTC minus local wall time, which is the negated offset. For example, at
             // +02:00 both sides are -2 h.
-            return (henry1 - henry2) == (utc - utc2);
+            return (afternoonUtc - afternoonLocal) == (utc - utc2);
         }
 
         /// <summary>

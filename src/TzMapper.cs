@@ -5,13 +5,13 @@ namespace QuabeRia.Apps.Common {
     /// Maps one Windows time zone id to the IANA ids it corresponds to, with a name for display.
     /// </summary>
     public class TzMapper {
-        public string WindowId { get; set; }
-        public List<string> MappedIamaIds { get; set; }
+        public string WindowsId { get; set; }
+        public List<string> MappedIanaIds { get; set; }
         public string DisplayName { get; set; }
 
         public TzMapper() {
             // Starts empty rather than null, so callers can add or enumerate without a null check.
-            MappedIamaIds = new List<string> { };
+            MappedIanaIds = new List<string> { };
         }
     }
 }

@@ -35,7 +35,7 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
             // sent unchanged but marked as UTC. For example, 09:00 local goes out as
             // "...T09:00:00Z".
             var apiPath = string.Format(daysDescriptionGetQuery, folderId,
-                start.ToString("yyyy-MM-ddTHH:mm:ssZ"), end.ToString("yyyy-MM-ddTHH:mm:ssZ"), timeZoneId);
+                start.ToString(Const.APPT_DAY_TIME_FORMAT), end.ToString(Const.APPT_DAY_TIME_FORMAT), timeZoneId);
             var apiClient = new QuabeRiaApiClient(apiPath);
             return await apiClient.RequestGet<IEnumerable<AppointmentDayInfo>>(cancelToken);
         }
@@ -44,7 +44,7 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
         {
             // Null is returned on any failure, so a failed load looks the same as a day with no
             // data.
-            var apiPath = string.Format(byDateGetQuery, folderId, date.ToString("yyyy-MM-ddTHH:mm:ssZ"), timeZoneId);
+            var apiPath = string.Format(byDateGetQuery, folderId, date.ToString(Const.APPT_DAY_TIME_FORMAT), timeZoneId);
             var apiClient = new QuabeRiaApiClient(apiPath);
             return await apiClient.RequestGet<IEnumerable<AppointmentExtended>>(cancelToken);
         }
@@ -60,16 +60,14 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
         {
             var apiPath = string.Format(updateAppointmentGetQuery, folderId);
             var apiClient = new QuabeRiaApiClient(apiPath);
-            var response = await apiClient.RequestOnePost(apptDetails, cancelToken);
-            return response;
+            return await apiClient.RequestOnePost(apptDetails, cancelToken);
         }
 
         public async Task<string> CreateAppointment(string folderId, AppointmentExtended apptDetails, CancellationToken cancelToken)
         {
             var apiPath = string.Format(createAppointmentGetQuery, folderId);
             var apiClient = new QuabeRiaApiClient(apiPath);
-            var response = await apiClient.RequestOnePost(apptDetails, cancelToken);
-            return response;
+            return await apiClient.RequestOnePost(apptDetails, cancelToken);
         }
 
         public async Task<string> DeleteAppointment(string apptId, int occurrenceIndex, CancellationToken cancelToken)
@@ -90,9 +88,7 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
             // throw.
             var apiPath = string.Format(appointmentAvailableListValuesQuery);
             var apiClient = new QuabeRiaApiClient(apiPath);
-            var result = await apiClient.RequestGet<AvailableAppointmentListValues>(cancelToken);
-
-            return result;
+            return await apiClient.RequestGet<AvailableAppointmentListValues>(cancelToken);
         }
 
         public async Task<DiffFolderAppointmentResult> GetFolderAppointments(string folderId, string waterMark, int pageSize, string timeZoneId, CancellationToken cancelToken)
@@ -125,9 +121,7 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
         {
             var apiPath = string.Format(getOnlyModifiedOccurencessQuery, folderId, apptId, timeZoneId);
             var apiClient = new QuabeRiaApiClient(apiPath);
-            var result = await apiClient.RequestGetThrowable<AppointmentCacheItem[]>(cancelToken);
-
-            return result;
+            return await apiClient.RequestGetThrowable<AppointmentCacheItem[]>(cancelToken);
         }
 
         /// <summary>
@@ -135,7 +129,7 @@ namespace QuabeRia.Apps.Common.Http.Services.Soltenor
         /// </summary>
         public async Task<DiffFolderAppointmentResult> GetPreviewCache(string folderId, string timeZoneId, DateTime date, CancellationToken cancelToken)
         {
-            var apiPath = string.Format(previewCacheGetQuery, folderId, date.ToString("yyyy-MM-ddTHH:mm:ssZ"), timeZoneId);
+            var apiPath = string.Format(previewCacheGetQuery, folderId, date.ToString(Const.APPT_DAY_TIME_FORMAT), timeZoneId);
             var apiClient = new QuabeRiaApiClient(apiPath);
             return await apiClient.RequestGet<DiffFolderAppointmentResult>(cancelToken);
         }
