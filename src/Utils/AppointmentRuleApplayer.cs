@@ -195,12 +195,10 @@ namespace QuabeRia.Apps.Common.Utils
             if(timeZoneInfo == null)
                 return false;
 
-            bool result;
             var apptDate = date.ToUniversalTime();
             apptDate = apptDate.AddHours(timeZoneInfo.BaseUtcOffset.Hours);
             apptDate = apptDate.AddMinutes(timeZoneInfo.BaseUtcOffset.Minutes);
-            result = timeZoneInfo.IsDaylightSavingTime(DateTime.SpecifyKind(apptDate, DateTimeKind.Unspecified));
-            return result;
+            return timeZoneInfo.IsDaylightSavingTime(DateTime.SpecifyKind(apptDate, DateTimeKind.Unspecified));
         }
 
         private static DateTime ConvertStartDate(DateTime start, AppointmentExtended appt)

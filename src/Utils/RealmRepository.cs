@@ -51,8 +51,7 @@ namespace QuabeRia.Apps.Common.Utils
 
 		protected Realm RealmInstance() {
 			var config = GetConfiguration();
-			Realm realm = Realm.GetInstance(config);
-			return realm;
+			return Realm.GetInstance(config);
 		}
 
 		private void SubscribeForCacheClearing() {

@@ -17,7 +17,7 @@ namespace QuabeRia.Apps.Common.Utils
 
 		public static Task<TResult> TaskRun(Task<TResult> task, CancellationToken cancelToken)
 		{
-			var t = Task.Run<TResult>(() => {
+			return Task.Run<TResult>(() => {
 				try
 				{
 					task.Start();
@@ -33,8 +33,6 @@ namespace QuabeRia.Apps.Common.Utils
 				// task's own.
 				return task;
 			}, cancelToken);
-
-			return t;
 		}
 	}
 }

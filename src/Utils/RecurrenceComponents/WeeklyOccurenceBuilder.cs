@@ -159,8 +159,7 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
 
         private DayOfWeek[] GetOriginalRecurrence(WeeklyPattern weeklyRecurrence)
         {
-            var days = weeklyRecurrence.DaysOfTheWeek.Where(d => d != DayOfTheWeek.Weekday && d != DayOfTheWeek.WeekendDay).Select(s => GetDayOfWeek(s)).ToArray();
-            return days;
+            return weeklyRecurrence.DaysOfTheWeek.Where(d => d != DayOfTheWeek.Weekday && d != DayOfTheWeek.WeekendDay).Select(s => GetDayOfWeek(s)).ToArray();
         }
 
         /// <summary>

@@ -31,7 +31,7 @@ namespace QuabeRia.Apps.Common.Models.NativeSync.DB
 		public static DetailsFieldDatabaseModel FromDomain(DetailsField detailsField)
 		{
 			// A missing address stays null both ways, never an empty address record.
-			var databaseModel = new DetailsFieldDatabaseModel
+			return new DetailsFieldDatabaseModel
 			{
 				Name = detailsField.Name,
 
@@ -45,13 +45,11 @@ namespace QuabeRia.Apps.Common.Models.NativeSync.DB
 
 				DetailsFieldType = (int)detailsField.DetailsFieldType
 			};
-
-			return databaseModel;
 		}
 
 		public DetailsField ToDomain()
 		{
-			var detailsField = new DetailsField
+			return new DetailsField
 			{
 				Name = Name,
 				Title = Title,
@@ -59,8 +57,6 @@ namespace QuabeRia.Apps.Common.Models.NativeSync.DB
 				ValueAddress = ValueAddress?.ToDomain(),
 				DetailsFieldType = (DetailsFieldType)DetailsFieldType
 			};
-
-			return detailsField;
 		}
 	}
 
@@ -95,13 +91,11 @@ namespace QuabeRia.Apps.Common.Models.NativeSync.DB
 
 		public DetailsSection ToDomain()
 		{
-			var section = new DetailsSection
+			return new DetailsSection
 			{
 				Type = (SectionType) Type,
 				Fields = Fields?.Convert(item => item.ToDomain())
 			};
-
-			return section;
 		}
 	}
 
@@ -116,24 +110,20 @@ namespace QuabeRia.Apps.Common.Models.NativeSync.DB
 
 		public static ContactEffectiveRightsDatabaseModel FromDomain(ContactEffectiveRights contactEffectiveRights)
 		{
-			var entity = new ContactEffectiveRightsDatabaseModel
+			return new ContactEffectiveRightsDatabaseModel
 			{
 				CanEdit = contactEffectiveRights.CanEdit,
 				CanDelete = contactEffectiveRights.CanDelete,
 			};
-
-			return entity;
 		}
 
 		public ContactEffectiveRights ToDomain()
 		{
-			var contactEffectiveRights = new ContactEffectiveRights
+			return new ContactEffectiveRights
 			{
 				CanEdit = CanEdit,
 				CanDelete = CanDelete,
 			};
-
-			return contactEffectiveRights;
 		}
 	}
 }
