@@ -190,7 +190,6 @@ namespace QuabeRia.Apps.Common.Utils
             foreach (var appt in appointmentsForBuild)
             {
                 DateTime appointmentStartTime = appt.Start.Date;
-                DateTime appointmentEndTime = appt.End;
 
                 if (!ret.ContainsKey(appointmentStartTime))
                 {

@@ -221,8 +221,6 @@ namespace QuabeRia.Apps.Common.Utils
 		/// </summary>
 		public static string ConvertToReadbleFormat(int minutes)
 		{
-			string value = string.Empty;
-
 			TimeSpan t = TimeSpan.FromMinutes(minutes);
 			if (t.TotalDays >= 7)
 			{

@@ -26,7 +26,6 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
             {
                 var recurrencePattern = _appt.Recurrence as MonthlyPattern;
                 var duration = _appt.End - _appt.Start;
-                int ocurrences = 0;
                 int interval = 0;
 
                 if (_appt.Recurrence is IntervalPattern intervalPattern)

@@ -40,7 +40,6 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
                 }
 
                 var duration = _appt.End - _appt.Start;
-                int ocurrences = 0;
                 int interval = 1;
 
                 if (_appt.Recurrence is IntervalPattern intervalPattern)

@@ -41,7 +41,6 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
                 var recurrencePattern = _appt.Recurrence as YearlyPattern;
 
                 var duration = _appt.End - _appt.Start;
-                int ocurrences = 0;
                 int interval = 1;
 
                 if (_appt.Recurrence is IntervalPattern intervalPattern)
