@@ -36,7 +36,7 @@ namespace QuabeRia.Apps.Common.Utils
         private void ApplyColorRule(AppointmentExtended appointment)
         {
             // A null, empty or "0" colour falls back to the default hex colour.
-            var color = IsColorValid(appointment.Color) ? appointment.Color : "#32bea6";
+            var color = IsColorValid(appointment.Color) ? appointment.Color : Models.AppointmentInfo.COLOR_NONE;
             appointment.XamarinColor = Xamarin.Forms.Color.FromHex(color);
         }
 

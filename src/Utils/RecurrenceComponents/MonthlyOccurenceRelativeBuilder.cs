@@ -91,7 +91,7 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
           currentLocalStart = localStart.AddMonths(interval * counter);
           counter++;
         }
-        while (counter < 3000);
+        while (counter < AppointmentInstanceGenerator.MAX_OCCURRENCE_COUNT);
       }
 
       return appointments;

@@ -135,7 +135,7 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
                         currentStartUtc = _appt.IsAllDay ? currentStart : App.CurrentApp.IsEqualToLocalTimezone(_appt.StartTimeZoneValue) ? localStart.ToUniversalTime() : App.CurrentApp.UtilsPlatformService.ConvertTimeToUtc(localStart, _appt.StartTimeZone);
                     }
                 }
-                while (index < 3000);
+                while (index < AppointmentInstanceGenerator.MAX_OCCURRENCE_COUNT);
             }
 
             return appointments;

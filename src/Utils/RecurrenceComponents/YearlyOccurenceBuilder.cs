@@ -85,7 +85,7 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
 
                     index++;
                 }
-                while (index < 3000);
+                while (index < AppointmentInstanceGenerator.MAX_OCCURRENCE_COUNT);
             }
             return appointments;
         }

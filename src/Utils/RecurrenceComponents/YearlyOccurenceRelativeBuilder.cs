@@ -75,7 +75,7 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
           currentStart = current.AddYears(interval * counter);
           counter++;
         }
-        while (counter < 3000);
+        while (counter < AppointmentInstanceGenerator.MAX_OCCURRENCE_COUNT);
       }
 
       return appointments;
