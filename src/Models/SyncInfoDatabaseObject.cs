@@ -27,7 +27,7 @@ namespace QuabeRia.Apps.Common.Models
 				// managed, the write goes to the Realm and needs an open write transaction.
 				if (!IsManaged)
 				{
-					this._folder = (FolderDatabaseObject)value;
+					this._folder = value;
 					base.RaisePropertyChanged("Folder");
 				}
 				else base.SetValue("Folder", (RealmValue)(RealmObjectBase)value);
@@ -48,7 +48,7 @@ namespace QuabeRia.Apps.Common.Models
 			{
 				if (!IsManaged)
 				{
-					this._folderId = (string)value;
+					this._folderId = value;
 					base.RaisePropertyChanged("FolderId");
 				}
 				else base.SetValue("FolderId", (RealmValue)value);
@@ -69,7 +69,7 @@ namespace QuabeRia.Apps.Common.Models
 			{
 				if (!IsManaged)
 				{
-					this._initialCacheGuid = (string)value;
+					this._initialCacheGuid = value;
 					base.RaisePropertyChanged("InitialCacheGuid");
 				}
 				else base.SetValue("InitialCacheGuid", (RealmValue)value);
@@ -90,7 +90,7 @@ namespace QuabeRia.Apps.Common.Models
 			{
 				if (!IsManaged)
 				{
-					this._initialState = (long)value;
+					this._initialState = value;
 					base.RaisePropertyChanged("InitialState");
 				}
 				else base.SetValue("InitialState", (RealmValue)value);
@@ -111,7 +111,7 @@ namespace QuabeRia.Apps.Common.Models
 			{
 				if (!IsManaged)
 				{
-					this._lastWatermark = (string)value;
+					this._lastWatermark = value;
 					base.RaisePropertyChanged("LastWatermark");
 				}
 				else base.SetValue("LastWatermark", (RealmValue)value);
@@ -132,7 +132,7 @@ namespace QuabeRia.Apps.Common.Models
 			{
 				if (!IsManaged)
 				{
-					this._contactsSynced = (int)value;
+					this._contactsSynced = value;
 					base.RaisePropertyChanged("ContactsSynced");
 				}
 				else base.SetValue("ContactsSynced", (RealmValue)value);
@@ -153,7 +153,7 @@ namespace QuabeRia.Apps.Common.Models
 			{
 				if (!IsManaged)
 				{
-					this._status = (long)value;
+					this._status = value;
 					base.RaisePropertyChanged("Status");
 				}
 				else base.SetValue("Status", (RealmValue)value);
@@ -174,7 +174,7 @@ namespace QuabeRia.Apps.Common.Models
 			{
 				if (!IsManaged)
 				{
-					this._lastSynced = (System.DateTimeOffset)value;
+					this._lastSynced = value;
 					base.RaisePropertyChanged("LastSynced");
 				}
 				else base.SetValue("LastSynced", (RealmValue)value);
@@ -235,15 +235,15 @@ namespace QuabeRia.Apps.Common.Models
 				var target = (SyncInfoDatabaseObject)instance;
 
 				// The linked folder is added first so the link below points to a managed object.
-				if ((object)target._folder != null) ((RealmObjectBase)target).Realm.Add(target._folder, update);
+				if (target._folder != null) target.Realm.Add(target._folder, update);
 
 				// Folder and LastSynced are always written; the other properties are skipped when
 				// skipDefaults is set and their value is null or zero.
 				target.Folder = target._folder;
-				if (!skipDefaults || (object)target._folderId != null) target.FolderId = target._folderId;
-				if (!skipDefaults || (object)target._initialCacheGuid != null) target.InitialCacheGuid = target._initialCacheGuid;
+				if (!skipDefaults || target._folderId != null) target.FolderId = target._folderId;
+				if (!skipDefaults || target._initialCacheGuid != null) target.InitialCacheGuid = target._initialCacheGuid;
 				if (!skipDefaults || target._initialState != 0L) target.InitialState = target._initialState;
-				if (!skipDefaults || (object)target._lastWatermark != null) target.LastWatermark = target._lastWatermark;
+				if (!skipDefaults || target._lastWatermark != null) target.LastWatermark = target._lastWatermark;
 				if (!skipDefaults || target._contactsSynced != 0) target.ContactsSynced = target._contactsSynced;
 				if (!skipDefaults || target._status != 0L) target.Status = target._status;
 				target.LastSynced = target._lastSynced;
