@@ -52,13 +52,13 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
 
                 do
                 {
-                    var getDaysInMonth = DateTime.DaysInMonth(localStart.Year, localStart.Month);
+                    var daysInMonth = DateTime.DaysInMonth(localStart.Year, localStart.Month);
 
                     dayOfMonth = recurrencePattern.DayOfMonth;
 
-                    if (recurrencePattern.DayOfMonth > getDaysInMonth)
+                    if (recurrencePattern.DayOfMonth > daysInMonth)
                     {
-                        dayOfMonth = getDaysInMonth;
+                        dayOfMonth = daysInMonth;
                     }
                     if (localStart.Day < dayOfMonth)
                     {

@@ -53,9 +53,9 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
         {
           // The nth weekday is resolved both for the device-local start and for the series-zone
           // start, because the two can fall on different days near midnight.
-          var xx = current.DateOfMonth(dayOfWeek, index);
-          var xx2 = currentLocalStart.DateOfMonth(dayOfWeek, index);
-          if (xx == null || xx2 == null)
+          var occurrenceDate = current.DateOfMonth(dayOfWeek, index);
+          var zoneOccurrenceDate = currentLocalStart.DateOfMonth(dayOfWeek, index);
+          if (occurrenceDate == null || zoneOccurrenceDate == null)
           {
             // A month without that day is skipped; the step still moves on.
             current = _appt.Start.AddMonths(interval * counter);
@@ -64,10 +64,10 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
             continue;
           }
 
-          current = DateTime.SpecifyKind(xx.Value, DateTimeKind.Local);
+          current = DateTime.SpecifyKind(occurrenceDate.Value, DateTimeKind.Local);
           // All-day dates are used directly; timed dates take their UTC from the series-zone date,
           // as in the monthly builder.
-          currentStartUtc = _appt.IsAllDay ? xx.Value : App.CurrentApp.IsEqualToLocalTimezone(_appt.StartTimeZoneValue) ? xx2.Value.ToUniversalTime() : App.CurrentApp.UtilsPlatformService.ConvertTimeToUtc(xx2.Value, _appt.StartTimeZone);
+          currentStartUtc = _appt.IsAllDay ? occurrenceDate.Value : App.CurrentApp.IsEqualToLocalTimezone(_appt.StartTimeZoneValue) ? zoneOccurrenceDate.Value.ToUniversalTime() : App.CurrentApp.UtilsPlatformService.ConvertTimeToUtc(zoneOccurrenceDate.Value, _appt.StartTimeZone);
           // Marks the value as UTC so it is not read as local time later.
           currentStartUtc = DateTime.SpecifyKind(currentStartUtc, DateTimeKind.Utc);
 

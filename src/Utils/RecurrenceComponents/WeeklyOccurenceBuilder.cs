@@ -242,8 +242,8 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
                     if (appointmentTimezone != null && (!appointmentTimezone.MappedIamaIds.Contains(App.CurrentApp.LocalTimeZone.Id) && !sameTimezone))
                     {
                         var timeZone = NodaTime.DateTimeZoneProviders.Tzdb.GetZoneOrNull(appointmentTimezone.MappedIamaIds.FirstOrDefault());
-                        var instant2 = NodaTime.Instant.FromUnixTimeTicks(start.Ticks);
-                        dayOfWeek = start.Add(TimeSpan.FromTicks(timeZone.GetUtcOffset(instant2).Ticks)).DayOfWeek;
+                        var startInstant = NodaTime.Instant.FromUnixTimeTicks(start.Ticks);
+                        dayOfWeek = start.Add(TimeSpan.FromTicks(timeZone.GetUtcOffset(startInstant).Ticks)).DayOfWeek;
                     }
                 }
                 catch

@@ -50,17 +50,17 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
 
                 int index = 1;
 
-                var aux = ConvertLocalToTimeZone(_appt.Start, _appt.StartTimeZoneValue);
+                var zoneStart = ConvertLocalToTimeZone(_appt.Start, _appt.StartTimeZoneValue);
 
                 // This year's pattern date at the series-zone time of day, compared against the
                 // start in that zone.
-                var outlookDate = new DateTime(_appt.Start.Year, (int)recurrencePattern.Month, recurrencePattern.DayOfMonth, aux.Hour, aux.Minute, aux.Second, DateTimeKind.Local);
+                var outlookDate = new DateTime(_appt.Start.Year, (int)recurrencePattern.Month, recurrencePattern.DayOfMonth, zoneStart.Hour, zoneStart.Minute, zoneStart.Second, DateTimeKind.Local);
                 var startDate = new DateTime(_appt.Start.Year, (int)recurrencePattern.Month, recurrencePattern.DayOfMonth, _appt.Start.Hour, _appt.Start.Minute, _appt.Start.Second, DateTimeKind.Local);
 
                 // If the start is past this year's pattern date, the series begins on next year's
                 // pattern date; before it, on this year's; otherwise on the series start. E.g. an
                 // October start with a March pattern begins the following March.
-                var dtStart = aux > outlookDate ? startDate.AddYears(1) : aux < outlookDate ? startDate : _appt.Start;
+                var dtStart = zoneStart > outlookDate ? startDate.AddYears(1) : zoneStart < outlookDate ? startDate : _appt.Start;
 
                 var current = dtStart;
 

@@ -47,8 +47,8 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
         {
           // The nth weekday is resolved within the pattern month of currentStart's year, which
           // steps from the series-zone start.
-          var xx = new DateTime(currentStart.Year, (int)month, 1, currentStart.Hour, currentStart.Minute, currentStart.Second).DateOfMonth(dayOfWeek, index);
-          if (xx == null)
+          var occurrenceDate = new DateTime(currentStart.Year, (int)month, 1, currentStart.Hour, currentStart.Minute, currentStart.Second).DateOfMonth(dayOfWeek, index);
+          if (occurrenceDate == null)
           {
             // A year without that day is skipped; the step still moves on.
             currentStart = current.AddYears(interval * counter);
@@ -56,7 +56,7 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
             continue;
           }
 
-          currentStart = xx.Value;
+          currentStart = occurrenceDate.Value;
           var startUTC = App.CurrentApp.ConvertTime(currentStart.ToUniversalTime());
 
           if (IsEnd(currentStart, counter))
