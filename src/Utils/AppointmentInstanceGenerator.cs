@@ -84,10 +84,10 @@ namespace QuabeRia.Apps.Common.Utils
         public IEnumerable<Appointment> BuildApptsForDayView(FolderCache folderCache, DateTime date)
         {
 			var cacheAppts = this.Build(folderCache);
-			var appointmentsForMonth = new List<AppointmentExtended>();
+			var appointmentsForDay = new List<AppointmentExtended>();
 
 			// This runs on an empty list, so it has no effect on ordering.
-			appointmentsForMonth.Sort(new AppointmentExtendedComparer());
+			appointmentsForDay.Sort(new AppointmentExtendedComparer());
 
 			foreach (var index in cacheAppts.Keys)
             {
@@ -104,14 +104,14 @@ namespace QuabeRia.Apps.Common.Utils
 						|| (appt.Start.Date == date.Date && appt.IsAllDay))
 
                     {
-						appointmentsForMonth.Add(appt);
+						appointmentsForDay.Add(appt);
                     }
                 }
 			}
 
 			var returnedAppointments = new List<Appointment>();
 
-			foreach(var appointment in appointmentsForMonth)
+			foreach(var appointment in appointmentsForDay)
 			{
 				returnedAppointments.Add(new Appointment()
 				{
@@ -148,13 +148,13 @@ namespace QuabeRia.Apps.Common.Utils
                 // occurrence wins.
                 if (index.Date.Year < MIN_AVAILABLE_YEAR || index.Date.Year > MAX_AVAILABLE_YEAR) continue;
 
-                var monthValue = appts[index];
-                monthValue.Sort(new AppointmentExtendedComparer());
+                var dayAppts = appts[index];
+                dayAppts.Sort(new AppointmentExtendedComparer());
 
 
-                for (int i = 0; i < monthValue.Count; i++)
+                for (int i = 0; i < dayAppts.Count; i++)
                 {
-                    AppointmentExtended appt = monthValue[i];
+                    AppointmentExtended appt = dayAppts[i];
                     if (appt.UniqueId == appointment.Uid && appt.OccurrenceIndex == appointment.OccurenceIndex)
                     {
                         ret = appt;

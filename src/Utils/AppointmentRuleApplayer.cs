@@ -166,16 +166,16 @@ namespace QuabeRia.Apps.Common.Utils
             // is left unconverted.
             if (appointment.HasModifiedOccurences && appointment.ModifiedOccurrences != null && appointment.ModifiedOccurrences.Any())
             {
-                List<AppointmentExtended> lst = new List<AppointmentExtended>();
+                List<AppointmentExtended> extendedOccurrences = new List<AppointmentExtended>();
 
-                foreach (var i in appointment.ModifiedOccurrences.Select(s => AppointmentExtended.FromCacheAppointment(s)))
+                foreach (var occurrence in appointment.ModifiedOccurrences.Select(s => AppointmentExtended.FromCacheAppointment(s)))
                 {
-                    var clone = i.CloneExtended();
+                    var clone = occurrence.CloneExtended();
                     this.ApplyRules(clone);
-                    lst.Add(clone);
+                    extendedOccurrences.Add(clone);
                 }
 
-                appointment.ExtendedModifiedOcurrences = lst;
+                appointment.ExtendedModifiedOcurrences = extendedOccurrences;
             }
         }
 

@@ -204,9 +204,9 @@ namespace QuabeRia.Apps.Common.Utils
             if (container == null)
             {
                 string identifier = CrossSecureStorage.Current.GetValue("ContainerId" + user.AzureId, null);
-                Container cnt = DeviceContactsService.ContainerWithId(identifier);
-                if (cnt != null)
-                    Repository.SetCurrentContainer(user,cnt);
+                Container deviceContainer = DeviceContactsService.ContainerWithId(identifier);
+                if (deviceContainer != null)
+                    Repository.SetCurrentContainer(user,deviceContainer);
             }
         }
 
@@ -529,14 +529,14 @@ namespace QuabeRia.Apps.Common.Utils
                 // share one ExchangeItemId. A is kept, C's contact is deleted, and Remove maps are
                 // queued for B and C. If no contact exists, the first map is kept and the rest
                 // only get Remove maps.
-                foreach (var dDeleteItems in preparedToDeleteItemMap.GroupBy(g => g.ItemMap.ExchangeItemId)) {
-                    NativeItemMapDublicated createdPosibleOriginal = dDeleteItems.FirstOrDefault(w => w.Created);
+                foreach (var duplicates in preparedToDeleteItemMap.GroupBy(g => g.ItemMap.ExchangeItemId)) {
+                    NativeItemMapDublicated createdPosibleOriginal = duplicates.FirstOrDefault(w => w.Created);
                     if(createdPosibleOriginal == null) {
-                        createdPosibleOriginal = dDeleteItems.FirstOrDefault(w => !w.Created);
+                        createdPosibleOriginal = duplicates.FirstOrDefault(w => !w.Created);
                     }
                     // The comparison is by DeviceItemId. Any map pointing at the same device
                     // contact as the kept one is left untouched as well.
-                    foreach(NativeItemMapDublicated notCreatedDublicate in dDeleteItems.Where(w => w.ItemMap.DeviceItemId != createdPosibleOriginal.ItemMap.DeviceItemId)) {
+                    foreach(NativeItemMapDublicated notCreatedDublicate in duplicates.Where(w => w.ItemMap.DeviceItemId != createdPosibleOriginal.ItemMap.DeviceItemId)) {
                         if (notCreatedDublicate.Created)
                         {
                             DeviceContactsService.DeleteContact(notCreatedDublicate.ItemMap.DeviceItemId);
