@@ -36,7 +36,7 @@ namespace QuabeRia.Apps.Common.Utils
         private void ApplyColorRule(AppointmentExtended appointment)
         {
             // A null, empty or "0" colour falls back to the default hex colour.
-            var color = IsColorValid(appointment.Color) ? appointment.Color : "#32bea6";
+            var color = IsColorValid(appointment.Color) ? appointment.Color : Models.AppointmentInfo.COLOR_NONE;
             appointment.XamarinColor = Xamarin.Forms.Color.FromHex(color);
         }
 
@@ -166,16 +166,16 @@ namespace QuabeRia.Apps.Common.Utils
             // is left unconverted.
             if (appointment.HasModifiedOccurences && appointment.ModifiedOccurrences != null && appointment.ModifiedOccurrences.Any())
             {
-                List<AppointmentExtended> lst = new List<AppointmentExtended>();
+                List<AppointmentExtended> extendedOccurrences = new List<AppointmentExtended>();
 
-                foreach (var i in appointment.ModifiedOccurrences.Select(s => AppointmentExtended.FromCacheAppointment(s)))
+                foreach (var occurrence in appointment.ModifiedOccurrences.Select(s => AppointmentExtended.FromCacheAppointment(s)))
                 {
-                    var clone = i.CloneExtended();
+                    var clone = occurrence.CloneExtended();
                     this.ApplyRules(clone);
-                    lst.Add(clone);
+                    extendedOccurrences.Add(clone);
                 }
 
-                appointment.ExtendedModifiedOcurrences = lst;
+                appointment.ExtendedModifiedOcurrences = extendedOccurrences;
             }
         }
 
@@ -195,12 +195,10 @@ namespace QuabeRia.Apps.Common.Utils
             if(timeZoneInfo == null)
                 return false;
 
-            bool result;
             var apptDate = date.ToUniversalTime();
             apptDate = apptDate.AddHours(timeZoneInfo.BaseUtcOffset.Hours);
             apptDate = apptDate.AddMinutes(timeZoneInfo.BaseUtcOffset.Minutes);
-            result = timeZoneInfo.IsDaylightSavingTime(DateTime.SpecifyKind(apptDate, DateTimeKind.Unspecified));
-            return result;
+            return timeZoneInfo.IsDaylightSavingTime(DateTime.SpecifyKind(apptDate, DateTimeKind.Unspecified));
         }
 
         private static DateTime ConvertStartDate(DateTime start, AppointmentExtended appt)

@@ -26,7 +26,6 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
             {
                 var recurrencePattern = _appt.Recurrence as MonthlyPattern;
                 var duration = _appt.End - _appt.Start;
-                int ocurrences = 0;
                 int interval = 0;
 
                 if (_appt.Recurrence is IntervalPattern intervalPattern)
@@ -53,13 +52,13 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
 
                 do
                 {
-                    var getDaysInMonth = DateTime.DaysInMonth(localStart.Year, localStart.Month);
+                    var daysInMonth = DateTime.DaysInMonth(localStart.Year, localStart.Month);
 
                     dayOfMonth = recurrencePattern.DayOfMonth;
 
-                    if (recurrencePattern.DayOfMonth > getDaysInMonth)
+                    if (recurrencePattern.DayOfMonth > daysInMonth)
                     {
-                        dayOfMonth = getDaysInMonth;
+                        dayOfMonth = daysInMonth;
                     }
                     if (localStart.Day < dayOfMonth)
                     {
@@ -106,7 +105,7 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
                     // The 3000 cap stops a series that has no end condition.
                     index++;
                 }
-                while (index < 3000);
+                while (index < AppointmentInstanceGenerator.MAX_OCCURRENCE_COUNT);
             }
 
             return appointments;

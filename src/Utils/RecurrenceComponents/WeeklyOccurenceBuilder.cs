@@ -40,7 +40,6 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
                 }
 
                 var duration = _appt.End - _appt.Start;
-                int ocurrences = 0;
                 int interval = 1;
 
                 if (_appt.Recurrence is IntervalPattern intervalPattern)
@@ -136,7 +135,7 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
                         currentStartUtc = _appt.IsAllDay ? currentStart : App.CurrentApp.IsEqualToLocalTimezone(_appt.StartTimeZoneValue) ? localStart.ToUniversalTime() : App.CurrentApp.UtilsPlatformService.ConvertTimeToUtc(localStart, _appt.StartTimeZone);
                     }
                 }
-                while (index < 3000);
+                while (index < AppointmentInstanceGenerator.MAX_OCCURRENCE_COUNT);
             }
 
             return appointments;
@@ -159,8 +158,7 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
 
         private DayOfWeek[] GetOriginalRecurrence(WeeklyPattern weeklyRecurrence)
         {
-            var days = weeklyRecurrence.DaysOfTheWeek.Where(d => d != DayOfTheWeek.Weekday && d != DayOfTheWeek.WeekendDay).Select(s => GetDayOfWeek(s)).ToArray();
-            return days;
+            return weeklyRecurrence.DaysOfTheWeek.Where(d => d != DayOfTheWeek.Weekday && d != DayOfTheWeek.WeekendDay).Select(s => GetDayOfWeek(s)).ToArray();
         }
 
         /// <summary>
@@ -244,8 +242,8 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
                     if (appointmentTimezone != null && (!appointmentTimezone.MappedIanaIds.Contains(App.CurrentApp.LocalTimeZone.Id) && !sameTimezone))
                     {
                         var timeZone = NodaTime.DateTimeZoneProviders.Tzdb.GetZoneOrNull(appointmentTimezone.MappedIanaIds.FirstOrDefault());
-                        var instant2 = NodaTime.Instant.FromUnixTimeTicks(start.Ticks);
-                        dayOfWeek = start.Add(TimeSpan.FromTicks(timeZone.GetUtcOffset(instant2).Ticks)).DayOfWeek;
+                        var startInstant = NodaTime.Instant.FromUnixTimeTicks(start.Ticks);
+                        dayOfWeek = start.Add(TimeSpan.FromTicks(timeZone.GetUtcOffset(startInstant).Ticks)).DayOfWeek;
                     }
                 }
                 catch
