@@ -88,7 +88,7 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
 
             // Save is kept in a field and added to the toolbar only after the field lists load, so
             // it can't be tapped before the rows exist.
-            ToolbarItem contactPhotoToolbar = new ToolbarItem()
+            _saveItemToolbar = new ToolbarItem()
             {
                 Text = "Save",
                 Command = new Command(() =>
@@ -96,7 +96,6 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
                     SaveItemClicked();
                 })
             };
-            _saveItemToolbar = contactPhotoToolbar;
 
             contactPhotoImg.GestureRecognizers.Add(new TapGestureRecognizer()
             {

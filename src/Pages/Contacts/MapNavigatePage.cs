@@ -34,8 +34,7 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
         {
             try
             {
-                var getPinTask = ViewModel.LoadPin(Address);
-                var pin = await getPinTask;
+                var pin = await ViewModel.LoadPin(Address);
                 // Clearing first keeps exactly one pin when the page appears again and the map is
                 // rebuilt.
                 _Map.Pins.Clear();

@@ -53,7 +53,7 @@ namespace QuabeRia.Apps.Common.Pages.Appointments.Calendar
 
         IEnumerable<ToolbarItem> CreateCalendarToolbarAction()
         {
-            var items = new List<ToolbarItem>() {
+            return new List<ToolbarItem>() {
                 new ToolbarItem
                 {
                     Text = "Add event",
@@ -73,7 +73,6 @@ namespace QuabeRia.Apps.Common.Pages.Appointments.Calendar
                     }),
                 }
             };
-            return items;
         }
 
         /// <summary>
