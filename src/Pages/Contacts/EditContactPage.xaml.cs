@@ -936,7 +936,7 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
                 DetailsAddressFieldEditView addressFieldView = new DetailsAddressFieldEditView();
                 addressFieldView.NameField = availableFieldData.Name;
                 // Address rows get a top margin to separate them.
-                addressFieldView.Margin = new Thickness(0, 20, 0, 0);
+                addressFieldView.Margin = _Const.EDIT_CONTACT_SECTION_MARGIN_TOP;
                 addressFieldView.RemoveClicked += AddressFieldView_RemoveClicked;
                 addressFieldView.TitleField = availableFieldData.Title;
                 if (detailsField != null && detailsField.ValueAddress != null) addressFieldView.ValueAddress = detailsField.ValueAddress;

@@ -98,7 +98,7 @@ namespace QuabeRia.Apps.Common.Pages.Folders
 
             // 68 is the collapsed panel height; the tap handler and ToSwipeProfilePanel compare
             // against it to tell collapsed from expanded.
-            infoProfilePanel.HeightRequest = 68;
+            infoProfilePanel.HeightRequest = INFO_PANEL_HEIGHT_COLLAPSED_PX;
             infoProfilePanel.IsSwipedProfilePanel = CurrentApp.IsSwipedProfilePanel;
 
             searchCtrl.HeightRequest = _Const.APP_SEARCHBAR_HEIGHT;
@@ -121,7 +121,7 @@ namespace QuabeRia.Apps.Common.Pages.Folders
             infoProfilePanel.LayoutPanUpdated += PanGesture_PanUpdated;
             infoProfilePanel.LayoutTapped += (sender, e) => {
                 // Any height above 68 counts as expanded, so a tap toggles between the two states.
-                var isSwipeMaximized = infoProfilePanel.HeightRequest > 68;
+                var isSwipeMaximized = infoProfilePanel.HeightRequest > INFO_PANEL_HEIGHT_COLLAPSED_PX;
                 ToSwipeProfilePanel(!isSwipeMaximized, true);
             };
 
@@ -565,13 +565,13 @@ namespace QuabeRia.Apps.Common.Pages.Folders
 
                     // Collapses only when the panel is currently expanded, so repeated collapse
                     // requests do nothing.
-                    if (!_toSwipe && infoProfilePanel.HeightRequest > 68)
+                    if (!_toSwipe && infoProfilePanel.HeightRequest > INFO_PANEL_HEIGHT_COLLAPSED_PX)
                     {
                         CurrentApp.IsSwipedProfilePanel = false;
-                        var heightLayout = mainLayout.Height - 68;
+                        var heightLayout = mainLayout.Height - INFO_PANEL_HEIGHT_COLLAPSED_PX;
 
                         infoProfilePanel.IsSwipedProfilePanel = CurrentApp.IsSwipedProfilePanel;
-                        var rect = new Rectangle(infoProfilePanel.X, heightLayout, infoProfilePanel.Width, 68);
+                        var rect = new Rectangle(infoProfilePanel.X, heightLayout, infoProfilePanel.Width, INFO_PANEL_HEIGHT_COLLAPSED_PX);
                         if (isAnimate)
                         {
                             await infoProfilePanel.LayoutTo(rect,
