@@ -67,9 +67,9 @@ namespace QuabeRia.Phone
         }
 
         /// <summary>The renderer's action sheet: one button per enabled action, and Cancel.</summary>
-        public void ShowDisplayAlerts(List<DisplayAction> _displayActionsList, Action<DisplayAction> actionHandler, View view)
+        public void ShowDisplayAlerts(List<DisplayAction> displayActionsList, Action<DisplayAction> actionHandler, View view)
         {
-            List<DisplayAction> actions = _displayActionsList.Where(a => !a.IsDisabled).ToList();
+            List<DisplayAction> actions = displayActionsList.Where(a => !a.IsDisabled).ToList();
             Screen.ShowDialog("Actions", actions.Select(a => a.Title).Concat(new[] { "Cancel" }).ToList(),
                 choice => actionHandler(actions.FirstOrDefault(a => a.Title == choice)));
         }

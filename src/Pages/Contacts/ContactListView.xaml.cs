@@ -292,7 +292,7 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
 
             // Captured before the UI is queued, so visibility matches this list even if
             // ContactList is replaced again first.
-            bool _isNoDataVisible = _contactList.Count == 0;
+            bool isNoDataVisible = _contactList.Count == 0;
 
             Device.BeginInvokeOnMainThread(() =>
             {
@@ -312,8 +312,8 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
                 {
                     noDataLabel.Text = "Empty folder";
                 }
-                noDataCtnr.IsVisible = _isNoDataVisible;
-                listView.IsVisible = !_isNoDataVisible;
+                noDataCtnr.IsVisible = isNoDataVisible;
+                listView.IsVisible = !isNoDataVisible;
             });
 
             if (_infoPanelView != null)

@@ -549,7 +549,7 @@ namespace QuabeRia.Apps.Common.Pages.Folders
         /// Animated requests run later on the main thread, while non-animated ones run at once
         /// inside OnAppearing.
         /// </summary>
-        private void ToSwipeProfilePanel(bool _toSwipe, bool isAnimate = true)
+        private void ToSwipeProfilePanel(bool toSwipe, bool isAnimate = true)
         {
             if (_isSwipeProcessing)
                 return;
@@ -565,7 +565,7 @@ namespace QuabeRia.Apps.Common.Pages.Folders
 
                     // Collapses only when the panel is currently expanded, so repeated collapse
                     // requests do nothing.
-                    if (!_toSwipe && infoProfilePanel.HeightRequest > INFO_PANEL_HEIGHT_COLLAPSED_PX)
+                    if (!toSwipe && infoProfilePanel.HeightRequest > INFO_PANEL_HEIGHT_COLLAPSED_PX)
                     {
                         CurrentApp.IsSwipedProfilePanel = false;
                         var heightLayout = mainLayout.Height - INFO_PANEL_HEIGHT_COLLAPSED_PX;
@@ -600,7 +600,7 @@ namespace QuabeRia.Apps.Common.Pages.Folders
                             });
                         }
                     }
-                    else if (_toSwipe && infoProfilePanel.HeightRequest < infoHeightPx
+                    else if (toSwipe && infoProfilePanel.HeightRequest < infoHeightPx
                         && !CurrentApp.IsLoadProfileProcessing)
                     {
                         CurrentApp.IsSwipedProfilePanel = true;

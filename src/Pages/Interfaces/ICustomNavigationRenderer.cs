@@ -27,7 +27,7 @@ namespace QuabeRia.Apps.Common.Pages.Interfaces
         /// actionHandler is called with the chosen action. view anchors the menu where the platform
         /// needs an anchor.
         /// </summary>
-        void ShowDisplayAlerts(List<DisplayAction> _displayActionsList, Action<DisplayAction> actionHandler, View view);
+        void ShowDisplayAlerts(List<DisplayAction> displayActionsList, Action<DisplayAction> actionHandler, View view);
 
         /// <summary>
         /// Controllers are passed as object so this shared code stays free of platform types.
