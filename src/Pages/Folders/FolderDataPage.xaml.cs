@@ -142,7 +142,7 @@ namespace QuabeRia.Apps.Common.Pages.Folders
         /// Set once the first refresh has run. Later refreshes from RefreshInit happen only while
         /// the cached folder still looks empty.
         /// </summary>
-        private bool isFirstAppearing = false;
+        private bool hasRefreshed = false;
 
         protected override void OnAppearing()
         {
@@ -209,11 +209,11 @@ namespace QuabeRia.Apps.Common.Pages.Folders
             {
                 // Refreshes on the first pass, and after that only when the cache says subfolders
                 // or contacts exist but none are held yet.
-                if (!isFirstAppearing
+                if (!hasRefreshed
                     || folderCache.HasSubfolders && folderCache.ListSubFolder.Count == 0
                     || folderCache.Type == ExchangeFolderType.Contact && folderCache.GetContacts().Count() == 0)
                 {
-                    isFirstAppearing = true;
+                    hasRefreshed = true;
                     Refresh();
                 }
             }

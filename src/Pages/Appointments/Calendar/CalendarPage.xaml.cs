@@ -22,7 +22,7 @@ namespace QuabeRia.Apps.Common.Pages.Appointments.Calendar
     {
         readonly Folder _folder;
         IEnumerable<ToolbarItem> CalendarToolbarItems = null;
-        bool isFirstAppearing = false;
+        bool hasAppeared = false;
         /// <summary>
         /// Sets the current folder and binding context before building toolbar items, since those
         /// read ViewModel.IsFoldersView.
@@ -122,9 +122,9 @@ namespace QuabeRia.Apps.Common.Pages.Appointments.Calendar
 
             // The flag is set after the first appearance, so the sub-folder sync here runs only
             // once per page instance.
-            if (!isFirstAppearing)
+            if (!hasAppeared)
             {
-                isFirstAppearing = true;
+                hasAppeared = true;
                 ViewModel.IsFirstEventLoaded = true;
                 CacheApp.Cache.SyncFolderSubFoldersCommand.ExecuteAsync(new SyncUpdatedData() { Folder = _folder, IsPullToRefresh = false });
             }
