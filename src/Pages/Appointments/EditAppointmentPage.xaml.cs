@@ -509,8 +509,8 @@ namespace QuabeRia.Apps.Common.Pages.Appointments
 							// time zone.
 							if (_apDetails.Recurrence == null && _openType != OpenType.New) // responsible day for an occurrence
 							{
-								var occurrences2 = new AppointmentInstanceGenerator().BuildAppointment(updatedApptDetails);
-								var apptFirstOccurrence = occurrences2.FirstOrDefault();
+								var generatedOccurrences = new AppointmentInstanceGenerator().BuildAppointment(updatedApptDetails);
+								var apptFirstOccurrence = generatedOccurrences.FirstOrDefault();
 								if (apptFirstOccurrence != null)
 								{
 									updatedApptDetails.Recurrence.StartDate = apptFirstOccurrence.Start.Date;

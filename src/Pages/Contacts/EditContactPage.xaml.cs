@@ -316,7 +316,7 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
         /// Shows a picker of field types not yet used in this group. Picking one creates a new
         /// DetailsField, so the shared entry from the available list is never edited in place.
         /// </summary>
-        async void PushSelectItemPage(string titlePage, List<DetailsField> availableFields, List<DetailsField> currentFields, AddFieldDelegate AddFieldDelegate)
+        async void PushSelectItemPage(string titlePage, List<DetailsField> availableFields, List<DetailsField> currentFields, AddFieldDelegate addField)
         {
             Command<DetailsField> selectItemCommand = new Command<DetailsField>((DetailsField selField) =>
             {
@@ -331,7 +331,7 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
                     {
                         selectedFieldData = new DetailsField(availableField.Name);
                         if (selField.Value != null) selectedFieldData.Value = selField.Value;
-                        AddFieldDelegate(selectedFieldData, true);
+                        addField(selectedFieldData, true);
                     }
                 }
             });
