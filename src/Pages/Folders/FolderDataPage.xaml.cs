@@ -320,7 +320,7 @@ namespace QuabeRia.Apps.Common.Pages.Folders
 
         #endregion
 
-        #region MyRegion
+        #region Actions
 
         private void UpdateInterface()
         {
