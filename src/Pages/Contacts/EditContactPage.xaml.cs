@@ -88,7 +88,7 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
 
             // Save is kept in a field and added to the toolbar only after the field lists load, so
             // it can't be tapped before the rows exist.
-            ToolbarItem contactPhotoToolbar = new ToolbarItem()
+            _saveItemToolbar = new ToolbarItem()
             {
                 Text = "Save",
                 Command = new Command(() =>
@@ -96,7 +96,6 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
                     SaveItemClicked();
                 })
             };
-            _saveItemToolbar = contactPhotoToolbar;
 
             contactPhotoImg.GestureRecognizers.Add(new TapGestureRecognizer()
             {
@@ -317,7 +316,7 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
         /// Shows a picker of field types not yet used in this group. Picking one creates a new
         /// DetailsField, so the shared entry from the available list is never edited in place.
         /// </summary>
-        async void PushSelectItemPage(string titlePage, List<DetailsField> availableFields, List<DetailsField> currentFields, AddFieldDelegate AddFieldDelegate)
+        async void PushSelectItemPage(string titlePage, List<DetailsField> availableFields, List<DetailsField> currentFields, AddFieldDelegate addField)
         {
             Command<DetailsField> selectItemCommand = new Command<DetailsField>((DetailsField selField) =>
             {
@@ -332,7 +331,7 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
                     {
                         selectedFieldData = new DetailsField(availableField.Name);
                         if (selField.Value != null) selectedFieldData.Value = selField.Value;
-                        AddFieldDelegate(selectedFieldData, true);
+                        addField(selectedFieldData, true);
                     }
                 }
             });
@@ -937,7 +936,7 @@ namespace QuabeRia.Apps.Common.Pages.Contacts
                 DetailsAddressFieldEditView addressFieldView = new DetailsAddressFieldEditView();
                 addressFieldView.NameField = availableFieldData.Name;
                 // Address rows get a top margin to separate them.
-                addressFieldView.Margin = new Thickness(0, 20, 0, 0);
+                addressFieldView.Margin = _Const.EDIT_CONTACT_SECTION_MARGIN_TOP;
                 addressFieldView.RemoveClicked += AddressFieldView_RemoveClicked;
                 addressFieldView.TitleField = availableFieldData.Title;
                 if (detailsField != null && detailsField.ValueAddress != null) addressFieldView.ValueAddress = detailsField.ValueAddress;

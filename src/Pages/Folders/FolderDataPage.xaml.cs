@@ -98,7 +98,7 @@ namespace QuabeRia.Apps.Common.Pages.Folders
 
             // 68 is the collapsed panel height; the tap handler and ToSwipeProfilePanel compare
             // against it to tell collapsed from expanded.
-            infoProfilePanel.HeightRequest = 68;
+            infoProfilePanel.HeightRequest = INFO_PANEL_HEIGHT_COLLAPSED_PX;
             infoProfilePanel.IsSwipedProfilePanel = CurrentApp.IsSwipedProfilePanel;
 
             searchCtrl.HeightRequest = _Const.APP_SEARCHBAR_HEIGHT;
@@ -121,7 +121,7 @@ namespace QuabeRia.Apps.Common.Pages.Folders
             infoProfilePanel.LayoutPanUpdated += PanGesture_PanUpdated;
             infoProfilePanel.LayoutTapped += (sender, e) => {
                 // Any height above 68 counts as expanded, so a tap toggles between the two states.
-                var isSwipeMaximized = infoProfilePanel.HeightRequest > 68;
+                var isSwipeMaximized = infoProfilePanel.HeightRequest > INFO_PANEL_HEIGHT_COLLAPSED_PX;
                 ToSwipeProfilePanel(!isSwipeMaximized, true);
             };
 
@@ -142,7 +142,7 @@ namespace QuabeRia.Apps.Common.Pages.Folders
         /// Set once the first refresh has run. Later refreshes from RefreshInit happen only while
         /// the cached folder still looks empty.
         /// </summary>
-        private bool isFirstAppearing = false;
+        private bool hasRefreshed = false;
 
         protected override void OnAppearing()
         {
@@ -209,11 +209,11 @@ namespace QuabeRia.Apps.Common.Pages.Folders
             {
                 // Refreshes on the first pass, and after that only when the cache says subfolders
                 // or contacts exist but none are held yet.
-                if (!isFirstAppearing
+                if (!hasRefreshed
                     || folderCache.HasSubfolders && folderCache.ListSubFolder.Count == 0
                     || folderCache.Type == ExchangeFolderType.Contact && folderCache.GetContacts().Count() == 0)
                 {
-                    isFirstAppearing = true;
+                    hasRefreshed = true;
                     Refresh();
                 }
             }
@@ -320,7 +320,7 @@ namespace QuabeRia.Apps.Common.Pages.Folders
 
         #endregion
 
-        #region MyRegion
+        #region Actions
 
         private void UpdateInterface()
         {
@@ -549,7 +549,7 @@ namespace QuabeRia.Apps.Common.Pages.Folders
         /// Animated requests run later on the main thread, while non-animated ones run at once
         /// inside OnAppearing.
         /// </summary>
-        private void ToSwipeProfilePanel(bool _toSwipe, bool isAnimate = true)
+        private void ToSwipeProfilePanel(bool toSwipe, bool isAnimate = true)
         {
             if (_isSwipeProcessing)
                 return;
@@ -565,13 +565,13 @@ namespace QuabeRia.Apps.Common.Pages.Folders
 
                     // Collapses only when the panel is currently expanded, so repeated collapse
                     // requests do nothing.
-                    if (!_toSwipe && infoProfilePanel.HeightRequest > 68)
+                    if (!toSwipe && infoProfilePanel.HeightRequest > INFO_PANEL_HEIGHT_COLLAPSED_PX)
                     {
                         CurrentApp.IsSwipedProfilePanel = false;
-                        var heightLayout = mainLayout.Height - 68;
+                        var heightLayout = mainLayout.Height - INFO_PANEL_HEIGHT_COLLAPSED_PX;
 
                         infoProfilePanel.IsSwipedProfilePanel = CurrentApp.IsSwipedProfilePanel;
-                        var rect = new Rectangle(infoProfilePanel.X, heightLayout, infoProfilePanel.Width, 68);
+                        var rect = new Rectangle(infoProfilePanel.X, heightLayout, infoProfilePanel.Width, INFO_PANEL_HEIGHT_COLLAPSED_PX);
                         if (isAnimate)
                         {
                             await infoProfilePanel.LayoutTo(rect,
@@ -600,7 +600,7 @@ namespace QuabeRia.Apps.Common.Pages.Folders
                             });
                         }
                     }
-                    else if (_toSwipe && infoProfilePanel.HeightRequest < infoHeightPx
+                    else if (toSwipe && infoProfilePanel.HeightRequest < infoHeightPx
                         && !CurrentApp.IsLoadProfileProcessing)
                     {
                         CurrentApp.IsSwipedProfilePanel = true;
