@@ -32,8 +32,8 @@ namespace QuabeRia.Apps.Common.Views
             // second time; its Clear calls keep views from being duplicated.
             if (this.BindingContext is BindableObject && ((BindableObject)this.BindingContext).BindingContext is ContactDetailsViewModel)
             {
-                BindableObject obj = (BindableObject)this.BindingContext;
-                this.BindingContext = (ContactDetailsViewModel)obj.BindingContext;
+                BindableObject wrapper = (BindableObject)this.BindingContext;
+                this.BindingContext = wrapper.BindingContext;
             }
             else if(this.BindingContext is ContactDetailsViewModel)
             {
