@@ -18,7 +18,7 @@ namespace QuabeRia.Apps.Common.Views.Settings.NativeSyncTemplatesSelector
                 // that property.
                 nameLabel.SetBinding(Label.TextProperty, nameof(Container.Name));
 
-                var cell = new ViewCell
+                return new ViewCell
                 {
                     View = new StackLayout {
                         Padding = new Thickness(15),
@@ -32,8 +32,6 @@ namespace QuabeRia.Apps.Common.Views.Settings.NativeSyncTemplatesSelector
                     }
                     }
                 };
-
-                return cell;
             });
         }
     }

@@ -83,8 +83,7 @@ namespace QuabeRia.Apps.Common.Views.Settings.NativeSyncTemplatesSelector
                     var dtfi = new DateTimeFormatInfo();
                     dtfi.AMDesignator = "am";
                     dtfi.PMDesignator = "pm";
-                    var result = ((DateTime)value).ToString("hh:mm tt d MMM", dtfi);
-                    return result;
+                    return ((DateTime)value).ToString("hh:mm tt d MMM", dtfi);
                 }
                 // A null or non-DateTime value throws here, so the bound property must always hold
                 // a DateTime.
