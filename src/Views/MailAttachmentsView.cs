@@ -57,8 +57,8 @@ namespace QuabeRia.Apps.Common.Views
 
         static void OnPropertyChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            if(bindable is MailAttachmentsView attachmentView) {
-                attachmentView.Configure();
+            if(bindable is MailAttachmentsView attachmentsView) {
+                attachmentsView.Configure();
             }
         }
     }

@@ -110,10 +110,10 @@ namespace QuabeRia.Apps.Common.Views.Settings
             List<DetailsField> availableFields = SettingsApp.GetContactNameOrderValues();
             // Matches on the enum name text, so the picker values must be the ContactNameOrder
             // member names; with no match nothing is preselected.
-            DetailsField sortOrderField = availableFields.FirstOrDefault(x => x.Value == itemContactNameOrder.ToString());
+            DetailsField selectedField = availableFields.FirstOrDefault(x => x.Value == itemContactNameOrder.ToString());
                                     
             SelectItemPage selectItemPage = new SelectItemPage(title, SettingsApp.GetContactNameOrderValues(), SelectItemCommand, false, false);
-            selectItemPage.SelectedField = sortOrderField;
+            selectItemPage.SelectedField = selectedField;
 
             await CurrentApp.PushAsync(selectItemPage);
         }

@@ -27,7 +27,7 @@ namespace QuabeRia.Apps.Common.Views.Settings.NativeSyncTemplatesSelector
                     Spacing = 10
                 };
                 // Folder Image
-                var _imageViewStack = new Image
+                var _folderImage = new Image
                 {
                     Source = _Const.NATIVE_SYNC_FOLDER_ICON,
                     HorizontalOptions = LayoutOptions.Start,
@@ -57,7 +57,7 @@ namespace QuabeRia.Apps.Common.Views.Settings.NativeSyncTemplatesSelector
                 _folderInfoStack.Content = _infoStack;
 
                 // Add to root.
-                _containerStack.Children.Add(_imageViewStack);
+                _containerStack.Children.Add(_folderImage);
                 _containerStack.Children.Add(_folderInfoStack);
 
                 // wrap root because of the need for tapped gesture.
