@@ -13,7 +13,7 @@ namespace QuabeRia.Apps.Common.Views.Settings.NativeSyncTemplatesSelector
         /// Shared by every switch cell, it keeps the last value passed to the callback so repeated
         /// toggles with the same value are ignored. A new cell starts with none passed.
         /// </summary>
-        private static bool? result;
+        private static bool? lastForwardedValue;
 
         public static DataTemplate Template()
         {
@@ -56,7 +56,7 @@ namespace QuabeRia.Apps.Common.Views.Settings.NativeSyncTemplatesSelector
                 switcher.Toggled -= SyncSwitch_Toggled;
                 switcher.Toggled += SyncSwitch_Toggled;
                 // The value an earlier cell's switch passed says nothing of this one, which starts off.
-                result = null;
+                lastForwardedValue = null;
                 switcher.SetBinding(VisualElement.IsVisibleProperty, "IsBusy", converter: new InverseBooleanConverter());
                 // Setting IsToggled through the binding also raises Toggled, so a value from the
                 // model can reach the callback too.
@@ -99,9 +99,9 @@ namespace QuabeRia.Apps.Common.Views.Settings.NativeSyncTemplatesSelector
             // The cast assumes the bound item is a SwitchModel.
             if (sender is Switch switcher && switcher.BindingContext != null)
             {
-                if (result != e.Value || !result.HasValue)
+                if (lastForwardedValue != e.Value || !lastForwardedValue.HasValue)
                 {
-                    result = e.Value;
+                    lastForwardedValue = e.Value;
                     ((Models.NativeSync.SwitchModel)switcher.BindingContext).OnToggleCallback(e.Value);
                 }
             }
