@@ -72,14 +72,14 @@ namespace QuabeRia.Apps.Common.Views
                 {
                     foreach (var item in details.RequiredAttendees)
                     {
-                        attendesStack.Children.Add(new Label() { Text = item.Name, Font = Font.SystemFontOfSize(16), TextColor = Const._Const.APPOINT_DETAILS_TEXT_COLOR });
+                        attendesStack.Children.Add(new Label() { Text = item.Name, Font = Font.SystemFontOfSize(Const._Const.APP_MIDDLE_FONT_SIZE), TextColor = Const._Const.APPOINT_DETAILS_TEXT_COLOR });
                     }
                 }
                 if (details.OptionalAttendees != null)
                 {
                     foreach (var item in details.OptionalAttendees)
                     {
-                        attendesStack.Children.Add(new Label() { Text = item.Name, Font = Font.SystemFontOfSize(16), TextColor = Const._Const.APPOINT_DETAILS_TEXT_COLOR });
+                        attendesStack.Children.Add(new Label() { Text = item.Name, Font = Font.SystemFontOfSize(Const._Const.APP_MIDDLE_FONT_SIZE), TextColor = Const._Const.APPOINT_DETAILS_TEXT_COLOR });
                     }
                 }
 

@@ -235,7 +235,7 @@ BindableProperty.Create(nameof(IsPageInfoPanel), typeof(bool), typeof(InfoPanelV
 
                 // Matched by exact string, so the text must stay in step with whatever produces
                 // SyncResult.
-                if (folderCache.SyncResult == "Empty folder")
+                if (folderCache.SyncResult == EMPTY_FOLDER)
                 {
                     labCacheResult.Font = Font.SystemFontOfSize(labCacheResult.FontSize, FontAttributes.Italic);
                 }

@@ -208,7 +208,7 @@ namespace QuabeRia.Apps.Common.Views.Appointments
         /// </summary>
         public static string FormatDateItem(DateTime dateTime)
         {
-            string result = dateTime.ToString("MM/dd/yyyy");
+            string result = dateTime.ToString(Const.DATE_FORMAT);
             result = UtilsCommon.DateTimeReplace(result);
             return result;
         }

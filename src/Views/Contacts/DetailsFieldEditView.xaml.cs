@@ -35,7 +35,7 @@ namespace QuabeRia.Apps.Common.Views.Contacts
 
 		private DetailsFieldElem _detailsFieldElem = DetailsFieldElem.Entry;
 		private bool _isEnabledCtrl = true;
-		private string _dateFormat = "MM/dd/yyyy";
+		private string _dateFormat = DATE_FORMAT;
 
 		public DetailsFieldEditView(DetailsFieldElem detailsFieldElem = DetailsFieldElem.Entry)
 		{
