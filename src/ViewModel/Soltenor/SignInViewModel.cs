@@ -73,7 +73,7 @@ namespace QuabeRia.Apps.Common.ViewModel.Soltenor
 
         private async Task SignInTabEvent()
         {
-            await SignInWithMSLA();
+            await SignInWithMSAL();
         }
 
         private async Task LongPressCommandEvent()
@@ -84,7 +84,7 @@ namespace QuabeRia.Apps.Common.ViewModel.Soltenor
         /// <summary>
         /// Signin flow with MSAL
         /// </summary>
-        private async Task SignInWithMSLA()
+        private async Task SignInWithMSAL()
         {
             // Only Android ignores a second sign-in while one is running. Other platforms call the
             // identity service again.
@@ -275,7 +275,7 @@ $"client_id={Config.MsClientId}&client_info=1&scope=EWS.AccessAsUser.All+offline
 
         /// <summary>
         /// Completion step shared by both browser-login routes. It repeats the post-login step of
-        /// SignInWithMSLA: an optional tenant lookup, the trace, then app start.
+        /// SignInWithMSAL: an optional tenant lookup, the trace, then app start.
         /// </summary>
         private async void WebPage_OnComplete()
         {
