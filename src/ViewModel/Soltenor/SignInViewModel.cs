@@ -252,7 +252,7 @@ $"client_id={Config.MsClientId}&client_info=1&scope=EWS.AccessAsUser.All+offline
             if (_identityTokenHandler.InternalMSALData != null)
             {
 
-                await SendAunificationResult(_identityTokenHandler.InternalMSALData);
+                await SendAuthenticationResult(_identityTokenHandler.InternalMSALData);
 
             }
             else
@@ -262,7 +262,7 @@ $"client_id={Config.MsClientId}&client_info=1&scope=EWS.AccessAsUser.All+offline
 
         }
 
-        private Task SendAunificationResult(InternalMSALData internalData)
+        private Task SendAuthenticationResult(InternalMSALData internalData)
         {
             // The SMTP user name comes from the ID token. Both tokens are handed to the app view
             // model.
