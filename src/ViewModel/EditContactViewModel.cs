@@ -175,14 +175,14 @@ namespace QuabeRia.Apps.Common.ViewModel
 
         public Command<ContactDetails> EditContactCommand
         {
-            get { return _EditContactCommand ?? (_EditContactCommand = new Command<ContactDetails>(ExecuteEditContactCommandCommand)); }
+            get { return _EditContactCommand ?? (_EditContactCommand = new Command<ContactDetails>(ExecuteEditContactCommand)); }
         }
 
         /// <summary>
         /// Needs the folder, the current contact (for its UniqueId) and the new details; otherwise,
         /// or while another save or delete runs, it returns without any feedback.
         /// </summary>
-        private async void ExecuteEditContactCommandCommand(ContactDetails contactDetailsNew)
+        private async void ExecuteEditContactCommand(ContactDetails contactDetailsNew)
         {
             if (!(Folder != null && ContactDetails != null && contactDetailsNew != null) || IsCommandProcessing)
                 return;
