@@ -133,7 +133,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
         private CancellationTokenSource markAsReadCancellationToken;
         private CancellationTokenSource attachmentLoadingCancellationToken;
         
-        private bool _allAttachLoaded = false;
+        private bool _hasAttachmentsToLoad = false;
         private object _lock = new object();
 
 
@@ -289,7 +289,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
                 // text cannot hold a cid the later patterns would match.
                 RawMailContent = Regex.Replace(RawMailContent, @"alt=""[^""]*?cid:[^""]*?""", ""); 
 
-                _allAttachLoaded = false;
+                _hasAttachmentsToLoad = false;
                 await Task.Run(async () =>
                 { 
                     // Each group from Batch(3) is awaited in full before the next group starts.
@@ -303,7 +303,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
                     }
                 });
 
-                if (_allAttachLoaded)
+                if (_hasAttachmentsToLoad)
                 {
                     // Every inline image tag is shown as a spinner first. Each download then
                     // rewrites the page as its file arrives.
@@ -350,7 +350,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
             // The flag is set when at least one inline attachment is not cached yet, and that
             // sends ReplaceHTMLTokensIfAny into the download pass. Attachments already cached are
             // substituted right away.
-            _allAttachLoaded = true;
+            _hasAttachmentsToLoad = true;
         }
 
         private async Task ReplaceInlineAttachment(MailAttachment attachment)
