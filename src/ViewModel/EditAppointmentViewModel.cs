@@ -418,11 +418,9 @@ namespace QuabeRia.Apps.Common.ViewModel
 
         private void ConvertToUtc(AppointmentExtended apptDetailsNew)
         {
-            var startUtc = apptDetailsNew.Start.ToUniversalTime();
-            apptDetailsNew.Start = startUtc;
+            apptDetailsNew.Start = apptDetailsNew.Start.ToUniversalTime();
 
-            var endUtc = apptDetailsNew.End.ToUniversalTime();
-            apptDetailsNew.End = endUtc;
+            apptDetailsNew.End = apptDetailsNew.End.ToUniversalTime();
         }
         #endregion --------	
 

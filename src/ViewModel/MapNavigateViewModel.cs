@@ -35,15 +35,13 @@ namespace QuabeRia.Apps.Common.ViewModel
                 Log.Error(e);
             }
 
-            var pin = new Pin
+            return new Pin
             {
                 Type = PinType.Place,
                 Position = p,
                 Label = _contactDetails != null ? _contactDetails.DisplayName : "",
                 Address = address
             };
-
-            return pin;
         }
     }
 }

@@ -32,8 +32,7 @@ namespace QuabeRia.Apps.Common.Services.NativeSync
                     result.RemoveAll(it => it.DeviceItemId == item.DeviceItemId);
                 }
             }
-            IReadOnlyList<NativeItemMap> rez = result;
-            return rez;
+            return result;
         }
     }
 }

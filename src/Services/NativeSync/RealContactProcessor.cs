@@ -144,7 +144,7 @@ namespace QuabeRia.Apps.Common.Services.NativeSync
 
         NativeItemMap CreateRemovedItemMaps(NativeItemMap nativeItemMap)
         {
-            var itemMap = new NativeItemMap
+            return new NativeItemMap
             {
                 DeviceItemId = nativeItemMap.DeviceItemId,
                 ExchangeItemId = nativeItemMap.ExchangeItemId,
@@ -153,7 +153,6 @@ namespace QuabeRia.Apps.Common.Services.NativeSync
                 Action = NativeItemMapAction.Remove,
                 Type = NativeItemMapType.Contact
             };
-            return itemMap;
         }
 
         NativeItemMap CreateAddedItemMaps(ContactDetails contact, Folder folder, ContactAddingResult result)

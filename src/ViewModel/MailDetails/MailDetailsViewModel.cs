@@ -172,9 +172,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
         private string PathForCurrentHTMLPage()
         {
             var folderPath = App.CurrentApp.FileStorageService.CreateFolderWithNameIfNeeded(Path.Combine(UtilsCommon.GetUserDirectoryPath(), folder.Name));
-            var path = Path.Combine(UtilsCommon.GetUserDirectoryPath(), $"{mail.Id.First(249)}.html");
-
-            return path;
+            return Path.Combine(UtilsCommon.GetUserDirectoryPath(), $"{mail.Id.First(249)}.html");
         }
 
         private void RefreshAttachmentsToDisplay()

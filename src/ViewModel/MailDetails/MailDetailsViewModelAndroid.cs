@@ -207,8 +207,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails {
         string PathForCurrentHTMLPage()
         {
             App.CurrentApp.FileStorageService.CreateFolderWithNameIfNeeded(Path.Combine(UtilsCommon.GetUserDirectoryPath(), folder.Name));
-            var path = Path.Combine(UtilsCommon.GetUserDirectoryPath(), mail.Id.First(249) + ".html");
-            return path;
+            return Path.Combine(UtilsCommon.GetUserDirectoryPath(), mail.Id.First(249) + ".html");
         }
 
         void RefreshAttachmentsToDisplay()
