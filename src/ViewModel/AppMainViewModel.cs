@@ -131,7 +131,7 @@ namespace QuabeRia.Apps.Common.ViewModel {
         /// A null or empty path from the cache falls back to the placeholder image.
         /// </summary>
         private void Cache_LoadPhotoCommandFinishedEvent (object sender, EventArgs e) {
-            if ((e as Models.Data.DataEventArgs) is Models.Data.DataEventArgs args) {
+            if (e is Models.Data.DataEventArgs args) {
                 var path = args.Response as string;
                 UserPhoto = !String.IsNullOrEmpty (path) ? path : _Const.PLACEHOLDER_CONTACT_DETAILS_IMAGE;
             }
