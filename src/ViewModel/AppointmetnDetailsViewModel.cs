@@ -195,8 +195,8 @@ namespace QuabeRia.Apps.Common.ViewModel
         {
             if (this.Details.Recurrence != null && this.Details.OccurrenceIndex > 1)
             {
-                var c = CacheApp.Cache.GetFolderCache(_folder);
-                var appts = c.GetAppts();
+                var folderCache = CacheApp.Cache.GetFolderCache(_folder);
+                var appts = folderCache.GetAppts();
                 var appt = appts.FirstOrDefault(f => f.UniqueId == this.Details.UniqueId);
                 if (appt != null)
                 {
