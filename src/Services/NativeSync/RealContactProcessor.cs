@@ -39,8 +39,8 @@ namespace QuabeRia.Apps.Common.Services.NativeSync
         /// </summary>
         bool IsNotAdded(ContactDetails contact)
         {
-            var contactDetails = ExistingItemMaps.FirstOrDefault(item => item.ExchangeItemId == contact.UniqueId);
-            return contactDetails == null;
+            var itemMap = ExistingItemMaps.FirstOrDefault(item => item.ExchangeItemId == contact.UniqueId);
+            return itemMap == null;
         }
 
         public async Task PrepareProcessorCache(CancellationToken cancellationToken)
