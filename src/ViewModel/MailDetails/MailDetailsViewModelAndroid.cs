@@ -227,9 +227,9 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails {
         {
             if (htmlContent == null || Device.RuntimePlatform == Device.iOS) return htmlContent;
             var styles = "<style> html { margin-top:0 !important; margin-right:0; margin-left:0; overflow:auto;} body { overflow:auto; } </style>";
-            var indexOfHeadEnd = htmlContent.LastIndexOf("</html>", StringComparison.Ordinal);
-            if (indexOfHeadEnd != -1)
-                return htmlContent.Insert(indexOfHeadEnd, styles);
+            var indexOfHtmlEnd = htmlContent.LastIndexOf("</html>", StringComparison.Ordinal);
+            if (indexOfHtmlEnd != -1)
+                return htmlContent.Insert(indexOfHtmlEnd, styles);
             return htmlContent + styles;
         }
 
