@@ -24,7 +24,7 @@ namespace QuabeRia.Apps.Common.ViewModel.Soltenor
     /// </summary>
     public class SignInViewModel : BaseViewModel
     {
-        private readonly Command _SignInTabCommand;
+        private readonly Command _SignInTapCommand;
         private readonly Command _SelectPopularProvider;
         private readonly Command _WelvitecDownloadPageCommand;
         private readonly Command _LongPressCommand;
@@ -35,15 +35,15 @@ namespace QuabeRia.Apps.Common.ViewModel.Soltenor
 
         public SignInViewModel()
         {
-            this._SignInTabCommand = new Command(async () => await SignInTabEvent());
+            this._SignInTapCommand = new Command(async () => await SignInTapEvent());
             this._WelvitecDownloadPageCommand = new Command(OpenWelvitecDownloadPage);
             this._SelectPopularProvider = new Command(OpenPopularProvidersFlow);
             this._LongPressCommand = new Command(async () => await LongPressCommandEvent());
         }
 
-        public Command SignInTabCommand
+        public Command SignInTapCommand
         {
-            get { return _SignInTabCommand; }
+            get { return _SignInTapCommand; }
         }
 
         public Command SelectPopularProviderCommand
@@ -71,7 +71,7 @@ namespace QuabeRia.Apps.Common.ViewModel.Soltenor
             this.CurrentApp.PushAsync(new DownloadSoltenorPage { BindingContext = DownloadSoltenorViewModel.ForOffice365() });
         }
 
-        private async Task SignInTabEvent()
+        private async Task SignInTapEvent()
         {
             await SignInWithMSAL();
         }
