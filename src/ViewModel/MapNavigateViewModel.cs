@@ -25,10 +25,10 @@ namespace QuabeRia.Apps.Common.ViewModel
         {
             // If geocoding throws, the pin falls back to position 0,0. An empty result also gives
             // 0,0, since that is the default Position.
-            var p = new Position(0, 0);
+            var position = new Position(0, 0);
             try
             {
-                p = (await _geocoder.GetPositionsForAddressAsync(address)).FirstOrDefault();
+                position = (await _geocoder.GetPositionsForAddressAsync(address)).FirstOrDefault();
             }
             catch (Exception e)
             {
@@ -38,7 +38,7 @@ namespace QuabeRia.Apps.Common.ViewModel
             return new Pin
             {
                 Type = PinType.Place,
-                Position = p,
+                Position = position,
                 Label = _contactDetails != null ? _contactDetails.DisplayName : "",
                 Address = address
             };
