@@ -298,10 +298,10 @@ namespace QuabeRia.Apps.Common.ViewModel
         /// This changes and returns the MailDetails object from the response; it does not make a
         /// copy.
         /// </summary>
-        private static MailModel MapMailFromResponse(DiffFolderMailItem x)
+        private static MailModel MapMailFromResponse(DiffFolderMailItem item)
         {
-            var mail = x.MailDetails;
-            mail.MessageClass = x.MessageClass;
+            var mail = item.MailDetails;
+            mail.MessageClass = item.MessageClass;
             return mail;
         }
 
