@@ -25,25 +25,23 @@ namespace QuabeRia.Apps.Common.ViewModel
         {
             // If geocoding throws, the pin falls back to position 0,0. An empty result also gives
             // 0,0, since that is the default Position.
-            var p = new Position(0, 0);
+            var position = new Position(0, 0);
             try
             {
-                p = (await _geocoder.GetPositionsForAddressAsync(address)).FirstOrDefault();
+                position = (await _geocoder.GetPositionsForAddressAsync(address)).FirstOrDefault();
             }
             catch (Exception e)
             {
                 Log.Error(e);
             }
 
-            var pin = new Pin
+            return new Pin
             {
                 Type = PinType.Place,
-                Position = p,
+                Position = position,
                 Label = _contactDetails != null ? _contactDetails.DisplayName : "",
                 Address = address
             };
-
-            return pin;
         }
     }
 }

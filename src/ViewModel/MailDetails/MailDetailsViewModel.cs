@@ -133,7 +133,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
         private CancellationTokenSource markAsReadCancellationToken;
         private CancellationTokenSource attachmentLoadingCancellationToken;
         
-        private bool _allAttachLoaded = false;
+        private bool _hasAttachmentsToLoad = false;
         private object _lock = new object();
 
 
@@ -172,9 +172,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
         private string PathForCurrentHTMLPage()
         {
             var folderPath = App.CurrentApp.FileStorageService.CreateFolderWithNameIfNeeded(Path.Combine(UtilsCommon.GetUserDirectoryPath(), folder.Name));
-            var path = Path.Combine(UtilsCommon.GetUserDirectoryPath(), $"{mail.Id.First(249)}.html");
-
-            return path;
+            return Path.Combine(UtilsCommon.GetUserDirectoryPath(), $"{mail.Id.First(249)}.html");
         }
 
         private void RefreshAttachmentsToDisplay()
@@ -289,7 +287,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
                 // text cannot hold a cid the later patterns would match.
                 RawMailContent = Regex.Replace(RawMailContent, @"alt=""[^""]*?cid:[^""]*?""", ""); 
 
-                _allAttachLoaded = false;
+                _hasAttachmentsToLoad = false;
                 await Task.Run(async () =>
                 { 
                     // Each group from Batch(3) is awaited in full before the next group starts.
@@ -303,7 +301,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
                     }
                 });
 
-                if (_allAttachLoaded)
+                if (_hasAttachmentsToLoad)
                 {
                     // Every inline image tag is shown as a spinner first. Each download then
                     // rewrites the page as its file arrives.
@@ -350,7 +348,7 @@ namespace QuabeRia.Apps.Common.ViewModel.MailDetails
             // The flag is set when at least one inline attachment is not cached yet, and that
             // sends ReplaceHTMLTokensIfAny into the download pass. Attachments already cached are
             // substituted right away.
-            _allAttachLoaded = true;
+            _hasAttachmentsToLoad = true;
         }
 
         private async Task ReplaceInlineAttachment(MailAttachment attachment)

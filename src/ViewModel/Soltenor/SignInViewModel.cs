@@ -24,7 +24,7 @@ namespace QuabeRia.Apps.Common.ViewModel.Soltenor
     /// </summary>
     public class SignInViewModel : BaseViewModel
     {
-        private readonly Command _SignInTabCommand;
+        private readonly Command _SignInTapCommand;
         private readonly Command _SelectPopularProvider;
         private readonly Command _WelvitecDownloadPageCommand;
         private readonly Command _LongPressCommand;
@@ -35,15 +35,15 @@ namespace QuabeRia.Apps.Common.ViewModel.Soltenor
 
         public SignInViewModel()
         {
-            this._SignInTabCommand = new Command(async () => await SignInTabEvent());
+            this._SignInTapCommand = new Command(async () => await SignInTapEvent());
             this._WelvitecDownloadPageCommand = new Command(OpenWelvitecDownloadPage);
             this._SelectPopularProvider = new Command(OpenPopularProvidersFlow);
             this._LongPressCommand = new Command(async () => await LongPressCommandEvent());
         }
 
-        public Command SignInTabCommand
+        public Command SignInTapCommand
         {
-            get { return _SignInTabCommand; }
+            get { return _SignInTapCommand; }
         }
 
         public Command SelectPopularProviderCommand
@@ -71,9 +71,9 @@ namespace QuabeRia.Apps.Common.ViewModel.Soltenor
             this.CurrentApp.PushAsync(new DownloadSoltenorPage { BindingContext = DownloadSoltenorViewModel.ForOffice365() });
         }
 
-        private async Task SignInTabEvent()
+        private async Task SignInTapEvent()
         {
-            await SignInWithMSLA();
+            await SignInWithMSAL();
         }
 
         private async Task LongPressCommandEvent()
@@ -84,7 +84,7 @@ namespace QuabeRia.Apps.Common.ViewModel.Soltenor
         /// <summary>
         /// Signin flow with MSAL
         /// </summary>
-        private async Task SignInWithMSLA()
+        private async Task SignInWithMSAL()
         {
             // Only Android ignores a second sign-in while one is running. Other platforms call the
             // identity service again.
@@ -252,7 +252,7 @@ $"client_id={Config.MsClientId}&client_info=1&scope=EWS.AccessAsUser.All+offline
             if (_identityTokenHandler.InternalMSALData != null)
             {
 
-                await SendAunificationResult(_identityTokenHandler.InternalMSALData);
+                await SendAuthenticationResult(_identityTokenHandler.InternalMSALData);
 
             }
             else
@@ -262,7 +262,7 @@ $"client_id={Config.MsClientId}&client_info=1&scope=EWS.AccessAsUser.All+offline
 
         }
 
-        private Task SendAunificationResult(InternalMSALData internalData)
+        private Task SendAuthenticationResult(InternalMSALData internalData)
         {
             // The SMTP user name comes from the ID token. Both tokens are handed to the app view
             // model.
@@ -275,7 +275,7 @@ $"client_id={Config.MsClientId}&client_info=1&scope=EWS.AccessAsUser.All+offline
 
         /// <summary>
         /// Completion step shared by both browser-login routes. It repeats the post-login step of
-        /// SignInWithMSLA: an optional tenant lookup, the trace, then app start.
+        /// SignInWithMSAL: an optional tenant lookup, the trace, then app start.
         /// </summary>
         private async void WebPage_OnComplete()
         {
