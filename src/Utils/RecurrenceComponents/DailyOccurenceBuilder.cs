@@ -64,7 +64,7 @@ namespace QuabeRia.Apps.Common.Utils.RecurrenceComponents
                     // The 3000 cap stops a series that has no end condition.
                     index++;
                 }
-                while (index < 3000);
+                while (index < AppointmentInstanceGenerator.MAX_OCCURRENCE_COUNT);
             }
 
             return appointments;
