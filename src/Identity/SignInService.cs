@@ -18,7 +18,7 @@ namespace QuabeRia.Apps.Common.Identity
         /// <summary>
         /// Throws RequestFailedException when the API refuses the tokens.
         /// </summary>
-        public async Task<TokenPair> SendSMALToken(IdentityOAuthResponse response)
+        public async Task<TokenPair> SendMSALToken(IdentityOAuthResponse response)
         {
             var client = new QuabeRiaApiClient(signInQuery);
             var result = await client.RequestThrowable(response, CancellationToken.None);

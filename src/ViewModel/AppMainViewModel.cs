@@ -112,7 +112,7 @@ namespace QuabeRia.Apps.Common.ViewModel {
 
         public async Task ReceiveMSALToken (IdentityOAuthResponse response) {
             var signInService = new SignInService ();
-            var tokenPair = await signInService.SendSMALToken (response);
+            var tokenPair = await signInService.SendMSALToken (response);
             TokenStorage.SaveTokenPair (tokenPair);
         }
 

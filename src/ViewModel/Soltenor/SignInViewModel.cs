@@ -130,7 +130,7 @@ namespace QuabeRia.Apps.Common.ViewModel.Soltenor
                     {
                     }
 
-                    DependencyService.Get<IMobileAnalytics>().Trace("Successful_o365_login", analyticsParams);
+                    DependencyService.Get<IMobileAnalytics>().Trace(MobileAnalyticsKeys.Successful_o365_login, analyticsParams);
 
                     this.NavigateToApp();
                 }
@@ -183,7 +183,7 @@ namespace QuabeRia.Apps.Common.ViewModel.Soltenor
                     var canc = new CancellationTokenSource();
                     // After ConfigureAwait(false) the rest may run off the UI thread, which is why
                     // WebPage_OnComplete is posted to the main thread.
-                    var result = await shareService.Browser(App.MainActivity, sUrl, "quabeRiaPFAppSigninCallback://auth", canc.Token).ConfigureAwait(false);
+                    var result = await shareService.Browser(App.MainActivity, sUrl, Config.MobileAppSigninCallback, canc.Token).ConfigureAwait(false);
 
                     // A null result or a status other than Success ends the flow without an error.
                     if (result != null)
@@ -301,7 +301,7 @@ $"client_id={Config.MsClientId}&client_info=1&scope=EWS.AccessAsUser.All+offline
             {
             }
 
-            DependencyService.Get<IMobileAnalytics>().Trace("Successful_o365_login", analyticsParams);
+            DependencyService.Get<IMobileAnalytics>().Trace(MobileAnalyticsKeys.Successful_o365_login, analyticsParams);
             this.NavigateToApp();
         }
 
