@@ -810,12 +810,12 @@ namespace QuabeRia.Apps.Common
             DateTime afternoonUtc = new DateTime(date.Year, date.Month, date.Day, 13, 0, 0, DateTimeKind.Utc);
             DateTime afternoonLocal = TimeZoneInfo.ConvertTime(afternoonUtc, TimeZoneInfo.Local);
 
-            DateTime utc = new DateTime(date.Year, date.Month, date.Day, 0, 0, 0, DateTimeKind.Utc);
-            DateTime utc2 = TimeZoneInfo.ConvertTime(utc, TimeZoneInfo.Local);
+            DateTime midnightUtc = new DateTime(date.Year, date.Month, date.Day, 0, 0, 0, DateTimeKind.Utc);
+            DateTime midnightLocal = TimeZoneInfo.ConvertTime(midnightUtc, TimeZoneInfo.Local);
 
             // Each side is UTC minus local wall time, which is the negated offset. For example, at
             // +02:00 both sides are -2 h.
-            return (afternoonUtc - afternoonLocal) == (utc - utc2);
+            return (afternoonUtc - afternoonLocal) == (midnightUtc - midnightLocal);
         }
 
         /// <summary>
@@ -838,15 +838,15 @@ namespace QuabeRia.Apps.Common
             // not found, so the method falls through to the plain conversion at the end.
             for (int i = 1; i < 12; i++) // TIME CHANGE IS AT 11 STEP AT MAX
             {
-                TimeSpan inter = TimeZoneInfo.ConvertTime(utc.AddHours(i), TimeZoneInfo.Local) - utc.AddHours(i);
-                if (start != inter)
+                TimeSpan offset = TimeZoneInfo.ConvertTime(utc.AddHours(i), TimeZoneInfo.Local) - utc.AddHours(i);
+                if (start != offset)
                 {
-                    DateTime inter1 = utc.AddHours(i - 1);
+                    DateTime hourBeforeChange = utc.AddHours(i - 1);
                     // Events earlier than the hour before the change keep the offset before it
-                    // (start), and later ones go through ConvertTime. When i is 1, inter1 is
+                    // (start), and later ones go through ConvertTime. When i is 1, hourBeforeChange is
                     // midnight UTC, so no event of that date takes the first branch. Both give
                     // local time.
-                    return eventUTCDate < inter1 ? DateTime.SpecifyKind(eventUTCDate.AddTicks(start.Ticks), DateTimeKind.Local) : TimeZoneInfo.ConvertTime(eventUTCDate, TimeZoneInfo.Local);
+                    return eventUTCDate < hourBeforeChange ? DateTime.SpecifyKind(eventUTCDate.AddTicks(start.Ticks), DateTimeKind.Local) : TimeZoneInfo.ConvertTime(eventUTCDate, TimeZoneInfo.Local);
                 }
             }
 
